@@ -1,0 +1,58 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace JalnoNia.Web.Infrastructure.Migrations
+{
+    /// <inheritdoc />
+    public partial class RemoveHosterCreditPercent : Migration
+    {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropCheckConstraint(
+                name: "ck_hosters_credit_percent",
+                table: "hosters");
+
+            migrationBuilder.DropColumn(
+                name: "credit_percent",
+                table: "hosters");
+
+            migrationBuilder.DropColumn(
+                name: "credit_hoster",
+                table: "gaming_sessions");
+
+            migrationBuilder.DropColumn(
+                name: "hoster_credit_percent",
+                table: "gaming_sessions");
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.AddColumn<int>(
+                name: "credit_percent",
+                table: "hosters",
+                type: "integer",
+                nullable: false,
+                defaultValue: 50);
+
+            migrationBuilder.AddColumn<decimal>(
+                name: "credit_hoster",
+                table: "gaming_sessions",
+                type: "numeric",
+                nullable: true);
+
+            migrationBuilder.AddColumn<int>(
+                name: "hoster_credit_percent",
+                table: "gaming_sessions",
+                type: "integer",
+                nullable: true);
+
+            migrationBuilder.AddCheckConstraint(
+                name: "ck_hosters_credit_percent",
+                table: "hosters",
+                sql: "credit_percent BETWEEN 0 AND 100");
+        }
+    }
+}

@@ -1,0 +1,8 @@
+using JalnoNia.Web.Domain;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Metadata.Builders;
+
+namespace JalnoNia.Web.Infrastructure.Configurations;
+
+public partial class CreditOfferConfiguration : IEntityTypeConfiguration<CreditOffer>
+{}

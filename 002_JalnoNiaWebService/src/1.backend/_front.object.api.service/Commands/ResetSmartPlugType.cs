@@ -1,0 +1,42 @@
+using JalnoNia.Web.Domain;
+using JalnoNia.Web.Domain.Enums;
+
+namespace JalnoNia.Web.Service.Commands
+{
+    public class ResetSmartPlugType
+    {
+        private ResetSmartPlugType(TerminationReason terminationReason, SmartPlugResetReason resetReason, string terminateSessionDescription, Func<int, int, string> resetDescription)
+        {
+            TerminationReason = terminationReason;
+            ResetReason = resetReason;
+            TerminateSessionDescription = terminateSessionDescription;
+            ResetDescription = resetDescription;
+        }
+
+        public TerminationReason TerminationReason { get; }
+
+        public SmartPlugResetReason ResetReason { get; }
+
+        public string TerminateSessionDescription { get; }
+
+        public Func<int, int, string> ResetDescription { get; }
+
+        public static readonly ResetSmartPlugType Inactive = new(
+            TerminationReason.AgentInactivity,
+            SmartPlugResetReason.AgentInactivity,
+            "The gaming session was terminated, an agent was not responding.",
+            (attempt, max) => $"Smart plug scheduled to restart, an agent was not responding (Attempt {attempt}/{max}).");
+
+        public static readonly ResetSmartPlugType Stuck = new(
+            TerminationReason.StuckSession,
+            SmartPlugResetReason.SessionStuck,
+            "The gaming session was terminated, the rig was stuck in gaming session.",
+            (attempt, max) => $"Smart plug scheduled to restart, the rig was stuck in gaming session (Attempt {attempt}/{max}).");
+
+        public static readonly ResetSmartPlugType AgentStateStuck = new(
+            TerminationReason.StuckAgentState,
+            SmartPlugResetReason.AgentStateStuck,
+            "The gaming session was terminated, the rig was stuck stopping the session.",
+            (attempt, max) => $"Smart plug scheduled to restart, the rig was stuck stopping the session (Attempt {attempt}/{max}).");
+    }
+}

@@ -1,0 +1,8 @@
+using MediatR;
+
+namespace JalnoNia.Web.Service.Commands
+{
+    public class UpdateSteamGamesCommand : IRequest<Unit>
+    {
+    }
+}

@@ -1,0 +1,7 @@
+using MediatR;
+
+namespace JalnoNia.Web.Service.Commands;
+
+public class CheckStateGamingRigCommand : IRequest
+{
+}

@@ -1,0 +1,3 @@
+namespace JalnoNia.Web.Service.Commands;
+
+public class CleanupStaleNetBirdGamersCommand : IRequest;

@@ -1,0 +1,66 @@
+using System.ComponentModel.DataAnnotations;
+using JalnoNia.Web.Domain;
+using JalnoNia.Web.Domain.Enums;
+using JalnoNia.Web.Infrastructure;
+using JalnoNia.Web.Infrastructure.Repositories;
+using MediatR;
+using JalnoNia._Common;
+using JalnoNia._Common.Exceptions;
+
+namespace JalnoNia.Web.Service.Commands;
+
+public class EnableRigCommand : IRequest<GamingPC>
+{
+    public string? Id { get; private set; }
+    [Required] 
+    public string? InternalName { get; set; }
+    [Required] 
+    public int CreditPricePerHour { get; set; }
+    [Required]
+    public string? GpuType { get; set; }
+    [Required]
+    public string? CpuType { get; set; }
+    [Required]
+    public int MemoryGB { get; set; }
+    [Required]
+    public int CpuCores { get; set; }
+
+    public void SetGamingPCId(string id)
+    {
+        Id = id;
+    }
+}
+
+public class EnableRigCommandHandler(CurrentUser user, IUnitOfWork unitOfWork) : IRequestHandler<EnableRigCommand, GamingPC>
+{
+    CurrentUser cu = user;
+    IUnitOfWork uw = unitOfWork;
+    private GamingPCRepository gamingPCRepository => uw.GetRepository<GamingPCRepository>();
+    
+    public async Task<GamingPC> Handle(EnableRigCommand request, CancellationToken cancellationToken)
+    {
+        var gamingPC = await gamingPCRepository.GetForUpdateAsync(request.Id!, cancellationToken) ?? throw new RigNotFoundException();
+
+        if (gamingPC.IsDeleted) throw new RigIsDeletedException();
+        
+        return await uw.ExecuteInTransactionAsync(async () =>
+        {
+            var eventLog = new EventLog()
+            {
+                Severity = EventLogSeverity.Information,
+                Created = DateTime.UtcNow,
+                Description = "The gaming PC was activated.",
+                GamingPCId = gamingPC.Id,
+                ManagerFullName = cu.Name!
+            };
+            
+            await gamingPCRepository.AddEventLogAsync(eventLog, cancellationToken);
+
+            gamingPC.State = GamingPCState.Active;
+            
+            await uw.SaveChangesAsync(cancellationToken);
+
+            return gamingPC;
+        }, cancellationToken);
+    }
+}

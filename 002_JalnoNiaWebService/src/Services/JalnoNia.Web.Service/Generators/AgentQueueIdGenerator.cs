@@ -1,0 +1,15 @@
+using NanoidDotNet;
+
+namespace JalnoNia.Web.Service.Generators;
+
+internal class AgentQueueIdGenerator
+{
+    private static Random random = new Random(Guid.NewGuid().GetHashCode());
+
+    public static string GenerateRandomQueueId()
+    {
+        return Nanoid.Generate(random,
+            "_-0123456789abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ",
+            21);
+    }
+}

@@ -1,0 +1,13 @@
+namespace JalnoNia._Common
+{
+    public enum ClientType { Web, Electron }
+
+    public interface ICurrentUser
+    {
+        bool IsAuthenticated { get; }
+        string? Id { get; }
+        string? Name { get; }
+        string? Email { get; }
+        ClientType ClientType { get; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JalnoNia._Common.CommandResults.Payments
+{
+    public class StripeInitResponse
+    {
+        public string? ClientSecret { get; set; }
+    }
+}

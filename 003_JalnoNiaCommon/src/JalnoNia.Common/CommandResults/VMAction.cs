@@ -1,0 +1,4 @@
+namespace JalnoNia._Common.CommandResults
+{
+    public enum VMAction { VMCreated, VMDeleted };
+}

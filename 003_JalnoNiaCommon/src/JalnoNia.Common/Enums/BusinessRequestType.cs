@@ -1,0 +1,7 @@
+namespace JalnoNia._Common.Enums
+{
+    public enum BusinessRequestType
+    {
+        Maintenance
+    }
+}

@@ -1,0 +1,9 @@
+namespace JalnoNia._Common.Enums
+{
+    public enum ActionType
+    {
+        INSERT,
+        UPDATE,
+        DELETE
+    }
+}

@@ -1,0 +1,8 @@
+namespace JalnoNia._Common.Enums
+{
+    public enum AgentStatus
+    {
+        ONLINE,
+        OFFLINE
+    }
+}

@@ -1,0 +1,35 @@
+namespace JalnoNia._Common.Enums
+{
+    public enum GamerSort
+    {
+        email,
+        lastUpdate
+    }
+    public enum GamingPCSort
+    {
+        lastUpdate,
+        internalName
+    }
+    public enum GamingRigSort1
+    {
+        price,
+        performence
+    }
+    public enum GamingRigSort2
+    {
+        internalName,
+        lastUpdate
+    }
+    public enum HosterSort
+    {
+        email,
+        lastUpdate
+    }
+    public enum GamingSessionSort
+    {
+        created,
+        lastUpdate,
+        paidMinutes,
+        creditSpent
+    }
+}

@@ -1,0 +1,5 @@
+using System.Text.Json.Serialization;
+
+namespace JalnoNia._Common.Enums;
+
+public enum RigOfferSort { price, performence }

@@ -1,0 +1,5 @@
+namespace JalnoNia._Common.Dto;
+
+public class GetStatusOfAllVMsInputDto
+{
+}

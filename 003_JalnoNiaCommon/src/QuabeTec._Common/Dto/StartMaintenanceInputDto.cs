@@ -1,0 +1,6 @@
+namespace JalnoNia._Common.Dto;
+
+public class StartMaintenanceInputDto
+{
+	public bool Urgent { get; set; }
+}

@@ -1,0 +1,7 @@
+namespace JalnoNia._Common.Dto
+{
+    public class ExecuteMaintenanceInputDto
+    {
+        public CreateVMInputDto[] VMsToReset { get; set; }
+    }
+}

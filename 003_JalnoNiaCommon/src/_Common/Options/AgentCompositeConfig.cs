@@ -1,0 +1,8 @@
+namespace JalnoNia._Common.Options;
+
+public class AgentCompositeConfig
+{
+    public RabbitMQConnectionOptions RabbitMQConnectionOptions { get; set; }
+    public VMSettings VMSettings { get; set; }
+    public AgentUpdateOptions AgentUpdateOptions { get; set; }
+}

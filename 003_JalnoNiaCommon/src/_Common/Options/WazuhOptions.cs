@@ -1,0 +1,7 @@
+namespace JalnoNia._Common.Options
+{
+    public class WazuhOptions
+    {
+        public string Token { get; set; } = string.Empty;
+    }
+}

@@ -1,0 +1,6 @@
+namespace JalnoNia._Bus.Model;
+
+public class CheckReportStatusMessage: StatusMessage, IMessage
+{
+    public Dictionary<string, bool> PerformedChecks { get; set; }
+}

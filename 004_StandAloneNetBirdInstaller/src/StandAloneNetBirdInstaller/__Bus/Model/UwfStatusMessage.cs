@@ -1,0 +1,5 @@
+namespace JalnoNia._Bus.Model;
+public class UwfStatusMessage: StatusMessage, IMessage
+{
+    public bool UWFEnabled { get; set; }
+}

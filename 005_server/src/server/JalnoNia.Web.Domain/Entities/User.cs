@@ -1,0 +1,7 @@
+namespace JalnoNia.Web.Domain
+{
+    public class User : BaseEntity
+    {
+        public string? Email { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JalnoNia.Web.Domain.Enums
+{
+    public enum Currency
+    {
+        USD
+    }
+}

@@ -1,0 +1,9 @@
+namespace JalnoNia.Web.Domain.Enums;
+
+public enum EventLogSeverity
+{
+    DEBUG,
+    INFO,
+    WARNING,
+    CRITICAL
+}

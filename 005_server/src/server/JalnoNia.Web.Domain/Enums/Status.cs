@@ -1,0 +1,8 @@
+namespace JalnoNia.Web.Domain.Enums
+{
+    public enum Status
+    {
+        ACTIVE,
+        DELETED
+    }
+}
