@@ -6,3 +6,16 @@ public class AgentCompositeConfig
     public VMSettings VMSettings { get; set; }
     public AgentUpdateOptions AgentUpdateOptions { get; set; }
 }
+
+public class RabbitMQConnectionOptions
+{
+    public string BusinessQueue { get; set; } = "business-requests";
+}
+
+public class VMSettings
+{
+}
+
+public class AgentUpdateOptions
+{
+}

@@ -37,4 +37,12 @@ namespace JalnoNia._Common.CommandResults.System_Report
         public double TotalGB { get; set; }
         public double AvailableGB { get; set; }
     }
+
+    public class WindowsInfo
+    {
+    }
+
+    public class CpuInfo
+    {
+    }
 }
