@@ -1,3 +1,7 @@
+using JalnoNia.Web.Infrastructure;
+using JalnoNia.Web.Infrastructure.Notifications;
+using JalnoNia.Web.Infrastructure.Repositories;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
 
@@ -15,5 +19,32 @@ public static class Program
 
     public static void AddServices(IServiceCollection services, IConfiguration configuration)
     {
+        // The schema is created from the model first, before the other hosted services start.
+        services.AddHostedService<SchemaCreation>();
+
+        services.AddDbContext<TorrariaWebDbContext>(options => options
+            .UseNpgsql(configuration.GetConnectionString(DatabaseNotificationListener.ConnectionStringName),
+                TorrariaWebDbContext.ConfigureNpgsql)
+            .UseSnakeCaseNamingConvention());
+        services.AddScoped<IUnitOfWork, UnitOfWork>();
+        foreach (var repository in typeof(UnitOfWork).Assembly.GetTypes()
+                     .Where(t => t is { IsClass: true, IsAbstract: false, Namespace: "JalnoNia.Web.Infrastructure.Repositories" }
+                                 && t.Name.EndsWith("Repository")))
+        {
+            // A repository injected directly is the unit of work's own, on the same scoped context.
+            services.AddScoped(repository, provider => typeof(IUnitOfWork).GetMethod(nameof(IUnitOfWork.GetRepository))!
+                .MakeGenericMethod(repository).Invoke(provider.GetRequiredService<IUnitOfWork>(), null)!);
+        }
+    }
+
+    private class SchemaCreation(IServiceScopeFactory scopeFactory) : IHostedService
+    {
+        public async Task StartAsync(CancellationToken cancellationToken)
+        {
+            using var scope = scopeFactory.CreateScope();
+            await scope.ServiceProvider.GetRequiredService<TorrariaWebDbContext>().Database.EnsureCreatedAsync(cancellationToken);
+        }
+
+        public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
     }
 }

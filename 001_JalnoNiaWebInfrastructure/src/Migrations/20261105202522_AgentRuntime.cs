@@ -49,7 +49,7 @@ namespace JalnoNia.Web.Infrastructure.Migrations
                 table: "agents",
                 type: "bus_auth_mode",
                 nullable: false,
-                defaultValue: BusAuthMode.ClassicToken);
+                defaultValue: BusAuthMode.CLASSIC_TOKEN);
 
             migrationBuilder.AddColumn<System.DateTime>(
                 name: "bus_cert_enrolled_at",

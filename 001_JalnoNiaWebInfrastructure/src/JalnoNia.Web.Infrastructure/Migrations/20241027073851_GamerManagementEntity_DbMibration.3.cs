@@ -7,7 +7,5 @@ using JalnoNia.Web.Infrastructure;
 
 namespace JalnoNia.Web.Infrastructure.Migrations;
 
-[DbContext(typeof(TorrariaWebDbContext))]
-[Migration("20241027073851_GamerManagementEntity_DbMibration")]
 public partial class GamerManagementEntity_DbMibration : Migration
 {}

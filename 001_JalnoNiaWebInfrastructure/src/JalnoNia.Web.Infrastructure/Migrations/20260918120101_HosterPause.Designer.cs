@@ -10,7 +10,6 @@ using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
 
 namespace JalnoNia.Web.Infrastructure.Migrations;
 
-[DbContext(typeof(TorrariaWebDbContext))]
 partial class HosterPause
 {
     /// <inheritdoc />

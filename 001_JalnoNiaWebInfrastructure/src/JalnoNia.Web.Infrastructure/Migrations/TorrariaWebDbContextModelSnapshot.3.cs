@@ -2,7 +2,6 @@ using System;
 using System.Text.Json;
 using JalnoNia.Web.Domain;
 using JalnoNia.Web.Domain.Enums;
-using JalnoNia.Web.Infrastructure.Core;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Metadata;

@@ -1,4 +1,5 @@
 using JalnoNia.Web.Domain;
+using JalnoNia.Web.Domain.Enums;
 using JalnoNia.Web.Infrastructure;
 using JalnoNia._Common.Constants;
 using JalnoNia._Common.Enums;
@@ -37,7 +38,7 @@ public class GamingRigRepository : BaseRepository<GamingRig>
         return Context.GamingRigs
             .AsNoTracking()
             .Include(r => r.GamingPC)
-            .Where(x => x.State == RigState.Available)
+            .Where(x => x.State == GamingRigState.AVAILABLE)
             .Where(x => x.GamingPC.Agent.Online)
             .Where(x => !x.GamingPC.PausedByHoster)
             .Where(x => x.RigStateChangedAt != null && x.RigStateChangedAt <= idleCutoff)
@@ -50,10 +51,10 @@ public class GamingRigRepository : BaseRepository<GamingRig>
         double? latitude = default, double? longitude = default, double? radiusKm = default,
         CancellationToken token = default)
     {
-        var query = Context.GamingRigs
+        IQueryable<GamingRig> query = Context.GamingRigs
                 .AsNoTracking()
-                .Where(w => w.State == RigState.Available)
-                .Where(w => w.GamingPC.ListingState == GamingPCListingState.Listing && !w.GamingPC.PausedByHoster)
+                .Where(w => w.State == GamingRigState.AVAILABLE)
+                .Where(w => w.GamingPC.ListingState == GamingPCListingState.APPROVED && !w.GamingPC.PausedByHoster)
                 .Include("GamingPC")
                 .Include(i => i.GamingRigGames)
             ;
@@ -106,8 +107,8 @@ public class GamingRigRepository : BaseRepository<GamingRig>
         // tiebreak stabilises the ordering for both primary sorts.
         query = sort switch
         {
-            GamingRigSort1.Cheapest_First => query.OrderBy(x => x.CreditPricePerHour).ThenBy(a => a.Id),
-            GamingRigSort1.Highest_Benchmark_First => query.OrderByDescending(x => x.ALLAVIABenchmarkScore)
+            GamingRigSort1.price => query.OrderBy(x => x.CreditPricePerHour).ThenBy(a => a.Id),
+            GamingRigSort1.performence => query.OrderByDescending(x => x.ALLAVIABenchmarkScore)
                 .ThenBy(a => a.Id),
             _ => query
         };
@@ -128,14 +129,14 @@ public class GamingRigRepository : BaseRepository<GamingRig>
 
         query = sort switch
         {
-            GamingRigSort2.Name => query.OrderBy(x => x.InternalName),
-            GamingRigSort2.Last_Used => query.OrderByDescending(x => x.LastUpdate),
+            GamingRigSort2.internalName => query.OrderBy(x => x.InternalName),
+            GamingRigSort2.lastUpdate => query.OrderByDescending(x => x.LastUpdate),
             _ => query
         };
 
         if (!includeDeleted)
         {
-            query = query.Where(o => o.State != RigState.Deleted);
+            query = query.Where(o => o.State != GamingRigState.DELETED);
         }
 
         if (!string.IsNullOrWhiteSpace(gamingPcId))
@@ -169,7 +170,7 @@ public class GamingRigRepository : BaseRepository<GamingRig>
         // rig.
         if (!includeDeleted)
         {
-            query = query.Where(o => o.State != RigState.Deleted);
+            query = query.Where(o => o.State != GamingRigState.DELETED);
         }
 
         // GamingPCId filter is opt-in — lets the hoster /rigs UI drop down
@@ -184,7 +185,7 @@ public class GamingRigRepository : BaseRepository<GamingRig>
 
         query = sort switch
         {
-            GamingRigSort2.Name => query.OrderBy(x => x.InternalName),
+            GamingRigSort2.internalName => query.OrderBy(x => x.InternalName),
             _ => query.OrderByDescending(x => x.LastUpdate)
         };
 
@@ -227,17 +228,17 @@ public class GamingRigRepository : BaseRepository<GamingRig>
     public async Task<List<GamingRig>> GetForCheckAsync(CancellationToken token = default)
     {
         return await Context.GamingRigs.AsNoTracking().Include(i => i.GamingPC)
-            .Where(w => ((w.State == RigState.Starting || w.State == RigState.Stopping) &&
+            .Where(w => ((w.State == GamingRigState.INITIALIZING || w.State == GamingRigState.STOPPING_SESSION) &&
                          w.LastUpdate < DateTime.UtcNow.AddMinutes(-10)) ||
-                        (w.State == RigState.Resetting && w.LastUpdate < DateTime.UtcNow.AddMinutes(-1) &&
-                         w.GamingPC.State != GamingPCState.Error))
+                        (w.State == GamingRigState.RESETTING && w.LastUpdate < DateTime.UtcNow.AddMinutes(-1) &&
+                         w.GamingPC.State != GamingPCState.MAINTENANCE_FAILED))
             .ToListAsync(token);
     }
 
     public async Task<List<GamingRig>> GetResetFailedAsync(CancellationToken token = default)
     {
         return await Context.GamingRigs.AsNoTracking()
-            .Where(w => w.State == RigState.ResetFailed && w.LastUpdate < DateTime.UtcNow.AddMinutes(-1))
+            .Where(w => w.State == GamingRigState.ERROR && w.LastUpdate < DateTime.UtcNow.AddMinutes(-1))
             .ToListAsync(token);
     }
 
@@ -262,12 +263,11 @@ public class GamingRigRepository : BaseRepository<GamingRig>
 
         return query
             .Where(x => x.GamingPC.ListingState ==
-                        GamingPCListingState.Listing) // (a) hoster keeps the PC listed
-            .Where(x => x.State != RigState
-                .Starting_Failed) // (b) rig in terminal failed-state awaiting operator
+                        GamingPCListingState.APPROVED) // (a) hoster keeps the PC listed
+            .Where(x => x.State != GamingRigState.ERROR) // (b) rig in terminal failed-state awaiting operator
             .Where(x => x.GamingPC.SmartPlug != null)
-            .Where(x => x.GamingPC.SmartPlug!.State == SmartPlugStateType.On ||
-                        x.GamingPC.SmartPlug.State == SmartPlugStateType.Off ||
+            .Where(x => x.GamingPC.SmartPlug!.State == SmartPlugState.READY ||
+                        x.GamingPC.SmartPlug.State == SmartPlugState.ONLINE ||
                         x.GamingPC.SmartPlug.LegacyCloudId != null)
             .Where(x => x.GamingPC.SmartPlug!.ConsecutiveResets < 3)
             // Skip rigs with a pending reset, or a reset created or completed
@@ -275,7 +275,7 @@ public class GamingRigRepository : BaseRepository<GamingRig>
             .Where(x => !Context.SmartPlugResets
                 .Any(r =>
                     r.GamingPCId == x.GamingPCId
-                    && (r.State == SmartPlugResetState.Pending
+                    && (r.State == SmartPlugResetState.PENDING
                         || r.Created > startupCutoff
                         || r.CompletedAt > startupCutoff)))
             // Skip rigs whose latest reset failed and which have not hosted
@@ -284,7 +284,7 @@ public class GamingRigRepository : BaseRepository<GamingRig>
                 .Where(r => r.GamingPCId == x.GamingPCId)
                 .OrderByDescending(r => r.Created)
                 .Take(1)
-                .Any(r => r.State == SmartPlugResetState.Failed
+                .Any(r => r.State == SmartPlugResetState.FAILED
                           && !Context.GamingSessions.Any(s =>
                               s.GamingRig.GamingPCId == x.GamingPCId && s.Created > r.Created)));
     }
@@ -297,7 +297,7 @@ public class GamingRigRepository : BaseRepository<GamingRig>
         var query = Context.GamingRigs
             .AsNoTracking()
             .Include(i => i.GamingPC)
-            .Where(x => x.State != RigState.None)
+            .Where(x => x.State != GamingRigState.INACTIVE)
             .Where(x => !x.GamingPC.Agent.Online)
             .Where(x => x.GamingPC.Agent.OnlineChangedAt < inactivityCutoff)
             .AsQueryable();
@@ -324,7 +324,7 @@ public class GamingRigRepository : BaseRepository<GamingRig>
         var query = Context.GamingRigs
             .AsNoTracking()
             .Include(i => i.GamingPC)
-            .Where(x => x.State == RigState.In_Use)
+            .Where(x => x.State == GamingRigState.GAMING_SESSION)
             .Where(x => x.GamingPC.Agent.Online)
             .Where(x => x.GamingPC.Agent.WazuhRunning == false)
             .Where(x => x.GamingPC.Agent.LastStatusUpdate != null &&
@@ -357,7 +357,7 @@ public class GamingRigRepository : BaseRepository<GamingRig>
         var query = Context.GamingRigs
             .AsNoTracking()
             .Include(i => i.GamingPC)
-            .Where(x => x.State == RigState.Blocked)
+            .Where(x => x.State == GamingRigState.STOPPING_SESSION)
             .Where(x => x.RigStateChangedAt > x.GamingPC.Agent.OnlineChangedAt)
             .Where(x => x.RigStateChangedAt < inactivityCutoff)
             .AsQueryable();
@@ -373,7 +373,7 @@ public class GamingRigRepository : BaseRepository<GamingRig>
         var query = Context.GamingRigs
             .AsNoTracking()
             .Include(i => i.GamingPC)
-            .Where(x => x.State == RigState.Blocked)
+            .Where(x => x.State == GamingRigState.STOPPING_SESSION)
             .Where(x => x.RigStateChangedAt < stateStuckCutoff)
             .AsQueryable();
 
@@ -386,26 +386,26 @@ public class GamingRigRepository : BaseRepository<GamingRig>
 
         var query = Context.GamingRigs
             .AsNoTracking()
-            .Where(w => w.State == RigState.Available)
-            .Where(w => w.GamingPC.ListingState == GamingPCListingState.Listing && !w.GamingPC.PausedByHoster);
+            .Where(w => w.State == GamingRigState.AVAILABLE)
+            .Where(w => w.GamingPC.ListingState == GamingPCListingState.APPROVED && !w.GamingPC.PausedByHoster);
 
         // Tiebreak on Id mirrors GetListAsync. The next-neighbour query encodes
         // the same sort plus `id > curr.Id` to walk forward.
         query = sort switch
         {
-            GamingRigSort1.Cheapest_First => query.OrderBy(x => x.CreditPricePerHour).ThenBy(a => a.Id),
-            GamingRigSort1.Highest_Benchmark_First => query.OrderByDescending(x => x.ALLAVIABenchmarkScore)
+            GamingRigSort1.price => query.OrderBy(x => x.CreditPricePerHour).ThenBy(a => a.Id),
+            GamingRigSort1.performence => query.OrderByDescending(x => x.ALLAVIABenchmarkScore)
                 .ThenBy(a => a.Id),
             _ => query
         };
 
         return sort switch
         {
-            GamingRigSort1.Cheapest_First => await query.FirstOrDefaultAsync(
+            GamingRigSort1.price => await query.FirstOrDefaultAsync(
                 x => x.CreditPricePerHour >= curr.CreditPricePerHour &&
                      x.Id.CompareTo(curr.Id) > 0,
                 token),
-            GamingRigSort1.Highest_Benchmark_First => await query.FirstOrDefaultAsync(
+            GamingRigSort1.performence => await query.FirstOrDefaultAsync(
                 x => x.ALLAVIABenchmarkScore <= curr.ALLAVIABenchmarkScore &&
                      x.Id.CompareTo(curr.Id) > 0, token),
             _ => null
@@ -479,5 +479,14 @@ public class GamingRigRepository : BaseRepository<GamingRig>
             .Include(gr => gr.GamingRigGames)
             .ThenInclude(gmg => gmg.Game)
             .FirstOrDefaultAsync(x => x.GamingPCId == gamingPCId, token);
+    }
+
+    public Task<List<GamingRig>> GetForUpdateByGamingPcIdAsync(string gamingPCId, CancellationToken token = default)
+    {
+        var gamingPcParam = new NpgsqlParameter("@gamingPCId", NpgsqlTypes.NpgsqlDbType.Varchar) { Value = gamingPCId };
+        return GetFromSqlAsync("SELECT * FROM gaming_rigs WHERE gaming_pc_id = @gamingPCId FOR UPDATE", gamingPcParam)
+            .Include(gr => gr.GamingRigGames)
+            .Include(gr => gr.GamingPC)
+            .ToListAsync(token);
     }
 }

@@ -16,8 +16,8 @@ public class GamingSessionRepository(TorrariaWebDbContext context) : BaseReposit
     /// <summary>Termination reasons that indicate a problem worth an SRE's attention (client crashes).</summary>
     private static readonly TerminationReason[] IncidentTerminationReasons =
     [
-        TerminationReason.ClientFailure, TerminationReason.PcStatusUpdateFailed,
-        TerminationReason.AccessDeniedFailure, TerminationReason.GamingRecordNotFoundFailure
+        TerminationReason.SMART_PLUG_AGENT_NOT_RESPONDING, TerminationReason.SMART_PLUG_RIG_STUCK_IN_SESSION,
+        TerminationReason.SMART_PLUG_RIG_STUCK_STOPPING, TerminationReason.RIG_RESTARTED
     ];
 
     public override Task<GamingSession> FindAsync(string id, bool asNoTracking = false,
@@ -45,7 +45,7 @@ public class GamingSessionRepository(TorrariaWebDbContext context) : BaseReposit
 
         if (!includeTerminated)
         {
-            query = query.Where(i => i.State != GamingSessionState.Terminated);
+            query = query.Where(i => i.State != GamingSessionState.TERMINATED);
         }
 
         if (!string.IsNullOrWhiteSpace(gamerId))
@@ -62,20 +62,20 @@ public class GamingSessionRepository(TorrariaWebDbContext context) : BaseReposit
         {
             var recentSince = DateTime.UtcNow.AddDays(-30);
             query = query.Where(w =>
-                !(w.Started == null && w.State != GamingSessionState.Terminated && w.Created < recentSince) &&
-                (w.State == GamingSessionState.Faulted ||
+                !(w.Started == null && w.State != GamingSessionState.TERMINATED && w.Created < recentSince) &&
+                (w.State == GamingSessionState.TERMINATED ||
                  (w.Terminated != null &&
                   (IncidentTerminationReasons.Contains(w.TerminationReason) ||
                    (w.PaidMinutes > 0 && w.Started != null && w.StartupPenalty == null &&
-                    w.TerminationReason == TerminationReason.RequestedByGamer)))));
+                    w.TerminationReason == TerminationReason.TERMINATED_BY_USER)))));
         }
 
         var total = await query.CountAsync(token);
         query = sort switch
         {
-            GamingSessionSort.CreatedDesc => query.OrderByDescending(x => x.Created),
-            GamingSessionSort.PaidMinutesDesc => query.OrderByDescending(x => x.PaidMinutes),
-            GamingSessionSort.CreditSpentDesc => query.OrderByDescending(x => x.CreditSpent),
+            GamingSessionSort.created => query.OrderByDescending(x => x.Created),
+            GamingSessionSort.paidMinutes => query.OrderByDescending(x => x.PaidMinutes),
+            GamingSessionSort.creditSpent => query.OrderByDescending(x => x.CreditSpent),
             _ => query.OrderByDescending(x => x.LastUpdate)
         };
 
@@ -97,7 +97,7 @@ public class GamingSessionRepository(TorrariaWebDbContext context) : BaseReposit
 
         if (!includeTerminated)
         {
-            query = query.Where(i => i.State != GamingSessionState.Terminated); // "En curso", never terminated
+            query = query.Where(i => i.State != GamingSessionState.TERMINATED); // "En curso", never terminated
         }
 
         if (!string.IsNullOrWhiteSpace(gamingPCId))
@@ -108,9 +108,9 @@ public class GamingSessionRepository(TorrariaWebDbContext context) : BaseReposit
         var total = await query.CountAsync(token);
         query = sort switch
         {
-            GamingSessionSort.CreatedDesc => query.OrderByDescending(x => x.Created),
-            GamingSessionSort.PaidMinutesDesc => query.OrderByDescending(x => x.PaidMinutes),
-            GamingSessionSort.CreditSpentDesc => query.OrderByDescending(x => x.CreditSpent),
+            GamingSessionSort.created => query.OrderByDescending(x => x.Created),
+            GamingSessionSort.paidMinutes => query.OrderByDescending(x => x.PaidMinutes),
+            GamingSessionSort.creditSpent => query.OrderByDescending(x => x.CreditSpent),
             _ => query.OrderByDescending(x => x.LastUpdate)
         };
 
@@ -181,7 +181,7 @@ public class GamingSessionRepository(TorrariaWebDbContext context) : BaseReposit
     {
         return Context.GamingSessions
             .Include(i => i.GamingPC)
-            .Where(w => w.State == GamingSessionState.Over)
+            .Where(w => w.State == GamingSessionState.TERMINATED)
             .OrderBy(o => o.NextCheck)
             .AsNoTracking()
             .ToListAsync(token);
@@ -198,7 +198,7 @@ public class GamingSessionRepository(TorrariaWebDbContext context) : BaseReposit
 
         if (!includeActive)
         {
-            records = records.Where(i => i.State == GamingSessionState.Terminated).AsQueryable();
+            records = records.Where(i => i.State == GamingSessionState.TERMINATED).AsQueryable();
         }
         
         if (asNoTracking)
@@ -262,7 +262,7 @@ public class GamingSessionRepository(TorrariaWebDbContext context) : BaseReposit
     {
         return Context.GamingSessions
             .Include(g => g.GamingPC)
-            .FirstOrDefaultAsync(w => w.GamerId == gamerId && w.State != GamingSessionState.Terminated, token);
+            .FirstOrDefaultAsync(w => w.GamerId == gamerId && w.State != GamingSessionState.TERMINATED, token);
     }
 
     /// <summary>
@@ -297,7 +297,7 @@ public class GamingSessionRepository(TorrariaWebDbContext context) : BaseReposit
     public Task<GamingSession> GetGamingSessionByGamingPCIdAsync(string gamingPCId, CancellationToken token = default)
     {
         return Context.GamingSessions.Where(w =>
-                w.GamingPCId == gamingPCId && w.State != GamingSessionState.Terminated)
+                w.GamingPCId == gamingPCId && w.State != GamingSessionState.TERMINATED)
             .AsNoTracking()
             .OrderByDescending(o => o.Created)
             .FirstOrDefaultAsync(token);
@@ -328,5 +328,34 @@ public class GamingSessionRepository(TorrariaWebDbContext context) : BaseReposit
             .Select(s => new { Sessions = s.Count(), LastSessionAt = s.Max(m => (DateTime?) m.Created) })
             .FirstOrDefaultAsync(token);
         return summary == null ? (0, null) : (summary.Sessions, summary.LastSessionAt);
+    }
+
+    public Task<GamingSession> GetForUpdateByGamingRigIdAsync(string gamingRigId,
+        CancellationToken token = default)
+    {
+        var gamingSession = new NpgsqlParameter("@gamingRigId", NpgsqlTypes.NpgsqlDbType.Varchar) {Value = gamingRigId};
+        return GetFromSqlAsync(
+                "SELECT * FROM gaming_sessions WHERE gaming_rig_id = @gamingRigId AND state != 'TERMINATED' FOR UPDATE NOWAIT",
+                gamingSession)
+            .OrderByDescending(o => o.Created)
+            .FirstOrDefaultAsync(token);
+    }
+
+    public Task<GamingSession> GetGamingSessionByGamingRigIdAsync(string gamingRigId, CancellationToken token = default)
+    {
+        return Context.GamingSessions.Where(w =>
+                w.GamingRigId == gamingRigId && w.State != GamingSessionState.TERMINATED)
+            .AsNoTracking()
+            .OrderByDescending(o => o.Created)
+            .FirstOrDefaultAsync(token);
+    }
+
+    public Task<GamingSession> GetLastGamingSessionByGamingRigIdAsync(string gamingRigId, CancellationToken token = default)
+    {
+        return Context.GamingSessions
+            .Where(w => w.GamingRigId == gamingRigId)
+            .AsNoTracking()
+            .OrderByDescending(o => o.Created)
+            .FirstOrDefaultAsync(token);
     }
 }

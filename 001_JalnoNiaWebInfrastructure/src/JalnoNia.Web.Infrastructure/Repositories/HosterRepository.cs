@@ -48,8 +48,8 @@ public class HosterRepository : BaseRepository<Hoster>
 
         query = sort switch
         {
-            HosterSort.NameAsc => query.OrderBy(x => x.Gamer.Email),
-            HosterSort.CreditDesc => query.OrderByDescending(x => x.Credit).ThenBy(x => x.Gamer.Email),
+            HosterSort.email => query.OrderBy(x => x.Gamer.Email),
+            HosterSort.credit => query.OrderByDescending(x => x.Credit).ThenBy(x => x.Gamer.Email),
             _ => query.OrderByDescending(x => x.LastUpdate)
         };
 
@@ -107,7 +107,7 @@ public class HosterRepository : BaseRepository<Hoster>
             .Where(h => h.Id == id && !h.Gamer.IsBanned)
             .Where(h => Context.GamingPCs.Any(pc => pc.HosterId == h.Id
                                                     && !pc.IsDeleted
-                                                    && (int)pc.ListingState == (int)GamingPCListingState.Published))
+                                                    && (int)pc.ListingState == (int)GamingPCListingState.APPROVED))
             .FirstOrDefaultAsync(token);
 
     /// <summary>
@@ -178,4 +178,10 @@ public class HosterRepository : BaseRepository<Hoster>
         => Context.GamingPCs
             .Where(pc => pc.Hoster != null && pc.Hoster.GamerId == gamerId && !pc.IsDeleted)
             .ToListAsync(token);
+
+    public Task<string?> FindIdByGamingRigIdAsync(string gamingRigId, CancellationToken token = default) =>
+        Context.GamingRigs
+            .Where(r => r.Id == gamingRigId)
+            .Select(r => r.GamingPC!.HosterId)
+            .FirstOrDefaultAsync(token);
 }

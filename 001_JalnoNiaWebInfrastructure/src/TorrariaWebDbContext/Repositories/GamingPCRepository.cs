@@ -1,4 +1,5 @@
 using JalnoNia.Web.Domain;
+using JalnoNia.Web.Domain.Enums;
 using System.Linq.Expressions;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
@@ -14,7 +15,7 @@ namespace JalnoNia.Web.Infrastructure.Repositories;
 public class GamingPCRepository : BaseRepository<GamingPC>
 {
     public static readonly Expression<Func<GamingPC, bool>> Listed =
-        pc => !pc.IsDeleted && pc.ListingState == ListingState.Listed && !pc.PausedByHoster && !pc.PausedByManager && !pc.MaintenanceHold;
+        pc => !pc.IsDeleted && pc.ListingState == GamingPCListingState.APPROVED && !pc.PausedByHoster && !pc.PausedByManager && !pc.MaintenanceHold;
 
     public static readonly TimeSpan PublicOfflineAfter = TimeSpan.FromMinutes(30);
 
@@ -92,11 +93,11 @@ public class GamingPCRepository : BaseRepository<GamingPC>
     public Task<List<GamingPC>> GetListAsync(int page, int pageSize, GamingPCSort sort, bool includeDeleted = false, CancellationToken token = default)
     {
         IQueryable<GamingPC> query = Context.GamingPCs.AsNoTracking();
-        if (sort == GamingPCSort.DescCreationDate)
+        if (sort == GamingPCSort.lastUpdate)
         {
             query = query.OrderByDescending(o => o.LastUpdate);
         }
-        if (sort == GamingPCSort.AscName)
+        if (sort == GamingPCSort.internalName)
         {
             query = query.OrderBy(o => o.InternalName);
         }
@@ -122,7 +123,7 @@ public class GamingPCRepository : BaseRepository<GamingPC>
 
         int totalCount = await query.CountAsync(token);
 
-        if (sort == GamingPCSort.AscName)
+        if (sort == GamingPCSort.internalName)
         {
             query = query.OrderBy(o => o.InternalName);
         }
@@ -159,7 +160,7 @@ public class GamingPCRepository : BaseRepository<GamingPC>
         DateTime idleCutoff = DateTime.UtcNow - idleThreshold;
         return Context.GamingPCs
             .AsNoTracking()
-            .Where(x => x.State == AgentState.Available)
+            .Where(x => x.State == GamingPCState.AVAILABLE)
             .Where(x => x.Agent.Online)
             .Where(x => !x.PausedByHoster && !x.PausedByManager && !x.MaintenanceHold)
             .Where(x => x.StateChangedAt != null && x.StateChangedAt <= idleCutoff)
@@ -170,7 +171,7 @@ public class GamingPCRepository : BaseRepository<GamingPC>
     public Task<List<GamingPC>> GetOfferedListAsync(RigOfferSort sort, int page, int pageSize, string? gameId, bool requireAgentOnline = false, bool requireNetBirdIp = false, double? latitude = null, double? longitude = null, double? radiusKm = null, CancellationToken token = default)
     {
         IQueryable<GamingPC> query = Context.GamingPCs.AsNoTracking()
-            .Where(w => w.State == AgentState.Available)
+            .Where(w => w.State == GamingPCState.AVAILABLE)
             .Where(Listed)
             .Include(i => i.GamingPCGames);
 
@@ -209,8 +210,8 @@ public class GamingPCRepository : BaseRepository<GamingPC>
 
         query = sort switch
         {
-            RigOfferSort.CreditPriceAsc => query.OrderBy(x => x.CreditPricePerHour).ThenBy(a => a.Id),
-            RigOfferSort.StableCreationOrder => query.OrderBy(a => a.Id),
+            RigOfferSort.price => query.OrderBy(x => x.CreditPricePerHour).ThenBy(a => a.Id),
+            RigOfferSort.stableCreationOrder => query.OrderBy(a => a.Id),
             _ => query
         };
 
@@ -219,7 +220,7 @@ public class GamingPCRepository : BaseRepository<GamingPC>
 
     private IQueryable<GamingPC> PublicGamingPCs()
         => Context.GamingPCs.AsNoTracking()
-            .Where(pc => !pc.IsDeleted && pc.ListingState == ListingState.Listed);
+            .Where(pc => !pc.IsDeleted && pc.ListingState == GamingPCListingState.APPROVED);
 
     /// <summary>Public listing ordering: ready-to-play PCs first, then all others; PCs offline longer than <see cref="PublicOfflineAfter"/> go last.</summary>
     public async Task<List<GamingPC>> GetPublicListAsync(string? gameId, int page, int pageSize, CancellationToken token = default)
@@ -236,7 +237,7 @@ public class GamingPCRepository : BaseRepository<GamingPC>
 
         return await query
             .OrderBy(pc => !pc.Agent.Online && pc.Agent.OnlineChangedAt < offlineCutoff ? 2
-                : pc.State == AgentState.Available && !pc.PausedByHoster && !pc.PausedByManager && !pc.MaintenanceHold
+                : pc.State == GamingPCState.AVAILABLE && !pc.PausedByHoster && !pc.PausedByManager && !pc.MaintenanceHold
                     && pc.Agent.Online && pc.NetBirdIp != null && pc.NetBirdIp != ""
                     ? 0 : 1)
             .ThenBy(pc => pc.CreditPricePerHour)
@@ -266,19 +267,19 @@ public class GamingPCRepository : BaseRepository<GamingPC>
     {
         GamingPC curr = await Context.GamingPCs.AsNoTracking().FirstAsync(x => x.Id == id, token);
         IQueryable<GamingPC> query = Context.GamingPCs.AsNoTracking()
-            .Where(w => w.State == AgentState.Available)
+            .Where(w => w.State == GamingPCState.AVAILABLE)
             .Where(Listed);
         query = sort switch
         {
-            RigOfferSort.CreditPriceAsc => query.OrderBy(x => x.CreditPricePerHour).ThenBy(a => a.Id),
-            RigOfferSort.StableCreationOrder => query.OrderBy(a => a.Id),
+            RigOfferSort.price => query.OrderBy(x => x.CreditPricePerHour).ThenBy(a => a.Id),
+            RigOfferSort.stableCreationOrder => query.OrderBy(a => a.Id),
             _ => query
         };
 
         return sort switch
         {
-            RigOfferSort.CreditPriceAsc => await query.FirstOrDefaultAsync(x => x.CreditPricePerHour >= curr.CreditPricePerHour && x.Id.CompareTo(curr.Id) > 0, token),
-            RigOfferSort.StableCreationOrder => await query.FirstOrDefaultAsync(x => x.Id.CompareTo(curr.Id) > 0, token),
+            RigOfferSort.price => await query.FirstOrDefaultAsync(x => x.CreditPricePerHour >= curr.CreditPricePerHour && x.Id.CompareTo(curr.Id) > 0, token),
+            RigOfferSort.stableCreationOrder => await query.FirstOrDefaultAsync(x => x.Id.CompareTo(curr.Id) > 0, token),
             _ => null
         };
     }
@@ -299,20 +300,20 @@ public class GamingPCRepository : BaseRepository<GamingPC>
         DateTime startupCutoff = DateTime.UtcNow - Constants.SmartPlug.AgentStartupThreshold;
 
         return query
-            .Where(x => x.ListingState == ListingState.Listed)
-            .Where(x => x.State != AgentState.Repairing)
+            .Where(x => x.ListingState == GamingPCListingState.APPROVED)
+            .Where(x => x.State != GamingPCState.RESETTING)
             .Where(x => x.SmartPlug != null)
-            .Where(x => x.SmartPlug!.State == SmartPlugState.S11 || x.SmartPlug!.State == SmartPlugState.S1 || x.SmartPlug!.LegacyCloudId != null)
+            .Where(x => x.SmartPlug!.State == SmartPlugState.READY || x.SmartPlug!.State == SmartPlugState.ONLINE || x.SmartPlug!.LegacyCloudId != null)
             .Where(x => x.SmartPlug!.ConsecutiveResets < 3)
             .Where(x => !Context.SmartPlugResets.Any(r => r.GamingPCId == x.Id
-                && (r.State == SmartPlugResetState.HardwareResetSent
+                && (r.State == SmartPlugResetState.PENDING
                     || r.Created > startupCutoff
                     || r.CompletedAt > startupCutoff)))
             .Where(x => !Context.SmartPlugResets
                 .Where(r => r.GamingPCId == x.Id)
                 .OrderByDescending(r => r.Created)
                 .Take(1)
-                .Any(r => r.State == SmartPlugResetState.PaymentRequired
+                .Any(r => r.State == SmartPlugResetState.FAILED
                     && !Context.GamingSessions.Any(s => s.GamingPCId == x.Id && s.Created > r.Created)));
     }
 
@@ -344,7 +345,7 @@ public class GamingPCRepository : BaseRepository<GamingPC>
         DateTime heartbeatCutoff = now - heartbeatFreshness;
 
         return await Context.GamingPCs.AsNoTracking()
-            .Where(x => x.State == AgentState.Busy)
+            .Where(x => x.State == GamingPCState.GAMING_SESSION)
             .Where(x => x.Agent.Online)
             .Where(x => !x.Agent.WazuhRunning)
             .Where(x => x.Agent.LastStatusUpdate != null && x.Agent.LastStatusUpdate >= heartbeatCutoff)
@@ -363,7 +364,7 @@ public class GamingPCRepository : BaseRepository<GamingPC>
         DateTime inactivityCutoff = DateTime.UtcNow - Constants.SmartPlug.AgentInactivityResetInterval;
 
         IQueryable<GamingPC> query = Context.GamingPCs.AsNoTracking()
-            .Where(x => x.State == AgentState.Blocked)
+            .Where(x => x.State == GamingPCState.STOPPING_SESSION)
             .Where(x => x.StateChangedAt > x.Agent.OnlineChangedAt)
             .Where(x => x.StateChangedAt < inactivityCutoff);
 
@@ -379,7 +380,7 @@ public class GamingPCRepository : BaseRepository<GamingPC>
         DateTime stateStuckCutoff = DateTime.UtcNow - Constants.SmartPlug.AgentStateStuckThreshold;
 
         IQueryable<GamingPC> query = Context.GamingPCs.AsNoTracking()
-            .Where(x => x.State == AgentState.Blocked)
+            .Where(x => x.State == GamingPCState.STOPPING_SESSION)
             .Where(x => x.StateChangedAt < stateStuckCutoff);
 
         return await WhereSmartPlugResettable(query).ToListAsync(token);
@@ -521,4 +522,25 @@ public class GamingPCRepository : BaseRepository<GamingPC>
             $"DELETE FROM gaming_p_cs WHERE id = {id}",
             token);
     }
+
+    public Task<List<GamingRig>> GetActiveGamingRigsAsync(string gamingPCId, CancellationToken token = default)
+        => Context.GamingRigs
+            .Where(r => r.GamingPCId == gamingPCId && r.State != GamingRigState.DELETED && r.State != GamingRigState.INACTIVE)
+            .ToListAsync(token);
+
+    public Task<List<GamingRig>> GetGamingRigsAsync(string gamingPCId, CancellationToken token = default)
+        => Context.GamingRigs
+            .Where(r => r.GamingPCId == gamingPCId && r.State != GamingRigState.DELETED)
+            .OrderBy(r => r.Seq)
+            .ToListAsync(token);
+
+    public Task<List<GamingPC>> GetAllForMaintenance(CancellationToken token = default)
+        => Context.GamingPCs.AsNoTracking()
+            .Where(pc => !pc.IsDeleted)
+            .ToListAsync(token);
+
+    public Task<List<GamingPC>> GetGamingPCsInStateAsync(GamingPCState state, CancellationToken token = default)
+        => Context.GamingPCs.AsNoTracking()
+            .Where(pc => !pc.IsDeleted && pc.State == state)
+            .ToListAsync(token);
 }

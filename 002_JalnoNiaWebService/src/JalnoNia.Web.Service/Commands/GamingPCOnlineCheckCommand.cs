@@ -33,11 +33,11 @@ public class GamingPCOnlineCheckCommandHandler : IRequestHandler<GamingPCOnlineC
                                await _mediator.Send(new GetStatusAgentCommand(gamingPc.Id), cancellationToken) ==
                                AgentStatus.Up;
 
-                if (gamingPc.AgentOnline != isOnline)
+                if (gamingPc.Agent.Online != isOnline)
                 {
-                    gamingPc.AgentOnline = isOnline;
+                    gamingPc.Agent.Online = isOnline;
                     gamingPc.LastUpdate = DateTime.UtcNow;
-                    gamingPc.AgentOnlineChangedAt = gamingPc.LastUpdate;
+                    gamingPc.Agent.OnlineChangedAt = gamingPc.LastUpdate;
                 }
             }
         }, cancellationToken);

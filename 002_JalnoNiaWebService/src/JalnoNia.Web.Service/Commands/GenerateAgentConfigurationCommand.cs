@@ -70,7 +70,7 @@ public class GetGamingPCReadinessCommandHandler : IRequestHandler<GetGamingPCRea
 
         return new GamingPCReadinessResult
         {
-            AgentOnline = gamingPc.AgentOnline,
+            AgentOnline = gamingPc.Agent.Online,
             OnVpn = !string.IsNullOrWhiteSpace(gamingRig?.NetBirdIp),
             SetUp = gamingRig != null && gamingRig.State != GamingRigState.SetUpProblem,
             Platform = JalnoNia.Web.Service.Services.BareMetalReports.RigPlatform.From(

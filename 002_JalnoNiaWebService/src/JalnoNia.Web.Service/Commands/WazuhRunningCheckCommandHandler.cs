@@ -34,7 +34,7 @@ public class WazuhRunningCheckCommandHandler : IRequestHandler<WazuhRunningCheck
 
         foreach (GamingRig rig in stoppedRigsInSession)
         {
-            DateTime lastRunning = rig.GamingPC.LastWazuhRunningReport!.Value;
+            DateTime lastRunning = rig.GamingPC.Agent.LastWazuhRunningReport!.Value;
             double stoppedSeconds = Math.Round((DateTime.UtcNow - lastRunning).TotalSeconds);
 
             GamingSession? gamingSession = await gamingSessionRepository.GetGamingSessionByGamingRigIdAsync(

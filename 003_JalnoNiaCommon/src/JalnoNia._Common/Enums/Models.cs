@@ -23,7 +23,8 @@ namespace JalnoNia._Common.Enums
     public enum HosterSort
     {
         email,
-        lastUpdate
+        lastUpdate,
+        credit
     }
     public enum GamingSessionSort
     {

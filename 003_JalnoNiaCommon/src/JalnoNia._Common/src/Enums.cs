@@ -2,4 +2,4 @@ using System.Text.Json.Serialization;
 
 namespace JalnoNia._Common.Enums;
 
-public enum RigOfferSort { price, performence }
+public enum RigOfferSort { price, performence, stableCreationOrder }

@@ -23,7 +23,7 @@ public class RequestRepository(TorrariaWebDbContext context) :
             .AnyAsync(
                 e => e.AgentId == agentId &&
                      e.Type == type &&
-                     e.State == Domain.Enums.RequestState.Pending &&
+                     e.State == RequestStatus.Pending &&
                      e.Created >= createdSince,
                 token);
     }
@@ -39,8 +39,8 @@ public class RequestRepository(TorrariaWebDbContext context) :
             .AnyAsync(
                 e => e.AgentId == agentId &&
                      e.Type == type &&
-                     (e.State == Domain.Enums.RequestState.Pending ||
-                      e.State == Domain.Enums.RequestState.InProgress) &&
+                     (e.State == RequestStatus.Pending ||
+                      e.State == RequestStatus.Processing) &&
                      e.Created >= createdSince,
                 token);
     }

@@ -39,11 +39,11 @@ public class SmartPlugRepository(TorrariaWebDbContext context) : BaseRepository<
         var now = DateTime.UtcNow;
         return await Context.SmartPlugs
             .Where(p => p.GamingPCId == gamingPCId)
-            .Where(p => p.State == SmartPlugState.UNKNOWN || p.State == SmartPlugState.OFFLINE)
+            .Where(p => p.State == SmartPlugState.INITIALIZING || p.State == SmartPlugState.OFFLINE)
             .Where(p => unchangedSince == null || p.StateChangedAt < unchangedSince)
             .ExecuteUpdateAsync(s => s
                 .SetProperty(p => p.State,
-                    p => p.VerifiedAt != null ? SmartPlugState.ONLINE : SmartPlugState.VERIFYING)
+                    p => p.VerifiedAt != null ? SmartPlugState.READY : SmartPlugState.ONLINE)
                 .SetProperty(p => p.StateChangedAt, now), token) > 0;
     }
 
@@ -74,18 +74,18 @@ public class SmartPlugRepository(TorrariaWebDbContext context) : BaseRepository<
             ? await query.ExecuteUpdateAsync(s => s
                 .SetProperty(p => p.VerifiedAt, (DateTime?) now)
                 .SetProperty(p => p.StateChangedAt,
-                    p => p.State == SmartPlugState.VERIFYING ? now : p.StateChangedAt)
+                    p => p.State == SmartPlugState.ONLINE ? now : p.StateChangedAt)
                 .SetProperty(p => p.State,
-                    p => p.State == SmartPlugState.VERIFYING
-                        ? SmartPlugState.ONLINE
+                    p => p.State == SmartPlugState.ONLINE
+                        ? SmartPlugState.READY
                         : p.State), token) > 0
             : await query.ExecuteUpdateAsync(s => s
                 .SetProperty(p => p.VerifiedAt, (DateTime?) null)
                 .SetProperty(p => p.StateChangedAt,
-                    p => p.State == SmartPlugState.ONLINE ? now : p.StateChangedAt)
+                    p => p.State == SmartPlugState.READY ? now : p.StateChangedAt)
                 .SetProperty(p => p.State,
-                    p => p.State == SmartPlugState.ONLINE
-                        ? SmartPlugState.VERIFYING
+                    p => p.State == SmartPlugState.READY
+                        ? SmartPlugState.ONLINE
                         : p.State), token) > 0;
     }
 
@@ -172,7 +172,7 @@ public class SmartPlugRepository(TorrariaWebDbContext context) : BaseRepository<
             .Select(r => (GamingPCState?) r.State)
             .FirstOrDefaultAsync(token);
         var sessions = Context.GamingSessions.Where(s => s.GamingPC.Id == gamingPCId);
-        var sessionOpen = await sessions.AnyAsync(s => s.State != GamingSessionState.COMPLETED, token);
+        var sessionOpen = await sessions.AnyAsync(s => s.State != GamingSessionState.TERMINATED, token);
         var sessionStarted = await sessions.AnyAsync(s => s.Created > since, token);
         return new SmartPlugMachineState(agentOnline, rigState, sessionOpen, sessionStarted);
     }

@@ -9,5 +9,13 @@ public partial class UlidToBytesConverter : ValueConverter<Ulid, byte[]>
 {
 	private static readonly ConverterMappingHints defaultHints = new(size: 16);
 
+	public UlidToBytesConverter(ConverterMappingHints? mappingHints)
+	: base(
+		ulid => ulid.ToByteArray(),
+		bytes => new Ulid(bytes),
+		defaultHints.With(mappingHints)
+	)
+	{ }
+
 	public UlidToBytesConverter() : this(null) { }
 }

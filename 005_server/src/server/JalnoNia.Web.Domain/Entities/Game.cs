@@ -59,5 +59,6 @@ namespace JalnoNia.Web.Domain
 
         /// <summary>Link rows to rigs that have this game installed.</summary>
         public ICollection<GamingRigGame> GamingRigGames => gamingRigGames.AsReadOnly();
+        public ICollection<GamingPCGame> GamingPCGames { get; } = [];
     }
 }

@@ -59,5 +59,45 @@ namespace JalnoNia.Web.Domain
 
         // Optional smart plug for automatic power-cycling
         public virtual SmartPlug? SmartPlug { get; set; }
+
+        // Offer and hardware, contracted from the rig into the PC
+        public int? CreditPricePerHour { get; set; }
+        public string? GpuType { get; set; }
+        public string? CpuType { get; set; }
+        public int? MemoryGB { get; set; }
+        public int? CpuCores { get; set; }
+        public int? SystemDiskGB { get; set; }
+        public JsonDocument? HardwareReport { get; set; }
+        public DateTime? HardwareReportedAt { get; set; }
+        public string? VncPassword { get; set; }
+        public DateTime? StateChangedAt { get; set; }
+        public bool PausedByManager { get; set; }
+        public bool IsDeleted { get; set; }
+        public DateTime? DeletedAt { get; set; }
+
+        // NetBird and location
+        public string? NetBirdSetupKeyId { get; set; }
+        public string? NetBirdSetupKey { get; set; }
+        public string? NetBirdGroupId { get; set; }
+        public string? NetBirdIp { get; set; }
+        public double? Latitude { get; set; }
+        public double? Longitude { get; set; }
+        public string? CountryCode { get; set; }
+
+        // navigation
+        public virtual Agent Agent { get; set; } = null!;
+        private readonly List<GamingPCGame> gamingPCGames = [];
+        public ICollection<GamingPCGame> GamingPCGames => gamingPCGames;
+
+        public void SetInstalledGames(string[] incomingGameIds)
+        {
+            var incomingIds = incomingGameIds.ToHashSet();
+            gamingPCGames.RemoveAll(g => !incomingIds.Contains(g.GameId!));
+            var existingIds = gamingPCGames.Select(g => g.GameId).ToHashSet();
+            foreach (var gameId in incomingIds.Where(id => !existingIds.Contains(id)))
+            {
+                gamingPCGames.Add(new GamingPCGame { GamingPCId = Id, GameId = gameId, Created = DateTime.UtcNow });
+            }
+        }
     }
 }

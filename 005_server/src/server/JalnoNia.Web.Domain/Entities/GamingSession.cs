@@ -6,6 +6,7 @@ namespace JalnoNia.Web.Domain
     {
         public string? GamerId { get; set; }
         public string? GamingRigId { get; set; }
+        public string? GamingPCId { get; set; }
         public GamingSessionState State { get; set; }
         public int CreditPricePerHour { get; set; }
         public int MaximumLengthPaidMinutes { get; set; }
@@ -17,6 +18,7 @@ namespace JalnoNia.Web.Domain
         public int GamerScore { get; set; }
         public int FreeMinutes { get; set; }
         public decimal CreditSpent { get; set; }
+        public decimal? StartupPenalty { get; set; }
         public int? HosterCreditPercent { get; set; }
         public decimal? CreditHoster { get; set; }
         public int? Rating { get; set; }
@@ -31,6 +33,7 @@ namespace JalnoNia.Web.Domain
         // navigation
         public virtual Gamer? Gamer { get; set; }
         public virtual GamingRig? GamingRig { get; set; }
+        public virtual GamingPC? GamingPC { get; set; }
     }
 
     public enum TerminationReason

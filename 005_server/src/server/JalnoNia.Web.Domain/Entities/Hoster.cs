@@ -4,6 +4,7 @@ namespace JalnoNia.Web.Domain
     {
         public string? GamerId { get; set; }          // one-to-one with Gamer
         public decimal Credit { get; set; }
+        public string? Nickname { get; set; }
         public int MaxRigs { get; set; } = 5;           // default max concurrent rigs
         public int CreditPercent { get; set; } = 50;    // credit revenue share percentage from gamer payments
         public DateTime Created { get; set; }

@@ -42,7 +42,7 @@ namespace JalnoNia.Web.Infrastructure.Migrations
                 table: "gaming_p_cs",
                 type: "bus_auth_mode",
                 nullable: false,
-                defaultValue: BusAuthMode.ClassicToken);
+                defaultValue: BusAuthMode.CLASSIC_TOKEN);
 
             migrationBuilder.AddColumn<DateTime>(
                 name: "bus_cert_enrolled_at",

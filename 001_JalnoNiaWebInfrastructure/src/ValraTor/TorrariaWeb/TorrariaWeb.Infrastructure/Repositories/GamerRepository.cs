@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using JalnoNia._Common.Enums;
 using JalnoNia.Web.Domain;
+using JalnoNia.Web.Domain.Enums;
 using Microsoft.EntityFrameworkCore;
 using Npgsql;
 
@@ -43,8 +44,8 @@ public class GamerRepository : BaseRepository<Gamer>
 
         query = gamerSort switch
         {
-            GamerSort.Email => query.OrderBy(x => x.Email),
-            GamerSort.LastUpdate => query.OrderByDescending(x => x.LastUpdate),
+            GamerSort.email => query.OrderBy(x => x.Email),
+            GamerSort.lastUpdate => query.OrderByDescending(x => x.LastUpdate),
             _ => query
         };
 
@@ -120,7 +121,7 @@ public class GamerRepository : BaseRepository<Gamer>
         return Context.GamingSessions
             .Include(gs => gs.GamingPC)
             .FirstOrDefaultAsync(x => x.GamerId.Equals(gamerId) &&
-                                      x.State != GamingState.Closed, cancellationToken);
+                                      x.State != GamingSessionState.TERMINATED, cancellationToken);
     }
     
     /// <summary>

@@ -61,7 +61,7 @@ public class UpdateSteamGamesCommandHandler : IRequestHandler<UpdateSteamGamesCo
 
             var idleSince = DateTime.UtcNow - idleThreshold;
             if (gamingRig.State != GamingRigState.Available
-                || !gamingRig.GamingPC.AgentOnline
+                || !gamingRig.GamingPC.Agent.Online
                 || gamingRig.RigStateChangedAt == null
                 || gamingRig.RigStateChangedAt > idleSince)
             {
