@@ -1,9 +1,13 @@
+using JalnoNia._Common.Options;
+using JalnoNia._Common.Security;
 using JalnoNia.Web.Infrastructure;
 using JalnoNia.Web.Infrastructure.Notifications;
 using JalnoNia.Web.Infrastructure.Repositories;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
+using JalnoNia.Web.Service.Services;
+using System.Security.Cryptography;
 
 namespace JalnoNia.Web.Service;
 
@@ -27,6 +31,24 @@ public static class Program
                 TorrariaWebDbContext.ConfigureNpgsql)
             .UseSnakeCaseNamingConvention());
         services.AddScoped<IUnitOfWork, UnitOfWork>();
+        services.AddScoped<CurrentUser>();
+        services.AddMediatR(config => config.RegisterServicesFromAssembly(typeof(Program).Assembly));
+
+        services.Configure<RabbitMQConnectionOptions>(configuration.GetSection("RabbitMQ"));
+        services.Configure<SessionSettingsOptions>(configuration.GetSection("SessionSettings"));
+        services.Configure<TemplateOptions>(configuration.GetSection("Template"));
+        services.Configure<AgentConfigurationOptions>(configuration.GetSection("AgentConfiguration"));
+
+        // The bus: each service holds its own connection and channel, for the scope that uses it.
+        services.AddSingleton<IConnectionFactoryWrapper>(new ConnectionFactoryWrapper(configuration.GetConnectionString("RabbitMQ")!));
+        services.AddScoped<BasicChannelService>();
+        services.AddScoped<BusinessRequestDispatchService>();
+        services.AddScoped<RpcService>();
+        services.AddScoped<AgentCommandDispatchService>();
+        services.AddScoped<AgentQueueService>();
+        services.AddSingleton<BusSigningKeyProvider>();
+        services.AddSingleton<RSA>(provider => provider.GetRequiredService<BusSigningKeyProvider>().GetRsa());
+        SecretProtector.Key = Convert.FromBase64String(configuration["Bus:SecretKey"]!);
         foreach (var repository in typeof(UnitOfWork).Assembly.GetTypes()
                      .Where(t => t is { IsClass: true, IsAbstract: false, Namespace: "JalnoNia.Web.Infrastructure.Repositories" }
                                  && t.Name.EndsWith("Repository")))

@@ -1,6 +1,6 @@
 namespace JalnoNia._Common
 {
-    public enum ClientType { Web, Electron }
+    public enum ClientType { Web, Electron, API }
 
     public interface ICurrentUser
     {

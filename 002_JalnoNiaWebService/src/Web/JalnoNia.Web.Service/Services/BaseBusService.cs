@@ -6,7 +6,7 @@ namespace JalnoNia.Web.Service.Services
     public abstract class BaseBusService: IDisposable
     {
         private bool disposed;
-        private readonly IConnection connection;
+        protected readonly IConnection connection;
         protected readonly IModel channel;
 
         public BaseBusService(IConnectionFactoryWrapper factoryWrapper)
