@@ -1,18 +1,25 @@
 using JalnoNia.Web.Infrastructure;
-using Microsoft.EntityFrameworkCore;
+using MediatR;
 
 namespace JalnoNia.Web.Service.Tests;
 
-/// <summary>The program's host, built by Program.CreateHostBuilder against a test database, started once for all tests.</summary>
+/// <summary>
+/// The program's host, built by Program.CreateHostBuilder against a test database (and, where set, another RabbitMQ
+/// virtual host), started once for all tests. Stand-ins are started here and the settings point the program at them.
+/// </summary>
 public class ProgramFixture : IAsyncLifetime
 {
+    public static readonly string Database = Environment.GetEnvironmentVariable("JALNONIA_TEST_DB") ?? "jalnonia_test";
+    public static readonly string RabbitMq = Environment.GetEnvironmentVariable("JALNONIA_TEST_AMQP") ?? "amqp://guest:guest@localhost:5672/";
+
     public IHost Host { get; private set; } = null!;
 
     public async Task InitializeAsync()
     {
         Host = Program.CreateHostBuilder(
         [
-            "--ConnectionStrings:TorrariaWebDbContext=Host=localhost;Port=5432;Database=jalnonia_test;Username=postgres;Password=postgres",
+            $"--ConnectionStrings:TorrariaWebDbContext=Host=localhost;Port=5432;Database={Database};Username=postgres;Password=postgres",
+            $"--ConnectionStrings:RabbitMQ={RabbitMq}",
         ]).Build();
         using (var scope = Host.Services.CreateScope())
         {
@@ -33,6 +40,24 @@ public class ProgramFixture : IAsyncLifetime
     {
         using var scope = Host.Services.CreateScope();
         return await work(scope.ServiceProvider);
+    }
+
+    /// <summary>Sends a job through MediatR in a new scope whose CurrentUser is the given user, as the web API did.</summary>
+    public Task<T> SendAsync<T>(IRequest<T> request, string? userId = null, string? email = null, string? name = null) =>
+        InScopeAsync(services => Mediator(services, userId, email, name).Send(request));
+
+    public Task SendAsync(IRequest request, string? userId = null, string? email = null, string? name = null) =>
+        InScopeAsync(async services =>
+        {
+            await Mediator(services, userId, email, name).Send(request);
+            return true;
+        });
+
+    private static IMediator Mediator(IServiceProvider services, string? userId, string? email, string? name)
+    {
+        var user = services.GetRequiredService<CurrentUser>();
+        (user.Id, user.Email, user.Name) = (userId, email, name);
+        return services.GetRequiredService<IMediator>();
     }
 }
 
