@@ -37,12 +37,12 @@ public class MaintenanceExecutedGamingRigCommandHandler
     {
         if (request.ActionResult.Success && request.ActionResult.Action == "VMCreated")
         {
-            request.GamingRig.State = Domain.Enums.GamingRigState.Active;
+            request.GamingRig.State = Domain.Enums.GamingRigState.AVAILABLE;
             request.GamingRig.LastUpdate = DateTime.UtcNow;
             await _repository.AddEventLogAsync(
             new EventLog
             {
-                Severity = Domain.Enums.EventLogSeverity.Info,
+                Severity = Domain.Enums.EventLogSeverity.INFO,
                 Created = DateTime.UtcNow,
                 Description = "The VM was deleted and successfully created again. The gaming rig is now active.",
                 GamingPCId = request.GamingPC.Id,
@@ -53,13 +53,13 @@ public class MaintenanceExecutedGamingRigCommandHandler
         }
         else if (!request.ActionResult.Success && request.ActionResult.Action == "VMCreated")
         {
-            request.GamingRig.State = Domain.Enums.GamingRigState.OfflineError;
+            request.GamingRig.State = Domain.Enums.GamingRigState.VM_CREATE_FAILED;
             request.GamingRig.LastUpdate = DateTime.UtcNow;
 
             await _repository.AddEventLogAsync(
             new EventLog
             {
-                Severity = Domain.Enums.EventLogSeverity.Info,
+                Severity = Domain.Enums.EventLogSeverity.INFO,
                 Created = DateTime.UtcNow,
                 Description = "The VM for this gaming rig failed to be created.",
                 GamingPCId = request.GamingPC.Id,
@@ -73,13 +73,13 @@ public class MaintenanceExecutedGamingRigCommandHandler
         }
         else if (request.ActionResult.Success && request.ActionResult.Action == "VMDeleted")
         {
-            request.GamingRig.State = Domain.Enums.GamingRigState.Inactive;
+            request.GamingRig.State = Domain.Enums.GamingRigState.INACTIVE;
             request.GamingRig.LastUpdate = DateTime.UtcNow;
 
             await _repository.AddEventLogAsync(
             new EventLog
             {
-                Severity = Domain.Enums.EventLogSeverity.Info,
+                Severity = Domain.Enums.EventLogSeverity.INFO,
                 Created = DateTime.UtcNow,
                 Description = "The VM for this gaming rig was successfully deleted but the maintenance of the gaming PC failed after. The gaming rig is now inactive.",
                 GamingPCId = request.GamingPC.Id,
@@ -89,13 +89,13 @@ public class MaintenanceExecutedGamingRigCommandHandler
         }
         else if (!request.ActionResult.Success && request.ActionResult.Action == "VMDeleted")
         {
-            request.GamingRig.State = Domain.Enums.GamingRigState.ResetError;
+            request.GamingRig.State = Domain.Enums.GamingRigState.VM_DELETE_FAILED;
             request.GamingRig.LastUpdate = DateTime.UtcNow;
 
             await _repository.AddEventLogAsync(
             new EventLog
             {
-                Severity = Domain.Enums.EventLogSeverity.Info,
+                Severity = Domain.Enums.EventLogSeverity.INFO,
                 Created = DateTime.UtcNow,
                 Description = "The VM for this gaming rig failed to be deleted.",
                 GamingPCId = request.GamingPC.Id,

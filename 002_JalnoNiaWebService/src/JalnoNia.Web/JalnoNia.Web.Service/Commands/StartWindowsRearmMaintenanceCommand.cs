@@ -1,3 +1,4 @@
+using JalnoNia.Web.Service.Health;
 using JalnoNia.Web.Domain;
 using JalnoNia.Web.Domain.Enums;
 using JalnoNia.Web.Infrastructure;
@@ -84,5 +85,5 @@ public class StartWindowsRearmMaintenanceCommandHandler : IRequestHandler<StartW
     public static bool Qualifies(GamingPC gamingPC, WindowsLicenseRecord license) =>
         Eligible(gamingPC)
         && license is { RearmDue: true }
-        && RigChecks.ReadResult(gamingPC, "WindowsLicenseRearmed") != false;
+        && RigCheckResults.ReadResult(gamingPC, "WindowsLicenseRearmed") != false;
 }

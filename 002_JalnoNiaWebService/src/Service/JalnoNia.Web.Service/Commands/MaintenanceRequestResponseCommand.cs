@@ -1,3 +1,4 @@
+using JalnoNia.Web.Domain.Extensions;
 using JalnoNia.Web.Domain;
 using JalnoNia.Web.Domain.Enums;
 using JalnoNia.Web.Infrastructure;
@@ -44,7 +45,7 @@ namespace JalnoNia.Web.Service.Commands
             // Get the gaming PC.
             Domain.GamingPC gamingPc = await gamingPCRepository.GetForUpdateAsync(request.Request.HostId, cancellationToken) ?? throw new GamingPCNotFoundException();
 
-            if (gamingPc.State == GamingPCState.Deleted)
+            if (gamingPc.IsDeleted)
             {
                 throw new Exception("The gaming PC is deleted.");
             }
@@ -52,17 +53,17 @@ namespace JalnoNia.Web.Service.Commands
             // Get all gaming rigs on that host where the state can't be changed by some background operation.
             var gamingRigs = await gamingRigRepository.GetForUpdateByGamingPcIdAsync(gamingPc.Id, cancellationToken);
 
-            bool startMaintenance = !gamingRigs.Any(r => r.State == GamingRigState.MaintenanceOnPcStartRequested
-                || r.State == GamingRigState.MaintenanceDeletingRigRequested
-                || r.State == GamingRigState.RecreatingRigOnMaintenanceRequested
-                || r.State == GamingRigState.RecreatingRigOnMaintenanceCreatedWAnotherPcRequested);
+            bool startMaintenance = !gamingRigs.Any(r => r.State == GamingRigState.WAITING_FOR_MAINTENANCE_START
+                || r.State == GamingRigState.DELETING_VM
+                || r.State == GamingRigState.CREATING_VM
+                || r.State == GamingRigState.CREATING_VM);
 
             // The priority of the urgent maintenance has higher priority; the conclusion that gaming sessions are not
             // active is definitive because the GamingPC was changed to the state WaitingForMaintenance.
             if (startMaintenance && !request.Request.Urgent)
             {
                 // (Possibly nonurgent) maintenance request.
-                if (gamingRigs.Any(a => a.State == GamingRigState.ActiveAgentConnected))
+                if (gamingRigs.Any(a => a.State == GamingRigState.GAMING_SESSION))
                 {
                     startMaintenance = false;
                 }
@@ -70,7 +71,7 @@ namespace JalnoNia.Web.Service.Commands
 
             // The gaming PC should go on maintenance now and it has to go on maintaining immediately when some race condition
             // concurring agent is handled. In this way inconsistent statuses are not possible.
-            if (!startMaintenance && gamingPc.State is GamingPCState.UnderMaintenance or GamingPCState.MaintenanceFinishing)
+            if (!startMaintenance && gamingPc.State is GamingPCState.IN_MAINTENANCE)
             {
                 startMaintenance = true;
             }
@@ -81,12 +82,12 @@ namespace JalnoNia.Web.Service.Commands
 
             if (startMaintenance)
             {
-                newGamingPCState = GamingPCState.UnderMaintenance;
+                newGamingPCState = GamingPCState.IN_MAINTENANCE;
                 description = "The maintenance of the gaming PC started.";
             }
             else
             {
-                newGamingPCState = GamingPCState.WaitingForMaintenance;
+                newGamingPCState = GamingPCState.WAITING_FOR_MAINTENANCE_START;
                 description = "The maintenance of the gaming PC is planned until all gaming sessions are terminated and all action on gaming rigs are finished.";
             }
 
@@ -98,6 +99,7 @@ namespace JalnoNia.Web.Service.Commands
                 // Log event.
                 await gamingPCRepository.AddEventLogAsync(new Domain.EventLog
                 {
+                    Severity = EventLogSeverity.INFO,
                     Created = DateTime.UtcNow,
                     Description = description,
                     GamingPCId = gamingPc.Id
@@ -108,29 +110,29 @@ namespace JalnoNia.Web.Service.Commands
                 {
                     GamingRigState newGamingRigState;
 
-                    if (newGamingPCState == GamingPCState.WaitingForMaintenance)
+                    if (newGamingPCState == GamingPCState.WAITING_FOR_MAINTENANCE_START)
                     {
-                        if (gamingRig.State == GamingRigState.ActiveAgentConnected)
+                        if (gamingRig.State == GamingRigState.GAMING_SESSION)
                         {
                             continue; // Don't change the state.
                         }
                         // We know that the gaming rig is not in process, otherwise the gaming PC would not receive the permission for maintaining.
-                        newGamingRigState = GamingRigState.MaintenanceRequested;
+                        newGamingRigState = GamingRigState.WAITING_FOR_MAINTENANCE_START;
                     }
                     else
                     {
                         // If there is an active gaming session, the state of the gaming rig has to be adjusted to the maintenance state directly.
-                        if (gamingRig.State == GamingRigState.ActiveAgentConnected)
+                        if (gamingRig.State == GamingRigState.GAMING_SESSION)
                         {
-                            newGamingRigState = GamingRigState.MaintenanceOnPcStart;
+                            newGamingRigState = GamingRigState.RESETTING_VM;
                         }
                         else if (!gamingRig.IsInProcess())
                         {
-                            newGamingRigState = GamingRigState.MaintenanceOnPcStart;
+                            newGamingRigState = GamingRigState.RESETTING_VM;
                         }
                         else
                         {
-                            newGamingRigState = GamingRigState.MaintenanceOnPcStartRequested;
+                            newGamingRigState = GamingRigState.WAITING_FOR_MAINTENANCE_START;
                         }
                     }
 
@@ -140,6 +142,7 @@ namespace JalnoNia.Web.Service.Commands
                     // Log event.
                     await gamingRigRepository.AddEventLogAsync(new Domain.EventLog
                     {
+                        Severity = EventLogSeverity.INFO,
                         Created = DateTime.UtcNow,
                         Description = description,
                         GamingRigId = gamingRig.Id,

@@ -1,3 +1,4 @@
+using JalnoNia.Web.Domain.Extensions;
 using JalnoNia.Web.Domain.Enums;
 using JalnoNia.Web.Infrastructure;
 using JalnoNia.Web.Infrastructure.Repositories;
@@ -39,7 +40,7 @@ namespace JalnoNia.Web.Service.Commands
 
         public async Task Handle(WaitingForMaintenanceGamingPCCommand request, CancellationToken cancellationToken)
         {
-            IReadOnlyList<Domain.GamingPC> gamingPcs = await gamingPcRepository.GetGamingPCsInStateAsync(GamingPCState.WaitingForMaintenance, cancellationToken);
+            IReadOnlyList<Domain.GamingPC> gamingPcs = await gamingPcRepository.GetGamingPCsInStateAsync(GamingPCState.WAITING_FOR_MAINTENANCE_START, cancellationToken);
 
             foreach (var gamingPc in gamingPcs)
             {
@@ -69,12 +70,13 @@ namespace JalnoNia.Web.Service.Commands
             // Start the maintenance of the gaming PC.
             await unitOfWork.ExecuteInTransactionAsync(async () =>
             {
-                gamingPc.State = GamingPCState.UnderMaintenance;
+                gamingPc.State = GamingPCState.IN_MAINTENANCE;
                 gamingPc.LastUpdate = DateTime.UtcNow;
 
                 // Log event.
                 await gamingPcRepository.AddEventLogAsync(new Domain.EventLog
                 {
+                    Severity = EventLogSeverity.INFO,
                     Created = DateTime.UtcNow,
                     Description = "The maintenance on the gaming PC started.",
                     GamingPCId = gamingPc.Id
@@ -82,12 +84,13 @@ namespace JalnoNia.Web.Service.Commands
 
                 foreach (Domain.GamingRig gamingRig in gamingRigs)
                 {
-                    gamingRig.State = GamingRigState.MaintenanceOnPcStart;
+                    gamingRig.State = GamingRigState.RESETTING_VM;
                     gamingRig.LastUpdate = DateTime.UtcNow;
 
                     // Log event.
                     await gamingRigRepository.AddEventLogAsync(new Domain.EventLog
                     {
+                        Severity = EventLogSeverity.INFO,
                         Created = DateTime.UtcNow,
                         Description = "The maintenance on the gaming PC started. The VM for the gaming rig will be deleted and created again.",
                         GamingRigId = gamingRig.Id,

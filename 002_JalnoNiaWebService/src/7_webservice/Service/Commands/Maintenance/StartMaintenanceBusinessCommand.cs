@@ -50,7 +50,7 @@ public class StartMaintenanceBusinessCommandHandler : IRequestHandler<StartMaint
         var gamingPc = await gamingPcRepository.FindAsync(command.Request.HostId, false, cancellationToken)
                        ?? throw new GamingPCNotFoundException();
 
-        if (gamingPc.State == GamingPCState.Deleted)
+        if (gamingPc.IsDeleted)
         {
             throw new GamingPCIsDeletedException();
         }
@@ -61,7 +61,7 @@ public class StartMaintenanceBusinessCommandHandler : IRequestHandler<StartMaint
             await gamingRigRepository.GetForUpdateByGamingPcIdAsync(gamingPc.Id, cancellationToken);
 
         // Check if some rigs are in incomplete state
-        if (gamingRigs.Any(e => e.State is GamingRigState.CreationError or GamingRigState.ActivationError or GamingRigState.DeletionError))
+        if (gamingRigs.Any(e => e.State is GamingRigState.VM_CREATE_FAILED or GamingRigState.ERROR or GamingRigState.VM_DELETE_FAILED))
         {
             startMaintenance = false;
         }
@@ -69,7 +69,7 @@ public class StartMaintenanceBusinessCommandHandler : IRequestHandler<StartMaint
         // If maintenance can be started immediately check if some rigs are running a session
         if (startMaintenance && !command.Request.Urgent)
         {
-            if (gamingRigs.Any(e => e.State == GamingRigState.RunningSession))
+            if (gamingRigs.Any(e => e.State == GamingRigState.GAMING_SESSION))
             {
                 startMaintenance = false;
             }
@@ -79,18 +79,19 @@ public class StartMaintenanceBusinessCommandHandler : IRequestHandler<StartMaint
         {
             var log = new EventLog
             {
+                Severity = EventLogSeverity.INFO,
                 GamingPCId = gamingPc.Id,
                 Created = DateTime.UtcNow,
             };
 
             if (startMaintenance)
             {
-                gamingPc.State = GamingPCState.Maintenance;
+                gamingPc.State = GamingPCState.IN_MAINTENANCE;
                 log.Description = "The maintenance of the gaming PC started.";
             }
             else
             {
-                gamingPc.State = GamingPCState.MaintenanceRequested;
+                gamingPc.State = GamingPCState.WAITING_FOR_MAINTENANCE_START;
                 log.Description = "The maintenance of the gaming PC is planned until all gaming sessions are terminated and all action on gaming rigs are finished.";
             }
 
@@ -100,7 +101,7 @@ public class StartMaintenanceBusinessCommandHandler : IRequestHandler<StartMaint
             // Terminate sessions when immediately maintenance started
             foreach (var gamingRig in gamingRigs)
             {
-                if (gamingRig.State == GamingRigState.RunningSession && command.Request.Urgent)
+                if (gamingRig.State == GamingRigState.GAMING_SESSION && command.Request.Urgent)
                 {
                     var ongoingSession = await gamingSessionRepository.GetForUpdateByGamingRigIdAsync(
                         gamingRig.Id, cancellationToken);
@@ -109,6 +110,7 @@ public class StartMaintenanceBusinessCommandHandler : IRequestHandler<StartMaint
                     {
                         await eventLogRepository.AddAsync(new EventLog
                         {
+                            Severity = EventLogSeverity.INFO,
                             Created = DateTime.UtcNow,
                             Description = "The gaming session was terminated because an urgent maintenance was requested.",
                             GamingSessionId = ongoingSession.Id,
@@ -122,14 +124,15 @@ public class StartMaintenanceBusinessCommandHandler : IRequestHandler<StartMaint
                 }
 
                 // Delete or move to clearing
-                if (gamingRig.State is GamingRigState.RunningSession or GamingRigState.Deactivated && 
+                if (gamingRig.State is GamingRigState.GAMING_SESSION or GamingRigState.INACTIVE && 
                     !startMaintenance)
                 {
-                    gamingRig.State = GamingRigState.PreparingStopping;
+                    gamingRig.State = GamingRigState.STOPPING_SESSION;
                     gamingRig.LastUpdate = DateTime.UtcNow;
 
                     await eventLogRepository.AddAsync(new EventLog
                     {
+                        Severity = EventLogSeverity.INFO,
                         Created = DateTime.UtcNow,
                         Description = "The maintenance on the gaming PC started. The VM for the gaming rig will be deleted and created again.",
                         GamingRigId = gamingRig.Id,

@@ -60,7 +60,7 @@ public class UpdateSteamGamesCommandHandler : IRequestHandler<UpdateSteamGamesCo
             }
 
             var idleSince = DateTime.UtcNow - idleThreshold;
-            if (gamingRig.State != GamingRigState.Available
+            if (gamingRig.State != GamingRigState.AVAILABLE
                 || !gamingRig.GamingPC.Agent.Online
                 || gamingRig.RigStateChangedAt == null
                 || gamingRig.RigStateChangedAt > idleSince)
@@ -77,7 +77,7 @@ public class UpdateSteamGamesCommandHandler : IRequestHandler<UpdateSteamGamesCo
 
             await gamingRigRepository.AddEventLogAsync(new EventLog
             {
-                Severity = EventLogSeverity.Info,
+                Severity = EventLogSeverity.INFO,
                 Created = DateTime.UtcNow,
                 Description = "Automated Steam-update maintenance pass was requested for the idle rig.",
                 GamingRigId = gamingRig.Id,
