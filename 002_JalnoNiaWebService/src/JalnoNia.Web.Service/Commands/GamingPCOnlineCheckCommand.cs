@@ -31,7 +31,7 @@ public class GamingPCOnlineCheckCommandHandler : IRequestHandler<GamingPCOnlineC
             {
                 var isOnline = gamingPc.State != GamingPCState.DELETED &&
                                await _mediator.Send(new GetStatusAgentCommand(gamingPc.Id), cancellationToken) ==
-                               AgentStatus.Up;
+                               AgentStatus.ONLINE;
 
                 if (gamingPc.Agent.Online != isOnline)
                 {

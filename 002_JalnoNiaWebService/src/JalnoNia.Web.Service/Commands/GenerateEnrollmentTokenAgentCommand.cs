@@ -68,10 +68,10 @@ public partial class GenerateAgentConfigurationCommandHandler : IRequestHandler<
     public async Task<GenerateAgentConfigurationCommandResult> Handle(GenerateAgentConfigurationCommand request,
         CancellationToken cancellationToken)
     {
-        var gamingPc = await gamingPcRepository.FindAsync(request.GamingPCId, includeSubEntities: false, cancellationToken) 
+        var gamingPc = await gamingPcRepository.FindAsync(request.GamingPCId, cancellationToken: cancellationToken) 
                        ?? throw new _Common.Exceptions.GamingPCNotFoundException();
 
-        var gamingRigs = await gamingRigRepository.GetListAsync(JalnoNia._Common.Enums.GamingRigSort2.CREATION_ASC, 0, 2, gamingPc.Id, includeSubEntities: false, cancellationToken);
+        var gamingRigs = await gamingRigRepository.GetListAsync(JalnoNia._Common.Enums.GamingRigSort2.internalName, 0, 2, gamingPc.Id, includeDeleted: false, cancellationToken);
 
         // A unit must resolve to exactly one rig to be told apart from the
         // others; a second rig would make the file name ambiguous.

@@ -45,12 +45,12 @@ public class GetStatusAgentCommandHandler : IRequestHandler<GetStatusAgentComman
                 this.logger.LogWarning("Multiple consumers ({ConsumerCount}) registered on queue {AgentId}.",
                     consumerCount, request.AgentId);
 
-            return consumerCount >= 1 ? AgentStatus.Connected : AgentStatus.Disconnected;
+            return consumerCount >= 1 ? AgentStatus.ONLINE : AgentStatus.OFFLINE;
         }
         catch (Exception ex)
         {
             this.logger.LogError("Error checking status: " + ex.Message);
-            return AgentStatus.Disconnected;
+            return AgentStatus.OFFLINE;
         }
     }
 }

@@ -47,7 +47,7 @@ namespace JalnoNia.Web.Service.Commands
                 throw new GamingPCInMaintenanceException();
             }
 
-            if (gamingPc.State == GamingPCState.Active)
+            if (gamingPc.State != GamingPCState.ACTIVE)
             {
                 throw new ActiveGamingPCRequiredException();
             }
@@ -95,14 +95,14 @@ namespace JalnoNia.Web.Service.Commands
              {
                 var gamingRigs = await gamingPcRepository.GetGamingRigsAsync(gamingPc.Id, cancellationToken);
 
-                foreach (var gamingRig in gamingRigs.Where(w => w.State != GamingRigState.Deleted))
+                foreach (var gamingRig in gamingRigs.Where(w => w.State != GamingRigState.DELETED))
                 {
                     var exists = result.Data.Any(x => x.InstanceId == gamingRig.GpuInstanceId && x.LocationPath == gamingRig.GpuLocationPath);
                     if (!exists)
                     {
                         await gamingRigRepository.AddEventLogAsync(new EventLog()
                         {
-                            Severity = EventLogSeverity.Info,
+                            Severity = EventLogSeverity.INFO,
                             GamingRigId = gamingRig!.Id,
                             GamingPCId = gamingPc.Id,
                             Description = "The related GPU of the gaming rig is missing in the ALLAVIA agent report.",
@@ -131,7 +131,7 @@ namespace JalnoNia.Web.Service.Commands
                     if (rig is null)
                     {
                         var unassigned = gamingRigs.FirstOrDefault(x =>
-                        x.State != GamingRigState.Deleted &&
+                        x.State != GamingRigState.DELETED &&
                         string.IsNullOrWhiteSpace(x.GpuInstanceId) &&
                         string.IsNullOrWhiteSpace(x.GpuLocationPath));
 
@@ -145,7 +145,7 @@ namespace JalnoNia.Web.Service.Commands
 
                             await gamingRigRepository.AddEventLogAsync(new EventLog()
                             {
-                                Severity = EventLogSeverity.Info,
+                                Severity = EventLogSeverity.INFO,
                                 GamingRigId = entity.Id,
                                 GamingPCId = gamingPc.Id,
                                 Description = $"The gaming rig was matched to the GPU detected by the ALLAVIA agent.",
@@ -165,7 +165,7 @@ namespace JalnoNia.Web.Service.Commands
                             Seq = seq,
                             InternalName = $"Rig{seq}",
                             GamingPCId = gamingPc.Id,
-                            State = GamingRigState.Created,
+                            State = GamingRigState.INITIALIZING,
                             GpuInstanceId = gpu.InstanceId,
                             GpuLocationPath = gpu.LocationPath,
                             Created = DateTime.UtcNow,
@@ -174,7 +174,7 @@ namespace JalnoNia.Web.Service.Commands
 
                         await gamingRigRepository.AddEventLogAsync(new EventLog()
                         {
-                            Severity = EventLogSeverity.Info,
+                            Severity = EventLogSeverity.INFO,
                             GamingRigId = gamingRig.Id,
                             GamingPCId = gamingPc.Id,
                             Description = "The gaming rig was created based on the detected GPU.",
@@ -189,11 +189,11 @@ namespace JalnoNia.Web.Service.Commands
                     }
 
                     // restore Deleted => Created
-                    if (rig.State == GamingRigState.Deleted)
+                    if (rig.State == GamingRigState.DELETED)
                     {
                         var gamingRig = await gamingRigRepository.GetForUpdateAsync(rig.Id, cancellationToken) ?? throw new GamingRigNotFoundException();
 
-                        gamingRig.State = GamingRigState.Created;
+                        gamingRig.State = GamingRigState.INITIALIZING;
                         gamingRig.CreditPricePerHour = null;
                         gamingRig.GpuType = null;
                         gamingRig.CpuType = null;
@@ -202,7 +202,7 @@ namespace JalnoNia.Web.Service.Commands
 
                         await gamingRigRepository.AddEventLogAsync(new EventLog()
                         {
-                            Severity = EventLogSeverity.Info,
+                            Severity = EventLogSeverity.INFO,
                             GamingRigId = rig.Id,
                             GamingPCId = gamingPc.Id,
                             Description = "The gaming rig was restored because the GPU with the combination of instanceId and locationPath was reported by ALLAVIA agent.",

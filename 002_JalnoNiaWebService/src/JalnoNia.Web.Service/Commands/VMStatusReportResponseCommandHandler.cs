@@ -32,7 +32,7 @@ public class VMStatusReportResponseCommandHandler : IRequestHandler<VMStatusRepo
         {
             foreach (var gamingRig in gamingRigs)
             {
-                var vmStatus = request.Status.VMStatuses.FirstOrDefault(x => x.VMName == gamingRig.VmName);
+                var vmStatus = request.Status.VMList.FirstOrDefault(x => x.VMName == gamingRig.VmName);
 
                 if (vmStatus is not null)
                 {

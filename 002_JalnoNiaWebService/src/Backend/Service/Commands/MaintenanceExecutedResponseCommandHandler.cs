@@ -59,17 +59,17 @@ public class MaintenanceExecutedResponseCommandHandler : IRequestHandler<Mainten
 
             if (request.Result.Success)
             {
-                pcState = GamingPCState.Active;
+                pcState = GamingPCState.ACTIVE;
                 description = $"The maintenance of the gaming PC finished successfully.";
             }
             else if (request.Result.VMList.Any(a => a != null && a.Action == "VMCreated" && a.Success))
             {
-                pcState = GamingPCState.Active;
+                pcState = GamingPCState.ACTIVE;
                 description = $"The maintenance of the gaming PC finished but some VMs failed to be created.";
             }
             else
             {
-                pcState = GamingPCState.PowerOff;
+                pcState = GamingPCState.MAINTENANCE_FAILED;
                 description = $"The maintenance of the gaming PC failed.";
             }
 
@@ -80,7 +80,7 @@ public class MaintenanceExecutedResponseCommandHandler : IRequestHandler<Mainten
 
             var eventLog = new EventLog
             {
-                Severity = EventLogSeverity.Information,
+                Severity = EventLogSeverity.INFO,
                 Created = DateTime.UtcNow,
                 Description = description,
                 GamingPCId = gamingPc.Id,

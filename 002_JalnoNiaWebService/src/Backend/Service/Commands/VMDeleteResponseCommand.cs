@@ -70,12 +70,12 @@ namespace JalnoNia.Web.Service.Commands
                         {
                             gamingRig.VmName = null;
                             gamingRig.VmPassword = null;
-                            gamingRig.State = GamingRigState.Idle;
+                            gamingRig.State = GamingRigState.AVAILABLE;
                             gamingRig.LastUpdate = DateTime.UtcNow;
 
                             var log = new EventLog
                             {
-                                Severity = EventLogSeverity.Information,
+                                Severity = EventLogSeverity.INFO,
                                 GamingRigId = gamingRig.Id,
                                 GamingPCId = gamingPc.Id,
                                 Description = $"The VM was successfully deleted.",
@@ -97,7 +97,7 @@ namespace JalnoNia.Web.Service.Commands
                         {
                             var eventLog = new EventLog
                             {
-                                Severity = EventLogSeverity.Information,
+                                Severity = EventLogSeverity.INFO,
                                 GamingRigId = gamingRig.Id,
                                 GamingPCId = gamingPc.Id,
                                 Description = $"The reactivation of the gaming rig was requested. The create VM operation is pending.",
@@ -105,7 +105,7 @@ namespace JalnoNia.Web.Service.Commands
                             };
 
                             gamingRig.VmPassword = newPassword;
-                            gamingRig.State = GamingRigState.PendingCreate;
+                            gamingRig.State = GamingRigState.INITIALIZING;
                             gamingRig.LastUpdate = DateTime.UtcNow;
 
                             await eventLogRepository.AddAsync(eventLog, cancellationToken);
@@ -126,12 +126,12 @@ namespace JalnoNia.Web.Service.Commands
                         gamingRig.MemoryGB = null;
                         gamingRig.CpuCores = null;
                         gamingRig.ALLAVIABenchmarkScore = null;
-                        gamingRig.State = GamingRigState.DeleteFailed;
+                        gamingRig.State = GamingRigState.VM_DELETE_FAILED;
                         gamingRig.LastUpdate = DateTime.UtcNow;
 
                         var log = new EventLog
                         {
-                            Severity = EventLogSeverity.Information,
+                            Severity = EventLogSeverity.INFO,
                             GamingRigId = gamingRig.Id,
                             GamingPCId = gamingPc.Id,
                             Description = $"The deletion of the VM failed.",

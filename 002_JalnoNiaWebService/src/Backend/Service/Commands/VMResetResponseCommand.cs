@@ -62,20 +62,20 @@ namespace JalnoNia.Web.Service.Commands
                     {
                         var eventLog = new EventLog
                         {
-                            Severity = EventLogSeverity.Information,
+                            Severity = EventLogSeverity.INFO,
                             GamingRigId = gamingRig.Id,
                             GamingPCId = gamingPc.Id,
                             Created = DateTime.UtcNow
                         };
 
-                        if (gamingPc.State == GamingPCState.InMaintenance)
+                        if (gamingPc.State == GamingPCState.IN_MAINTENANCE)
                         {
-                            gamingRig.State = GamingRigState.AwaitingForMaintenance;
+                            gamingRig.State = GamingRigState.WAITING_FOR_MAINTENANCE_START;
                             eventLog.Description = "The reset of the gaming rig was successfully completed. The gaming rig is ready for maintenance to start.";
                         }
                         else
                         {
-                            gamingRig.State = GamingRigState.Active;
+                            gamingRig.State = GamingRigState.AVAILABLE;
                             eventLog.Description = "The reset of the gaming rig was successfully completed. The gaming rig is now active.";
                         }
 
@@ -90,12 +90,12 @@ namespace JalnoNia.Web.Service.Commands
             {
                 await unitOfWork.ExecuteInTransactionAsync(async () =>
                     {
-                        gamingRig.State = GamingRigState.Failed;
+                        gamingRig.State = GamingRigState.ERROR;
                         gamingRig.LastUpdate = DateTime.UtcNow;
 
                         var log = new EventLog
                         {
-                            Severity = EventLogSeverity.Information,
+                            Severity = EventLogSeverity.INFO,
                             GamingRigId = gamingRig.Id,
                             GamingPCId = gamingPc.Id,
                             Description = "The reset of the gaming rig failed.",

@@ -63,6 +63,7 @@ namespace JalnoNia.Web.Service.Commands
                     await gamingPcRepository.AddEventLogAsync(
                         new Domain.EventLog
                         {
+                            Severity = Domain.Enums.EventLogSeverity.INFO,
                             Description = $"A new agent token was generated for the gaming PC.",
                             GamingPCId = gamingPc.Id,
                             Created = DateTime.UtcNow,

@@ -43,7 +43,7 @@ public class IssueGamingPCEnrollmentTokenCommandHandler : IRequestHandler<IssueG
         gamingPc.EnrollmentTokenExpiresAt =
             DateTime.UtcNow.Add(GenerateEnrollmentTokenAgentCommandHandler.Lifetime);
         gamingPc.EnrollmentTokenConsumedAt = null;
-        gamingPc.BusAuthMode = BusAuthMode.Token;
+        gamingPc.BusAuthMode = BusAuthMode.ENROLLING;
         gamingPc.LastUpdate = DateTime.UtcNow;
 
         return await unitOfWork.ExecuteInTransactionAsync(async () =>
@@ -51,7 +51,7 @@ public class IssueGamingPCEnrollmentTokenCommandHandler : IRequestHandler<IssueG
             gamingPcRepository.Update(gamingPc, cancellationToken);
             await gamingPcRepository.AddEventLogAsync(new EventLog
             {
-                Severity = EventLogSeverity.Information,
+                Severity = EventLogSeverity.INFO,
                 Description = "A new TPM enrollment token was issued for the gaming PC.",
                 GamingPCId = gamingPc.Id,
                 Created = DateTime.UtcNow,

@@ -23,7 +23,27 @@ public enum AgentCommandType
     HardwareReport,
     DisplayReport,
     SteamLibraryReport,
-    WindowsLicenseReport
+    WindowsLicenseReport,
+    Test,
+    ShowMessage,
+    GetParsecLoginHistory,
+    LoginParsecUser,
+    LogoutCurrentParsecUser,
+    ListAssignedDevices,
+    ReportGPUs,
+    SyncGamesDiskTemplate,
+    SyncSystemDiskTemplate,
+    GetSytemReport,
+    GetStatusOfAllVMs,
+    ResetAdministratorPassword,
+    StartVM,
+    StopVM,
+    CREATE_VM,
+    DELETE_VM,
+    ResetVM,
+    ExecuteMaintenance,
+    SteamAutomation,
+    CheckGamerLaunchedApplication
 }
 public enum AgentMessageVersion
 {

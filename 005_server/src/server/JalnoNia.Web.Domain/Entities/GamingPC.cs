@@ -13,6 +13,7 @@ namespace JalnoNia.Web.Domain
         public string? InternalNote { get; set; }
         public bool AgentOnline { get; set; }
         public DateTime AgentOnlineChangedAt { get; set; }
+        public string? AgentToken { get; set; }
         public DateTime Created { get; set; }
         public DateTime LastUpdate { get; set; }
         public DateTime? LastStatusUpdate { get; set; }
