@@ -49,6 +49,13 @@ public static class Program
         services.AddSingleton<BusSigningKeyProvider>();
         services.AddSingleton<RSA>(provider => provider.GetRequiredService<BusSigningKeyProvider>().GetRsa());
         SecretProtector.Key = Convert.FromBase64String(configuration["Bus:SecretKey"]!);
+        foreach (var consumer in typeof(Program).Assembly.GetTypes()
+                     .Where(t => t is { IsClass: true, IsAbstract: false, Namespace: "JalnoNia.Web.Service.Subscribers" }
+                                 && typeof(IHostedService).IsAssignableFrom(t)))
+        {
+            // The bus consumers run with the program.
+            services.AddSingleton(typeof(IHostedService), consumer);
+        }
         foreach (var repository in typeof(UnitOfWork).Assembly.GetTypes()
                      .Where(t => t is { IsClass: true, IsAbstract: false, Namespace: "JalnoNia.Web.Infrastructure.Repositories" }
                                  && t.Name.EndsWith("Repository")))

@@ -47,7 +47,7 @@ namespace JalnoNia.Web.Service.Services
 
         private static byte[] SerializeMessage(IBusinessRequest request)
         {
-            return Encoding.UTF8.GetBytes(JsonSerializer.Serialize(request));
+            return Encoding.UTF8.GetBytes(JsonSerializer.Serialize(request, typeof(ABusinessRequest)));
         }
 
         private IBasicProperties CreateMessageProperties()
