@@ -29,10 +29,12 @@ public class TorrariaWebDbContext : DbContext
 	public DbSet<SmartPlugReset> SmartPlugResets => Set<SmartPlugReset>();
 	public DbSet<User> Users => Set<User>();
 
+	// One translator for every context: a new one each time would make EF build a service provider per context.
+	private static readonly NpgsqlNullNameTranslator labels = new();
+
 	/// <summary>Npgsql options: the PostgreSQL enums of the model, their labels as the CLR names.</summary>
 	public static void ConfigureNpgsql(NpgsqlDbContextOptionsBuilder options)
 	{
-		var labels = new NpgsqlNullNameTranslator();
 		options.MapEnum<BusAuthMode>("bus_auth_mode", nameTranslator: labels);
 		options.MapEnum<CreditTransactionType>("credit_transaction_type", nameTranslator: labels);
 		options.MapEnum<Currency>("currency", nameTranslator: labels);
