@@ -32,7 +32,7 @@ public class GamerBannedEventHandler : INotificationHandler<GamerBannedEvent>
     {
         var eventLog = new Domain.EventLog
         {
-            Severity = EventLogSeverity.ERROR,
+            Severity = EventLogSeverity.CRITICAL,
             GamerId = request.GamerId,
             Description = string.IsNullOrWhiteSpace(request.Reason)
                 ? "Gamer was banned."

@@ -30,7 +30,7 @@ public class GamerUnbannedEventHandler : INotificationHandler<GamerUnbannedEvent
     {
         var eventLog = new Domain.EventLog
         {
-            Severity = EventLogSeverity.INFORMATIVE,
+            Severity = EventLogSeverity.INFO,
             GamerId = request.GamerId,
             Description = "Gamer was unbanned.",
             Created = DateTime.UtcNow,

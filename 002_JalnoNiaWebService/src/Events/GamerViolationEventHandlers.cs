@@ -86,7 +86,7 @@ public partial class RestoreHosterGamingPCsOnGamerUnbannedHandler : INotificatio
             await gamingPcRepository.AddEventLogAsync(
                 new Domain.EventLog
                 {
-                    Severity = EventLogSeverity.INFORMATIVE,
+                    Severity = EventLogSeverity.INFO,
                     GamingPCId = gamingPC.Id,
                     Description = $"Listing state {GamingPCListingState.BANNED} -> {previous} (owning gamer was unbanned).",
                     ManagerFullName = notification.ManagerFullName,

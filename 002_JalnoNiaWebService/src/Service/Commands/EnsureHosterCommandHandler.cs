@@ -56,7 +56,7 @@ public class EnsureHosterCommandHandler : IRequestHandler<EnsureHosterCommand, H
             Id = request.FirebaseId,
             Email = request.Email,
             Nickname = request.Nickname,
-            Currency = Currency.Default.ToString(),
+            Currency = Currency.USD.ToString(),
         }, cancellationToken);
     }
 }

@@ -18,7 +18,7 @@ namespace JalnoNia.Web.Service.Events
         {
             var eventLog = new Domain.EventLog
             {
-                Severity = EventLogSeverity.Debug,
+                Severity = EventLogSeverity.DEBUG,
                 GamerId = request.GamerId,
                 Description = "The gamer has been registered.",
                 Created = DateTime.UtcNow
