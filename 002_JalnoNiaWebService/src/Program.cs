@@ -65,6 +65,9 @@ public static class Program
         {
             using var scope = scopeFactory.CreateScope();
             await scope.ServiceProvider.GetRequiredService<TorrariaWebDbContext>().Database.EnsureCreatedAsync(cancellationToken);
+            // Hoster nicknames are unique without regard to case (UpdateHosterNicknameCommandHandler relies on this index).
+            await scope.ServiceProvider.GetRequiredService<TorrariaWebDbContext>().Database.ExecuteSqlRawAsync(
+                "CREATE UNIQUE INDEX IF NOT EXISTS ix_hosters_nickname_lower ON hosters (lower(nickname));", cancellationToken);
         }
 
         public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;

@@ -91,6 +91,21 @@ public class AccountTests(ProgramFixture program)
     }
 
     [Fact]
+    public async Task OfTwoHostersRacingForOneNicknameOneIsRefused()
+    {
+        var name = "Race" + NewId()[..8];
+        var attempts = await Task.WhenAll(Enumerable.Range(0, 4).Select(async i =>
+        {
+            var command = new UpdateHosterNicknameCommand { Nickname = i % 2 == 0 ? name : name.ToLowerInvariant() };
+            command.SetHosterId((await EnsureHosterAsync()).Id);
+            try { await program.SendAsync(command); return true; }
+            catch (HosterNicknameTakenException) { return false; }
+        }));
+
+        Assert.Single(attempts, won => won);
+    }
+
+    [Fact]
     public async Task DeleteHosterOnlyWithoutGamingPCs()
     {
         var hoster = await EnsureHosterAsync();
