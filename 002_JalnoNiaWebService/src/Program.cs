@@ -7,6 +7,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
 using JalnoNia.Web.Service.Services;
+using JalnoNia.Web.Service.Clients.NetBird;
 using System.Security.Cryptography;
 
 namespace JalnoNia.Web.Service;
@@ -38,6 +39,13 @@ public static class Program
         services.Configure<SessionSettingsOptions>(configuration.GetSection("SessionSettings"));
         services.Configure<TemplateOptions>(configuration.GetSection("Template"));
         services.Configure<AgentConfigurationOptions>(configuration.GetSection("AgentConfiguration"));
+
+        // NetBird's management API and the IP-geolocation API.
+        services.Configure<NetBirdOptions>(configuration.GetSection("NetBird"));
+        services.Configure<IpGeoLocationOptions>(configuration.GetSection("IpGeoLocation"));
+        services.AddMemoryCache();
+        services.AddHttpClient();
+        services.AddNetBirdClient();
 
         // The bus: each service holds its own connection and channel, for the scope that uses it.
         services.AddSingleton<IConnectionFactoryWrapper>(new ConnectionFactoryWrapper(configuration.GetConnectionString("RabbitMQ")!));

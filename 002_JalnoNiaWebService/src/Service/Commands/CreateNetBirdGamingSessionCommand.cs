@@ -36,11 +36,13 @@ public class CreateNetBirdGamingSessionCommandHandler : IRequestHandler<CreateNe
         var dbGamingSession = await gamingSessionRepository.FindAsync(request.GamingSessionId, false, cancellationToken)
                               ?? throw new GamingSessionNotFoundException();
 
-        if (dbGamingSession.State is not GamingSessionState.Active)
+        if (dbGamingSession.State is not GamingSessionState.ACTIVE)
             throw new GamingSessionNotActiveException();
 
         var gamer = dbGamingSession.Gamer;
-        var rig = dbGamingSession.GamingRig;
+        var rig = dbGamingSession.GamingRig
+                  ?? await _unitOfWork.GetRepository<GamingRigRepository>().FindAsync(dbGamingSession.GamingRigId!, false, cancellationToken)
+                  ?? throw new GamingRigNotFoundException();
 
         if (gamer.NetBirdGroupId is null)
             throw new NetBirdApiException((int)HttpStatusCode.BadRequest,

@@ -34,7 +34,7 @@ public class TerminateNetBirdGamingSessionCommandHandler : IRequestHandler<Termi
         var dbGamingSession = await gamingSessionRepository.FindAsync(request.GamingSessionId, false, cancellationToken)
                               ?? throw new GamingSessionNotFoundException();
 
-        if (dbGamingSession.State is not GamingSessionState.Terminated)
+        if (dbGamingSession.State is not GamingSessionState.TERMINATED)
             throw new GamingSessionNotTerminatedException();
 
         var policyId = dbGamingSession.NetBirdPolicyId;

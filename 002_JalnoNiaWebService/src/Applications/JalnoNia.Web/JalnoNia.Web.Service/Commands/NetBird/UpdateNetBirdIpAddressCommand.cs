@@ -39,7 +39,7 @@ namespace JalnoNia.Web.Service.Commands
 
         public async Task Handle(UpdateNetBirdIpAddressCommand request, CancellationToken cancellationToken)
         {
-            var rig = await gamingRigRepository.FindAsync(request.RigId, cancellationToken: cancellationToken)
+            var rig = await gamingRigRepository.FindAsync(request.RigId, false, cancellationToken)
                 ?? throw new GamingRigNotFoundException();
 
             if (rig.NetBirdGroupId == null)
