@@ -1,3 +1,4 @@
+using JalnoNia.Stubs;
 using JalnoNia.Web.Infrastructure;
 using MediatR;
 
@@ -13,13 +14,23 @@ public class ProgramFixture : IAsyncLifetime
     public static readonly string RabbitMq = Environment.GetEnvironmentVariable("JALNONIA_TEST_AMQP") ?? "amqp://guest:guest@localhost:5672/";
 
     public IHost Host { get; private set; } = null!;
+    public NetBirdStandIn NetBird { get; private set; } = null!;
+    public IpGeolocationStandIn IpGeolocation { get; private set; } = null!;
+    public string NetBirdGamersGroupId { get; private set; } = null!;
+    public string NetBirdRigsGroupId { get; private set; } = null!;
 
     public async Task InitializeAsync()
     {
+        NetBird = await NetBirdStandIn.StartAsync("netbird-test-token");
+        (NetBirdGamersGroupId, NetBirdRigsGroupId) = (NetBird.CreateGroup("Gamers"), NetBird.CreateGroup("Rigs"));
+        IpGeolocation = await IpGeolocationStandIn.StartAsync(["geo-test-key"], [new("203.0.113.0/24", 52.52, 13.405)]);
         Host = Program.CreateHostBuilder(
         [
             $"--ConnectionStrings:TorrariaWebDbContext=Host=localhost;Port=5432;Database={Database};Username=postgres;Password=postgres",
             $"--ConnectionStrings:RabbitMQ={RabbitMq}",
+            $"--NetBird:BaseAddress={NetBird.BaseAddress}", "--NetBird:Token=netbird-test-token",
+            $"--NetBird:GamersGroupId={NetBirdGamersGroupId}", $"--NetBird:RigsGroupId={NetBirdRigsGroupId}",
+            $"--IpGeoLocation:BaseUrl={IpGeolocation.BaseUrl}", "--IpGeoLocation:ApiKeys:0=geo-test-key",
         ]).Build();
         using (var scope = Host.Services.CreateScope())
         {
@@ -33,6 +44,8 @@ public class ProgramFixture : IAsyncLifetime
     {
         await Host.StopAsync();
         Host.Dispose();
+        await NetBird.DisposeAsync();
+        await IpGeolocation.DisposeAsync();
     }
 
     /// <summary>Runs work in a DI scope of the host, as the web API did per request.</summary>
