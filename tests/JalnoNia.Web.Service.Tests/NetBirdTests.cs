@@ -2,6 +2,7 @@ using JalnoNia._Common.Exceptions;
 using JalnoNia.Web.Domain;
 using JalnoNia.Web.Domain.Enums;
 using JalnoNia.Web.Infrastructure;
+using JalnoNia.Web.Service.Clients.NetBird;
 using JalnoNia.Web.Service.Commands;
 using Microsoft.EntityFrameworkCore;
 
@@ -11,7 +12,7 @@ namespace JalnoNia.Web.Service.Tests;
 public class NetBirdTests(ProgramFixture program)
 {
     [Fact]
-    public async Task RegisterGamerMakesGroupAndKeyOnceAndReplacesKeyWhenGroupIsGone()
+    public async Task RegisterGamerMakesGroupAndKeyOnceAndReplacesKeyWhenGroupIsUnknown()
     {
         var gamer = await AddAsync(NewGamer());
 
@@ -26,13 +27,16 @@ public class NetBirdTests(ProgramFixture program)
         Assert.Equal(first.SetupKey, (await program.SendAsync(new RegisterNetBirdGamerCommand(gamer.Id))).SetupKey);
         Assert.Equal(stored.NetBirdGroupId, (await FindAsync<Gamer>(gamer.Id)).NetBirdGroupId);
 
-        // The group is unknown to NetBird: a new group and key, the old key deleted.
-        await UpdateAsync<Gamer>(gamer.Id, g => g.NetBirdGroupId = "unknown-group");
-        var second = await program.SendAsync(new RegisterNetBirdGamerCommand(gamer.Id));
-        var renewed = await FindAsync<Gamer>(gamer.Id);
-        Assert.NotEqual(first.SetupKey, second.SetupKey);
-        Assert.Null(program.NetBird.FindSetupKey(key.Id));
-        Assert.Contains(renewed.NetBirdGroupId!, program.NetBird.FindSetupKey(renewed.NetBirdSetupKeyId!)!.AutoGroups);
+        // A gamer whose group NetBird doesn't know (any more): a new group and key, the old key deleted.
+        var oldKey = await program.InScopeAsync(services => services.GetRequiredService<NetBirdClient>()
+            .CreateSetupKeyAsync("old", [program.NetBirdGamersGroupId], "reusable", 0, 0, true, default));
+        var lost = await AddAsync(NewGamer(g => (g.NetBirdGroupId, g.NetBirdSetupKeyId, g.NetBirdSetupKey) = ("gone", oldKey.Id, oldKey.Key)));
+        var renewed = await program.SendAsync(new RegisterNetBirdGamerCommand(lost.Id));
+        lost = await FindAsync<Gamer>(lost.Id);
+        Assert.NotEqual(oldKey.Key, renewed.SetupKey);
+        Assert.Null(program.NetBird.FindSetupKey(oldKey.Id));
+        Assert.Equal($"Gamer-{lost.Id}", program.NetBird.FindGroup(lost.NetBirdGroupId!)!.Name);
+        Assert.Equal(renewed.SetupKey, program.NetBird.FindSetupKey(lost.NetBirdSetupKeyId!)!.Key);
     }
 
     [Fact]
@@ -137,11 +141,16 @@ public class NetBirdTests(ProgramFixture program)
         Assert.NotNull((await FindAsync<Gamer>(fresh.Id)).NetBirdSetupKeyId);
     }
 
-    private static Gamer NewGamer() => new()
+    private static Gamer NewGamer(Action<Gamer>? change = null)
     {
-        Email = $"{Guid.NewGuid():N}@netbird.test", FirebaseId = Guid.NewGuid().ToString(),
-        Created = DateTime.UtcNow, LastUpdate = DateTime.UtcNow
-    };
+        var gamer = new Gamer
+        {
+            Email = $"{Guid.NewGuid():N}@netbird.test", FirebaseId = Guid.NewGuid().ToString(),
+            Created = DateTime.UtcNow, LastUpdate = DateTime.UtcNow
+        };
+        change?.Invoke(gamer);
+        return gamer;
+    }
 
     private async Task<(Gamer Gamer, GamingRig Rig)> RegisteredGamerAndRigAsync()
     {
