@@ -8,6 +8,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
 using JalnoNia.Web.Service.Services;
 using System.Security.Cryptography;
+using Microsoft.Extensions.Options;
 
 namespace JalnoNia.Web.Service;
 
@@ -38,6 +39,18 @@ public static class Program
         services.Configure<SessionSettingsOptions>(configuration.GetSection("SessionSettings"));
         services.Configure<TemplateOptions>(configuration.GetSection("Template"));
         services.Configure<AgentConfigurationOptions>(configuration.GetSection("AgentConfiguration"));
+        services.Configure<SendGridOptions>(configuration.GetSection("SendGrid"));
+
+        // Stripe and SendGrid: their real clients, on the addresses the settings give.
+        services.AddSingleton<Stripe.IStripeClient>(_ => new Stripe.StripeClient(configuration["Stripe:SecretKey"], apiBase: configuration["Stripe:ApiBase"]));
+        services.AddSingleton(provider => new Stripe.CustomerService(provider.GetRequiredService<Stripe.IStripeClient>()));
+        services.AddSingleton(provider => new Stripe.PaymentIntentService(provider.GetRequiredService<Stripe.IStripeClient>()));
+        services.AddSingleton<IStripeSecurityService, StripeSecurityService>();
+        services.AddSingleton<SendGrid.ISendGridClient>(provider =>
+        {
+            var options = provider.GetRequiredService<IOptions<SendGridOptions>>().Value;
+            return new SendGrid.SendGridClient(new SendGrid.SendGridClientOptions { ApiKey = options.ApiKey, Host = options.Host });
+        });
 
         // The bus: each service holds its own connection and channel, for the scope that uses it.
         services.AddSingleton<IConnectionFactoryWrapper>(new ConnectionFactoryWrapper(configuration.GetConnectionString("RabbitMQ")!));

@@ -21,7 +21,7 @@ namespace JalnoNia.Web.Service.Events
         {
             var eventLog = new Domain.EventLog
             {
-                Severity = EventLogSeverity.Information,
+                Severity = EventLogSeverity.INFO,
                 Description = "The manager manually updated the gamer's credit.",
                 GamerId = request.GamerId,
                 Metadata = [

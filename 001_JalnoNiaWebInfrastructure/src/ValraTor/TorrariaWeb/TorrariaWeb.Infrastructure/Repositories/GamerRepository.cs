@@ -113,6 +113,7 @@ public class GamerRepository : BaseRepository<Gamer>
     {
         return Context.Gamers
             .Include(g => g.GamingSessions)
+            .Include(g => g.CreditTransactions)
             .FirstOrDefaultAsync(x => x.Id.Equals(gamerId), cancellationToken);
     }
 

@@ -130,7 +130,7 @@ namespace JalnoNia.Web.Service.Commands.Payments
                     GamerId = gamerId,
                     CreditAmount = creditAmount,
                     Created = DateTime.UtcNow,
-                    Type = CreditTransactionType.Buy,
+                    Type = CreditTransactionType.CREDIT_PURCHASE,
                     Currency = currency,
                     CurrencyAmount = paymentIntent.Amount / 100m, // Stripe uses cents
                     PaymentUniqueId = paymentIntent.Id
@@ -141,7 +141,7 @@ namespace JalnoNia.Web.Service.Commands.Payments
 
                 var eventLog = new EventLog
                 {
-                    Severity = EventLogSeverity.Information,
+                    Severity = EventLogSeverity.INFO,
                     GamerId = gamerId,
                     Description = "The gamer purchased the credit.",
                     Metadata =
@@ -155,7 +155,7 @@ namespace JalnoNia.Web.Service.Commands.Payments
                 await unitOfWork.SaveChangesAsync(cancellationToken);
             }, cancellationToken);
 
-            var gamingSession = gamer.GamingSessions.FirstOrDefault(e => e.State != GamingSessionState.ClosingPaymentConfirmed);
+            var gamingSession = gamer.GamingSessions.FirstOrDefault(e => e.State != GamingSessionState.TERMINATED);
             if (gamingSession != null)
             {
                 var paidMinutes = Convert.ToInt32(Math.Ceiling((DateTime.UtcNow - gamingSession.Started!.Value).TotalMinutes));
@@ -166,16 +166,16 @@ namespace JalnoNia.Web.Service.Commands.Payments
                 if (sessionSettings.MaximumSessionLength <= maximumLengthPaidMinutes)
                 {
                     maximumLengthPaidMinutes = (int)sessionSettings.MaximumSessionLength;
-                    terminationReason = TerminationReason.MaximumSessionLengthReached;
+                    terminationReason = TerminationReason.MAX_SESSION_LENGTH;
                 }
                 else
                 {
-                    terminationReason = TerminationReason.NoCreditLeft;
+                    terminationReason = TerminationReason.NOT_ENOUGH_CREDIT;
                 }
 
                 DateTime? plannedTermination = gamingSession.PlannedTermination;
                 DateTime? nextCheck = gamingSession.NextCheck;
-                if (gamingSession.State == GamingSessionState.PendingTermination)
+                if (gamingSession.State == GamingSessionState.ACTIVE)
                 {
                     plannedTermination = gamingSession.Started.Value.AddMinutes(maximumLengthPaidMinutes);
                     nextCheck = DateTime.UtcNow.AddMinutes(1);
@@ -184,7 +184,7 @@ namespace JalnoNia.Web.Service.Commands.Payments
                 await unitOfWork.ExecuteInTransactionAsync(async () =>
                 {
                     var currentState = await gamingSessionRepository.GetCurrentStateForUpdateAsync(gamingSession.Id, cancellationToken);
-                    if (currentState == null || currentState == GamingSessionState.ClosingPaymentConfirmed)
+                    if (currentState == null || currentState == GamingSessionState.TERMINATED)
                     {
                         return;
                     }
