@@ -1,3 +1,4 @@
+using JalnoNia.Stubs;
 using JalnoNia.Web.Infrastructure;
 using MediatR;
 
@@ -13,13 +14,19 @@ public class ProgramFixture : IAsyncLifetime
     public static readonly string RabbitMq = Environment.GetEnvironmentVariable("JALNONIA_TEST_AMQP") ?? "amqp://guest:guest@localhost:5672/";
 
     public IHost Host { get; private set; } = null!;
+    public StripeStandIn StripeApi { get; private set; } = null!;
+    public SendGridStandIn SendGridApi { get; private set; } = null!;
 
     public async Task InitializeAsync()
     {
+        StripeApi = await StripeStandIn.StartAsync();
+        SendGridApi = await SendGridStandIn.StartAsync();
         Host = Program.CreateHostBuilder(
         [
             $"--ConnectionStrings:TorrariaWebDbContext=Host=localhost;Port=5432;Database={Database};Username=postgres;Password=postgres",
             $"--ConnectionStrings:RabbitMQ={RabbitMq}",
+            $"--Stripe:ApiBase={StripeApi.Url}",
+            $"--SendGrid:Host={SendGridApi.Url}",
         ]).Build();
         using (var scope = Host.Services.CreateScope())
         {
@@ -33,6 +40,8 @@ public class ProgramFixture : IAsyncLifetime
     {
         await Host.StopAsync();
         Host.Dispose();
+        await StripeApi.DisposeAsync();
+        await SendGridApi.DisposeAsync();
     }
 
     /// <summary>Runs work in a DI scope of the host, as the web API did per request.</summary>
