@@ -18,12 +18,16 @@ public class ProgramFixture : IAsyncLifetime
     public IpGeolocationStandIn IpGeolocation { get; private set; } = null!;
     public string NetBirdGamersGroupId { get; private set; } = null!;
     public string NetBirdRigsGroupId { get; private set; } = null!;
+    public StripeStandIn StripeApi { get; private set; } = null!;
+    public SendGridStandIn SendGridApi { get; private set; } = null!;
 
     public async Task InitializeAsync()
     {
         NetBird = await NetBirdStandIn.StartAsync("netbird-test-token");
         (NetBirdGamersGroupId, NetBirdRigsGroupId) = (NetBird.CreateGroup("Gamers"), NetBird.CreateGroup("Rigs"));
         IpGeolocation = await IpGeolocationStandIn.StartAsync(["geo-test-key"], [new("203.0.113.0/24", 52.52, 13.405)]);
+        StripeApi = await StripeStandIn.StartAsync();
+        SendGridApi = await SendGridStandIn.StartAsync();
         Host = Program.CreateHostBuilder(
         [
             $"--ConnectionStrings:TorrariaWebDbContext=Host=localhost;Port=5432;Database={Database};Username=postgres;Password=postgres",
@@ -31,6 +35,8 @@ public class ProgramFixture : IAsyncLifetime
             $"--NetBird:BaseAddress={NetBird.BaseAddress}", "--NetBird:Token=netbird-test-token",
             $"--NetBird:GamersGroupId={NetBirdGamersGroupId}", $"--NetBird:RigsGroupId={NetBirdRigsGroupId}",
             $"--IpGeoLocation:BaseUrl={IpGeolocation.BaseUrl}", "--IpGeoLocation:ApiKeys:0=geo-test-key",
+            $"--Stripe:ApiBase={StripeApi.Url}",
+            $"--SendGrid:Host={SendGridApi.Url}",
         ]).Build();
         using (var scope = Host.Services.CreateScope())
         {
@@ -46,6 +52,8 @@ public class ProgramFixture : IAsyncLifetime
         Host.Dispose();
         await NetBird.DisposeAsync();
         await IpGeolocation.DisposeAsync();
+        await StripeApi.DisposeAsync();
+        await SendGridApi.DisposeAsync();
     }
 
     /// <summary>Runs work in a DI scope of the host, as the web API did per request.</summary>
