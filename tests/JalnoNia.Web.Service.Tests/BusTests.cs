@@ -1,4 +1,7 @@
 using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using JalnoNia._Common.Security;
 using JalnoNia._Common.CommandResults;
 using JalnoNia._Common.Dto;
 using JalnoNia._Common.Enums;
@@ -52,6 +55,30 @@ public class BusTests(ProgramFixture program)
         Assert.Equal(enrollmentToken, pc.EnrollmentToken);
         Assert.Equal(BusAuthMode.ENROLLING, pc.BusAuthMode);
         Assert.Equal(updateToken, pc.AgentToken);
+    }
+
+    [Fact]
+    public async Task AgentConfigurationAndInstallScriptOfAPC()
+    {
+        var (agentId, _) = await program.SendAsync(new RegisterAgentCommand("rig"));
+        await Assert.ThrowsAsync<SingleGamingRigRequiredException>(() => program.SendAsync(new GenerateAgentConfigurationCommand(agentId)));
+        var rigId = await AddRigAsync(agentId, "PC-7");
+
+        var configuration = await program.SendAsync(new GenerateAgentConfigurationCommand(agentId), name: "Manager");
+
+        Assert.Equal(("QuabeTec-Gaming-7LOCAL.conf", "QuabeTec-Gaming-7"), (configuration.FileName, configuration.RigName));
+        var conf = JsonDocument.Parse(configuration.Content).RootElement;
+        Assert.Equal(agentId, Decrypt(conf.GetProperty("Bus").GetProperty("GamingPcId")));
+        Assert.Equal($"amqp://agent:{(await FindPCAsync(agentId)).EnrollmentToken}@localhost", Decrypt(conf.GetProperty("Bus").GetProperty("Uri")));
+        Assert.Equal((await FindRigAsync(rigId)).NetBirdSetupKey, Decrypt(conf.GetProperty("NetBird").GetProperty("SetupKey")));
+
+        var script = await program.SendAsync(new GenerateAgentInstallScriptCommand(agentId), name: "Manager");
+
+        Assert.Equal("Install-QuabeTec-Gaming-7LOCAL.ps1", script.FileName);
+        var base64 = script.Content.Split("@\"\r\n")[1].Split("\r\n\"@")[0].Replace("\r\n", "");
+        var inlined = JsonDocument.Parse(Convert.FromBase64String(base64)).RootElement;
+        Assert.Equal("QuabeTec-Gaming-7", inlined.GetProperty("Identity").GetProperty("RigName").GetString());
+        Assert.DoesNotContain("{{", script.Content);
     }
 
     [Fact]
@@ -188,6 +215,14 @@ public class BusTests(ProgramFixture program)
         return result;
     }
 
+    private static string Decrypt(JsonElement secret)
+    {
+        var bytes = Convert.FromBase64String(secret.GetString()!);
+        using var aes = Aes.Create();
+        aes.Key = SecretProtector.Key;
+        return Encoding.UTF8.GetString(aes.DecryptCbc(bytes[16..], bytes[..16]));
+    }
+
     private Task<GamingPC> FindPCAsync(string id) =>
         program.InScopeAsync(async s => (await s.GetRequiredService<GamingPCRepository>().FindAsync(id, true))!);
 
@@ -202,11 +237,11 @@ public class BusTests(ProgramFixture program)
         program.InScopeAsync(s => s.GetRequiredService<GamingRigRepository>().FindAsync(id, true));
 
     /// <summary>The PC's rig, its VM named after the PC.</summary>
-    private Task<string> AddRigAsync(string gamingPCId) => program.InScopeAsync(async s =>
+    private Task<string> AddRigAsync(string gamingPCId, string internalName = "PC-1") => program.InScopeAsync(async s =>
     {
         var rig = new GamingRig
         {
-            GamingPCId = gamingPCId, InternalName = "PC-1", VmName = gamingPCId, State = GamingRigState.INITIALIZING,
+            GamingPCId = gamingPCId, InternalName = internalName, VmName = gamingPCId, State = GamingRigState.INITIALIZING,
             Created = DateTime.UtcNow, LastUpdate = DateTime.UtcNow
         };
         await s.GetRequiredService<GamingRigRepository>().AddAsync(rig);
