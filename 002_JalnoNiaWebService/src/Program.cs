@@ -41,6 +41,8 @@ public static class Program
         services.Configure<TemplateOptions>(configuration.GetSection("Template"));
         services.Configure<AgentConfigurationOptions>(configuration.GetSection("AgentConfiguration"));
         services.Configure<SendGridOptions>(configuration.GetSection("SendGrid"));
+        services.Configure<Options.MaintenanceOptions>(configuration.GetSection("Maintenance"));
+        services.Configure<Options.DeviceServiceOptions>(configuration.GetSection("DeviceService"));
 
         // Stripe and SendGrid: their real clients, on the addresses the settings give.
         services.AddSingleton<Stripe.IStripeClient>(_ => new Stripe.StripeClient(configuration["Stripe:SecretKey"], apiBase: configuration["Stripe:ApiBase"]));

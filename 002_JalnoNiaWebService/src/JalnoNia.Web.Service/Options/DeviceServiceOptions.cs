@@ -7,7 +7,7 @@ namespace JalnoNia.Web.Service.Options;
 /// </summary>
 public class DeviceServiceOptions
 {
-    public DeviceServiceMode Mode { get; set; } = DeviceServiceMode.Delay;
+    public DeviceServiceMode Mode { get; set; } = DeviceServiceMode.DryRun;
 
     public bool Required { get; set; }
 

@@ -34,7 +34,7 @@ namespace JalnoNia.Web.Service.Commands
         /// </summary>
         public async Task<Guid> Handle(MaintenanceRequestCommand request, CancellationToken cancellationToken)
         {
-            Guid messageId = new();
+            Guid messageId = Guid.NewGuid();
 
             await mediator.Send(new MaintenanceRequestResponseCommand(new Models.MaintenanceRequestCommandResult()
             {

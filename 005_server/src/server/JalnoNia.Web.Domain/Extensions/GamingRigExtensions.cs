@@ -4,9 +4,10 @@ namespace JalnoNia.Web.Domain.Extensions
 {
     public static class GamingRigExtensions
     {
-        /// <summary>Whether an operation on the rig is still running, so its state is about to change.</summary>
+        /// <summary>Whether a gaming session or an operation on the rig is still running, so its state is about to change.</summary>
         public static bool IsInProcess(this GamingRig gamingRig) =>
-            gamingRig.State is GamingRigState.STOPPING_SESSION
+            gamingRig.State is GamingRigState.GAMING_SESSION
+                or GamingRigState.STOPPING_SESSION
                 or GamingRigState.RESETTING
                 or GamingRigState.RESETTING_VM
                 or GamingRigState.CREATING_VM
