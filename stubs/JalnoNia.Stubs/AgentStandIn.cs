@@ -51,6 +51,9 @@ public partial class AgentStandIn : IDisposable
     /// <summary>Command types left without an answer.</summary>
     public ConcurrentDictionary<string, bool> Unanswered { get; } = new();
 
+    /// <summary>Command types answered only after this time, as the real agent takes its time over them.</summary>
+    public ConcurrentDictionary<string, TimeSpan> Delays { get; } = new();
+
     /// <summary>Every message received, in order.</summary>
     public ConcurrentQueue<AgentMessage> Received { get; } = new();
 
@@ -117,6 +120,7 @@ public partial class AgentStandIn : IDisposable
             MessageId = m.MessageId.ToString(), HostId = AgentId, Success = true, Phase = CommandPhase.Processing
         }).ToArray();
         var results = answered.Select(Answer).ToArray();
+        Thread.Sleep(answered.Max(m => Delays.GetValueOrDefault(m.Type)));
 
         if (delivery.BasicProperties.ReplyTo is { } replyTo)
         {

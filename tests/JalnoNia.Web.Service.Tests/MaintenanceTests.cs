@@ -1,0 +1,138 @@
+using JalnoNia._Common.CommandResults;
+using JalnoNia.Stubs;
+using JalnoNia.Web.Domain;
+using JalnoNia.Web.Domain.Enums;
+using JalnoNia.Web.Infrastructure;
+using JalnoNia.Web.Service.Commands;
+using JalnoNia.Web.Service.Commands.Maintenance;
+using Microsoft.EntityFrameworkCore;
+
+namespace JalnoNia.Web.Service.Tests;
+
+/// <summary>Fleet maintenance (issue 9): the jobs run through the program's MediatR, the agent played by its stand-in.</summary>
+[Collection("Program")]
+public class MaintenanceTests(ProgramFixture program)
+{
+    [Fact]
+    public async Task MaintenanceOnAllPCsPutsIdleOnesUnderMaintenanceAndBusyOnesWaiting()
+    {
+        var (idle, idleRig) = await AddPCAsync(GamingRigState.AVAILABLE);
+        var (busy, busyRig) = await AddPCAsync(GamingRigState.GAMING_SESSION);
+
+        await program.SendAsync(new ExecuteMaintenanceOnAllGamingPCsBusinessCommand(false));
+
+        Assert.Equal((GamingPCState.IN_MAINTENANCE, GamingRigState.RESETTING_VM), await StatesAsync(idle, idleRig));
+        Assert.Equal((GamingPCState.WAITING_FOR_MAINTENANCE_START, GamingRigState.GAMING_SESSION), await StatesAsync(busy, busyRig));
+        Assert.NotEqual(Guid.Empty, await program.SendAsync(new MaintenanceRequestCommand(idle, false)));
+    }
+
+    [Fact]
+    public async Task UrgentMaintenanceStartsDespiteASessionButNotWhileAVmIsMade()
+    {
+        var (busy, busyRig) = await AddPCAsync(GamingRigState.GAMING_SESSION);
+        var (creating, _) = await AddPCAsync(GamingRigState.CREATING_VM);
+
+        await program.SendAsync(new MaintenanceRequestCommand(busy, true));
+        await program.SendAsync(new MaintenanceRequestCommand(creating, true));
+
+        Assert.Equal((GamingPCState.IN_MAINTENANCE, GamingRigState.RESETTING_VM), await StatesAsync(busy, busyRig));
+        Assert.Equal(GamingPCState.WAITING_FOR_MAINTENANCE_START, (await FindPCAsync(creating)).State);
+    }
+
+    [Fact]
+    public async Task AWaitingPCStartsMaintenanceOnceItsSessionEndedAndGetsItsRigBack()
+    {
+        var (pc, rigId) = await AddPCAsync(GamingRigState.GAMING_SESSION);
+        using var agent = new AgentStandIn(ProgramFixture.RabbitMq, pc).Start();
+        agent.Vms[rigId] = new StandInVm(rigId, "old", null);
+        agent.Delays["ExecuteMaintenance"] = TimeSpan.FromSeconds(2);
+        await program.SendAsync(new MaintenanceRequestCommand(pc, false));
+
+        await program.SendAsync(new WaitingForMaintenanceGamingPCCommand());
+        Assert.Equal(GamingPCState.WAITING_FOR_MAINTENANCE_START, (await FindPCAsync(pc)).State);
+        Assert.Empty(agent.Received);
+
+        await UpdateRigAsync(rigId, rig => rig.State = GamingRigState.AVAILABLE);
+        await program.SendAsync(new WaitingForMaintenanceGamingPCCommand());
+
+        Assert.Equal((GamingPCState.IN_MAINTENANCE, GamingRigState.RESETTING_VM), await StatesAsync(pc, rigId));
+        await WaitUntilAsync(() => Task.FromResult(!agent.Received.IsEmpty));
+        var sent = Assert.Single(agent.Received);
+        Assert.Equal(("ExecuteMaintenance", rigId), (sent.Type, Assert.Single(sent.ParamsArray)["VMName"]));
+        Assert.Equal(sent.ParamsArray[0]["NewPassword"], (await FindRigAsync(rigId)).VmPassword);
+
+        // The agent's result returns the rig with its new VM, and the PC to the offer.
+        await WaitUntilAsync(async () => (await FindPCAsync(pc)).State == GamingPCState.AVAILABLE);
+        var rig = await FindRigAsync(rigId);
+        Assert.Equal((GamingRigState.AVAILABLE, agent.Vms[rigId].Password), (rig.State, rig.VmPassword));
+    }
+
+    [Fact]
+    public async Task TheExecutedResultDecidesTheRigAndThePC()
+    {
+        var (partly, partlyRig) = await AddPCAsync(GamingRigState.RESETTING_VM);
+        var (failed, failedRig) = await AddPCAsync(GamingRigState.RESETTING_VM);
+
+        await program.SendAsync(new MaintenanceExecutedResponseCommand(new MaintenanceExecutedCommandResult
+        {
+            MessageId = Guid.NewGuid().ToString(), HostId = partly, Success = false,
+            VMList = [Action(partlyRig, "VMCreated", true)]
+        }));
+        await program.SendAsync(new MaintenanceExecutedResponseCommand(new MaintenanceExecutedCommandResult
+        {
+            MessageId = Guid.NewGuid().ToString(), HostId = failed, Success = false, Error = "NO_DISK_SPACE",
+            VMList = [Action(failedRig, "VMDeleted", true), Action(failedRig, "VMCreated", false)]
+        }));
+
+        // A VM made again puts the PC back on offer though the maintenance failed; none made leaves it failed.
+        Assert.Equal((GamingPCState.AVAILABLE, GamingRigState.AVAILABLE), await StatesAsync(partly, partlyRig));
+        Assert.Equal((GamingPCState.MAINTENANCE_FAILED, GamingRigState.VM_CREATE_FAILED), await StatesAsync(failed, failedRig));
+        var log = await InDbAsync(db => db.EventLogs.AsNoTracking().SingleAsync(l => l.GamingPCId == failed && l.GamingRigId == null));
+        Assert.Equal(("error", "NO_DISK_SPACE"), (log.Metadata[0].Key, log.Metadata[0].Value));
+    }
+
+    private static VMActionResult Action(string rigId, string action, bool success) =>
+        new() { VMName = rigId, Action = action, Success = success, Message = success ? null : "failed" };
+
+    private Task<T> InDbAsync<T>(Func<TorrariaWebDbContext, Task<T>> query) =>
+        program.InScopeAsync(services => query(services.GetRequiredService<TorrariaWebDbContext>()));
+
+    /// <summary>An available, online gaming PC and its rig in the given state, the rig's VM named after the rig.</summary>
+    private Task<(string PC, string Rig)> AddPCAsync(GamingRigState rigState) => InDbAsync(async db =>
+    {
+        var pc = new GamingPC
+        {
+            State = GamingPCState.AVAILABLE, Created = DateTime.UtcNow, LastUpdate = DateTime.UtcNow,
+            Agent = new Agent { CreatedAt = DateTime.UtcNow, Online = true }
+        };
+        var rig = new GamingRig { GamingPCId = pc.Id, State = rigState, Created = DateTime.UtcNow, LastUpdate = DateTime.UtcNow };
+        rig.VmName = rig.Id;
+        db.GamingPCs.Add(pc);
+        db.GamingRigs.Add(rig);
+        await db.SaveChangesAsync();
+        return (pc.Id, rig.Id);
+    });
+
+    private Task<GamingPC> FindPCAsync(string id) =>
+        InDbAsync(async db => await db.GamingPCs.AsNoTracking().SingleAsync(pc => pc.Id == id));
+
+    private Task<GamingRig> FindRigAsync(string id) =>
+        InDbAsync(async db => await db.GamingRigs.AsNoTracking().SingleAsync(rig => rig.Id == id));
+
+    private async Task<(GamingPCState, GamingRigState)> StatesAsync(string pcId, string rigId) =>
+        ((await FindPCAsync(pcId)).State, (await FindRigAsync(rigId)).State);
+
+    private Task UpdateRigAsync(string id, Action<GamingRig> update) => InDbAsync(async db =>
+    {
+        update(await db.GamingRigs.SingleAsync(rig => rig.Id == id));
+        return await db.SaveChangesAsync();
+    });
+
+    private static async Task WaitUntilAsync(Func<Task<bool>> condition)
+    {
+        for (var deadline = DateTime.UtcNow.AddSeconds(15); !await condition(); await Task.Delay(100))
+        {
+            Assert.True(DateTime.UtcNow < deadline, "The condition was not met in time.");
+        }
+    }
+}
