@@ -7,6 +7,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
 using JalnoNia.Web.Service.Services;
+using JalnoNia.Web.Service.SmartPlugs;
 using System.Security.Cryptography;
 
 namespace JalnoNia.Web.Service;
@@ -38,6 +39,8 @@ public static class Program
         services.Configure<SessionSettingsOptions>(configuration.GetSection("SessionSettings"));
         services.Configure<TemplateOptions>(configuration.GetSection("Template"));
         services.Configure<AgentConfigurationOptions>(configuration.GetSection("AgentConfiguration"));
+        services.Configure<SmartPlugBrokerOptions>(configuration.GetSection("SmartPlugBroker"));
+        services.Configure<ShellyOptions>(configuration.GetSection("Shelly"));
 
         // The bus: each service holds its own connection and channel, for the scope that uses it.
         services.AddSingleton<IConnectionFactoryWrapper>(new ConnectionFactoryWrapper(configuration.GetConnectionString("RabbitMQ")!));
@@ -57,6 +60,13 @@ public static class Program
             services.AddScoped(repository, provider => typeof(IUnitOfWork).GetMethod(nameof(IUnitOfWork.GetRepository))!
                 .MakeGenericMethod(repository).Invoke(provider.GetRequiredService<IUnitOfWork>(), null)!);
         }
+
+        // Smart plugs: the broker, the Shelly driver, reset delivery, presence and power.
+        services.AddHttpClient();
+        services.AddSmartPlugs()
+            .AddSmartPlugResetProcessor()
+            .AddSmartPlugPresenceMonitor()
+            .AddSmartPlugPowerCheck();
     }
 
     private class SchemaCreation(IServiceScopeFactory scopeFactory) : IHostedService

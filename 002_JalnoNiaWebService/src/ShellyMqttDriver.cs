@@ -27,7 +27,7 @@ public class ShellyMqttDriver : ISmartPlugDriver
         SharedSubscriptions = [ "shellies.command" ];
     }
 
-    public SmartPlugVendor Vendor => SmartPlugVendor.Shelly;
+    public SmartPlugVendor Vendor => SmartPlugVendor.SHELLY;
 
     /// <inheritdoc/>
     public string PresenceBindingKey => "*" + PresenceSuffix;

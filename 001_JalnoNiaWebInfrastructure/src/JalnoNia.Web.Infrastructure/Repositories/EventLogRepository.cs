@@ -14,4 +14,14 @@ public class EventLogRepository(TorrariaWebDbContext context) : BaseRepository<E
             .ToListAsync(token);
         return logs.FirstOrDefault(l => l.Metadata.Any(m => m.Key == "previousListingState"));
     }
+
+    /// <summary>The latest log of the gaming PC whose metadata has the given key.</summary>
+    public async Task<EventLog?> GetLatestWithMetadataAsync(string gamingPCId, string key, CancellationToken token = default)
+    {
+        var logs = await Context.EventLogs.AsNoTracking()
+            .Where(l => l.GamingPCId == gamingPCId)
+            .OrderByDescending(l => l.Created)
+            .ToListAsync(token);
+        return logs.FirstOrDefault(l => l.Metadata.Any(m => m.Key == key));
+    }
 }

@@ -1,4 +1,5 @@
 using JalnoNia.Web.Domain;
+using JalnoNia.Web.Domain.Enums;
 using JalnoNia.Web.Infrastructure;
 using JalnoNia.Web.Infrastructure.Repositories;
 using JalnoNia.Web.Service.SmartPlugs;
@@ -27,7 +28,7 @@ public class SetUpGamingPCSmartPlugCommandHandler(IUnitOfWork unitOfWork, SmartP
 
             await unitOfWork.GetRepository<SmartPlugRepository>().AddEventLogAsync(new EventLog
             {
-                Severity = EventLogSeverity.Information,
+                Severity = EventLogSeverity.INFO,
                 Created = DateTime.UtcNow,
                 Description = "The hoster set up the machine's smart plug in the portal; it waits for the plug to connect to our broker.",
                 GamingPCId = request.GamingPCId,

@@ -22,20 +22,20 @@ namespace JalnoNia.Web.Service.Commands
         public Func<int, int, string> ResetDescription { get; }
 
         public static readonly ResetSmartPlugType Inactive = new(
-            TerminationReason.AgentInactivity,
-            SmartPlugResetReason.AgentInactivity,
+            TerminationReason.SMART_PLUG_AGENT_NOT_RESPONDING,
+            SmartPlugResetReason.AGENT_NOT_RESPONDING,
             "The gaming session was terminated, an agent was not responding.",
             (attempt, max) => $"Smart plug scheduled to restart, an agent was not responding (Attempt {attempt}/{max}).");
 
         public static readonly ResetSmartPlugType Stuck = new(
-            TerminationReason.StuckSession,
-            SmartPlugResetReason.SessionStuck,
+            TerminationReason.SMART_PLUG_RIG_STUCK_IN_SESSION,
+            SmartPlugResetReason.RIG_STUCK_IN_SESSION,
             "The gaming session was terminated, the rig was stuck in gaming session.",
             (attempt, max) => $"Smart plug scheduled to restart, the rig was stuck in gaming session (Attempt {attempt}/{max}).");
 
         public static readonly ResetSmartPlugType AgentStateStuck = new(
-            TerminationReason.StuckAgentState,
-            SmartPlugResetReason.AgentStateStuck,
+            TerminationReason.SMART_PLUG_RIG_STUCK_STOPPING,
+            SmartPlugResetReason.RIG_STUCK_STOPPING,
             "The gaming session was terminated, the rig was stuck stopping the session.",
             (attempt, max) => $"Smart plug scheduled to restart, the rig was stuck stopping the session (Attempt {attempt}/{max}).");
     }

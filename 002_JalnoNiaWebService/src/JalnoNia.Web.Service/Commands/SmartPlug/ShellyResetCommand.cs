@@ -9,7 +9,7 @@ using MediatR;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 
-namespace JalnoNia.Web.Service.Commands.SmartPlug;
+namespace JalnoNia.Web.Service.Commands;
 
 public record ShellyResetCommand(string GamingRigId) : IRequest;
 
@@ -60,7 +60,7 @@ public class ShellyResetCommandHandler : IRequestHandler<ShellyResetCommand>
             _logger.LogError(
                 "Shelly server or auth_key is not configured on this host; GamingRig {GamingRigId} was not reset.",
                 gamingRig.Id);
-            await RecordAsync(gamingRig, EventLogSeverity.Critical,
+            await RecordAsync(gamingRig, EventLogSeverity.CRITICAL,
                 "Smart plug reset could not be attempted: the smart plug is not configured on " +
                 "this server. The machine is still running.", cancellationToken);
             return;
@@ -69,7 +69,7 @@ public class ShellyResetCommandHandler : IRequestHandler<ShellyResetCommand>
         if (gamingRig.ConsecutiveShellyResetAttempts >= 3)
         {
             _logger.LogWarning("GamingRig {GamingRigId} failed to boot after smart plug reset.", gamingRig.Id);
-            await RecordAsync(gamingRig, EventLogSeverity.Critical,
+            await RecordAsync(gamingRig, EventLogSeverity.CRITICAL,
                 $"Smart plug reset not attempted: the machine already failed to come back after " +
                 $"{3} resets and needs looking at.", cancellationToken);
             return;
@@ -80,13 +80,13 @@ public class ShellyResetCommandHandler : IRequestHandler<ShellyResetCommand>
         {
             gamingRig.ConsecutiveShellyResetAttempts = attempt;
             gamingRig.LastShellyPlugReset = DateTime.UtcNow;
-            await RecordAsync(gamingRig, EventLogSeverity.Info,
+            await RecordAsync(gamingRig, EventLogSeverity.INFO,
                 $"Smart plug switched off, the machine is powering down (attempt {attempt}/" +
                 $"{3}).", cancellationToken);
         }
         else
         {
-            await RecordAsync(gamingRig, EventLogSeverity.Critical,
+            await RecordAsync(gamingRig, EventLogSeverity.CRITICAL,
                 $"Smart plug reset failed (attempt {attempt}/" +
                 $"{3}). The machine is still running.", cancellationToken);
         }

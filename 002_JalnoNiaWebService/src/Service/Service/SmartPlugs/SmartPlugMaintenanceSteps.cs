@@ -34,7 +34,7 @@ public class SmartPlugMaintenanceSteps
     {
       var smartPlug = await unitOfWork.GetRepository<SmartPlugRepository>().FindPlugAsync(gamingPC.Id, cancellationToken);
 
-      var isBeingChecked = smartPlug?.State is SmartPlugState.Unknown or SmartPlugState.PoweredOff;
+      var isBeingChecked = smartPlug?.State is SmartPlugState.INITIALIZING or SmartPlugState.OFFLINE;
 
       return isBeingChecked
         ? new Dictionary<string, string> { ["SmartPlugVerify"] = "true" }

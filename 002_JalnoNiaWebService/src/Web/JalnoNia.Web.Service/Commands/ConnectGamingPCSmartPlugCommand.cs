@@ -55,7 +55,7 @@ public class ConnectGamingPCSmartPlugCommandHandler(
         // The "Smart plug" tab of the Event Log, wherever the rig is currently shown.
         await smartPlugRepository.AddEventLogAsync(new EventLog
         {
-            Severity = EventLogSeverity.Info,
+            Severity = EventLogSeverity.INFO,
             Created = DateTime.UtcNow,
             Description = "An operator downloaded the script that connects the smart plug to our broker.",
             GamingPCId = request.GamingPCId,

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using Microsoft.Extensions.Configuration;
 using JalnoNia.Web.Infrastructure.Notifications;
 using JalnoNia.Web.Infrastructure.Repositories;
 

@@ -46,12 +46,12 @@ public class ResetGamingPCSmartPlugCommandHandler : IRequestHandler<ResetGamingP
         return await unitOfWork.ExecuteInTransactionAsync(async () =>
         {
             var reset = await mediator.Send(
-                new RequestSmartPlugResetCommand(request.GamingPCId, SmartPlugResetReason.ManualByOperator,
+                new RequestSmartPlugResetCommand(request.GamingPCId, SmartPlugResetReason.MANUAL,
                     requestedBy, null), cancellationToken) ?? throw new SmartPlugNotFoundException();
 
             await smartPlugRepository.AddEventLogAsync(new EventLog
             {
-                Severity = EventLogSeverity.Information,
+                Severity = EventLogSeverity.INFO,
                 Created = DateTime.UtcNow,
                 Description = "Smart plug reset requested by an operator.",
                 GamingPCId = request.GamingPCId,
