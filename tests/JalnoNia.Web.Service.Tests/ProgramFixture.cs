@@ -1,3 +1,4 @@
+using JalnoNia.Stubs;
 using JalnoNia.Web.Infrastructure;
 using MediatR;
 
@@ -14,12 +15,18 @@ public class ProgramFixture : IAsyncLifetime
 
     public IHost Host { get; private set; } = null!;
 
+    public ShellyCloudStandIn ShellyCloud { get; private set; } = null!;
+
     public async Task InitializeAsync()
     {
+        ShellyCloud = await ShellyCloudStandIn.StartAsync("shelly-test-key");
         Host = Program.CreateHostBuilder(
         [
             $"--ConnectionStrings:TorrariaWebDbContext=Host=localhost;Port=5432;Database={Database};Username=postgres;Password=postgres",
             $"--ConnectionStrings:RabbitMQ={RabbitMq}",
+            $"--Shelly:Server={ShellyCloud.Url}",
+            $"--Shelly:AuthKey={ShellyCloud.AuthKey}",
+            "--SmartPlugBroker:PowerCheckInterval=00:00:01",
         ]).Build();
         using (var scope = Host.Services.CreateScope())
         {
@@ -33,6 +40,7 @@ public class ProgramFixture : IAsyncLifetime
     {
         await Host.StopAsync();
         Host.Dispose();
+        await ShellyCloud.DisposeAsync();
     }
 
     /// <summary>Runs work in a DI scope of the host, as the web API did per request.</summary>
