@@ -8,7 +8,9 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
 using JalnoNia.Web.Service.Services;
 using JalnoNia.Web.Service.SmartPlugs;
+using JalnoNia.Web.Service.Clients.NetBird;
 using System.Security.Cryptography;
+using Microsoft.Extensions.Options;
 
 namespace JalnoNia.Web.Service;
 
@@ -41,6 +43,25 @@ public static class Program
         services.Configure<AgentConfigurationOptions>(configuration.GetSection("AgentConfiguration"));
         services.Configure<SmartPlugBrokerOptions>(configuration.GetSection("SmartPlugBroker"));
         services.Configure<ShellyOptions>(configuration.GetSection("Shelly"));
+        services.Configure<SendGridOptions>(configuration.GetSection("SendGrid"));
+
+        // Stripe and SendGrid: their real clients, on the addresses the settings give.
+        services.AddSingleton<Stripe.IStripeClient>(_ => new Stripe.StripeClient(configuration["Stripe:SecretKey"], apiBase: configuration["Stripe:ApiBase"]));
+        services.AddSingleton(provider => new Stripe.CustomerService(provider.GetRequiredService<Stripe.IStripeClient>()));
+        services.AddSingleton(provider => new Stripe.PaymentIntentService(provider.GetRequiredService<Stripe.IStripeClient>()));
+        services.AddSingleton<IStripeSecurityService, StripeSecurityService>();
+        services.AddSingleton<SendGrid.ISendGridClient>(provider =>
+        {
+            var options = provider.GetRequiredService<IOptions<SendGridOptions>>().Value;
+            return new SendGrid.SendGridClient(new SendGrid.SendGridClientOptions { ApiKey = options.ApiKey, Host = options.Host });
+        });
+
+        // NetBird's management API and the IP-geolocation API.
+        services.Configure<NetBirdOptions>(configuration.GetSection("NetBird"));
+        services.Configure<IpGeoLocationOptions>(configuration.GetSection("IpGeoLocation"));
+        services.AddMemoryCache();
+        services.AddHttpClient();
+        services.AddNetBirdClient();
 
         // The bus: each service holds its own connection and channel, for the scope that uses it.
         services.AddSingleton<IConnectionFactoryWrapper>(new ConnectionFactoryWrapper(configuration.GetConnectionString("RabbitMQ")!));
@@ -62,7 +83,6 @@ public static class Program
         }
 
         // Smart plugs: the broker, the Shelly driver, reset delivery, presence and power.
-        services.AddHttpClient();
         services.AddSmartPlugs()
             .AddSmartPlugResetProcessor()
             .AddSmartPlugPresenceMonitor()
@@ -75,6 +95,9 @@ public static class Program
         {
             using var scope = scopeFactory.CreateScope();
             await scope.ServiceProvider.GetRequiredService<TorrariaWebDbContext>().Database.EnsureCreatedAsync(cancellationToken);
+            // Hoster nicknames are unique without regard to case (UpdateHosterNicknameCommandHandler relies on this index).
+            await scope.ServiceProvider.GetRequiredService<TorrariaWebDbContext>().Database.ExecuteSqlRawAsync(
+                "CREATE UNIQUE INDEX IF NOT EXISTS ix_hosters_nickname_lower ON hosters (lower(nickname));", cancellationToken);
         }
 
         public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;

@@ -14,16 +14,32 @@ public class ProgramFixture : IAsyncLifetime
     public static readonly string RabbitMq = Environment.GetEnvironmentVariable("JALNONIA_TEST_AMQP") ?? "amqp://guest:guest@localhost:5672/";
 
     public IHost Host { get; private set; } = null!;
+    public NetBirdStandIn NetBird { get; private set; } = null!;
+    public IpGeolocationStandIn IpGeolocation { get; private set; } = null!;
+    public string NetBirdGamersGroupId { get; private set; } = null!;
+    public string NetBirdRigsGroupId { get; private set; } = null!;
+    public StripeStandIn StripeApi { get; private set; } = null!;
+    public SendGridStandIn SendGridApi { get; private set; } = null!;
 
     public ShellyCloudStandIn ShellyCloud { get; private set; } = null!;
 
     public async Task InitializeAsync()
     {
+        NetBird = await NetBirdStandIn.StartAsync("netbird-test-token");
+        (NetBirdGamersGroupId, NetBirdRigsGroupId) = (NetBird.CreateGroup("Gamers"), NetBird.CreateGroup("Rigs"));
+        IpGeolocation = await IpGeolocationStandIn.StartAsync(["geo-test-key"], [new("203.0.113.0/24", 52.52, 13.405)]);
+        StripeApi = await StripeStandIn.StartAsync();
+        SendGridApi = await SendGridStandIn.StartAsync();
         ShellyCloud = await ShellyCloudStandIn.StartAsync("shelly-test-key");
         Host = Program.CreateHostBuilder(
         [
             $"--ConnectionStrings:TorrariaWebDbContext=Host=localhost;Port=5432;Database={Database};Username=postgres;Password=postgres",
             $"--ConnectionStrings:RabbitMQ={RabbitMq}",
+            $"--NetBird:BaseAddress={NetBird.BaseAddress}", "--NetBird:Token=netbird-test-token",
+            $"--NetBird:GamersGroupId={NetBirdGamersGroupId}", $"--NetBird:RigsGroupId={NetBirdRigsGroupId}",
+            $"--IpGeoLocation:BaseUrl={IpGeolocation.BaseUrl}", "--IpGeoLocation:ApiKeys:0=geo-test-key",
+            $"--Stripe:ApiBase={StripeApi.Url}",
+            $"--SendGrid:Host={SendGridApi.Url}",
             $"--Shelly:Server={ShellyCloud.Url}",
             $"--Shelly:AuthKey={ShellyCloud.AuthKey}",
             "--SmartPlugBroker:PowerCheckInterval=00:00:01",
@@ -40,6 +56,10 @@ public class ProgramFixture : IAsyncLifetime
     {
         await Host.StopAsync();
         Host.Dispose();
+        await NetBird.DisposeAsync();
+        await IpGeolocation.DisposeAsync();
+        await StripeApi.DisposeAsync();
+        await SendGridApi.DisposeAsync();
         await ShellyCloud.DisposeAsync();
     }
 
