@@ -154,6 +154,9 @@ public class SmartPlugTests(ProgramFixture program)
         var plug = new ShellyPlugStandIn(settings.Server, settings.Username, settings.Password, "A8032AB10003");
         await plug.StartAsync();
         await WaitForAsync(async () => (await FindPlugAsync(gamingPCId)).State == SmartPlugState.ONLINE);
+        // The presence reconciliation finds it among the broker's connections too.
+        await WaitForAsync(async () => (await program.InScopeAsync(services => services.GetRequiredService<SmartPlugBrokerAccounts>()
+            .GetConnectedUsernamesAsync(default))).Contains(SmartPlugAccount.Username(gamingPCId)));
 
         // The power check reads the relay: off, then on again with the machine's draw.
         plug.Press();
