@@ -59,15 +59,15 @@ namespace JalnoNia.Web.Service.Commands
 
             int consecutiveResets = smartPlug?.ConsecutiveResets ?? 0;
 
-            var penalize = lastGamingSession is { State: GamingSessionState.Terminated, Terminated: not null }
+            var penalize = lastGamingSession is { State: GamingSessionState.TERMINATED, Terminated: not null }
                 && consecutiveResets == 0
                 && await ShouldPenalizeAsync(request.Type, gamingRig.GamingPCId, lastGamingSession.Terminated.Value, cancellationToken);
 
-            if (lastGamingSession is not null && lastGamingSession.State != GamingSessionState.Terminated)
+            if (lastGamingSession is not null && lastGamingSession.State != GamingSessionState.TERMINATED)
             {
                 await gamingSessionRepository.AddEventLogAsync(new()
                 {
-                    Severity = EventLogSeverity.Error,
+                    Severity = EventLogSeverity.CRITICAL,
                     Created = DateTime.UtcNow,
                     Description = request.Type.TerminateSessionDescription,
                     GamingSessionId = lastGamingSession.Id,
@@ -88,7 +88,7 @@ namespace JalnoNia.Web.Service.Commands
 
             await gamingSessionRepository.AddEventLogAsync(new()
             {
-                Severity = penalize ? EventLogSeverity.Error : EventLogSeverity.Information,
+                Severity = penalize ? EventLogSeverity.CRITICAL : EventLogSeverity.INFO,
                 Created = DateTime.UtcNow,
                 Description = request.Type.ResetDescription(consecutiveResets + 1, 3),
                 GamingSessionId = lastGamingSession?.Id,
@@ -151,7 +151,7 @@ namespace JalnoNia.Web.Service.Commands
 
             await _mediator.Send(new ChangeGamerScoreCommand(gamer, gamingSession, scoreType), cancellationToken);
 
-            if (gamingSession.TerminationReason != TerminationReason.TimeExceeded)
+            if (gamingSession.TerminationReason != TerminationReason.MAX_SESSION_LENGTH)
             {
                 gamingSession.TerminationReason = type.TerminationReason;
                 gamingSession.LastUpdate = DateTime.UtcNow;
