@@ -44,6 +44,9 @@ public class SmartPlugTests(ProgramFixture program)
         Assert.Equal(("a8032ab10001", "S3PL-00112EU", "1.4.4"), (checkedPlug.DeviceId, checkedPlug.Model, checkedPlug.Firmware));
 
         plug.InitialState = "on";
+        Assert.Empty((await program.SendAsync(new CheckGamingPCSmartPlugCommand(gamingPCId)))!.ConfigIssues);
+
+        // MQTT control on is found, but does not block.
         plug.MqttControl = true;
         checkedPlug = await program.SendAsync(new CheckGamingPCSmartPlugCommand(gamingPCId));
         Assert.Equal([SmartPlugConfigIssues.MqttControlEnabled], checkedPlug!.ConfigIssues);
