@@ -201,7 +201,8 @@ public class SmartPlugTests(ProgramFixture program)
             return result;
         });
 
-        Assert.Equal("it has no smart plug", await WithGate((gate, _) => gate.WhyNotOfferableAsync(rig.Id, default)));
+        var withoutPlug = await AddGamingPCAsync();
+        Assert.Equal("it has no smart plug", await WithGate((gate, _) => gate.WhyNotOfferableAsync(withoutPlug, default)));
         Assert.Equal("its smart plug is not connected to our broker", await WithGate((gate, _) => gate.WhyNotOfferableAsync(gamingPCId, default)));
 
         await using var plug = new ShellyPlugStandIn(settings.Server, settings.Username, settings.Password, "A8032AB10004");
@@ -211,11 +212,12 @@ public class SmartPlugTests(ProgramFixture program)
         var why = await WithGate((gate, _) => gate.WhyNotOfferableAsync(gamingPCId, default));
         Assert.StartsWith("its smart plug's settings are wrong: It stays off", why);
 
-        await WithGate(async (gate, _) =>
+        // Held while the plug is wrong.
+        Assert.False(await WithGate(async (gate, _) =>
         {
             await gate.RecordHeldAsync(rig, why!, default);
             return await gate.ReleaseHeldRigAsync(gamingPCId, default);
-        });
+        }));
         plug.InitialState = "on";
         await program.SendAsync(new CheckGamingPCSmartPlugCommand(gamingPCId));
         Assert.True(await WithGate((gate, _) => gate.ReleaseHeldRigAsync(gamingPCId, default)));
