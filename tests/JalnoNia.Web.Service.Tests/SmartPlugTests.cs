@@ -192,37 +192,37 @@ public class SmartPlugTests(ProgramFixture program)
             return await context.SaveChangesAsync();
         });
 
-        Task<T> WithGate<T>(Func<SmartPlugOfferGate, IUnitOfWork, Task<T>> work) => program.InScopeAsync(async services =>
+        Task<T> WithGate<T>(Func<SmartPlugOfferGate, Task<T>> work) => program.InScopeAsync(async services =>
         {
             var gate = ActivatorUtilities.CreateInstance<SmartPlugOfferGate>(services,
                 Microsoft.Extensions.Options.Options.Create(new SmartPlugBrokerOptions { RequireSmartPlug = true }));
-            var result = await work(gate, services.GetRequiredService<IUnitOfWork>());
+            var result = await work(gate);
             await services.GetRequiredService<IUnitOfWork>().SaveChangesAsync(default);
             return result;
         });
 
         var withoutPlug = await AddGamingPCAsync();
-        Assert.Equal("it has no smart plug", await WithGate((gate, _) => gate.WhyNotOfferableAsync(withoutPlug, default)));
-        Assert.Equal("its smart plug is not connected to our broker", await WithGate((gate, _) => gate.WhyNotOfferableAsync(gamingPCId, default)));
+        Assert.Equal("it has no smart plug", await WithGate(gate => gate.WhyNotOfferableAsync(withoutPlug, default)));
+        Assert.Equal("its smart plug is not connected to our broker", await WithGate(gate => gate.WhyNotOfferableAsync(gamingPCId, default)));
 
         await using var plug = new ShellyPlugStandIn(settings.Server, settings.Username, settings.Password, "A8032AB10004");
         await plug.StartAsync();
         await WaitForAsync(async () => (await FindPlugAsync(gamingPCId)).State == SmartPlugState.ONLINE);
         await program.SendAsync(new CheckGamingPCSmartPlugCommand(gamingPCId));
-        var why = await WithGate((gate, _) => gate.WhyNotOfferableAsync(gamingPCId, default));
+        var why = await WithGate(gate => gate.WhyNotOfferableAsync(gamingPCId, default));
         Assert.StartsWith("its smart plug's settings are wrong: It stays off", why);
 
         // Held while the plug is wrong.
-        Assert.False(await WithGate(async (gate, _) =>
+        Assert.False(await WithGate(async gate =>
         {
             await gate.RecordHeldAsync(rig, why!, default);
             return await gate.ReleaseHeldRigAsync(gamingPCId, default);
         }));
         plug.InitialState = "on";
         await program.SendAsync(new CheckGamingPCSmartPlugCommand(gamingPCId));
-        Assert.True(await WithGate((gate, _) => gate.ReleaseHeldRigAsync(gamingPCId, default)));
+        Assert.True(await WithGate(gate => gate.ReleaseHeldRigAsync(gamingPCId, default)));
         // Released once only.
-        Assert.False(await WithGate((gate, _) => gate.ReleaseHeldRigAsync(gamingPCId, default)));
+        Assert.False(await WithGate(gate => gate.ReleaseHeldRigAsync(gamingPCId, default)));
     }
 
     private async Task<string> AddGamingPCAsync()
