@@ -7,6 +7,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
 using JalnoNia.Web.Service.Services;
+using JalnoNia.Web.Service.SmartPlugs;
 using JalnoNia.Web.Service.Clients.NetBird;
 using System.Security.Cryptography;
 using Microsoft.Extensions.Options;
@@ -40,6 +41,8 @@ public static class Program
         services.Configure<SessionSettingsOptions>(configuration.GetSection("SessionSettings"));
         services.Configure<TemplateOptions>(configuration.GetSection("Template"));
         services.Configure<AgentConfigurationOptions>(configuration.GetSection("AgentConfiguration"));
+        services.Configure<SmartPlugBrokerOptions>(configuration.GetSection("SmartPlugBroker"));
+        services.Configure<ShellyOptions>(configuration.GetSection("Shelly"));
         services.Configure<SendGridOptions>(configuration.GetSection("SendGrid"));
         services.Configure<Options.MaintenanceOptions>(configuration.GetSection("Maintenance"));
         services.Configure<Options.DeviceServiceOptions>(configuration.GetSection("DeviceService"));
@@ -87,6 +90,12 @@ public static class Program
             services.AddScoped(repository, provider => typeof(IUnitOfWork).GetMethod(nameof(IUnitOfWork.GetRepository))!
                 .MakeGenericMethod(repository).Invoke(provider.GetRequiredService<IUnitOfWork>(), null)!);
         }
+
+        // Smart plugs: the broker, the Shelly driver, reset delivery, presence and power.
+        services.AddSmartPlugs()
+            .AddSmartPlugResetProcessor()
+            .AddSmartPlugPresenceMonitor()
+            .AddSmartPlugPowerCheck();
     }
 
     private class SchemaCreation(IServiceScopeFactory scopeFactory) : IHostedService

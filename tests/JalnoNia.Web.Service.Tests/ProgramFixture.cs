@@ -21,6 +21,8 @@ public class ProgramFixture : IAsyncLifetime
     public StripeStandIn StripeApi { get; private set; } = null!;
     public SendGridStandIn SendGridApi { get; private set; } = null!;
 
+    public ShellyCloudStandIn ShellyCloud { get; private set; } = null!;
+
     public async Task InitializeAsync()
     {
         NetBird = await NetBirdStandIn.StartAsync("netbird-test-token");
@@ -28,6 +30,7 @@ public class ProgramFixture : IAsyncLifetime
         IpGeolocation = await IpGeolocationStandIn.StartAsync(["geo-test-key"], [new("203.0.113.0/24", 52.52, 13.405)]);
         StripeApi = await StripeStandIn.StartAsync();
         SendGridApi = await SendGridStandIn.StartAsync();
+        ShellyCloud = await ShellyCloudStandIn.StartAsync("shelly-test-key");
         Host = Program.CreateHostBuilder(
         [
             $"--ConnectionStrings:TorrariaWebDbContext=Host=localhost;Port=5432;Database={Database};Username=postgres;Password=postgres",
@@ -37,6 +40,9 @@ public class ProgramFixture : IAsyncLifetime
             $"--IpGeoLocation:BaseUrl={IpGeolocation.BaseUrl}", "--IpGeoLocation:ApiKeys:0=geo-test-key",
             $"--Stripe:ApiBase={StripeApi.Url}",
             $"--SendGrid:Host={SendGridApi.Url}",
+            $"--Shelly:Server={ShellyCloud.Url}",
+            $"--Shelly:AuthKey={ShellyCloud.AuthKey}",
+            "--SmartPlugBroker:PowerCheckInterval=00:00:01",
         ]).Build();
         using (var scope = Host.Services.CreateScope())
         {
@@ -54,6 +60,7 @@ public class ProgramFixture : IAsyncLifetime
         await IpGeolocation.DisposeAsync();
         await StripeApi.DisposeAsync();
         await SendGridApi.DisposeAsync();
+        await ShellyCloud.DisposeAsync();
     }
 
     /// <summary>Runs work in a DI scope of the host, as the web API did per request.</summary>
