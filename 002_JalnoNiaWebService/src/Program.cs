@@ -38,6 +38,7 @@ public static class Program
         services.Configure<SessionSettingsOptions>(configuration.GetSection("SessionSettings"));
         services.Configure<TemplateOptions>(configuration.GetSection("Template"));
         services.Configure<AgentConfigurationOptions>(configuration.GetSection("AgentConfiguration"));
+        services.Configure<VncSettingsOptions>(configuration.GetSection("VncSettings"));
 
         // The bus: each service holds its own connection and channel, for the scope that uses it.
         services.AddSingleton<IConnectionFactoryWrapper>(new ConnectionFactoryWrapper(configuration.GetConnectionString("RabbitMQ")!));

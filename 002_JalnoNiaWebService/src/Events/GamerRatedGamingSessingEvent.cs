@@ -44,7 +44,7 @@ public class GamerRatedGamingSessingEventHandler : INotificationHandler<GamerRat
     {
         var eventLog = new Domain.EventLog
         {
-            Severity = Domain.Enums.EventLogSeverity.INFORMATIVE,
+            Severity = Domain.Enums.EventLogSeverity.INFO,
             Created = DateTime.UtcNow,
             Description = $"The gamer rated the gaming session: {request.Rating}/5.",
             GamerId = request.GamerId,

@@ -41,7 +41,7 @@ public class GamerTerminatedGamingSessionEventHandler : INotificationHandler<Gam
     {
         var eventLog = new Domain.EventLog
         {
-            Severity = Domain.Enums.EventLogSeverity.INFORMATIVE,
+            Severity = Domain.Enums.EventLogSeverity.INFO,
             Created = DateTime.UtcNow,
             Description = $"The gamer terminated the gaming session.",
             GamerId = request.GamerId,

@@ -62,17 +62,17 @@ namespace JalnoNia.Web.Service.Commands
                                     cancellationToken)
                                 ?? throw new NoOpenedGamingSessionException();
 
-            var terminationReason = TerminationReason.Credit;
-            var maximumLengthPaidMinutes = (int)(gamer.Credit / gamingSession.CreditPricePerHour / 60);
+            var terminationReason = TerminationReason.NOT_ENOUGH_CREDIT;
+            var maximumLengthPaidMinutes = (int)(gamer.Credit / gamingSession.CreditPricePerHour * 60);
             DateTime? plannetTermination = null;
 
             if (request.LengthMinutes != null && request.LengthMinutes <= maximumLengthPaidMinutes + freeMinutes)
             {
-                terminationReason = TerminationReason.Requested;
+                terminationReason = TerminationReason.LIMIT_SET_BY_GAMER;
                 maximumLengthPaidMinutes = request.LengthMinutes.Value + freeMinutes;
             }
 
-            if (gamingSession.State == Domain.Enums.GamingSessionState.Opened)
+            if (gamingSession.State == Domain.Enums.GamingSessionState.ACTIVE)
             {
                 plannetTermination =
                     gamingSession.Started?.AddMinutes(maximumLengthPaidMinutes + freeMinutes).RoundToMinutes();

@@ -59,7 +59,7 @@ public class RateGamingSessionCommandHandler : IRequestHandler<RateGamingSession
         if (gamingSession.Gamer.FirebaseId != this.user.Id)
             // hide cross-tenant existence by treating "not your session" as 404.
             throw new GamingSessionNotFoundException();
-        if (gamingSession.State != GamingSessionState.Terminated)
+        if (gamingSession.State != GamingSessionState.TERMINATED)
             throw new TerminatedGamingSessionRequiredException();
         if (gamingSession.Rating != null)
             throw new GamingSessionAlreadyRatedException();
@@ -72,7 +72,7 @@ public class RateGamingSessionCommandHandler : IRequestHandler<RateGamingSession
 
             await this.eventLogRepository.AddEventLogAsync(new EventLog
             {
-                Severity = EventLogSeverity.Information,
+                Severity = EventLogSeverity.INFO,
                 Description = $"The gamer rated the gaming session: {request.Rating}/5.",
                 GamingSessionId = gamingSession.Id,
                 GamerId = gamingSession.Gamer.Id,

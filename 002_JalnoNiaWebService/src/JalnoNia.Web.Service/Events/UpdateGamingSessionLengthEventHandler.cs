@@ -19,7 +19,7 @@ namespace JalnoNia.Web.Service.Events
         {
             var eventLog = new EventLog
             {
-                Severity = EventLogSeverity.Info,
+                Severity = EventLogSeverity.INFO,
                 Created = DateTime.UtcNow,
                 Description = "The gamer updated the gaming session length.",
                 GamerId = request.GamerId,

@@ -58,7 +58,7 @@ public class GenerateRigLinkCommandHandler
     {
 
         var gamingRig = await _unitOfWork.GetRepository<Infrastructure.Repositories.GamingRigRepository>()
-            .FindAsync(request.GamingRigId, readOnly: true, ct: cancellationToken)
+            .FindAsync(request.GamingRigId, asNoTracking: true, token: cancellationToken)
              ?? throw new GamingRigNotFoundException();
 
         if(gamingRig.NetBirdIp == null)
@@ -66,7 +66,7 @@ public class GenerateRigLinkCommandHandler
             throw new GamingRigNotReadyException();   
         }
 
-        var password = gamingRig.State == Domain.Enums.GamingRigState.Booked || gamingRig.State == Domain.Enums.GamingRigState.WaitingForClient
+        var password = gamingRig.State == Domain.Enums.GamingRigState.GAMING_SESSION || gamingRig.State == Domain.Enums.GamingRigState.WAITING_FOR_MAINTENANCE_START
             ? gamingRig.GamingPC.DefaultVncPassword
             : gamingRig.VncPassword;
 

@@ -19,7 +19,7 @@ namespace JalnoNia.Web.Service.Events
         {
             var eventLog = new EventLog
             {
-                Severity = EventLogSeverity.Information,
+                Severity = EventLogSeverity.INFO,
                 Description = "The gamer stared a gaming session.",
                 GamingSessionId = request.GameSessionId,
                 GamerId = request.GamerId,

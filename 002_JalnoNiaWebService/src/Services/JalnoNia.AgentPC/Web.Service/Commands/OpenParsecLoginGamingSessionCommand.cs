@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using JalnoNia._Bus.Events;
 using JalnoNia._Common;
 using JalnoNia._Common.CommandResults;
 using JalnoNia._Common.Constants;

@@ -1,5 +1,4 @@
 using JalnoNia._Common.Constants;
-using JalnoNia._Common.Validation.Contract;
 using JalnoNia.User.Contract;
 using JalnoNia.Web.Domain;
 using JalnoNia.Web.Domain.Enums;
