@@ -181,7 +181,7 @@ public class GamingSessionRepository(TorrariaWebDbContext context) : BaseReposit
     {
         return Context.GamingSessions
             .Include(i => i.GamingPC)
-            .Where(w => w.State == GamingSessionState.TERMINATED)
+            .Where(w => w.State != GamingSessionState.TERMINATED)
             .OrderBy(o => o.NextCheck)
             .AsNoTracking()
             .ToListAsync(token);
@@ -273,14 +273,16 @@ public class GamingSessionRepository(TorrariaWebDbContext context) : BaseReposit
     /// <returns>A tuple, where the item1 contains the session record and item2 contains the gamingPC, or (null, null)
     /// when the gamer has no session. Meanwhile the gaming session owns the gamingPCId foreign key.
     /// </returns>
-    public async Task<(GamingSession, GamingPC)> GetGamingSessionByGamerIdForEditAsync(string gamerId,
+    public async Task<(GamingSession, GamingRig, GamingPC)> GetGamingSessionByGamerIdForEditAsync(string gamerId,
         CancellationToken token = default)
     {
         var gamingSession = await GetForUpdateByGamerIdAsync(gamerId, token);
         if (gamingSession == null)
         {
-            return (null, null);
+            return (null, null, null);
         }
+
+        var gamingRig = await Context.GamingRigs.FirstOrDefaultAsync(r => r.Id == gamingSession.GamingRigId, token);
 
         var gamingPCId = new NpgsqlParameter("@gamingPCId", NpgsqlTypes.NpgsqlDbType.Varchar)
         {
@@ -291,7 +293,7 @@ public class GamingSessionRepository(TorrariaWebDbContext context) : BaseReposit
             "SELECT * FROM gaming_p_cs WHERE id = @gamingPCId FOR UPDATE NOWAIT",
             gamingPCId).FirstOrDefaultAsync(token);
 
-        return (gamingSession, gamingPC);
+        return (gamingSession, gamingRig, gamingPC);
     }
 
     public Task<GamingSession> GetGamingSessionByGamingPCIdAsync(string gamingPCId, CancellationToken token = default)

@@ -64,7 +64,7 @@ public class OpenTerminateGamingSessionCommandHandler : IRequestHandler<OpenTerm
             throw new GamingPCNotFoundException();
 
         // idempotent: a second call on an already-terminated session is a no-op.
-        if (gamingSession.State == GamingSessionState.Terminated)
+        if (gamingSession.State == GamingSessionState.TERMINATED)
             return gamingSession;
 
         GamingSessionState oldGamingSessionState = gamingSession.State;
@@ -90,11 +90,11 @@ public class OpenTerminateGamingSessionCommandHandler : IRequestHandler<OpenTerm
             var terminateResult = await this.mediator.Send(new TerminateGamingSessionCommand(gamingSession),
                 cancellationToken);
             gamingSession = terminateResult!;
-            gamingSession.TerminationReason = TerminationReason.Gamer;
+            gamingSession.TerminationReason = TerminationReason.TERMINATED_BY_USER;
 
-            if (gamingRig.State != GamingRigState.Maintenance)
+            if (gamingRig.State != GamingRigState.WAITING_FOR_MAINTENANCE_START)
             {
-                if (oldGamingSessionState == GamingSessionState.Active)
+                if (oldGamingSessionState == GamingSessionState.ACTIVE)
                 {
                     // a session that was in use: full reset.
                     var resetResult = await this.mediator.Send(new InitialResetGamingRigCommand(gamingRig,
@@ -103,7 +103,7 @@ public class OpenTerminateGamingSessionCommandHandler : IRequestHandler<OpenTerm
                 }
                 else
                 {
-                    gamingRig.State = GamingRigState.Ready;
+                    gamingRig.State = GamingRigState.AVAILABLE;
                     gamingRig.LastUpdate = DateTime.UtcNow;
                 }
             }

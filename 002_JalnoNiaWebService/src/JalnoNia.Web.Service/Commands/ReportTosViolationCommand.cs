@@ -40,7 +40,7 @@ public class ReportTosViolationCommandHandler : IRequestHandler<ReportTosViolati
         }
 
         GamingSession? session = await gamingSessionRepository.GetGamingSessionByGamingRigIdAsync(gamingRig.Id, cancellationToken);
-        bool           duringSession = session is not null && gamingRig.State == GamingRigState.AssignedToGamer;
+        bool           duringSession = session is not null && gamingRig.State == GamingRigState.GAMING_SESSION;
 
         _logger.LogWarning(
             "TosViolation Detector={Detector} Severity={Severity} GamingRigId={GamingRigId} AgentId={AgentId} " +
@@ -81,7 +81,7 @@ public class ReportTosViolationCommandHandler : IRequestHandler<ReportTosViolati
             return;
         }
 
-        gamingSession = await _mediator.Send(new TerminateGamingSessionCommand(gamingSession, TerminationReason.ValolationDetected), cancellationToken);
+        gamingSession = await _mediator.Send(new TerminateGamingSessionCommand(gamingSession, TerminationReason.TOS_VIOLATION), cancellationToken);
 
         if (severity == ViolationSeverity.DisplayWarning) {
             await _mediator.Send(new ChangeGamerScoreCommand(gamer, gamingSession, GamerScoreType.TosViolation), cancellationToken);
@@ -99,7 +99,7 @@ public class ReportTosViolationCommandHandler : IRequestHandler<ReportTosViolati
 
         // Hard reset the rig so that its image is restored.
         await _mediator.Send(new InitialResetGamingRigCommand(gamingRig, RigRecovery.HardReset) {
-            ResetReason     = SmartPlugResetReason.ForceRestoreImage,
+            ResetReason     = SmartPlugResetReason.TOS_VIOLATION,
             RequestedBy     = "system/" + request.Detector.ToString().ToLowerInvariant(),
             GamingSessionId = gamingSession.Id
         }, cancellationToken);
@@ -114,7 +114,7 @@ public class ReportTosViolationCommandHandler : IRequestHandler<ReportTosViolati
     }
 
     private Task<EventLog> AddEventLogAsync(ReportTosViolationCommand request, GamingRig gamingRig, GamingSession? session, string description, ViolationSeverity severity, bool enforced, CancellationToken cancellationToken) {
-        EventLogSeverity logSeverity = enforced && severity == ViolationSeverity.Record ? EventLogSeverity.Warn : EventLogSeverity.Error;
+        EventLogSeverity logSeverity = enforced && severity == ViolationSeverity.Record ? EventLogSeverity.WARNING : EventLogSeverity.CRITICAL;
 
         List<Metadata> metadata = [
             new Metadata() { Key = "detector", Value = request.Detector.ToString() },

@@ -60,7 +60,7 @@ public class TerminateGamingSessionCommandHandler
     public async Task<GamingSession> Handle(TerminateGamingSessionCommand request, CancellationToken cancellationToken)
     {
         GamingSession gamingSession = request.GamingSession;
-        if (gamingSession.State == GamingSessionState.Terminated)
+        if (gamingSession.State == GamingSessionState.TERMINATED)
         {
             this.logger.LogWarning(
                 "Gaming session {SessionId} is already terminated; it is left as it is.", gamingSession.Id);
@@ -69,20 +69,20 @@ public class TerminateGamingSessionCommandHandler
 
         await this.unitOfWork.ExecuteInTransactionAsync(async () =>
         {
-            if (gamingSession.State == GamingSessionState.Active)
+            if (gamingSession.State == GamingSessionState.ACTIVE)
                 // settle metered billing, charge the gamer, credit the hoster.
                 await this.SettleActiveSessionAsync(gamingSession, cancellationToken);
             else
             {
                 // preparation-phase termination: no billing, reason from caller
                 // (or a sensible default).
-                gamingSession.TerminationReason = request.Reason ?? TerminationReason.Aborted;
+                gamingSession.TerminationReason = request.Reason ?? TerminationReason.SESSION_CANCELLED_NO_LOGIN;
                 gamingSession.FreeMinutes = 0;
                 gamingSession.PaidMinutes = 0;
                 gamingSession.CreditSpent = decimal.Zero;
             }
 
-            gamingSession.State = GamingSessionState.Terminated;
+            gamingSession.State = GamingSessionState.TERMINATED;
             gamingSession.Terminated = DateTime.UtcNow;
             gamingSession.LastUpdate = DateTime.UtcNow;
             gamingSession.NextCheck = null;

@@ -86,12 +86,12 @@ public class OpenParsecLoginGamingSessionCommandHandler : IRequestHandler<OpenPa
             throw new GamingPCNotFoundException();
         }
 
-        if (gamingSession.State is GamingSessionState.Started)
+        if (gamingSession.State is GamingSessionState.ACTIVE)
         {
             return gamingSession;
         }
 
-        if (gamingSession.State is GamingSessionState.Terminated)
+        if (gamingSession.State is GamingSessionState.TERMINATED)
         {
             throw new NoOpenedGamingSessionException();
         }
@@ -108,7 +108,7 @@ public class OpenParsecLoginGamingSessionCommandHandler : IRequestHandler<OpenPa
             return await _unitOfWork.ExecuteInTransactionAsync(async () =>
             {
                 // Update gaming session
-                gamingSession.State = GamingSessionState.Started;
+                gamingSession.State = GamingSessionState.ACTIVE;
                 gamingSession.LastUpdate = DateTime.UtcNow;
                 gamingSession.Started = DateTime.UtcNow;
                 gamingSession.NextCheck = DateTime.UtcNow.AddMinutes(1);
@@ -128,7 +128,7 @@ public class OpenParsecLoginGamingSessionCommandHandler : IRequestHandler<OpenPa
             // Requires email verification
             return await _unitOfWork.ExecuteInTransactionAsync(async () =>
             {
-                gamingSession.State = GamingSessionState.RequiresAdditionalConfirmation;
+                gamingSession.State = GamingSessionState.PARSEC_LOGIN_CONFIRMATION_PENDING;
                 gamingSession.LastUpdate = DateTime.UtcNow;
 
                 await _unitOfWork.SaveChangesAsync(cancellationToken);
@@ -150,7 +150,7 @@ public class OpenParsecLoginGamingSessionCommandHandler : IRequestHandler<OpenPa
 
                 var eventLog = new EventLog
                 {
-                    Severity = EventLogSeverity.Warning,
+                    Severity = EventLogSeverity.WARNING,
                     Created = DateTime.UtcNow,
                     Description = "The gamer entered incorrect Parsec credentials.",
                     GamingSessionId = gamingSession.Id,
@@ -174,7 +174,7 @@ public class OpenParsecLoginGamingSessionCommandHandler : IRequestHandler<OpenPa
 
             var eventLog = new EventLog
             {
-                Severity = EventLogSeverity.Warning,
+                Severity = EventLogSeverity.WARNING,
                 Created = DateTime.UtcNow,
                 Description = "The login to Parsec failed due to an unknown error.",
                 GamingSessionId = gamingSession.Id,

@@ -41,7 +41,7 @@ public class CreateGamingSessionCommandHandler(CurrentUser user, IUnitOfWork uni
         // wraps the creation of new gaming session to be an atomic operation
         return await unitOfWork.ExecuteInTransactionAsync(async () =>
         {
-            if ((await gamingSessionRepository.GetForUpdateListAsync(request.GamerId, cancellationToken)).Any(x => x.State != GamingSessionState.CLOSED))
+            if ((await gamingSessionRepository.GetForUpdateListAsync(request.GamerId, cancellationToken)).Any(x => x.State != GamingSessionState.TERMINATED))
             {
                 throw new GamingSessionAlreadyOpenedException();
             }
@@ -52,7 +52,7 @@ public class CreateGamingSessionCommandHandler(CurrentUser user, IUnitOfWork uni
                 throw new GamingRigNoLongerAvailableException();
             }
 
-            if (gamingRig.GamingPC.ListingState != GamingPCListingState.Published || gamingRig.GamingPC.PausedByHoster)
+            if (gamingRig.GamingPC.ListingState != GamingPCListingState.APPROVED || gamingRig.GamingPC.PausedByHoster)
             {
                 throw new GamingRigNoLongerAvailableException();
             }
@@ -62,7 +62,7 @@ public class CreateGamingSessionCommandHandler(CurrentUser user, IUnitOfWork uni
                 throw new GamingRigNoLongerAvailableException();
             }
 
-            TerminationReason terminationReason = TerminationReason.OUT_OF_CREDIT;
+            TerminationReason terminationReason = TerminationReason.NOT_ENOUGH_CREDIT;
 
             var minutes = Math.Ceiling((decimal)gamer.Credit / (gamingRig.CreditPricePerHour ?? 1) * 60m);
             if (minutes < 1) throw new NotEnoughCreditException();
@@ -71,14 +71,15 @@ public class CreateGamingSessionCommandHandler(CurrentUser user, IUnitOfWork uni
             if (sessionSettings.MaximumSessionLength <= minutes)
             {
                 minutes = sessionSettings.MaximumSessionLength;
-                terminationReason = TerminationReason.MAXIMUM_LENGTH_REACHED;
+                terminationReason = TerminationReason.MAX_SESSION_LENGTH;
             }
 
             var newGamingSession = new GamingSession
             {
                 GamerId = gamer.Id,
                 GamingRigId = gamingRig.Id,
-                State = GamingSessionState.STARTING,
+                GamingPCId = gamingRig.GamingPCId,
+                State = GamingSessionState.PARSEC_LOGIN_PENDING,
                 CreditPricePerHour = gamingRig.CreditPricePerHour!.Value,
                 MaximumLengthPaidMinutes = (int)minutes,
                 PaidMinutes = 0,
@@ -94,7 +95,7 @@ public class CreateGamingSessionCommandHandler(CurrentUser user, IUnitOfWork uni
 
             await gamingSessionRepository.AddAsync(newGamingSession, cancellationToken);
 
-            gamingRig.State = GamingRigState.STARTING;
+            gamingRig.State = GamingRigState.GAMING_SESSION;
             gamingRig.LastUpdate = DateTime.UtcNow;
 
             // Fresh session on this PC: wipe any prior recovery history.
