@@ -25,6 +25,7 @@ public class GamingSessionRepository(TorrariaWebDbContext context) : BaseReposit
     {
         IQueryable<GamingSession> query = Context.GamingSessions
             .Include(i => i.Gamer)
+            .Include(i => i.GamingRig)
             .Include(i => i.GamingPC);
         if (asNoTracking)
         {
@@ -262,6 +263,7 @@ public class GamingSessionRepository(TorrariaWebDbContext context) : BaseReposit
     {
         return Context.GamingSessions
             .Include(g => g.GamingPC)
+            .Include(g => g.GamingRig)
             .FirstOrDefaultAsync(w => w.GamerId == gamerId && w.State != GamingSessionState.TERMINATED, token);
     }
 
