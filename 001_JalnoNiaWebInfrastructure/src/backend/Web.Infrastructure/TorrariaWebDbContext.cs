@@ -29,7 +29,7 @@ public class TorrariaWebDbContext : DbContext
 	public DbSet<SmartPlugReset> SmartPlugResets => Set<SmartPlugReset>();
 	public DbSet<User> Users => Set<User>();
 
-	// One translator for every context: a new one per context makes EF build a new internal service provider each time.
+	// One translator for all contexts: a new one per context makes EF build a new internal service provider each time.
 	private static readonly NpgsqlNullNameTranslator Labels = new();
 
 	/// <summary>Npgsql options: the PostgreSQL enums of the model, their labels as the CLR names.</summary>
