@@ -6,7 +6,11 @@ using JalnoNia._Common.Options;
 using JalnoNia.Web.Domain;
 using JalnoNia.Web.Domain.Enums;
 using JalnoNia.Web.Infrastructure;
+using JalnoNia.Web.Infrastructure.Repositories;
 using JalnoNia.Web.Service.Commands;
+using JalnoNia.Stubs;
+using MediatR;
+using Microsoft.IdentityModel.Tokens;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
 
@@ -16,6 +20,107 @@ namespace JalnoNia.Web.Service.Tests;
 [Collection("Program")]
 public class SessionTests(ProgramFixture program)
 {
+    [Fact]
+    public async Task ParsecLoginAnsweredByTheAgentStartsTheSession()
+    {
+        var (gamer, rig) = await SeedRigAsync();
+        var session = await SeedSessionAsync(gamer, rig, GamingSessionState.PARSEC_LOGIN_PENDING, null);
+        using var agent = new AgentStandIn(ProgramFixture.RabbitMq, rig.GamingPCId!).Start();
+
+        var started = await program.SendAsync(new OpenParsecLoginGamingSessionCommand
+        {
+            ParsecEmail = "player@parsec.test", ParsecPassword = EncryptParsecPassword("secret")
+        }, gamer.FirebaseId);
+
+        Assert.Equal(GamingSessionState.ACTIVE, started.State);
+        Assert.True(Math.Abs((started.PlannedTermination!.Value - started.Started!.Value.AddMinutes(100)).TotalSeconds) < 1);
+        Assert.Equal("player@parsec.test", agent.ParsecLogins.Single().User);
+        var login = agent.Received.Single(m => m.Type == "LoginParsecUser");
+        Assert.Equal("secret", login.Params["ParsecPassword"]);
+        Assert.Equal("vm-password", login.Params["VMPassword"]);
+        Assert.Contains(await EventLogsAsync(session.Id), l => l.Description == "The gamer successfully logged into Parsec.");
+    }
+
+    [Fact]
+    public async Task FailedParsecLoginLeavesTheSessionWaitingAndAnEventLog()
+    {
+        var (gamer, rig) = await SeedRigAsync();
+        var session = await SeedSessionAsync(gamer, rig, GamingSessionState.PARSEC_LOGIN_PENDING, null);
+        using var agent = new AgentStandIn(ProgramFixture.RabbitMq, rig.GamingPCId!).Start();
+
+        // The agent refuses empty credentials.
+        await Assert.ThrowsAsync<InvalidParsecCredentialsException>(() => program.SendAsync(
+            new OpenParsecLoginGamingSessionCommand { ParsecEmail = "", ParsecPassword = EncryptParsecPassword("secret") }, gamer.FirebaseId));
+        Assert.Contains(await EventLogsAsync(session.Id), l => l.Description == "The gamer entered incorrect Parsec credentials.");
+
+        agent.Failures["LoginParsecUser"] = "PARSEC_UNREACHABLE";
+        await Assert.ThrowsAsync<LoginToParsecFailedException>(() => program.SendAsync(
+            new OpenParsecLoginGamingSessionCommand { ParsecEmail = "player@parsec.test", ParsecPassword = EncryptParsecPassword("secret") }, gamer.FirebaseId));
+        var failed = (await EventLogsAsync(session.Id)).Single(l => l.Description == "The login to Parsec failed due to an unknown error.");
+        Assert.Equal("PARSEC_UNREACHABLE", failed.Metadata.Single(m => m.Key == "parsecErrorMessage").Value);
+
+        agent.Failures["LoginParsecUser"] = "ADDITIONAL_CONFIRMATION_REQUIRED";
+        var waiting = await program.SendAsync(new OpenParsecLoginGamingSessionCommand
+        {
+            ParsecEmail = "player@parsec.test", ParsecPassword = EncryptParsecPassword("secret")
+        }, gamer.FirebaseId);
+        Assert.Equal(GamingSessionState.PARSEC_LOGIN_CONFIRMATION_PENDING, waiting.State);
+    }
+
+    [Fact]
+    public async Task SettlementBillsTheStartedMinutesAndCreditsTheHoster()
+    {
+        var (gamer, rig) = await SeedRigAsync(credit: 100m, price: 60);
+        // 40 minutes and a half: 41 started minutes at one credit a minute.
+        var session = await SeedSessionAsync(gamer, rig, GamingSessionState.ACTIVE, DateTime.UtcNow.AddMinutes(-40.5));
+
+        var terminated = await program.InScopeAsync(async services =>
+        {
+            var sessions = services.GetRequiredService<IUnitOfWork>().GetRepository<GamingSessionRepository>();
+            return await services.GetRequiredService<IMediator>().Send(new TerminateGamingSessionCommand((await sessions.FindAsync(session.Id))!));
+        });
+
+        Assert.Equal(GamingSessionState.TERMINATED, terminated.State);
+        Assert.Equal(41, terminated.PaidMinutes);
+        Assert.Equal(41m, terminated.CreditSpent);
+        var (storedGamer, hoster, stored) = await program.InScopeAsync(async services =>
+        {
+            var db = services.GetRequiredService<TorrariaWebDbContext>();
+            var g = await db.Gamers.AsNoTracking().SingleAsync(x => x.Id == gamer.Id);
+            var pc = await db.GamingPCs.AsNoTracking().SingleAsync(x => x.Id == rig.GamingPCId);
+            return (g, await db.Hosters.AsNoTracking().SingleAsync(h => h.Id == pc.HosterId),
+                await db.GamingSessions.AsNoTracking().SingleAsync(x => x.Id == session.Id));
+        });
+        Assert.Equal(59m, storedGamer.Credit);
+        Assert.Equal(41m, hoster.Credit);
+        Assert.Equal(GamingSessionState.TERMINATED, stored.State);
+        // Over 30 paid minutes: the session-length bonus.
+        Assert.Equal(5, storedGamer.Score);
+    }
+
+    [Fact]
+    public async Task SettlementIsCappedByCreditAndSkippedBeforeTheSessionStarted()
+    {
+        var (gamer, rig) = await SeedRigAsync(credit: 5m, price: 60);
+        var session = await SeedSessionAsync(gamer, rig, GamingSessionState.ACTIVE, DateTime.UtcNow.AddMinutes(-20), maximumLengthPaidMinutes: 5);
+        var pending = await SeedSessionAsync(gamer, rig, GamingSessionState.PARSEC_LOGIN_PENDING, null);
+
+        var (billed, cancelled) = await program.InScopeAsync(async services =>
+        {
+            var sessions = services.GetRequiredService<IUnitOfWork>().GetRepository<GamingSessionRepository>();
+            var mediator = services.GetRequiredService<IMediator>();
+            return (await mediator.Send(new TerminateGamingSessionCommand((await sessions.FindAsync(session.Id))!)),
+                await mediator.Send(new TerminateGamingSessionCommand((await sessions.FindAsync(pending.Id))!)));
+        });
+
+        Assert.Equal(5, billed.PaidMinutes);
+        Assert.Equal(5m, billed.CreditSpent);
+        Assert.Equal(0m, cancelled.CreditSpent);
+        Assert.Equal(TerminationReason.SESSION_CANCELLED_NO_LOGIN, cancelled.TerminationReason);
+        Assert.Equal(0m, await program.InScopeAsync(services => services.GetRequiredService<TorrariaWebDbContext>()
+            .Gamers.Where(g => g.Id == gamer.Id).Select(g => g.Credit).SingleAsync()));
+    }
+
     [Fact]
     public async Task PlannedLengthWithinCreditIsSetAndOutOfRangeRefused()
     {
@@ -134,6 +239,11 @@ public class SessionTests(ProgramFixture program)
             await db.SaveChangesAsync();
             return session;
         });
+
+    /// <summary>The Parsec password as the gamer's client sends it: encrypted with the server's public key.</summary>
+    private string EncryptParsecPassword(string password) =>
+        Base64UrlEncoder.Encode(program.Host.Services.GetRequiredService<RSA>()
+            .Encrypt(Encoding.UTF8.GetBytes(password), RSAEncryptionPadding.OaepSHA1));
 
     private Task<List<EventLog>> EventLogsAsync(string gamingSessionId) =>
         program.InScopeAsync(services => services.GetRequiredService<TorrariaWebDbContext>().EventLogs.AsNoTracking()
