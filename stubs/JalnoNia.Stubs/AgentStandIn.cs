@@ -119,8 +119,8 @@ public partial class AgentStandIn : IDisposable
         {
             MessageId = m.MessageId.ToString(), HostId = AgentId, Success = true, Phase = CommandPhase.Processing
         }).ToArray();
-        var results = answered.Select(Answer).ToArray();
         Thread.Sleep(answered.Max(m => Delays.GetValueOrDefault(m.Type)));
+        var results = answered.Select(Answer).ToArray();
 
         if (delivery.BasicProperties.ReplyTo is { } replyTo)
         {

@@ -1,3 +1,4 @@
+using JalnoNia._Common.BusinessRequests;
 using JalnoNia._Common.CommandResults;
 using JalnoNia.Stubs;
 using JalnoNia.Web.Domain;
@@ -5,6 +6,7 @@ using JalnoNia.Web.Domain.Enums;
 using JalnoNia.Web.Infrastructure;
 using JalnoNia.Web.Service.Commands;
 using JalnoNia.Web.Service.Commands.Maintenance;
+using JalnoNia.Web.Service.Services;
 using Microsoft.EntityFrameworkCore;
 
 namespace JalnoNia.Web.Service.Tests;
@@ -90,6 +92,59 @@ public class MaintenanceTests(ProgramFixture program)
         var log = await InDbAsync(db => db.EventLogs.AsNoTracking().SingleAsync(l => l.GamingPCId == failed && l.GamingRigId == null));
         Assert.Equal(("error", "NO_DISK_SPACE"), (log.Metadata[0].Key, log.Metadata[0].Value));
     }
+
+    [Fact]
+    public async Task AMaintenanceBusinessRequestIsConsumedAndStartedAndGivesTheRigBack()
+    {
+        var (pc, rigId) = await AddPCAsync(GamingRigState.AVAILABLE);
+        using var agent = new AgentStandIn(ProgramFixture.RabbitMq, pc).Start();
+        agent.Vms[rigId] = new StandInVm(rigId, "old", null);
+        agent.Delays["ExecuteMaintenance"] = TimeSpan.FromSeconds(1);
+
+        await SendBusinessRequestAsync(new MaintenanceRequest { HostId = pc });
+
+        List<string?> logs = [];
+        await WaitUntilAsync(async () => (logs = await InDbAsync(db => db.EventLogs.AsNoTracking()
+            .Where(l => l.GamingPCId == pc && l.GamingRigId == null).OrderBy(l => l.Created).Select(l => l.Description).ToListAsync())).Count == 2);
+        Assert.Equal(["The maintenance of the gaming PC started.", "The maintenance of the gaming PC finished successfully."], logs);
+        Assert.Equal("ExecuteMaintenance", Assert.Single(agent.Received).Type);
+        var rig = await FindRigAsync(rigId);
+        Assert.Equal((GamingRigState.AVAILABLE, agent.Vms[rigId].Password), (rig.State, rig.VmPassword));
+        Assert.Equal(GamingPCState.AVAILABLE, (await FindPCAsync(pc)).State);
+    }
+
+    [Fact]
+    public async Task AnUrgentBusinessRequestEndsTheSessionWhereAnOtherWaits()
+    {
+        var (urgent, urgentRig) = await AddPCAsync(GamingRigState.GAMING_SESSION);
+        var (normal, normalRig) = await AddPCAsync(GamingRigState.GAMING_SESSION);
+        var (broken, _) = await AddPCAsync(GamingRigState.VM_CREATE_FAILED);
+        var session = await InDbAsync(async db =>
+        {
+            var gamer = new Gamer { Email = $"{urgent}@maintenance.test", Created = DateTime.UtcNow, LastUpdate = DateTime.UtcNow };
+            var session = new GamingSession
+            {
+                GamerId = gamer.Id, GamingRigId = urgentRig, GamingPCId = urgent, State = GamingSessionState.PARSEC_LOGIN_PENDING,
+                Created = DateTime.UtcNow, LastUpdate = DateTime.UtcNow
+            };
+            db.AddRange(gamer, session);
+            await db.SaveChangesAsync();
+            return session.Id;
+        });
+
+        await SendBusinessRequestAsync(new MaintenanceRequest { HostId = urgent, Urgent = true });
+        await SendBusinessRequestAsync(new MaintenanceRequest { HostId = normal });
+        await SendBusinessRequestAsync(new MaintenanceRequest { HostId = broken, Urgent = true });
+
+        await WaitUntilAsync(async () => (await FindPCAsync(broken)).State == GamingPCState.WAITING_FOR_MAINTENANCE_START);
+        Assert.Equal(GamingPCState.IN_MAINTENANCE, (await FindPCAsync(urgent)).State);
+        Assert.Equal(GamingSessionState.TERMINATED,
+            (await InDbAsync(db => db.GamingSessions.AsNoTracking().SingleAsync(s => s.Id == session))).State);
+        Assert.Equal((GamingPCState.WAITING_FOR_MAINTENANCE_START, GamingRigState.STOPPING_SESSION), await StatesAsync(normal, normalRig));
+    }
+
+    private Task SendBusinessRequestAsync(MaintenanceRequest request) =>
+        program.InScopeAsync(services => services.GetRequiredService<BusinessRequestDispatchService>().SendRequestAsync(request));
 
     private static VMActionResult Action(string rigId, string action, bool success) =>
         new() { VMName = rigId, Action = action, Success = success, Message = success ? null : "failed" };
