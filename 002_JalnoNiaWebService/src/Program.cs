@@ -8,6 +8,9 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
 using JalnoNia.Web.Service.Services;
 using System.Security.Cryptography;
+using JalnoNia.Web.Service.PhysicalDisplays;
+using JalnoNia.Web.Service.Services.Extensions;
+using JalnoNia.Web.Service.Subscribers;
 
 namespace JalnoNia.Web.Service;
 
@@ -48,6 +51,9 @@ public static class Program
         services.AddScoped<AgentQueueService>();
         services.AddSingleton<BusSigningKeyProvider>();
         services.AddSingleton<RSA>(provider => provider.GetRequiredService<BusSigningKeyProvider>().GetRsa());
+        services.Configure<PhysicalDisplayOptions>(configuration.GetSection("PhysicalDisplay"));
+        services.AddBareMetalReports();
+        services.AddHostedService<AgentReportSubscriber>();
         SecretProtector.Key = Convert.FromBase64String(configuration["Bus:SecretKey"]!);
         foreach (var repository in typeof(UnitOfWork).Assembly.GetTypes()
                      .Where(t => t is { IsClass: true, IsAbstract: false, Namespace: "JalnoNia.Web.Infrastructure.Repositories" }

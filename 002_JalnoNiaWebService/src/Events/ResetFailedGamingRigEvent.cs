@@ -40,7 +40,7 @@ public class ResetFailedGamingRigEventHandler : INotificationHandler<ResetFailed
     {
         var eventLog = new Domain.EventLog
         {
-            Severity = Domain.Enums.EventLogSeverity.INFORMATIVE,
+            Severity = Domain.Enums.EventLogSeverity.INFO,
             Created = DateTime.UtcNow,
             Description = "The reset of the gaming rig failed.",
             GamingRigId = request.GamingRigId,

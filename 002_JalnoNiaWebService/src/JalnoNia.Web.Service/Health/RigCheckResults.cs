@@ -39,4 +39,10 @@ public static class RigCheckResults
 
         return results;
     }
+
+    /// <summary>
+    /// The verdict of one check in the gaming PC's check document, or null while it has none.
+    /// </summary>
+    public static bool? ReadResult(GamingPC gamingPC, string key)
+        => Read(gamingPC.Agent.Status).TryGetValue(key, out var passed) ? passed : null;
 }

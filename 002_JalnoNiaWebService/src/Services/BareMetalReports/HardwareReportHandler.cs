@@ -46,19 +46,19 @@ public class HardwareReportHandler : BareMetalReportHandler<HardwareReportMessag
         if (verdict is not null && platform.Kind != RigPlatform.From(previous).Kind)
         {
             logger.LogWarning("Gaming rig {GamingRigId}: {Verdict}", gamingRig.Id, verdict);
-            await AddEventLogAsync(gamingRig, EventLogSeverity.Warning, verdict, [], cancellationToken);
+            await AddEventLogAsync(gamingRig, EventLogSeverity.WARNING, verdict, [], cancellationToken);
         }
 
         if (previous is null)
-            await AddEventLogAsync(gamingRig, EventLogSeverity.Information, "First hardware report: " + HardwareChanges.Describe(current), specChanges, cancellationToken);
+            await AddEventLogAsync(gamingRig, EventLogSeverity.INFO, "First hardware report: " + HardwareChanges.Describe(current), specChanges, cancellationToken);
         else if (hardwareChanges.Count > 0)
         {
             logger.LogWarning("Hardware of gaming rig {GamingRigId} changed since the last report: {Changes}",
                 gamingRig.Id, string.Join("; ", hardwareChanges));
-            await AddEventLogAsync(gamingRig, EventLogSeverity.Warning, "Hardware changed since the last report: " + string.Join("; ", hardwareChanges), specChanges, cancellationToken);
+            await AddEventLogAsync(gamingRig, EventLogSeverity.WARNING, "Hardware changed since the last report: " + string.Join("; ", hardwareChanges), specChanges, cancellationToken);
         }
         else if (specChanges.Count > 0)
-            await AddEventLogAsync(gamingRig, EventLogSeverity.Information, "Hardware unchanged, specs corrected from the agent report", specChanges, cancellationToken);
+            await AddEventLogAsync(gamingRig, EventLogSeverity.INFO, "Hardware unchanged, specs corrected from the agent report", specChanges, cancellationToken);
 
         await unitOfWork.SaveChangesAsync(cancellationToken);
         logger.LogInformation("Hardware report stored for gaming rig {GamingRigId}; {HardwareChanges} hardware changes, specs updated: [{SpecChanges}].",

@@ -39,9 +39,9 @@ namespace JalnoNia.Web.Service.Commands
             var gamingRig = await gamingRigRepository.GetForUpdateAsync(request.Id, cancellationToken);
 
             if (gamingRig is null)
-                throw new NotFoundException();
+                throw new GamingRigNotFoundException();
 
-            var gamingPc = await gamingRig.GetGamingPC();
+            var gamingPc = gamingRig.GamingPC;
 
             var lastGamingSession = await gamingSessionRepository.GetLastGamingSessionByGamingRigIdAsync(gamingRig.Id, cancellationToken);
 
@@ -49,7 +49,7 @@ namespace JalnoNia.Web.Service.Commands
             {
                 await gamingSessionRepository.AddEventLogAsync(new()
                 {
-                    Severity = EventLogSeverity.Warning,
+                    Severity = EventLogSeverity.WARNING,
                     Created = DateTime.UtcNow,
                     Description = $"The gaming session was terminated because the VM reset was requested by the manager.",
                     GamingSessionId = lastGamingSession.Id,
@@ -70,7 +70,7 @@ namespace JalnoNia.Web.Service.Commands
 
             await gamingRigRepository.AddEventLogAsync(new()
             {
-                Severity = EventLogSeverity.Warning,
+                Severity = EventLogSeverity.WARNING,
                 Created = DateTime.UtcNow,
                 Description = "The manager requested the VM reset.",
                 GamingRigId = gamingRig.Id,
@@ -78,7 +78,7 @@ namespace JalnoNia.Web.Service.Commands
                 ManagerFullName = _user.Name
             }, cancellationToken);
 
-            gamingRig.State = GamingRigState.Resetting;
+            gamingRig.State = GamingRigState.RESETTING;
 
             gamingRig = gamingRigRepository.Update(gamingRig);
 

@@ -35,7 +35,7 @@ public class DisplayReportHandler : BareMetalReportHandler<DisplayReportMessage>
         // Every display other than the Parsec virtual display is foreign.
         var foreign = statusMessage.Displays
             .Where(display =>
-                DisplayAdapter.Classify(display) != DisplayKind.ParsecVirtual)
+                DisplayAdapter.Classify(display) != DisplayKind.Parsec)
             .ToList();
         var anyPhysical = foreign.Any(display =>
             DisplayAdapter.Classify(display) == DisplayKind.Physical);
@@ -77,7 +77,7 @@ public class DisplayReportHandler : BareMetalReportHandler<DisplayReportMessage>
 
         string? reason;
         EventLogSeverity severity;
-        var session = gamingRig.State == GamingRigState.InGame
+        var session = gamingRig.State == GamingRigState.GAMING_SESSION
             ? await this.unitOfWork.GetRepository<GamingSessionRepository>()
                 .GetGamingSessionByGamingRigIdAsync(gamingRig.Id, cancellationToken)
             : null;
@@ -93,8 +93,8 @@ public class DisplayReportHandler : BareMetalReportHandler<DisplayReportMessage>
             reason = $"{reasonPrefix} ({statusMessage.Trigger}, rig {rigState}): {Describe(foreign)}" +
                 (outcome == null ? string.Empty : ". " + outcome.Description);
             severity = (outcome?.DuringSession == true) && anyPhysical
-                ? EventLogSeverity.Warning
-                : EventLogSeverity.Information;
+                ? EventLogSeverity.WARNING
+                : EventLogSeverity.INFO;
         }
         else
         {
@@ -103,7 +103,7 @@ public class DisplayReportHandler : BareMetalReportHandler<DisplayReportMessage>
             reason = statusMessage.PreviousPhysicalCount > 0
                 ? $"No display other than Parsec's connected any more ({statusMessage.Trigger}, rig {rigState})"
                 : null;
-            severity = EventLogSeverity.Debug;
+            severity = EventLogSeverity.DEBUG;
         }
 
         if (reason != null)

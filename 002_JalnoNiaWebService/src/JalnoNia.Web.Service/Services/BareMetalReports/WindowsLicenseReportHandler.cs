@@ -132,18 +132,18 @@ public class WindowsLicenseReportHandler : BareMetalReportHandler<WindowsLicense
         if (previousState == WindowsLicenseState.Unknown)
         {
             return outlook.State == WindowsLicenseState.NotEvaluation
-                ? (EventLogSeverity.Info, $"First Windows licence report: not the evaluation ({current.Channel ?? "no product key"}), no reinstall needed")
-                : (outlook.State == WindowsLicenseState.Expired ? (EventLogSeverity.Warning, $"First Windows licence report: {DescribeEvaluation(current, outlook)}") : (EventLogSeverity.Info, $"First Windows licence report: {DescribeEvaluation(current, outlook)}"));
+                ? (EventLogSeverity.INFO, $"First Windows licence report: not the evaluation ({current.Channel ?? "no product key"}), no reinstall needed")
+                : (outlook.State == WindowsLicenseState.Expired ? (EventLogSeverity.WARNING, $"First Windows licence report: {DescribeEvaluation(current, outlook)}") : (EventLogSeverity.INFO, $"First Windows licence report: {DescribeEvaluation(current, outlook)}"));
         }
 
         if (current.RearmsLeft < previous?.RearmsLeft && current.ExpiresAt > previous?.ExpiresAt)
         {
-            return (EventLogSeverity.Info, $"Windows evaluation extended: {DescribeEvaluation(current, outlook)} (ended {previous?.ExpiresAt:yyyy-MM-dd HH:mm} UTC before)");
+            return (EventLogSeverity.INFO, $"Windows evaluation extended: {DescribeEvaluation(current, outlook)} (ended {previous?.ExpiresAt:yyyy-MM-dd HH:mm} UTC before)");
         }
 
         if (outlook.State == WindowsLicenseState.Expired && previousState != WindowsLicenseState.Expired)
         {
-            return (EventLogSeverity.Warning, $"Windows evaluation expired: {DescribeEvaluation(current, outlook)}");
+            return (EventLogSeverity.WARNING, $"Windows evaluation expired: {DescribeEvaluation(current, outlook)}");
         }
 
         return null;

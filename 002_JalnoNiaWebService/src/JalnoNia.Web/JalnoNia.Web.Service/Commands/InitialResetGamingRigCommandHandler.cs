@@ -20,7 +20,7 @@ public class InitialResetGamingRigCommand : IRequest<GamingRig>
 
     public GamingRig GamingRig { get; }
     public RigRecovery Recovery { get; }
-    public SmartPlugResetReason ResetReason { get; init; } = SmartPlugResetReason.OfflineRecovery;
+    public SmartPlugResetReason ResetReason { get; init; } = SmartPlugResetReason.AGENT_NOT_RESPONDING;
     public string RequestedBy { get; init; } = "system";
     public string? GamingSessionId { get; init; }
 }
@@ -39,7 +39,7 @@ public class InitialResetGamingRigCommandHandler
         CancellationToken cancellationToken)
     {
 
-        request.GamingRig.State = GamingRigState.Resetting;
+        request.GamingRig.State = GamingRigState.RESETTING;
         request.GamingRig.LastUpdate = DateTime.UtcNow;
 
         if (request.Recovery == RigRecovery.HardReset)

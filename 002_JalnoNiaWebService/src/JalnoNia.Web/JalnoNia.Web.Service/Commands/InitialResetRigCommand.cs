@@ -25,7 +25,7 @@ namespace JalnoNia.Web.Service.Commands
         public RigRecovery Recovery { get; }
 
         // Audit fields for the plug reset requested under a hard reset.
-        public SmartPlugResetReason ResetReason { get; init; } = SmartPlugResetReason.ReachabilityFailure;
+        public SmartPlugResetReason ResetReason { get; init; } = SmartPlugResetReason.AGENT_NOT_RESPONDING;
         public string RequestedBy { get; init; } = "system";
         public string? GamingSessionId { get; init; }
     }
@@ -41,7 +41,7 @@ namespace JalnoNia.Web.Service.Commands
 
         public async Task<GamingPC> Handle(InitialResetRigCommand request, CancellationToken cancellationToken)
         {
-            request.GamingPC.State = GamingPCState.PAUSED;
+            request.GamingPC.State = GamingPCState.RESETTING;
 
             if (request.Recovery == RigRecovery.HardReset)
             {

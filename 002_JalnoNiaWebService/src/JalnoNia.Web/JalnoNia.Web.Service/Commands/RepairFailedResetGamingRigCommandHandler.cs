@@ -65,12 +65,12 @@ public class RepairFailedResetGamingRigCommandHandler
         await _unitOfWork.ExecuteInTransactionAsync(async () =>
         {
 
-            gamingRig.State = GamingRigState.ResetErrorRecovering;
+            gamingRig.State = GamingRigState.DELETING_VM;
             gamingRig.LastUpdate = DateTime.UtcNow;
 
             await gamingRigRepository.AddEventLogAsync(new EventLog
             {
-                Severity = EventLogSeverity.Info,
+                Severity = EventLogSeverity.INFO,
                 Created = DateTime.UtcNow,
                 Description = "The automatic repair of the gaming rig has been initiated. The VM will be deleted and recreated again. The delete VM operation is pending.",
                 GamingPCId = gamingRig.GamingPCId,

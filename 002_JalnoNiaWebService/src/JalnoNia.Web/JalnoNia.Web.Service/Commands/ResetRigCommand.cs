@@ -47,9 +47,8 @@ namespace JalnoNia.Web.Service.Commands
             switch (gamingPC.State)
             {
                 case GamingPCState.AVAILABLE:
-                case GamingPCState.BUSSY:
+                case GamingPCState.GAMING_SESSION:
                     break;
-                case GamingPCState.PAUSED:
                 case GamingPCState.RESETTING:
                     return gamingPC;
                 default:

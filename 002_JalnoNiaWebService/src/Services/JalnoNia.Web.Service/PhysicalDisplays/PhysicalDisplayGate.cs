@@ -4,6 +4,7 @@ using JalnoNia.Web.Infrastructure;
 using JalnoNia.Web.Infrastructure.Repositories;
 using JalnoNia.Web.Service.Commands;
 using JalnoNia.Web.Service.Services.BareMetalReports;
+using JalnoNia.Web.Service.Health;
 using JalnoNia._Common.Exceptions;
 using MediatR;
 using Microsoft.Extensions.DependencyInjection;
@@ -66,10 +67,10 @@ public class PhysicalDisplayGate
         if (!Enforced)
             return null;
 
-        if (RigChecks.ReadResult(gamingPC, "PhysicalDisplayAbsent") == false)
+        if (RigCheckResults.ReadResult(gamingPC, "PhysicalDisplayAbsent") == false)
             return "a monitor or a virtual display other than Parsec's is connected";
 
-        if (RigChecks.ReadResult(gamingPC, "NoPhysicalDisplaySinceBoot") == false)
+        if (RigCheckResults.ReadResult(gamingPC, "NoPhysicalDisplaySinceBoot") == false)
             return "a monitor or a virtual display other than Parsec's was connected since the machine last started, so it has to restart first";
 
         return null;
@@ -86,7 +87,7 @@ public class PhysicalDisplayGate
 
         await AddEventLogAsync(
             gamingRig,
-            EventLogSeverity.Warning,
+            EventLogSeverity.WARNING,
             $"The machine is not offered to gamers: {why}. It restarts and is offered again once the display is gone.",
             cancellationToken);
     }
@@ -122,11 +123,11 @@ public class PhysicalDisplayGate
     /// </summary>
     public async Task<bool> ReleaseHeldRigAsync(GamingRig gamingRig, CancellationToken cancellationToken)
     {
-        if (!Enforced || gamingRig.State != GamingRigState.TakenDown)
+        if (!Enforced || gamingRig.State != GamingRigState.INACTIVE)
             return false;
 
-        if (RigChecks.ReadResult(gamingRig.GamingPC, "PhysicalDisplayAbsent") != true ||
-            RigChecks.ReadResult(gamingRig.GamingPC, "NoPhysicalDisplaySinceBoot") != false)
+        if (RigCheckResults.ReadResult(gamingRig.GamingPC, "PhysicalDisplayAbsent") != true ||
+            RigCheckResults.ReadResult(gamingRig.GamingPC, "NoPhysicalDisplaySinceBoot") != false)
         {
             return false;
         }
@@ -148,7 +149,7 @@ public class PhysicalDisplayGate
             new InitialResetGamingRigCommand(gamingRig, RigRecovery.AgentReset), cancellationToken);
 
         await AddEventLogAsync(
-            gamingRig, EventLogSeverity.Information,
+            gamingRig, EventLogSeverity.INFO,
             "The display is gone; the machine restarts and is offered again after its maintenance.",
             cancellationToken);
 
@@ -175,8 +176,8 @@ public class PhysicalDisplayGate
 
             switch (rig.State)
             {
-                case GamingRigState.Available:
-                    rig.State = GamingRigState.TakenDown;
+                case GamingRigState.AVAILABLE:
+                    rig.State = GamingRigState.INACTIVE;
                     rig.LastUpdate = DateTime.UtcNow;
 
                     _logger.LogWarning(
@@ -185,9 +186,9 @@ public class PhysicalDisplayGate
 
                     return new PhysicalDisplayAction(
                         "Taken off the offer until the display is gone and the machine has restarted.",
-                        Change: false);
+                        DuringSession: false);
 
-                case GamingRigState.GamingSession when physical:
+                case GamingRigState.GAMING_SESSION when physical:
                     if (!_options.Value.EndSessions)
                     {
                         _logger.LogWarning(
@@ -196,7 +197,7 @@ public class PhysicalDisplayGate
 
                         return new PhysicalDisplayAction(
                             "Recorded only: ending sessions is off, so the session keeps running. The machine is not offered again until the monitor is unplugged and it has restarted.",
-                            Change: true);
+                            DuringSession: true);
                     }
 
                     await EndSessionAsync(rig, scopedUnitOfWork, scopedMediator, cancellationToken);
@@ -204,16 +205,16 @@ public class PhysicalDisplayGate
 
                     return new PhysicalDisplayAction(
                         "The gaming session was ended so the player cannot be watched, and the machine restarts. It is offered again once the monitor is unplugged.",
-                        Change: true);
+                        DuringSession: true);
 
-                case GamingRigState.GamingSession:
+                case GamingRigState.GAMING_SESSION:
                     _logger.LogInformation(
                         "Virtual display on gaming rig {GamingRigId} during a session; the player's own tool, so the session keeps running.",
                         rig.Id);
 
                     return new PhysicalDisplayAction(
                         "Recorded only: a virtual display started during the session is the player's own tool, so the session keeps running; the restart at its end removes it.",
-                        Change: true);
+                        DuringSession: true);
 
                 default:
                     return null;
@@ -250,7 +251,7 @@ public class PhysicalDisplayGate
                 rig.Id, session.Id);
 
             await scopedMediator.Send(
-                new TerminateGamingSessionCommand(session, reason: TerminationReason.Compliance), cancellationToken);
+                new TerminateGamingSessionCommand(session, reason: TerminationReason.PHYSICAL_DISPLAY_CONNECTED), cancellationToken);
         }
         else
         {

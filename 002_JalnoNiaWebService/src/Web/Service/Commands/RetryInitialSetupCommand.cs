@@ -51,7 +51,7 @@ public class RetryInitialSetupCommandHandler : IRequestHandler<RetryInitialSetup
         if (gamingPC.IsDeleted)
             throw new RigIsDeletedException();
 
-        if (gamingPC.State is not GamingPCState.INITIAL_SETUP)
+        if (gamingPC.State is not GamingPCState.SETUP_SESSION)
             throw new InitialSetupNotRunningException(gamingPC.State.ToString());
 
         // The restarts that gave up are kept for the log before the count starts over.
@@ -64,7 +64,7 @@ public class RetryInitialSetupCommandHandler : IRequestHandler<RetryInitialSetup
 
         await gamingPCRepository.AddEventLogAsync(new EventLog
         {
-            Severity = EventLogSeverity.INFORMATION,
+            Severity = EventLogSeverity.INFO,
             Description = $"Initial setup started again by {(request.ByHoster ? "the hoster" : "a manager")} after {restarts} restarts: restarting the machine (1/{5}).",
             GamingPCId = gamingPC.Id,
             ManagerFullName = request.ByHoster ? null : _user.Name,

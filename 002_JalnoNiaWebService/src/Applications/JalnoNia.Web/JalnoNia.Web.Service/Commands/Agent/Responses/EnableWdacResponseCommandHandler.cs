@@ -53,7 +53,7 @@ namespace JalnoNia.Web.Service.Commands
                 return;
             }
 
-            if (gamingRig.State != GamingRigState.DEPLOYED)
+            if (gamingRig.State != GamingRigState.RESETTING)
             {
                 logger.LogInformation("EnableWdac succeeded but rig is in {State}, leaving it alone. GamingRigId = {GamingRigId}", gamingRig.State, gamingRig.Id);
                 return;
@@ -78,6 +78,8 @@ namespace JalnoNia.Web.Service.Commands
             await mediator.Send(new SetupPasswordCommand(request.Result.HostId), cancellationToken);
 
             gamingRig.State = GamingRigState.AVAILABLE;
+            if (gamingRig.GamingPC.State == GamingPCState.RESETTING)
+                gamingRig.GamingPC.State = GamingPCState.AVAILABLE;
             await unitOfWork.SaveChangesAsync(cancellationToken);
 
             logger.LogInformation("WDAC deny policy active; password rotated and gaming rig state set to AVAILABLE. GamingRigId = {GamingRigId}", gamingRig.Id);

@@ -31,7 +31,7 @@ public class SteamLibraryReportHandler : BareMetalReportHandler<SteamLibraryRepo
         }
 
         List<Domain.Game> games = await unitOfWork.GetRepository<GameRepository>()
-                                                  .ListByIdsAsync(sizes.Keys.ToArray(), track: false, cancellationToken);
+                                                  .ListByIdsAsync(sizes.Keys.ToArray(), asNoTracking: false, cancellationToken);
         int changed = 0;
         foreach (Domain.Game game in games.Where(game => game.SizeBytes != sizes[game.Id])) {
             game.SizeBytes = sizes[game.Id];

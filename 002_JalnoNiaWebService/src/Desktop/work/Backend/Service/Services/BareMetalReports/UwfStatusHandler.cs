@@ -45,7 +45,7 @@ public class UwfStatusHandler : BareMetalReportHandler<UwfStatusMessage> {
         }
 
         // A rig awaiting approval takes no action until the machine is approved.
-        if (gamingRig.State is GamingRigState.AWAITING_APPROVAL or GamingRigState.UNDER_MAINTENANCE_NOT_APPROVED) {
+        if (gamingRig.State is GamingRigState.INITIALIZING or GamingRigState.SETUP_SESSION) {
             logger.LogInformation(
                 "Gaming rig is in {State}, UWF stays off until the machine is approved. GamingRigId = {GamingRigId}",
                 gamingRig.State, gamingRig.Id);
@@ -60,7 +60,7 @@ public class UwfStatusHandler : BareMetalReportHandler<UwfStatusMessage> {
             (false, GamingRigState.AVAILABLE)          => RecoverUnfrozenAvailableRigAsync(gamingRig, cancellationToken),
             (false, GamingRigState.RESETTING)          => ResumeInterruptedResetAsync(gamingRig, cancellationToken),
             (false, GamingRigState.STOPPING_SESSION)   => RunSessionEndMaintenanceAsync(gamingRig, cancellationToken),
-            (_, GamingRigState.IN_GAMING_SESSION)      => AbandonInterruptedGamingSessionAsync(gamingRig, cancellationToken),
+            (_, GamingRigState.GAMING_SESSION)      => AbandonInterruptedGamingSessionAsync(gamingRig, cancellationToken),
             _ => ReportUnexpectedState(gamingRig, statusMessage.UWFEnabled)
         };
 
@@ -165,7 +165,7 @@ public class UwfStatusHandler : BareMetalReportHandler<UwfStatusMessage> {
 
             if (gamingSession is not null) {
                 await mediator.Send(
-                    new TerminateGamingSessionCommand(gamingSession, TerminationReason.INTERRUPTED),
+                    new TerminateGamingSessionCommand(gamingSession, TerminationReason.RIG_RESTARTED),
                     cancellationToken
                 );
             }
