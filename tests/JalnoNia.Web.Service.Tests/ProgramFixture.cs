@@ -20,6 +20,7 @@ public class ProgramFixture : IAsyncLifetime
         [
             $"--ConnectionStrings:TorrariaWebDbContext=Host=localhost;Port=5432;Database={Database};Username=postgres;Password=postgres",
             $"--ConnectionStrings:RabbitMQ={RabbitMq}",
+            "--PhysicalDisplay:DelistRigs=true",
         ]).Build();
         using (var scope = Host.Services.CreateScope())
         {
