@@ -1,0 +1,95 @@
+using JalnoNia._Bus.Model;
+using JalnoNia._Common.CommandResults;
+using JalnoNia._Common.Exceptions;
+using JalnoNia.Web.Domain;
+using JalnoNia.Web.Domain.Enums;
+using JalnoNia.Web.Service.Commands;
+
+namespace JalnoNia.Web.Service.Tests;
+
+/// <summary>
+/// The rig reset chain (reset, DisableUWF, the UWF reports, EnableWdac, back to available) and the repair and retry
+/// of a failed setup.
+/// </summary>
+[Collection("Program")]
+public class ResetChainTests(ProgramFixture program)
+{
+    private readonly BareMetalReportTests reports = new(program);
+
+    [Fact]
+    public async Task ResetRigStartsTheChainWithDisableUwf()
+    {
+        var (pc, _) = await reports.SeedAsync();
+
+        var reset = await program.SendAsync(new ResetRigCommand(pc.Id), name: "Manager One");
+
+        Assert.Equal(GamingPCState.RESETTING, reset.State);
+        Assert.Equal(["DisableUWF"], await reports.RequestTypesAsync(pc.Id));
+        Assert.Contains(await reports.EventLogsAsync(pc.Id),
+            l => l.Description == "The manager requested a rig reset." && l.ManagerFullName == "Manager One");
+
+        // A rig already on its way through a reset is returned as it is.
+        await program.SendAsync(new ResetRigCommand(pc.Id));
+        Assert.Single(await reports.RequestTypesAsync(pc.Id));
+    }
+
+    [Fact]
+    public async Task ResetRigIsRefusedWhileAnotherActionRuns()
+    {
+        var (pc, _) = await reports.SeedAsync(GamingPCState.IN_MAINTENANCE);
+
+        await Assert.ThrowsAsync<AnotherActionInProgressException>(() => program.SendAsync(new ResetRigCommand(pc.Id)));
+        Assert.Empty(await reports.RequestTypesAsync(pc.Id));
+    }
+
+    [Fact]
+    public async Task WdacActiveReturnsAResettingRigAndItsPcToAvailable()
+    {
+        var (pc, rig) = await reports.SeedAsync(GamingPCState.RESETTING, GamingRigState.RESETTING);
+
+        await program.SendAsync(new EnableWdacResponseCommand(new AgentCommandResult { MessageId = "m", HostId = pc.Id, Success = true }));
+
+        Assert.Equal(GamingRigState.AVAILABLE, (await reports.RigAsync(rig.Id)).State);
+        Assert.Equal(GamingPCState.AVAILABLE, (await reports.PcAsync(pc.Id)).State);
+        Assert.Equal(["SetupPassword"], await reports.RequestTypesAsync(pc.Id));
+    }
+
+    [Fact]
+    public async Task WdacResultLeavesTheRigOutOfOfferWhenFailedOrADisplayIsConnected()
+    {
+        var (failed, failedRig) = await reports.SeedAsync(GamingPCState.RESETTING, GamingRigState.RESETTING);
+        await program.SendAsync(new EnableWdacResponseCommand(new AgentCommandResult { MessageId = "m", HostId = failed.Id, Success = false, Error = "policy" }));
+        Assert.Equal(GamingRigState.RESETTING, (await reports.RigAsync(failedRig.Id)).State);
+
+        var (held, heldRig) = await reports.SeedAsync(GamingPCState.RESETTING, GamingRigState.RESETTING);
+        await reports.PublishAsync(new DisplayReportMessage { AgentId = held.Id, PhysicalSeenSinceBoot = true });
+        await reports.WaitForPcAsync(held.Id, p => p.Agent.Status != null);
+        await program.SendAsync(new EnableWdacResponseCommand(new AgentCommandResult { MessageId = "m", HostId = held.Id, Success = true }));
+
+        Assert.Equal(GamingRigState.RESETTING, (await reports.RigAsync(heldRig.Id)).State);
+        Assert.Contains(await reports.EventLogsAsync(held.Id), l => l.Description!.StartsWith("The machine is not offered to gamers"));
+        Assert.Empty(await reports.RequestTypesAsync(held.Id));
+    }
+
+    [Fact]
+    public async Task RetryInitialSetupRestartsTheMachineAndTheCount()
+    {
+        var (pc, _) = await reports.SeedAsync(GamingPCState.SETUP_SESSION, GamingRigState.INITIALIZING, setupRestarts: 5);
+
+        var retried = await program.SendAsync(new RetryInitialSetupCommand(pc.Id, byHoster: true));
+
+        Assert.Equal(1, retried.Agent.SetupRestarts);
+        Assert.Equal(["DisableUWF"], await reports.RequestTypesAsync(pc.Id));
+        Assert.Contains(await reports.EventLogsAsync(pc.Id),
+            l => l.Description!.StartsWith("Initial setup started again by the hoster after 5 restarts"));
+    }
+
+    [Fact]
+    public async Task RetryInitialSetupIsRefusedOutsideTheSetup()
+    {
+        var (pc, _) = await reports.SeedAsync();
+
+        await Assert.ThrowsAsync<InitialSetupNotRunningException>(() => program.SendAsync(new RetryInitialSetupCommand(pc.Id, false)));
+        Assert.Empty(await reports.RequestTypesAsync(pc.Id));
+    }
+}
