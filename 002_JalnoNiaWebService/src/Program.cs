@@ -53,7 +53,7 @@ public static class Program
         services.AddSingleton<RSA>(provider => provider.GetRequiredService<BusSigningKeyProvider>().GetRsa());
         services.Configure<PhysicalDisplayOptions>(configuration.GetSection("PhysicalDisplay"));
         services.AddBareMetalReports();
-        services.AddHostedService<AgentReportSubscriber>();
+        services.AddHostedService<AgentReportsConsumer>();
         SecretProtector.Key = Convert.FromBase64String(configuration["Bus:SecretKey"]!);
         foreach (var repository in typeof(UnitOfWork).Assembly.GetTypes()
                      .Where(t => t is { IsClass: true, IsAbstract: false, Namespace: "JalnoNia.Web.Infrastructure.Repositories" }

@@ -231,8 +231,8 @@ public class BareMetalReportTests(ProgramFixture program)
         var factory = new ConnectionFactory { Uri = new Uri(ProgramFixture.RabbitMq) };
         using var connection = factory.CreateConnection();
         using var channel = connection.CreateModel();
-        channel.QueueDeclare(AgentReportSubscriber.ReportQueue, durable: true, exclusive: false, autoDelete: false);
-        channel.BasicPublish("", AgentReportSubscriber.ReportQueue, channel.CreateBasicProperties(), body);
+        channel.QueueDeclare(AgentReportsConsumer.Queue, durable: true, exclusive: false, autoDelete: false);
+        channel.BasicPublish("", AgentReportsConsumer.Queue, channel.CreateBasicProperties(), body);
     }
 
     internal Task<T> ReadAsync<T>(Func<TorrariaWebDbContext, Task<T>> read) =>

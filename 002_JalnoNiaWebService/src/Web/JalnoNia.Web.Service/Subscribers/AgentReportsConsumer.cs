@@ -13,19 +13,19 @@ namespace JalnoNia.Web.Service.Subscribers;
 /// BareMetalReportDispatcher in a scope of its own, one at a time, and acknowledged once handled. A report that
 /// can't be read or whose handling fails is logged and dropped.
 /// </summary>
-public class AgentReportSubscriber : BackgroundService
+public class AgentReportsConsumer : BackgroundService
 {
     /// <summary>The queue the agents report to (their bus token may write to it).</summary>
-    public const string ReportQueue = "agent-report";
+    public const string Queue = "agent-report";
 
     private static readonly TimeSpan ReconnectDelay = TimeSpan.FromSeconds(5);
 
     private readonly IConnectionFactoryWrapper factoryWrapper;
     private readonly IServiceScopeFactory scopeFactory;
-    private readonly ILogger<AgentReportSubscriber> logger;
+    private readonly ILogger<AgentReportsConsumer> logger;
 
-    public AgentReportSubscriber(IConnectionFactoryWrapper factoryWrapper, IServiceScopeFactory scopeFactory,
-        ILogger<AgentReportSubscriber> logger)
+    public AgentReportsConsumer(IConnectionFactoryWrapper factoryWrapper, IServiceScopeFactory scopeFactory,
+        ILogger<AgentReportsConsumer> logger)
     {
         this.factoryWrapper = factoryWrapper;
         this.scopeFactory = scopeFactory;
@@ -40,7 +40,7 @@ public class AgentReportSubscriber : BackgroundService
             {
                 using var connection = factoryWrapper.CreateConnection();
                 using var channel = connection.CreateModel();
-                channel.QueueDeclare(ReportQueue, durable: true, exclusive: false, autoDelete: false);
+                channel.QueueDeclare(Queue, durable: true, exclusive: false, autoDelete: false);
                 channel.BasicQos(0, 1, false);
 
                 var consumer = new EventingBasicConsumer(channel);
@@ -49,12 +49,12 @@ public class AgentReportSubscriber : BackgroundService
                     HandleAsync(delivery.Body, stoppingToken).GetAwaiter().GetResult();
                     channel.BasicAck(delivery.DeliveryTag, false);
                 };
-                channel.BasicConsume(ReportQueue, autoAck: false, consumer);
+                channel.BasicConsume(Queue, autoAck: false, consumer);
 
                 var closed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
                 connection.ConnectionShutdown += (_, _) => closed.TrySetResult();
                 await closed.Task.WaitAsync(stoppingToken);
-                logger.LogWarning("Connection to the bus lost; consuming {Queue} again.", ReportQueue);
+                logger.LogWarning("Connection to the bus lost; consuming {Queue} again.", Queue);
             }
             catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
             {
@@ -62,7 +62,7 @@ public class AgentReportSubscriber : BackgroundService
             }
             catch (Exception exception)
             {
-                logger.LogError(exception, "Could not consume {Queue}; trying again in {Delay}.", ReportQueue, ReconnectDelay);
+                logger.LogError(exception, "Could not consume {Queue}; trying again in {Delay}.", Queue, ReconnectDelay);
             }
 
             await Task.Delay(ReconnectDelay, stoppingToken).ContinueWith(_ => { }, CancellationToken.None);
