@@ -129,6 +129,7 @@ public partial class AgentStandIn : IDisposable
         {
             Publish(ResultsQueue, progress[i]);
             Publish(ResultsQueue, results[i]);
+            Restarted(answered[i], results[i]);
         }
     }
 

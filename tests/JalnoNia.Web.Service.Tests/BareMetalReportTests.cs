@@ -7,13 +7,14 @@ using JalnoNia.Web.Infrastructure;
 using JalnoNia.Web.Service.Health;
 using JalnoNia.Web.Service.Services.BareMetalReports;
 using JalnoNia.Web.Service.Subscribers;
+using JalnoNia.Stubs;
 using Microsoft.EntityFrameworkCore;
 using RabbitMQ.Client;
 
 namespace JalnoNia.Web.Service.Tests;
 
 /// <summary>
-/// The agent's reports, published as StatusMessage JSON to the report queue and consumed by the program.
+/// The agent's reports, published by the agent stand-in on the report queue and consumed by the program.
 /// </summary>
 [Collection("Program")]
 public class BareMetalReportTests(ProgramFixture program)
@@ -220,10 +221,12 @@ public class BareMetalReportTests(ProgramFixture program)
         return (pc, rig);
     }
 
-    internal async Task PublishAsync(StatusMessage message)
+    /// <summary>The agent stand-in of the message's agent publishes it on the report queue.</summary>
+    internal static Task PublishAsync(StatusMessage message)
     {
-        Publish(JsonSerializer.SerializeToUtf8Bytes(message));
-        await Task.CompletedTask;
+        using var agent = new AgentStandIn(ProgramFixture.RabbitMq, message.AgentId);
+        agent.Report(message);
+        return Task.CompletedTask;
     }
 
     private static void Publish(byte[] body)

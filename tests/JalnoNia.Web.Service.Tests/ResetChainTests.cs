@@ -62,7 +62,7 @@ public class ResetChainTests(ProgramFixture program)
         Assert.Equal(GamingRigState.RESETTING, (await reports.RigAsync(failedRig.Id)).State);
 
         var (held, heldRig) = await reports.SeedAsync(GamingPCState.RESETTING, GamingRigState.RESETTING);
-        await reports.PublishAsync(new DisplayReportMessage { AgentId = held.Id, PhysicalSeenSinceBoot = true });
+        await BareMetalReportTests.PublishAsync(new DisplayReportMessage { AgentId = held.Id, PhysicalSeenSinceBoot = true });
         await reports.WaitForPcAsync(held.Id, p => p.Agent.Status != null);
         await program.SendAsync(new EnableWdacResponseCommand(new AgentCommandResult { MessageId = "m", HostId = held.Id, Success = true }));
 
