@@ -207,12 +207,13 @@ public class BareMetalReportTests(ProgramFixture program)
     // --- helpers shared with the reset chain tests ---
 
     internal async Task<(GamingPC Pc, GamingRig Rig)> SeedAsync(GamingPCState pcState = GamingPCState.AVAILABLE,
-        GamingRigState rigState = GamingRigState.AVAILABLE, int setupRestarts = 0)
+        GamingRigState rigState = GamingRigState.AVAILABLE, int setupRestarts = 0, Action<GamingRig>? rigSetup = null)
     {
         var now = DateTime.UtcNow;
         var pc = new GamingPC { State = pcState, Created = now, LastUpdate = now };
         pc.Agent = new Agent { Id = pc.Id, CreatedAt = now, Online = true, OnlineChangedAt = now, SetupRestarts = setupRestarts };
         var rig = new GamingRig { GamingPCId = pc.Id, State = rigState, Created = now, LastUpdate = now };
+        rigSetup?.Invoke(rig);
         await WithContextAsync(context =>
         {
             context.Add(pc);

@@ -4,6 +4,7 @@ using JalnoNia._Common.Exceptions;
 using JalnoNia.Web.Domain;
 using JalnoNia.Web.Domain.Enums;
 using JalnoNia.Web.Service.Commands;
+using JalnoNia.Stubs;
 
 namespace JalnoNia.Web.Service.Tests;
 
@@ -69,6 +70,32 @@ public class ResetChainTests(ProgramFixture program)
         Assert.Equal(GamingRigState.RESETTING, (await reports.RigAsync(heldRig.Id)).State);
         Assert.Contains(await reports.EventLogsAsync(held.Id), l => l.Description!.StartsWith("The machine is not offered to gamers"));
         Assert.Empty(await reports.RequestTypesAsync(held.Id));
+    }
+
+    [Fact]
+    public async Task RepairDeletesTheVmOfARigWhoseResetFailed()
+    {
+        var (pc, rig) = await reports.SeedAsync(rigState: GamingRigState.ERROR, rigSetup: r =>
+        {
+            r.VmName = "vm-" + r.Id;
+            r.LastUpdate = DateTime.UtcNow.AddMinutes(-5);
+        });
+        var (recent, recentRig) = await reports.SeedAsync(rigState: GamingRigState.ERROR);
+        using var agent = new AgentStandIn(ProgramFixture.RabbitMq, pc.Id).Start();
+        agent.Vms[rig.VmName!] = new StandInVm(rig.VmName!, "password", null);
+
+        await program.SendAsync(new RepairFailedResetGamingRigCommand());
+
+        // The agent deletes the VM; its result frees the rig.
+        Assert.Equal(["DELETE_VM"], await reports.RequestTypesAsync(pc.Id));
+        Assert.Contains(await reports.EventLogsAsync(pc.Id), l => l.Description!.StartsWith("The automatic repair of the gaming rig has been initiated"));
+        var repaired = await reports.WaitForRigAsync(rig.Id, r => r.VmName == null);
+        Assert.Equal(GamingRigState.AVAILABLE, repaired.State);
+        Assert.Empty(agent.Vms);
+
+        // A rig that failed less than a minute ago is left for now.
+        Assert.Equal(GamingRigState.ERROR, (await reports.RigAsync(recentRig.Id)).State);
+        Assert.Empty(await reports.RequestTypesAsync(recent.Id));
     }
 
     [Fact]
