@@ -73,6 +73,34 @@ public class ResetChainTests(ProgramFixture program)
     }
 
     [Fact]
+    public async Task ResetGamingRigResetsItsVmThroughTheAgent()
+    {
+        var (pc, rig) = await reports.SeedAsync(rigSetup: r => r.VmName = "vm-" + r.Id);
+        using var agent = new AgentStandIn(ProgramFixture.RabbitMq, pc.Id).Start();
+        agent.Vms[rig.VmName!] = new StandInVm(rig.VmName!, "old-password", null);
+
+        var resetting = await program.SendAsync(new ResetGamingRigCommand(rig.Id), name: "Manager One");
+
+        Assert.Equal(GamingRigState.RESETTING, resetting.State);
+        var reset = await reports.WaitForRigAsync(rig.Id, r => r.State == GamingRigState.AVAILABLE);
+        Assert.Equal(agent.Vms[rig.VmName!].Password, reset.VmPassword);
+        Assert.NotEqual("old-password", reset.VmPassword);
+        Assert.Contains(await reports.EventLogsAsync(pc.Id), l => l.Description == "The manager requested the VM reset." && l.ManagerFullName == "Manager One");
+    }
+
+    [Fact]
+    public async Task ResetGamingRigThatTheAgentCannotResetEndsInError()
+    {
+        var (pc, rig) = await reports.SeedAsync(rigSetup: r => r.VmName = "vm-" + r.Id);
+        using var agent = new AgentStandIn(ProgramFixture.RabbitMq, pc.Id).Start();
+
+        await program.SendAsync(new ResetGamingRigCommand(rig.Id));
+
+        await reports.WaitForRigAsync(rig.Id, r => r.State == GamingRigState.ERROR);
+        Assert.Contains(await reports.EventLogsAsync(pc.Id), l => l.Description == "The reset of the gaming rig failed." && l.Metadata.Single().Value == "VM_NOT_FOUND");
+    }
+
+    [Fact]
     public async Task RepairDeletesTheVmOfARigWhoseResetFailed()
     {
         var (pc, rig) = await reports.SeedAsync(rigState: GamingRigState.ERROR, rigSetup: r =>
