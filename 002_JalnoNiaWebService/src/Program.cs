@@ -43,6 +43,7 @@ public static class Program
         services.Configure<SessionSettingsOptions>(configuration.GetSection("SessionSettings"));
         services.Configure<TemplateOptions>(configuration.GetSection("Template"));
         services.Configure<AgentConfigurationOptions>(configuration.GetSection("AgentConfiguration"));
+        services.Configure<VncSettingsOptions>(configuration.GetSection("VncSettings"));
         services.Configure<SmartPlugBrokerOptions>(configuration.GetSection("SmartPlugBroker"));
         services.Configure<ShellyOptions>(configuration.GetSection("Shelly"));
         services.Configure<SendGridOptions>(configuration.GetSection("SendGrid"));

@@ -188,6 +188,23 @@ public class BareMetalReportTests(ProgramFixture program)
     }
 
     [Fact]
+    public async Task ShutdownByHandAndTosReportsRaiseViolations()
+    {
+        var (pc, _) = await SeedAsync();
+
+        await PublishAsync(new AgentShutdownStatusMessage { AgentId = pc.Id, SystemShutdown = true });
+        await PublishAsync(new AgentShutdownStatusMessage { AgentId = pc.Id, SystemShutdown = false });
+        await PublishAsync(new TosViolationMessage { AgentId = pc.Id, DetectedAt = DateTime.UtcNow, Detail = "uwf.exe blocked" });
+
+        await WaitForAsync(async () => (await EventLogsAsync(pc.Id)).Count == 2);
+        var violations = (await EventLogsAsync(pc.Id)).OrderBy(l => l.Created)
+            .Select(l => (l.Metadata.Single(m => m.Key == "detector").Value, l.Metadata.Single(m => m.Key == "severity").Value))
+            .ToList();
+        Assert.Equal([("AgentServiceStopped", "2"), ("Wdac", "3")], violations);
+        Assert.Contains(await EventLogsAsync(pc.Id), l => l.Description!.EndsWith("blocked by Application Control: uwf.exe blocked"));
+    }
+
+    [Fact]
     public async Task UnreadableReportIsDroppedAndTheNextOneHandled()
     {
         var (pc, _) = await SeedAsync();
