@@ -35,6 +35,21 @@ public class ResetChainTests(ProgramFixture program)
     }
 
     [Fact]
+    public async Task ResetMovesTheRigThroughDisableUwfTheUwfReportsAndWdacBackToAvailable()
+    {
+        var (pc, rig) = await reports.SeedAsync();
+        using var agent = new AgentStandIn(ProgramFixture.RabbitMq, pc.Id).Start();
+
+        await program.SendAsync(new ResetRigCommand(pc.Id), name: "Manager One");
+
+        // The agent restarts with UWF off (maintenance follows), then with UWF on (WDAC follows); WDAC active ends it.
+        await reports.WaitForPcAsync(pc.Id, p => p.State == GamingPCState.AVAILABLE);
+        Assert.Equal(GamingRigState.AVAILABLE, (await reports.RigAsync(rig.Id)).State);
+        Assert.Equal(["DisableUWF", "SteamAutomation", "EnableWdac", "SetupPassword"], await reports.RequestTypesAsync(pc.Id));
+        Assert.True(agent.UwfEnabled);
+    }
+
+    [Fact]
     public async Task ResetRigIsRefusedWhileAnotherActionRuns()
     {
         var (pc, _) = await reports.SeedAsync(GamingPCState.IN_MAINTENANCE);

@@ -94,7 +94,7 @@ public class MaintenanceAndRestartSessionCommandHandler : IRequestHandler<Mainte
             },
             cancellationToken);
 
-        gamingRig.State = GamingRigState.Maintaining;
+        gamingRig.State = GamingRigState.RESETTING;
 
         return commandId;
     }
@@ -106,7 +106,7 @@ public class MaintenanceAndRestartSessionCommandHandler : IRequestHandler<Mainte
         var gamingPC = await _gamingPCRepository.FindAsync(agentId, cancellationToken: cancellationToken);
 
         if (gamingPC is null ||
-            gamingPC.ListingState != GamingPCListingState.Listed ||
+            gamingPC.ListingState != GamingPCListingState.APPROVED ||
             !gamingPC.SteamUpdateEnabled)
         {
             return false;
