@@ -43,6 +43,7 @@ public class ProgramFixture : IAsyncLifetime
             $"--Shelly:Server={ShellyCloud.Url}",
             $"--Shelly:AuthKey={ShellyCloud.AuthKey}",
             "--SmartPlugBroker:PowerCheckInterval=00:00:01",
+            "--PhysicalDisplay:DelistRigs=true",
         ]).Build();
         using (var scope = Host.Services.CreateScope())
         {
