@@ -143,6 +143,28 @@ public class MaintenanceTests(ProgramFixture program)
         Assert.Equal((GamingPCState.WAITING_FOR_MAINTENANCE_START, GamingRigState.STOPPING_SESSION), await StatesAsync(normal, normalRig));
     }
 
+    [Fact]
+    public async Task TheSteamUpdateResetsTheLongestIdleRigInsideItsHoursOnly()
+    {
+        var (longest, longestRig) = await AddPCAsync(GamingRigState.AVAILABLE);
+        var (_, shorterRig) = await AddPCAsync(GamingRigState.AVAILABLE);
+        await UpdateRigAsync(longestRig, rig => rig.RigStateChangedAt = DateTime.UtcNow.AddDays(-1000));
+        await UpdateRigAsync(shorterRig, rig => rig.RigStateChangedAt = DateTime.UtcNow.AddDays(-999));
+        using var agent = new AgentStandIn(ProgramFixture.RabbitMq, longest).Start();
+        agent.Unanswered["DisableUWF"] = true;
+
+        var inside = DateTime.UtcNow.Hour is >= 2 and < 6;
+        await program.SendAsync(new UpdateSteamGamesCommand());
+
+        // The job reads the clock: from 02:00 to 06:00 UTC the longest-idle rig is reset, at other hours none.
+        Assert.Equal(inside ? GamingRigState.RESETTING : GamingRigState.AVAILABLE, (await FindRigAsync(longestRig)).State);
+        Assert.Equal(GamingRigState.AVAILABLE, (await FindRigAsync(shorterRig)).State);
+        if (inside)
+        {
+            await WaitUntilAsync(() => Task.FromResult(agent.Received.Any(m => m.Type == "DisableUWF")));
+        }
+    }
+
     private Task SendBusinessRequestAsync(MaintenanceRequest request) =>
         program.InScopeAsync(services => services.GetRequiredService<BusinessRequestDispatchService>().SendRequestAsync(request));
 
