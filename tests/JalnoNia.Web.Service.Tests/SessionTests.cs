@@ -21,6 +21,179 @@ namespace JalnoNia.Web.Service.Tests;
 public class SessionTests(ProgramFixture program)
 {
     [Fact]
+    public async Task GamerWithCreditStartsASessionOnAnAvailableRig()
+    {
+        var (gamer, rig) = await SeedRigAsync(credit: 100m, price: 60);
+
+        var session = await program.SendAsync(StartOn(rig, gamer), gamer.FirebaseId);
+
+        Assert.Equal(GamingSessionState.PARSEC_LOGIN_PENDING, session.State);
+        Assert.Equal(100, session.MaximumLengthPaidMinutes);
+        Assert.Equal(TerminationReason.NOT_ENOUGH_CREDIT, session.TerminationReason);
+        Assert.Equal(rig.GamingPCId, session.GamingPCId);
+        Assert.Equal(GamingRigState.GAMING_SESSION, (await RigAsync(rig.Id)).State);
+        Assert.Contains(await EventLogsAsync(session.Id), l => l.Description == "The gamer started a gaming session.");
+
+        // The rig is taken now, and the gamer has a session open.
+        var (other, otherRig) = await SeedRigAsync();
+        await Assert.ThrowsAsync<GamingRigNoLongerAvailableException>(() => program.SendAsync(StartOn(rig, other), other.FirebaseId));
+        await Assert.ThrowsAsync<GamingSessionAlreadyOpenedException>(() => program.SendAsync(StartOn(otherRig, gamer), gamer.FirebaseId));
+    }
+
+    [Fact]
+    public async Task StartIsRefusedWhenBannedOrShortOfCreditAndCappedAtTheMaximumLength()
+    {
+        var (broke, rig) = await SeedRigAsync(credit: 0m);
+        await Assert.ThrowsAsync<NotEnoughCreditException>(() => program.SendAsync(StartOn(rig, broke), broke.FirebaseId));
+
+        var (banned, _) = await SeedRigAsync();
+        await program.InScopeAsync(services => services.GetRequiredService<TorrariaWebDbContext>().Gamers
+            .Where(g => g.Id == banned.Id).ExecuteUpdateAsync(u => u.SetProperty(g => g.IsBanned, true)));
+        await Assert.ThrowsAsync<GamerBannedException>(() => program.SendAsync(StartOn(rig, banned), banned.FirebaseId));
+        Assert.Equal(GamingRigState.AVAILABLE, (await RigAsync(rig.Id)).State);
+
+        // Credit for 10000 minutes: the session is held to the 720 minutes of the settings.
+        var (rich, _) = await SeedRigAsync(credit: 10000m);
+        var session = await program.SendAsync(StartOn(rig, rich), rich.FirebaseId);
+        Assert.Equal(720, session.MaximumLengthPaidMinutes);
+        Assert.Equal(TerminationReason.MAX_SESSION_LENGTH, session.TerminationReason);
+    }
+
+    [Fact]
+    public async Task GamerEndsTheSessionAndRatesItOnce()
+    {
+        var (gamer, rig) = await SeedRigAsync(credit: 100m, price: 60, state: GamingRigState.GAMING_SESSION);
+        var session = await SeedSessionAsync(gamer, rig, GamingSessionState.ACTIVE, DateTime.UtcNow.AddMinutes(-9.5));
+
+        await Assert.ThrowsAsync<NumericRatingRequiredException>(() => program.SendAsync(
+            new OpenTerminateGamingSessionCommand { RatingDescription = "no number" }, gamer.FirebaseId));
+
+        var ended = await program.SendAsync(new OpenTerminateGamingSessionCommand { Rating = 4, RatingDescription = "fine" }, gamer.FirebaseId);
+
+        Assert.Equal(GamingSessionState.TERMINATED, ended.State);
+        Assert.Equal(TerminationReason.TERMINATED_BY_USER, ended.TerminationReason);
+        Assert.Equal((10, 10m, 4), (ended.PaidMinutes, ended.CreditSpent, ended.Rating));
+        var logs = await EventLogsAsync(session.Id);
+        Assert.Contains(logs, l => l.Description == "The gamer terminated the gaming session.");
+        Assert.Contains(logs, l => l.Description == "The gamer rated the gaming session: 4/5.");
+        // A session that was played: the rig is reset.
+        Assert.Equal(GamingRigState.RESETTING, (await RigAsync(rig.Id)).State);
+        Assert.Contains("DisableUWF", await RequestTypesAsync(rig.GamingPCId!));
+
+        await Assert.ThrowsAsync<GamingSessionAlreadyRatedException>(() =>
+            program.SendAsync(new RateGamingSessionCommand(session.Id, 5, "again"), gamer.FirebaseId));
+
+        // Ended before the Parsec login: nothing billed, the rig is offered again as it is.
+        var (waiting, freeRig) = await SeedRigAsync(state: GamingRigState.GAMING_SESSION);
+        await SeedSessionAsync(waiting, freeRig, GamingSessionState.PARSEC_LOGIN_PENDING, null);
+        var cancelled = await program.SendAsync(new OpenTerminateGamingSessionCommand(), waiting.FirebaseId);
+        Assert.Equal((0, 0m), (cancelled.PaidMinutes, cancelled.CreditSpent));
+        Assert.Equal(GamingRigState.AVAILABLE, (await RigAsync(freeRig.Id)).State);
+    }
+
+    [Fact]
+    public async Task ActiveSessionCheckEndsSessionsDueAndCancelsThoseNeverLoggedInto()
+    {
+        var (gamer, rig) = await SeedRigAsync(credit: 100m, price: 60, state: GamingRigState.GAMING_SESSION);
+        var due = await SeedSessionAsync(gamer, rig, GamingSessionState.ACTIVE, DateTime.UtcNow.AddMinutes(-61), maximumLengthPaidMinutes: 60);
+        var (waiting, waitingRig) = await SeedRigAsync(state: GamingRigState.GAMING_SESSION);
+        var stale = await SeedSessionAsync(waiting, waitingRig, GamingSessionState.PARSEC_LOGIN_PENDING, null, created: DateTime.UtcNow.AddMinutes(-15));
+        var (playing, playingRig) = await SeedRigAsync(state: GamingRigState.GAMING_SESSION);
+        var running = await SeedSessionAsync(playing, playingRig, GamingSessionState.ACTIVE, DateTime.UtcNow.AddMinutes(-1));
+
+        await program.SendAsync(new CheckActiveGamingSessionsCommand());
+
+        var ended = await SessionAsync(due.Id);
+        Assert.Equal((GamingSessionState.TERMINATED, TerminationReason.NOT_ENOUGH_CREDIT, 60), (ended.State, ended.TerminationReason, ended.PaidMinutes));
+        Assert.Equal(GamingRigState.RESETTING, (await RigAsync(rig.Id)).State);
+
+        var cancelled = await SessionAsync(stale.Id);
+        Assert.Equal((GamingSessionState.TERMINATED, TerminationReason.SESSION_CANCELLED_NO_LOGIN), (cancelled.State, cancelled.TerminationReason));
+        Assert.Equal(GamingRigState.AVAILABLE, (await RigAsync(waitingRig.Id)).State);
+
+        var still = await SessionAsync(running.Id);
+        Assert.Equal(GamingSessionState.ACTIVE, still.State);
+        Assert.True(still.NextCheck > DateTime.UtcNow);
+    }
+
+    [Fact]
+    public async Task RigStateCheckEndsTheStaleSessionOnAStuckRigAndLeavesAResetInFlight()
+    {
+        var (gamer, rig) = await SeedRigAsync(credit: 100m, price: 60, state: GamingRigState.STOPPING_SESSION);
+        var session = await SeedSessionAsync(gamer, rig, GamingSessionState.ACTIVE, DateTime.UtcNow.AddMinutes(-19.5));
+        await SetRigLastUpdateAsync(rig.Id, DateTime.UtcNow.AddMinutes(-15));
+        var (_, resetting) = await SeedRigAsync(state: GamingRigState.RESETTING);
+        var resettingSince = DateTime.UtcNow.AddMinutes(-5);
+        await SetRigLastUpdateAsync(resetting.Id, resettingSince);
+        await program.InScopeAsync(async services =>
+        {
+            var db = services.GetRequiredService<TorrariaWebDbContext>();
+            db.Add(new Request
+            {
+                MessageId = Guid.NewGuid(), Type = "MaintenanceAndRestartSession", AgentId = resetting.GamingPCId!,
+                Message = JsonDocument.Parse("{}"), State = RequestStatus.Processing, Created = DateTime.UtcNow.AddMinutes(-3), LastUpdate = DateTime.UtcNow
+            });
+            return await db.SaveChangesAsync();
+        });
+
+        await program.SendAsync(new CheckStateGamingRigCommand());
+
+        var ended = await SessionAsync(session.Id);
+        Assert.Equal((GamingSessionState.TERMINATED, 20), (ended.State, ended.PaidMinutes));
+        Assert.Equal(GamingRigState.RESETTING, (await RigAsync(rig.Id)).State);
+        Assert.Contains(await EventLogsAsync(session.Id), l => l.Description!.StartsWith("The gaming rig was stuck in STOPPING_SESSION"));
+
+        var untouched = await RigAsync(resetting.Id);
+        Assert.Equal(GamingRigState.RESETTING, untouched.State);
+        Assert.True(Math.Abs((untouched.LastUpdate - resettingSince).TotalSeconds) < 1);
+        Assert.DoesNotContain("DisableUWF", await RequestTypesAsync(resetting.GamingPCId!));
+    }
+
+    [Fact]
+    public async Task TosViolationInASessionEndsItAndLowersTheScoreThenBans()
+    {
+        var (gamer, rig) = await SeedRigAsync(state: GamingRigState.GAMING_SESSION);
+        var session = await SeedSessionAsync(gamer, rig, GamingSessionState.ACTIVE, DateTime.UtcNow.AddMinutes(-5));
+
+        await program.SendAsync(Violation(rig));
+
+        var ended = await SessionAsync(session.Id);
+        Assert.Equal((GamingSessionState.TERMINATED, TerminationReason.TOS_VIOLATION), (ended.State, ended.TerminationReason));
+        Assert.Equal(-40, (await GamerAsync(gamer.Id)).Score);
+        Assert.Equal(GamingRigState.RESETTING, (await RigAsync(rig.Id)).State);
+        Assert.Contains(await EventLogsAsync(session.Id), l => l.Description!.StartsWith("Session terminated, gamer warned"));
+
+        // A warning to a gamer already below -10 is a ban.
+        var (_, nextRig) = await SeedRigAsync(state: GamingRigState.GAMING_SESSION);
+        var next = await SeedSessionAsync(gamer, nextRig, GamingSessionState.ACTIVE, DateTime.UtcNow.AddMinutes(-5));
+        await program.SendAsync(Violation(nextRig));
+
+        Assert.Equal(GamingSessionState.TERMINATED, (await SessionAsync(next.Id)).State);
+        Assert.True((await GamerAsync(gamer.Id)).IsBanned);
+        Assert.Contains(await EventLogsAsync(next.Id), l => l.Description!.StartsWith("Session terminated, gamer banned"));
+    }
+
+    [Fact]
+    public async Task WazuhStoppedDuringASessionIsReported()
+    {
+        var (gamer, rig) = await SeedRigAsync(state: GamingRigState.GAMING_SESSION);
+        var session = await SeedSessionAsync(gamer, rig, GamingSessionState.ACTIVE, DateTime.UtcNow.AddMinutes(-30));
+        await SetWazuhStoppedAsync(rig.GamingPCId!, DateTime.UtcNow.AddMinutes(-5));
+        // Stopped before this other session began: not held against its player.
+        var (other, otherRig) = await SeedRigAsync(state: GamingRigState.GAMING_SESSION);
+        var earlier = await SeedSessionAsync(other, otherRig, GamingSessionState.ACTIVE, DateTime.UtcNow.AddMinutes(-3));
+        await SetWazuhStoppedAsync(otherRig.GamingPCId!, DateTime.UtcNow.AddMinutes(-5));
+
+        await program.SendAsync(new WazuhRunningCheckCommand());
+
+        var report = Assert.Single(await EventLogsAsync(session.Id));
+        Assert.StartsWith("Rule violation recorded: The security monitoring service was stopped during the session", report.Description);
+        Assert.Equal("WazuhStopped", report.Metadata.Single(m => m.Key == "detector").Value);
+        Assert.Equal(GamingSessionState.ACTIVE, (await SessionAsync(session.Id)).State);
+        Assert.Empty(await EventLogsAsync(earlier.Id));
+    }
+
+    [Fact]
     public async Task ParsecLoginAnsweredByTheAgentStartsTheSession()
     {
         var (gamer, rig) = await SeedRigAsync();
@@ -223,7 +396,7 @@ public class SessionTests(ProgramFixture program)
         });
 
     private Task<GamingSession> SeedSessionAsync(Gamer gamer, GamingRig rig, GamingSessionState state, DateTime? started,
-        int maximumLengthPaidMinutes = 100) =>
+        int maximumLengthPaidMinutes = 100, DateTime? created = null) =>
         program.InScopeAsync(async services =>
         {
             var db = services.GetRequiredService<TorrariaWebDbContext>();
@@ -233,12 +406,55 @@ public class SessionTests(ProgramFixture program)
                 CreditPricePerHour = rig.CreditPricePerHour!.Value, MaximumLengthPaidMinutes = maximumLengthPaidMinutes,
                 Started = started, PlannedTermination = started?.AddMinutes(maximumLengthPaidMinutes),
                 TerminationReason = TerminationReason.NOT_ENOUGH_CREDIT,
-                Created = started ?? DateTime.UtcNow, LastUpdate = DateTime.UtcNow, NextCheck = DateTime.UtcNow
+                Created = created ?? started ?? DateTime.UtcNow, LastUpdate = DateTime.UtcNow, NextCheck = DateTime.UtcNow
             };
             db.Add(session);
             await db.SaveChangesAsync();
             return session;
         });
+
+    private static CreateGamingSessionCommand StartOn(GamingRig rig, Gamer gamer)
+    {
+        var command = new CreateGamingSessionCommand { GamingRigId = rig.Id };
+        command.SetGamerId(gamer.Id);
+        return command;
+    }
+
+    private static ReportTosViolationCommand Violation(GamingRig rig) => new()
+    {
+        GamingPCId = rig.GamingPCId!, Detector = ViolationDetector.Wazuh, Severity = ViolationSeverity.DisplayWarning, Detail = "rule 100200"
+    };
+
+    private Task<int> SetRigLastUpdateAsync(string rigId, DateTime lastUpdate) =>
+        program.InScopeAsync(services => services.GetRequiredService<TorrariaWebDbContext>().GamingRigs
+            .Where(r => r.Id == rigId).ExecuteUpdateAsync(u => u.SetProperty(r => r.LastUpdate, lastUpdate)));
+
+    /// <summary>The agent's heartbeats keep coming, but Wazuh was last seen running at the given time.</summary>
+    private Task<int> SetWazuhStoppedAsync(string gamingPCId, DateTime lastRunning) =>
+        program.InScopeAsync(async services =>
+        {
+            var db = services.GetRequiredService<TorrariaWebDbContext>();
+            var pc = await db.GamingPCs.SingleAsync(p => p.Id == gamingPCId);
+            pc.Agent.Online = true;
+            pc.Agent.OnlineChangedAt = DateTime.UtcNow.AddHours(-1);
+            pc.Agent.LastStatusUpdate = DateTime.UtcNow;
+            pc.Agent.WazuhRunning = false;
+            pc.Agent.LastWazuhRunningReport = lastRunning;
+            return await db.SaveChangesAsync();
+        });
+
+    private Task<GamingRig> RigAsync(string id) => program.InScopeAsync(services =>
+        services.GetRequiredService<TorrariaWebDbContext>().GamingRigs.AsNoTracking().SingleAsync(r => r.Id == id));
+
+    private Task<GamingSession> SessionAsync(string id) => program.InScopeAsync(services =>
+        services.GetRequiredService<TorrariaWebDbContext>().GamingSessions.AsNoTracking().SingleAsync(r => r.Id == id));
+
+    private Task<Gamer> GamerAsync(string id) => program.InScopeAsync(services =>
+        services.GetRequiredService<TorrariaWebDbContext>().Gamers.AsNoTracking().SingleAsync(r => r.Id == id));
+
+    private Task<List<string>> RequestTypesAsync(string agentId) => program.InScopeAsync(services =>
+        services.GetRequiredService<TorrariaWebDbContext>().Requests.AsNoTracking()
+            .Where(r => r.AgentId == agentId).Select(r => r.Type).ToListAsync());
 
     /// <summary>The Parsec password as the gamer's client sends it: encrypted with the server's public key.</summary>
     private string EncryptParsecPassword(string password) =>
