@@ -41,6 +41,25 @@ public class SessionTests(ProgramFixture program)
     }
 
     [Fact]
+    public async Task ApiClientsSessionGetsItsNetBirdPolicyAtTheStart()
+    {
+        var (gamer, rig) = await SeedRigAsync();
+        await program.SendAsync(new RegisterNetBirdGamerCommand(gamer.Id));
+        await program.SendAsync(new RegisterNetBirdRigCommand(rig.Id));
+
+        var session = await program.InScopeAsync(services =>
+        {
+            var user = services.GetRequiredService<CurrentUser>();
+            (user.Id, user.ClientType) = (gamer.FirebaseId, JalnoNia._Common.ClientType.API);
+            return services.GetRequiredService<IMediator>().Send(StartOn(rig, gamer));
+        });
+
+        var stored = await program.InScopeAsync(services =>
+            services.GetRequiredService<TorrariaWebDbContext>().GamingSessions.AsNoTracking().SingleAsync(s => s.Id == session.Id));
+        Assert.NotNull(program.NetBird.FindPolicy(stored.NetBirdPolicyId!));
+    }
+
+    [Fact]
     public async Task StartIsRefusedWhenBannedOrShortOfCreditAndCappedAtTheMaximumLength()
     {
         var (broke, rig) = await SeedRigAsync(credit: 0m);

@@ -36,7 +36,7 @@ public class CreateNetBirdGamingSessionCommandHandler : IRequestHandler<CreateNe
         var dbGamingSession = await gamingSessionRepository.FindAsync(request.GamingSessionId, false, cancellationToken)
                               ?? throw new GamingSessionNotFoundException();
 
-        if (dbGamingSession.State is not GamingSessionState.ACTIVE)
+        if (dbGamingSession.State is GamingSessionState.TERMINATED)
             throw new GamingSessionNotActiveException();
 
         var gamer = dbGamingSession.Gamer;
