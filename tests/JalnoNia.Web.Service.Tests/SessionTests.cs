@@ -60,6 +60,30 @@ public class SessionTests(ProgramFixture program)
     }
 
     [Fact]
+    public async Task SmartPlugResetOfAStuckRigEndsItsSessionAndQueuesThePowerCycle()
+    {
+        var (gamer, rig) = await SeedRigAsync(state: GamingRigState.GAMING_SESSION);
+        var session = await SeedSessionAsync(gamer, rig, GamingSessionState.ACTIVE, DateTime.UtcNow.AddMinutes(-30));
+        await program.InScopeAsync(services =>
+        {
+            var db = services.GetRequiredService<TorrariaWebDbContext>();
+            db.Add(new SmartPlug { GamingPCId = rig.GamingPCId!, MqttPassword = "plug", Created = DateTime.UtcNow });
+            return db.SaveChangesAsync();
+        });
+
+        await program.SendAsync(new ResetSmartPlugCommand(rig.Id, ResetSmartPlugType.Stuck));
+
+        var (ended, reset) = await program.InScopeAsync(async services =>
+        {
+            var db = services.GetRequiredService<TorrariaWebDbContext>();
+            return (await db.GamingSessions.AsNoTracking().SingleAsync(s => s.Id == session.Id),
+                await db.SmartPlugResets.AsNoTracking().SingleAsync(r => r.GamingPCId == rig.GamingPCId));
+        });
+        Assert.Equal((GamingSessionState.TERMINATED, TerminationReason.SMART_PLUG_RIG_STUCK_IN_SESSION), (ended.State, ended.TerminationReason));
+        Assert.Equal((SmartPlugResetReason.RIG_STUCK_IN_SESSION, session.Id), (reset.Reason, reset.GamingSessionId));
+    }
+
+    [Fact]
     public async Task StartIsRefusedWhenBannedOrShortOfCreditAndCappedAtTheMaximumLength()
     {
         var (broke, rig) = await SeedRigAsync(credit: 0m);
