@@ -33,6 +33,7 @@ public static class Program
         services.AddScoped<IUnitOfWork, UnitOfWork>();
         services.AddScoped<CurrentUser>();
         services.AddMediatR(config => config.RegisterServicesFromAssembly(typeof(Program).Assembly));
+        services.AddMemoryCache();
 
         services.Configure<RabbitMQConnectionOptions>(configuration.GetSection("RabbitMQ"));
         services.Configure<SessionSettingsOptions>(configuration.GetSection("SessionSettings"));

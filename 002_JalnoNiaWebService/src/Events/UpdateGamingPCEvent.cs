@@ -31,7 +31,7 @@ public class UpdateGamingPCEventHandler : INotificationHandler<UpdateGamingPCEve
     {
         var eventLog = new Domain.EventLog
         {
-            Severity = EventLogSeverity.INFORMATIVE,
+            Severity = EventLogSeverity.INFO,
             Description = "The gaming PC was updated (internal name or description).",
             GamingPCId = request.GamingPCId,
             Created = DateTime.UtcNow,

@@ -34,7 +34,7 @@ public class UpdateGamingRigEventHandler : INotificationHandler<UpdateGamingRigE
     {
         var eventLog = new Domain.EventLog
         {
-            Severity = EventLogSeverity.INFORMATIVE,
+            Severity = EventLogSeverity.INFO,
             GamingRigId = request.GamingRigId,
             GamingPCId = request.GamingPCId,
             Description = "The manager updated the gaming rig parameters.",

@@ -47,6 +47,8 @@ public class DeleteGamingPCCommandHandler : IRequestHandler<DeleteGamingPCComman
             }
 
             gamingPc.State = GamingPCState.DELETED;
+            gamingPc.IsDeleted = true;
+            gamingPc.DeletedAt = DateTime.UtcNow;
             gamingPc.LastUpdate = DateTime.UtcNow;
 
             await agentRepository.RemoveAsync(gamingPc.Id, default);

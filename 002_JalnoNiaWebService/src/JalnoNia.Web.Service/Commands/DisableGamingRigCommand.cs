@@ -37,11 +37,11 @@ public class DisableGamingRigCommandHandler : IRequestHandler<DisableGamingRigCo
 
         return await UnitOfWork.ExecuteInTransactionAsync(async () =>
         {
-            gamingRig.State = Domain.Enums.GamingRigState.Disabled;
+            gamingRig.State = Domain.Enums.GamingRigState.INACTIVE;
 
             await gamingRigRepository.AddEventLogAsync(new EventLog
             {
-                Severity = Domain.Enums.EventLogSeverity.Info,
+                Severity = Domain.Enums.EventLogSeverity.INFO,
                 Description = "The gaming rig was disabled.",
                 GamingRigId = gamingRig.Id,
                 GamingPCId = gamingRig.GamingPCId,
@@ -55,7 +55,7 @@ public class DisableGamingRigCommandHandler : IRequestHandler<DisableGamingRigCo
             {
                 await gamingRigRepository.AddEventLogAsync(new EventLog
                 {
-                    Severity = Domain.Enums.EventLogSeverity.Info,
+                    Severity = Domain.Enums.EventLogSeverity.INFO,
                     Created = DateTime.UtcNow,
                     Description = "The gaming session was terminated because the gaming rig was disabled.",
                     GamingRigId = gamingRig.Id,

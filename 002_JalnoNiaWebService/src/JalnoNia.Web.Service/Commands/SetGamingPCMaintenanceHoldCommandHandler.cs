@@ -15,9 +15,9 @@ public class SetGamingPCMaintenanceHoldCommandHandler(CurrentUser user, IUnitOfW
     private GamingRigRepository gamingRigRepository => unitOfWork.GetRepository<GamingRigRepository>();
 
     private static readonly GamingRigState[] Holdable =
-        [GamingRigState.Offline, GamingRigState.Listed, GamingRigState.Idle, GamingRigState.InitialReset];
+        [GamingRigState.INACTIVE, GamingRigState.AVAILABLE, GamingRigState.AVAILABLE, GamingRigState.RESETTING];
 
-    private static readonly GamingRigState[] Idle = [GamingRigState.Offline, GamingRigState.Listed];
+    private static readonly GamingRigState[] Idle = [GamingRigState.INACTIVE, GamingRigState.AVAILABLE];
 
     public async Task<GamingPC> Handle(SetGamingPCMaintenanceHoldCommand request, CancellationToken cancellationToken)
     {
@@ -33,7 +33,7 @@ public class SetGamingPCMaintenanceHoldCommandHandler(CurrentUser user, IUnitOfW
 
         // The reset chain starts only when asked to apply now: on enabling, for a rig parked between chains;
         // on releasing, for a rig held in its maintenance reset.
-        var startResetChain = request.ApplyNow && (request.Enabled ? Idle.Contains(rig.State) : gamingPC.MaintenanceHold && rig.State == GamingRigState.MaintanaceReset);
+        var startResetChain = request.ApplyNow && (request.Enabled ? Idle.Contains(rig.State) : gamingPC.MaintenanceHold && rig.State == GamingRigState.RESETTING);
 
         if (gamingPC.MaintenanceHold == request.Enabled && !startResetChain)
         {
@@ -49,7 +49,7 @@ public class SetGamingPCMaintenanceHoldCommandHandler(CurrentUser user, IUnitOfW
                 : $"Maintenance hold on, rig was {rig.State}: applies at its next maintenance."
             : startResetChain
                 ? $"Maintenance hold off, rig was {rig.State}: restarting so maintenance can finish."
-                : rig.State == GamingRigState.MaintanaceReset
+                : rig.State == GamingRigState.RESETTING
                     ? $"Maintenance hold off, rig was {rig.State}: it moves on once it is restarted."
                     : $"Maintenance hold off, rig was {rig.State}.";
 
@@ -58,7 +58,7 @@ public class SetGamingPCMaintenanceHoldCommandHandler(CurrentUser user, IUnitOfW
             gamingPcRepository.Update(gamingPC, cancellationToken);
             await gamingPcRepository.AddEventLogAsync(new EventLog
             {
-                Severity = EventLogSeverity.Information,
+                Severity = EventLogSeverity.INFO,
                 GamingPCId = gamingPC.Id,
                 GamingRigId = rig.Id,
                 Description = description,

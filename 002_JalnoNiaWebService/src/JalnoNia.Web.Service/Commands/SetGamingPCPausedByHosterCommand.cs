@@ -26,7 +26,7 @@ public class SetGamingPCPausedByHosterCommandHandler(IUnitOfWork unitOfWork, IMe
 {
     private GamingPCRepository gamingPcRepository => unitOfWork.GetRepository<GamingPCRepository>();
     private GamingRigRepository gamingRigRepository => unitOfWork.GetRepository<GamingRigRepository>();
-    private static readonly GamingRigState[] Idle = [GamingRigState.Offline, GamingRigState.Listed];
+    private static readonly GamingRigState[] Idle = [GamingRigState.INACTIVE, GamingRigState.AVAILABLE];
 
     public async Task<GamingPC> Handle(SetGamingPCPausedByHosterCommand request, CancellationToken cancellationToken)
     {
@@ -38,7 +38,7 @@ public class SetGamingPCPausedByHosterCommandHandler(IUnitOfWork unitOfWork, IMe
             return gamingPC;
         }
 
-        if (request.Paused && gamingPC.ListingState != GamingPCListingState.Approved)
+        if (request.Paused && gamingPC.ListingState != GamingPCListingState.APPROVED)
         {
             throw new GamingPCNotPausableException(gamingPC.ListingState.ToString());
         }
@@ -51,7 +51,7 @@ public class SetGamingPCPausedByHosterCommandHandler(IUnitOfWork unitOfWork, IMe
             var rig = rigId == null ? null : await gamingRigRepository.GetForUpdateAsync(rigId, cancellationToken);
 
             // Ending the pause on an approved machine while its rig is parked between runs starts the reset chain.
-            var startResetChain = !request.Paused && gamingPC.ListingState == GamingPCListingState.Approved
+            var startResetChain = !request.Paused && gamingPC.ListingState == GamingPCListingState.APPROVED
                                   && rig != null && Idle.Contains(rig.State);
 
             gamingPC.PausedByHoster = request.Paused;
@@ -71,7 +71,7 @@ public class SetGamingPCPausedByHosterCommandHandler(IUnitOfWork unitOfWork, IMe
 
             await gamingPcRepository.AddEventLogAsync(new EventLog
             {
-                Severity = EventLogSeverity.Information,
+                Severity = EventLogSeverity.INFO,
                 GamingPCId = gamingPC.Id,
                 GamingRigId = rig?.Id,
                 Description = description,

@@ -34,9 +34,9 @@ public class SubmitGamingPCForReviewCommandHandler(IMediator mediator, IUnitOfWo
         var gamingPC = await gamingPcRepository.FindAsync(request.GamingPCId, false, cancellationToken)
                    ?? throw new GamingPCNotFoundException();
 
-        if (gamingPC.ListingState is not (GamingPCListingState.Draft or GamingPCListingState.Listed))
+        if (gamingPC.ListingState is not (GamingPCListingState.PREPARING or GamingPCListingState.APPROVED))
         {
-            throw new InvalidListingStateTransitionException(gamingPC.ListingState.ToString(), GamingPCListingState.PendingReview.ToString());
+            throw new InvalidListingStateTransitionException(gamingPC.ListingState.ToString(), GamingPCListingState.PENDING.ToString());
         }
 
         var readiness = await mediator.Send(new GetGamingPCReadinessCommand(gamingPC.Id), cancellationToken);
@@ -47,7 +47,7 @@ public class SubmitGamingPCForReviewCommandHandler(IMediator mediator, IUnitOfWo
         }
 
         var previous = gamingPC.ListingState;
-        gamingPC.ListingState = GamingPCListingState.PendingReview;
+        gamingPC.ListingState = GamingPCListingState.PENDING;
         gamingPC.LastUpdate = DateTime.UtcNow;
 
         return await unitOfWork.ExecuteInTransactionAsync(async () =>
@@ -60,9 +60,9 @@ public class SubmitGamingPCForReviewCommandHandler(IMediator mediator, IUnitOfWo
 
             await gamingPcRepository.AddEventLogAsync(new EventLog
             {
-                Severity = EventLogSeverity.Information,
+                Severity = EventLogSeverity.INFO,
                 GamingPCId = gamingPC.Id,
-                Description = $"Listing state {previous} -> {GamingPCListingState.PendingReview}{acknowledgement}.",
+                Description = $"Listing state {previous} -> {GamingPCListingState.PENDING}{acknowledgement}.",
                 Created = DateTime.UtcNow
             }, cancellationToken);
 

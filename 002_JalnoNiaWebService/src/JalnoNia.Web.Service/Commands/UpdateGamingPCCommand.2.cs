@@ -35,7 +35,7 @@ namespace JalnoNia.Web.Service.Commands
                 await _unitOfWork.SaveChangesAsync(cancellationToken);
 
                 await _mediator.Publish(
-                    new UpdateGamingPCEvent(gamingPcId: dbGamingPc.Id),
+                    new UpdateGamingPCEvent(gamingPCId: dbGamingPc.Id),
                     cancellationToken
                 );
 

@@ -103,7 +103,7 @@ namespace JalnoNia.Web.Service.Commands
 
                 await gamingPcRepository.AddEventLogAsync(new EventLog()
                 {
-                    Severity = EventLogSeverity.Info,
+                    Severity = EventLogSeverity.INFO,
                     GamingPCId = gamingPC.Id,
                     Description = $"Maintenance settings: {string.Join(", ", changes)}. Applies at the next maintenance.",
                     ManagerFullName = _currentUser.Name,

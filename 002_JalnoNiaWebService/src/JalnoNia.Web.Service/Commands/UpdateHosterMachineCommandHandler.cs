@@ -58,7 +58,7 @@ public class UpdateHosterMachineCommandHandler : IRequestHandler<UpdateHosterMac
                         gamingRig.LastUpdate = DateTime.UtcNow;
                         await gamingRigRepository.AddEventLogAsync(new EventLog
                         {
-                            Severity = Domain.Enums.EventLogSeverity.Info,
+                            Severity = Domain.Enums.EventLogSeverity.INFO,
                             GamingRigId = gamingRig.Id,
                             GamingPCId = gamingPc.Id,
                             Description = $"The hoster changed the price from {previousPrice?.ToString() ?? "unset"} to {request.CreditPricePerHour} credits/hour.",
@@ -85,7 +85,7 @@ public class UpdateHosterMachineCommandHandler : IRequestHandler<UpdateHosterMac
 
                     await gamingRigRepository.AddEventLogAsync(new EventLog
                     {
-                        Severity = Domain.Enums.EventLogSeverity.Info,
+                        Severity = Domain.Enums.EventLogSeverity.INFO,
                         GamingRigId = gamingRig.Id,
                         GamingPCId = gamingPc.Id,
                         Description = $"The hoster set the games for this machine ({request.InstalledGames.Length} selected).",

@@ -29,9 +29,9 @@ namespace JalnoNia.Web.Service.Commands
             var gamingRig = await gamingRigRepository.GetForUpdateAsync(request.Id, cancellationToken);
 
             if (gamingRig is null)
-                throw new NotFoundException();
+                throw new GamingRigNotFoundException();
 
-            var gamingPc = await gamingRig.GetGamingPC();
+            var gamingPc = gamingRig.GamingPC!;
 
             gamingRig.InternalName = request.InternalName;
             gamingRig.CreditPricePerHour = request.CreditPricePerHour;

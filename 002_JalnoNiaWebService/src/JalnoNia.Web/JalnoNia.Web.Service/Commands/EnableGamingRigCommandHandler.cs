@@ -45,7 +45,7 @@ public class EnableGamingRigCommandHandler
 
             await gamingRigRepository.AddEventLogAsync(new EventLog
             {
-                Severity = EventLogSeverity.Info,
+                Severity = EventLogSeverity.INFO,
                 Created = DateTime.UtcNow,
                 Description = "Gaming rig was activated.",
                 GamingRigId = gamingRig.Id,
@@ -53,7 +53,7 @@ public class EnableGamingRigCommandHandler
                 ManagerFullName = _user.Name
             }, cancellationToken);
 
-            gamingRig.State = GamingRigState.Active;
+            gamingRig.State = GamingRigState.AVAILABLE;
 
             await _unitOfWork.SaveChangesAsync(cancellationToken);
             return gamingRig;

@@ -30,11 +30,11 @@ public class DisableRigCommandHandler(IUnitOfWork unitOfWork, CurrentUser user, 
 
         return await uw.ExecuteInTransactionAsync(async () =>
         {
-            gamingPC.State = GamingPCState.Neutral;
+            gamingPC.State = GamingPCState.AVAILABLE;
             
             var eventLog = new EventLog()
             {
-                Severity = EventLogSeverity.Information,
+                Severity = EventLogSeverity.INFO,
                 Description = "The gaming PC was disabled.",
                 GamingPCId = gamingPC.Id,
                 Created = DateTime.UtcNow,
@@ -49,7 +49,7 @@ public class DisableRigCommandHandler(IUnitOfWork unitOfWork, CurrentUser user, 
             {
                 var eventLog2 = new EventLog()
                 {
-                    Severity = EventLogSeverity.Information,
+                    Severity = EventLogSeverity.INFO,
                     Created = DateTime.UtcNow,
                     Description = "The gaming session was terminated because the gaming PC was disabled.",
                     GamingPCId = gamingPC.Id,

@@ -47,7 +47,7 @@ public class EnableRigCommandHandler(CurrentUser user, IUnitOfWork unitOfWork) :
         {
             var eventLog = new EventLog()
             {
-                Severity = EventLogSeverity.Information,
+                Severity = EventLogSeverity.INFO,
                 Created = DateTime.UtcNow,
                 Description = "The gaming PC was activated.",
                 GamingPCId = gamingPC.Id,
@@ -56,7 +56,7 @@ public class EnableRigCommandHandler(CurrentUser user, IUnitOfWork unitOfWork) :
             
             await gamingPCRepository.AddEventLogAsync(eventLog, cancellationToken);
 
-            gamingPC.State = GamingPCState.Active;
+            gamingPC.State = GamingPCState.AVAILABLE;
             
             await uw.SaveChangesAsync(cancellationToken);
 

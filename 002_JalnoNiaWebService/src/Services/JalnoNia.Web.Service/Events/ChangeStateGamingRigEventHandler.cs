@@ -17,7 +17,7 @@ namespace JalnoNia.Web.Service.Events
         {
             var eventLog = new Domain.EventLog
             {
-                Severity = EventLogSeverity.Information,
+                Severity = EventLogSeverity.INFO,
                 Created = DateTime.UtcNow,
                 Description = request.Description,
                 GamingRigId = request.GamingRigId,

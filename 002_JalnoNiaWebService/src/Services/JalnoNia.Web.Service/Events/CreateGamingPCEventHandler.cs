@@ -21,7 +21,7 @@ namespace JalnoNia.Web.Service.Events
         {
             var eventLog = new Domain.EventLog
             {
-                Severity = EventLogSeverity.Information,
+                Severity = EventLogSeverity.INFO,
                 Description = "A new gaming PC was created.",
                 GamingPCId = request.GamingPCId,
                 Created = DateTime.UtcNow,

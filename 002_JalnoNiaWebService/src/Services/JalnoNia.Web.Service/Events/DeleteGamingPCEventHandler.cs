@@ -21,7 +21,7 @@ namespace JalnoNia.Web.Service.Events
         {
             var eventLog = new Domain.EventLog
             {
-                Severity = EventLogSeverity.Information,
+                Severity = EventLogSeverity.INFO,
                 GamingPCId = request.GamingPCId,
                 Description = "The gaming PC was deleted.",
                 Created = DateTime.UtcNow,

@@ -20,7 +20,7 @@ namespace JalnoNia.Web.Service.Events
         {
             var eventLog = new Domain.EventLog
             {
-                Severity = EventLogSeverity.Information,
+                Severity = EventLogSeverity.INFO,
                 GamingRigId = request.GamingRigId,
                 Description = "The manager deleted the gaming rig.",
                 Created = DateTime.UtcNow,

@@ -21,7 +21,7 @@ public class UpdateRigEventHandler(CurrentUser user, IUnitOfWork unitOfWork) : I
     {
         var eventLog = new EventLog()
         {
-            Severity = EventLogSeverity.Information,
+            Severity = EventLogSeverity.INFO,
             GamingPCId = request.GamingPCId,
             Description = $"The manager updated the gaming PC parameters.",
             Created = DateTime.UtcNow,

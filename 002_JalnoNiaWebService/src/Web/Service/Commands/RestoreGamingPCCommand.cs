@@ -61,7 +61,7 @@ public class RestoreGamingPCCommandHandler : IRequestHandler<RestoreGamingPCComm
 
             await gamingPCRepository.AddEventLogAsync(new EventLog
             {
-                Severity = EventLogSeverity.INFORMATION,
+                Severity = EventLogSeverity.INFO,
                 GamingPCId = gamingPC.Id,
                 Description = "The deleted gaming PC was restored.",
                 ManagerFullName = _user.Name,

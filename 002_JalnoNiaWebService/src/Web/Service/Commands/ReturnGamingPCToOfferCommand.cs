@@ -25,7 +25,7 @@ public class ReturnGamingPCToOfferCommand : IRequest<bool>
 
 public class ReturnGamingPCToOfferCommandHandler : IRequestHandler<ReturnGamingPCToOfferCommand, bool>
 {
-    private static readonly GamingPCState[] Idle = [GamingPCState.IDLE];
+    private static readonly GamingPCState[] Idle = [GamingPCState.AVAILABLE];
 
     private readonly IMediator _mediator;
 

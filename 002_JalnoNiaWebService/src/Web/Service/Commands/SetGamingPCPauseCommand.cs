@@ -32,10 +32,10 @@ public class SetGamingPCPauseCommand : IRequest<GamingPC>
 public class SetGamingPCPauseCommandHandler : IRequestHandler<SetGamingPCPauseCommand, GamingPC>
 {
     // From these a maintenance hold restarts the machine right away.
-    private static readonly GamingPCState[] Idle = [GamingPCState.IDLE];
+    private static readonly GamingPCState[] Idle = [GamingPCState.AVAILABLE];
 
     // A maintenance hold can only be put on a machine in one of these states.
-    private static readonly GamingPCState[] Holdable = [GamingPCState.IDLE, GamingPCState.OFFLINE];
+    private static readonly GamingPCState[] Holdable = [GamingPCState.AVAILABLE, GamingPCState.ACTIVE];
 
     private CurrentUser _user;
 
@@ -71,7 +71,7 @@ public class SetGamingPCPauseCommandHandler : IRequestHandler<SetGamingPCPauseCo
             if (IsSet(gamingPC, request.By) == request.Paused)
                 return gamingPC;
 
-            if (request.Paused && request.By == GamingPCPauseReason.HOSTER && gamingPC.ListingState is not GamingPCListingState.PENDING_APPROVAL)
+            if (request.Paused && request.By == GamingPCPauseReason.HOSTER && gamingPC.ListingState is not GamingPCListingState.PENDING)
                 throw new GamingPCNotPausableException(gamingPC.ListingState.ToString());
 
             if (request.Paused && request.By == GamingPCPauseReason.MAINTENANCE && !Holdable.Contains(gamingPC.State))
@@ -79,7 +79,7 @@ public class SetGamingPCPauseCommandHandler : IRequestHandler<SetGamingPCPauseCo
 
             // A manager puts a price on a machine waiting for approval before enabling it.
             if (!request.Paused && request.By == GamingPCPauseReason.MANAGER
-                && gamingPC.ListingState is GamingPCListingState.PENDING_APPROVAL && gamingPC.CreditPricePerHour is null)
+                && gamingPC.ListingState is GamingPCListingState.PENDING && gamingPC.CreditPricePerHour is null)
                 throw new SetCreditPriceFirstException();
 
             var stateBefore = gamingPC.State;
@@ -91,7 +91,7 @@ public class SetGamingPCPauseCommandHandler : IRequestHandler<SetGamingPCPauseCo
             if (request.By is GamingPCPauseReason.MAINTENANCE)
                 description = Hold(gamingPC, stateBefore, request.Paused, ref restart);
             else if (request.Paused)
-                description = stateBefore == GamingPCState.IN_SESSION
+                description = stateBefore == GamingPCState.GAMING_SESSION
                     ? $"Paused by {who} during a gaming session: the session carries on, the machine is not offered after it."
                     : $"Paused by {who}, rig was {stateBefore}: no longer offered.";
             else if (gamingPC.IsPaused)
@@ -103,7 +103,7 @@ public class SetGamingPCPauseCommandHandler : IRequestHandler<SetGamingPCPauseCo
 
             await gamingPCRepository.AddEventLogAsync(new EventLog
             {
-                Severity = EventLogSeverity.INFORMATION,
+                Severity = EventLogSeverity.INFO,
                 GamingPCId = gamingPC.Id,
                 Description = description,
                 ManagerFullName = byManager ? _user.Name : null,
@@ -137,12 +137,12 @@ public class SetGamingPCPauseCommandHandler : IRequestHandler<SetGamingPCPauseCo
                 return $"Maintenance hold on, rig was {stateBefore}: restarting into maintenance now.";
             }
 
-            return stateBefore == GamingPCState.IN_SESSION
+            return stateBefore == GamingPCState.GAMING_SESSION
                 ? "Maintenance hold on during a gaming session: the session carries on, the hold applies at the maintenance after it."
                 : $"Maintenance hold on, rig was {stateBefore}: applies at the maintenance under way.";
         }
 
-        if (stateBefore == GamingPCState.OFFLINE || Idle.Contains(stateBefore))
+        if (stateBefore == GamingPCState.ACTIVE || Idle.Contains(stateBefore))
         {
             restart = gamingPC;
 

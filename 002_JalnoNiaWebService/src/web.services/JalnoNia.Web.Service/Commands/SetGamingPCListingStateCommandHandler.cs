@@ -38,14 +38,14 @@ public class SetGamingPCListingStateCommandHandler : IRequestHandler<SetGamingPC
 
     private static readonly GamingPCListingState[] Settable =
     [
-        GamingPCListingState.Available,
-        GamingPCListingState.NotAvailable,
+        GamingPCListingState.APPROVED,
+        GamingPCListingState.DISABLED,
     ];
 
     private static readonly GamingPCListingState[] Locked =
     [
-        GamingPCListingState.Pending,
-        GamingPCListingState.Decommissioned,
+        GamingPCListingState.PENDING,
+        GamingPCListingState.DISABLED,
     ];
 
     #endregion properties
@@ -74,7 +74,7 @@ public class SetGamingPCListingStateCommandHandler : IRequestHandler<SetGamingPC
             gamingPcRepository.Update(gamingPC, cancellationToken);
             await gamingPcRepository.AddEventLogAsync(new EventLog
             {
-                Severity = EventLogSeverity.Information,
+                Severity = EventLogSeverity.INFO,
                 GamingPCId = gamingPC.Id,
                 Description = string.IsNullOrWhiteSpace(request.ListingNote)
                     ? $"Listing state {previous} -> {request.ListingState}."
@@ -87,18 +87,18 @@ public class SetGamingPCListingStateCommandHandler : IRequestHandler<SetGamingPC
         }, cancellationToken);
 
         // When the listing is turned back on, a rig still pending setup starts its initial go-live reset.
-        if (request.ListingState == GamingPCListingState.Available &&
-            previous != GamingPCListingState.Available)
+        if (request.ListingState == GamingPCListingState.APPROVED &&
+            previous != GamingPCListingState.APPROVED)
         {
             var gamingRig = await gamingRigRepository.FindByGamingPcIdAsync(gamingPC.Id, cancellationToken);
-            if (gamingRig is { State: GamingRigState.Pending })
+            if (gamingRig is { State: GamingRigState.INITIALIZING })
             {
                 await mediator.Send(new InitialResetGamingRigCommand(gamingRig, RigRecovery.AgentReset),
                     cancellationToken);
 
                 await gamingRigRepository.AddEventLogAsync(new EventLog
                 {
-                    Severity = EventLogSeverity.Information,
+                    Severity = EventLogSeverity.INFO,
                     GamingPCId = gamingPC.Id,
                     GamingRigId = gamingRig.Id,
                     Description = "Machine approved: starting the go-live reset (maintenance, game install, UWF).",

@@ -75,6 +75,12 @@ namespace JalnoNia.Web.Domain
         public bool IsDeleted { get; set; }
         public DateTime? DeletedAt { get; set; }
 
+        /// <summary>Listed: approved for the market and not deleted.</summary>
+        public bool IsListed => !IsDeleted && ListingState == GamingPCListingState.APPROVED;
+
+        /// <summary>Paused: taken off the market by the hoster, a manager or a maintenance hold.</summary>
+        public bool IsPaused => PausedByHoster || PausedByManager || MaintenanceHold;
+
         // NetBird and location
         public string? NetBirdSetupKeyId { get; set; }
         public string? NetBirdSetupKey { get; set; }
