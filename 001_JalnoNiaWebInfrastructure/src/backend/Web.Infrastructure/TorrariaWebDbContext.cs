@@ -29,10 +29,13 @@ public class TorrariaWebDbContext : DbContext
 	public DbSet<SmartPlugReset> SmartPlugResets => Set<SmartPlugReset>();
 	public DbSet<User> Users => Set<User>();
 
+	private static readonly NpgsqlNullNameTranslator Labels = new();
+
 	/// <summary>Npgsql options: the PostgreSQL enums of the model, their labels as the CLR names.</summary>
 	public static void ConfigureNpgsql(NpgsqlDbContextOptionsBuilder options)
 	{
-		var labels = new NpgsqlNullNameTranslator();
+		// One translator for all contexts: a new one per scope would make EF build a new internal service provider each time.
+		var labels = Labels;
 		options.MapEnum<BusAuthMode>("bus_auth_mode", nameTranslator: labels);
 		options.MapEnum<CreditTransactionType>("credit_transaction_type", nameTranslator: labels);
 		options.MapEnum<Currency>("currency", nameTranslator: labels);

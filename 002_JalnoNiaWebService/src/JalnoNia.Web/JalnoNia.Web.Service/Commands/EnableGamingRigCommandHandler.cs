@@ -54,6 +54,14 @@ public class EnableGamingRigCommandHandler
             }, cancellationToken);
 
             gamingRig.State = GamingRigState.AVAILABLE;
+            gamingRig.InternalName = request.InternalName;
+            gamingRig.CreditPricePerHour = request.CreditPricePerHour;
+            gamingRig.GpuType = request.GpuType;
+            gamingRig.CpuType = request.CpuType;
+            gamingRig.MemoryGB = request.MemoryGB;
+            gamingRig.CpuCores = request.CpuCores;
+            gamingRig.ALLAVIABenchmarkScore = request.ALLAVIABenchmarkScore;
+            gamingRig.LastUpdate = DateTime.UtcNow;
 
             await _unitOfWork.SaveChangesAsync(cancellationToken);
             return gamingRig;

@@ -57,6 +57,13 @@ public class EnableRigCommandHandler(CurrentUser user, IUnitOfWork unitOfWork) :
             await gamingPCRepository.AddEventLogAsync(eventLog, cancellationToken);
 
             gamingPC.State = GamingPCState.AVAILABLE;
+            gamingPC.InternalName = request.InternalName;
+            gamingPC.CreditPricePerHour = request.CreditPricePerHour;
+            gamingPC.GpuType = request.GpuType;
+            gamingPC.CpuType = request.CpuType;
+            gamingPC.MemoryGB = request.MemoryGB;
+            gamingPC.CpuCores = request.CpuCores;
+            gamingPC.LastUpdate = DateTime.UtcNow;
             
             await uw.SaveChangesAsync(cancellationToken);
 

@@ -1,0 +1,268 @@
+using JalnoNia._Common.Exceptions;
+using JalnoNia.Web.Domain;
+using JalnoNia.Web.Domain.Enums;
+using JalnoNia.Web.Infrastructure;
+using JalnoNia.Web.Infrastructure.Repositories;
+using JalnoNia.Web.Service.Commands;
+using JalnoNia.Web.Service.Commands.Public;
+using Microsoft.EntityFrameworkCore;
+
+namespace JalnoNia.Web.Service.Tests;
+
+[Collection("Program")]
+public class GamingPCManagementTests(ProgramFixture program)
+{
+    private const string Manager = "Manager Tom";
+
+    [Fact]
+    public async Task CreateGamingPCForAHosterWithItsAgent()
+    {
+        var hoster = await AddHosterAsync();
+
+        var pc = await CreatePCAsync(hoster, "Tower", "desk");
+
+        var stored = await ReadAsync(db => db.GamingPCs.AsNoTracking().SingleAsync(p => p.Id == pc.Id));
+        Assert.Equal((hoster.Id, "Tower", "desk", GamingPCListingState.PREPARING), (stored.HosterId, stored.InternalName, stored.InternalNote, stored.ListingState));
+        Assert.NotEqual(default, stored.Agent.CreatedAt);
+        Assert.Contains(await LogsAsync(pc.Id), l => l.Description == "A new gaming PC was created." && l.ManagerFullName == Manager);
+    }
+
+    [Fact]
+    public async Task CreateGamingPCRefusedForAnUnknownHosterOrOverItsLimit()
+    {
+        var unknown = new CreateGamingPCCommand { InternalName = "x" };
+        unknown.SetHosterId("no-such-hoster");
+        await Assert.ThrowsAsync<HosterNotFoundException>(() => program.SendAsync(unknown));
+
+        var hoster = await AddHosterAsync(maxRigs: 1);
+        var first = await CreatePCAsync(hoster, "one");
+        await Assert.ThrowsAsync<HosterRigLimitReachedException>(() => CreatePCAsync(hoster, "two"));
+
+        // A deleted PC no longer counts against the limit.
+        await program.SendAsync(new DeleteGamingPCCommand(first.Id), name: Manager);
+        await CreatePCAsync(hoster, "two");
+    }
+
+    [Fact]
+    public async Task UpdateGamingPCNameAndNote()
+    {
+        var pc = await CreatePCAsync(await AddHosterAsync(), "old");
+        var update = new UpdateGamingPCCommand { InternalName = "new", InternalNote = "note" };
+        update.SetGamingPCId(pc.Id);
+
+        await program.SendAsync(update, name: Manager);
+
+        var stored = await ReadAsync(db => db.GamingPCs.AsNoTracking().SingleAsync(p => p.Id == pc.Id));
+        Assert.Equal(("new", "note"), (stored.InternalName, stored.InternalNote));
+        Assert.Contains(await LogsAsync(pc.Id), l => l.Description!.StartsWith("The gaming PC was updated"));
+    }
+
+    [Fact]
+    public async Task HosterMachineSetsPriceAndGamesOnItsRigAndRefusesAnUnavailableGame()
+    {
+        var pc = await CreatePCAsync(await AddHosterAsync(), "machine");
+        var rig = await AddRigAsync(pc.Id, GamingRigState.AVAILABLE);
+        var (game, gone) = (await AddGameAsync(true), await AddGameAsync(false));
+
+        var update = new UpdateHosterMachineCommand { InternalNote = "my rig", CreditPricePerHour = 120, InstalledGames = [game.Id] };
+        update.SetGamingPCId(pc.Id);
+        await program.SendAsync(update);
+
+        var stored = await ReadAsync(db => db.GamingRigs.Include(r => r.GamingRigGames).AsNoTracking().SingleAsync(r => r.Id == rig.Id));
+        Assert.Equal(120, stored.CreditPricePerHour);
+        Assert.Equal(game.Id, stored.GamingRigGames.Single().GameId);
+
+        update.InstalledGames = [game.Id, gone.Id];
+        var refused = await Assert.ThrowsAsync<GameNotAvailableException>(() => program.SendAsync(update));
+        Assert.Contains(gone.Id, refused.Message);
+
+        update.InternalNote = new string('n', 31);
+        await Assert.ThrowsAsync<MachineNameTooLongException>(() => program.SendAsync(update));
+    }
+
+    [Fact]
+    public async Task MaintenanceSettingsAreSavedAndInvalidOnesRefused()
+    {
+        var pc = await CreatePCAsync(await AddHosterAsync(), "settings");
+        var settings = new UpdateGamingPCMaintenanceSettingsCommand
+        {
+            DefaultGamerPassword = "gamer-pw", DefaultVncPassword = "vnc-pw", SteamUpdateEnabled = false, PageFileSizeMb = 4096
+        };
+        settings.SetGamingPCId(pc.Id);
+
+        await program.SendAsync(settings, name: Manager);
+
+        var stored = await ReadAsync(db => db.GamingPCs.AsNoTracking().SingleAsync(p => p.Id == pc.Id));
+        Assert.Equal(("gamer-pw", "vnc-pw", false, (int?)4096),
+            (stored.DefaultGamerPassword, stored.DefaultVncPassword, stored.SteamUpdateEnabled, stored.PageFileSizeMb));
+        Assert.Contains(await LogsAsync(pc.Id), l => l.Description!.Contains("Page file set to 4096 MB"));
+
+        settings.PageFileSizeMb = 100;
+        await Assert.ThrowsAsync<InvalidPageFileSizeException>(() => program.SendAsync(settings));
+        settings.PageFileSizeMb = null;
+        settings.DefaultVncPassword = "with\"quote";
+        await Assert.ThrowsAsync<InvalidBaselinePasswordException>(() => program.SendAsync(settings));
+    }
+
+    [Fact]
+    public async Task RigIsEnabledUpdatedAndDeletedOnlyOnceInactive()
+    {
+        var pc = await CreatePCAsync(await AddHosterAsync(), "rigs");
+        var rig = await AddRigAsync(pc.Id, GamingRigState.INACTIVE);
+        var game = await AddGameAsync(true);
+
+        var enable = new EnableGamingRigCommand
+        {
+            InternalName = "rig-1", CreditPricePerHour = 80, GpuType = "RTX", CpuType = "Ryzen", MemoryGB = 32, CpuCores = 8, ALLAVIABenchmarkScore = 900
+        };
+        enable.SetGamingRigId(rig.Id);
+        var enabled = await program.SendAsync(enable, name: Manager);
+        Assert.Equal((GamingRigState.AVAILABLE, 80, "RTX"), (enabled.State, enabled.CreditPricePerHour, enabled.GpuType));
+
+        var update = new UpdateGamingRigCommand { InternalName = "rig-2", CreditPricePerHour = 90, ALLAVIABenchmarkScore = 950, InstalledGames = [game.Id] };
+        update.SetGamingRigId(rig.Id);
+        await program.SendAsync(update, name: Manager);
+
+        var delete = new DeleteGamingRigCommand();
+        delete.SetGamingRigId(rig.Id);
+        await Assert.ThrowsAsync<DeactivateGamingRigFirstException>(() => program.SendAsync(delete));
+
+        await SetRigStateAsync(rig.Id, GamingRigState.INACTIVE);
+        await program.SendAsync(delete, name: Manager);
+        await Assert.ThrowsAsync<GamingRigIsDeletedException>(() => program.SendAsync(delete));
+
+        var stored = await ReadAsync(db => db.GamingRigs.Include(r => r.GamingRigGames).AsNoTracking().SingleAsync(r => r.Id == rig.Id));
+        Assert.Equal(("rig-2", 90, GamingRigState.DELETED), (stored.InternalName, stored.CreditPricePerHour, stored.State));
+        Assert.Equal(game.Id, stored.GamingRigGames.Single().GameId);
+        var logs = await LogsAsync(pc.Id);
+        Assert.Contains(logs, l => l.Description == "The manager updated the gaming rig parameters.");
+        Assert.Contains(logs, l => l.Description == "The manager deleted the gaming rig." && l.GamingRigId == rig.Id);
+    }
+
+    [Fact]
+    public async Task PCLevelRigIsUpdatedOnlyAfterEnablingWithAPrice()
+    {
+        var pc = await CreatePCAsync(await AddHosterAsync(), "pc-rig");
+        var game = await AddGameAsync(true);
+        var update = new UpdateRigCommand { InternalName = "renamed", CreditPricePerHour = 100, InstalledGames = [game.Id] };
+        update.SetGamingPCId(pc.Id);
+        await Assert.ThrowsAsync<ActivateRigFirstException>(() => program.SendAsync(update));
+
+        var enable = new EnableRigCommand { InternalName = "pc-rig", CreditPricePerHour = 50, GpuType = "RTX", CpuType = "i7", MemoryGB = 16, CpuCores = 8 };
+        enable.SetGamingPCId(pc.Id);
+        var enabled = await program.SendAsync(enable, name: Manager);
+        Assert.Equal((GamingPCState.AVAILABLE, 50), (enabled.State, enabled.CreditPricePerHour));
+
+        update.CreditPricePerHour = 401;
+        await Assert.ThrowsAsync<InvalidCreditPriceException>(() => program.SendAsync(update));
+        update.CreditPricePerHour = 100;
+        await program.SendAsync(update, name: Manager);
+
+        var stored = await ReadAsync(db => db.GamingPCs.Include(p => p.GamingPCGames).AsNoTracking().SingleAsync(p => p.Id == pc.Id));
+        Assert.Equal(("renamed", 100), (stored.InternalName, stored.CreditPricePerHour));
+        Assert.Equal(game.Id, stored.GamingPCGames.Single().GameId);
+        Assert.Contains(await LogsAsync(pc.Id), l => l.Description == "The manager updated the gaming PC parameters.");
+    }
+
+    [Fact]
+    public async Task DeleteGamingPCRefusedWhileARigIsActive()
+    {
+        var pc = await CreatePCAsync(await AddHosterAsync(), "to-delete");
+        var rig = await AddRigAsync(pc.Id, GamingRigState.AVAILABLE);
+
+        await Assert.ThrowsAsync<UndeletedGamingRigFoundException>(() => program.SendAsync(new DeleteGamingPCCommand(pc.Id)));
+
+        await SetRigStateAsync(rig.Id, GamingRigState.INACTIVE);
+        await program.SendAsync(new DeleteGamingPCCommand(pc.Id), name: Manager);
+
+        var stored = await ReadAsync(db => db.GamingPCs.AsNoTracking().SingleAsync(p => p.Id == pc.Id));
+        Assert.True(stored.IsDeleted);
+        Assert.NotNull(stored.DeletedAt);
+        Assert.Equal(GamingPCState.DELETED, stored.State);
+        Assert.Contains(await LogsAsync(pc.Id), l => l.Description == "The gaming PC was deleted.");
+    }
+
+    [Fact]
+    public async Task DeleteGamingPCRefusedInMaintenance()
+    {
+        var pc = await CreatePCAsync(await AddHosterAsync(), "in-maintenance");
+        await InScopeAsync(db => db.GamingPCs.Where(p => p.Id == pc.Id)
+            .ExecuteUpdateAsync(s => s.SetProperty(p => p.State, GamingPCState.IN_MAINTENANCE)));
+
+        await Assert.ThrowsAsync<GamingPCInMaintenanceException>(() => program.SendAsync(new DeleteGamingPCCommand(pc.Id)));
+    }
+
+    [Fact]
+    public async Task PublicPlayStatsAreSummedFromSessions()
+    {
+        var hoster = await AddHosterAsync();
+        var (pc1, pc2) = (await CreatePCAsync(hoster, "stats-1"), await CreatePCAsync(hoster, "stats-2"));
+        var now = DateTime.UtcNow;
+        await InScopeAsync(async db =>
+        {
+            db.GamingSessions.AddRange(
+                Session(pc1.Id, now.AddHours(-2), paid: 50, free: 10, price: 60),
+                Session(pc1.Id, now.AddDays(-40), paid: 30, free: 0, price: 120),
+                Session(pc2.Id, now.AddHours(-1), paid: 20, free: 0, price: 30),
+                Session(pc2.Id, null, paid: 0, free: 0, price: 30));
+            return await db.SaveChangesAsync();
+        });
+
+        var stats = await program.SendAsync(new GetPublicPlayStatsCommand());
+
+        Assert.Equal(new PlayStats(2, 90, 60, 3600), stats.ForGamingPC(pc1.Id));
+        Assert.Equal(new PlayStats(1, 20, 20, 600), stats.ForGamingPC(pc2.Id));
+        var byHoster = stats.ForHoster(hoster.Id);
+        Assert.Equal(new PlayStats(3, 110, 80, 4200), byHoster);
+        Assert.Equal(52.5m, byHoster.RecentAveragePricePerHour);
+    }
+
+    private static GamingSession Session(string pcId, DateTime? started, int paid, int free, int price) => new()
+    {
+        GamingPCId = pcId, State = GamingSessionState.TERMINATED, Started = started, PaidMinutes = paid, FreeMinutes = free,
+        CreditPricePerHour = price, Created = DateTime.UtcNow, LastUpdate = DateTime.UtcNow
+    };
+
+    private Task<Hoster> AddHosterAsync(int maxRigs = 5) => InScopeAsync(async db =>
+    {
+        var gamer = new Gamer { Email = $"{Guid.NewGuid()}@hoster.test", Created = DateTime.UtcNow, LastUpdate = DateTime.UtcNow };
+        var hoster = new Hoster { GamerId = gamer.Id, MaxRigs = maxRigs, Created = DateTime.UtcNow, LastUpdate = DateTime.UtcNow };
+        db.AddRange(gamer, hoster);
+        await db.SaveChangesAsync();
+        return hoster;
+    });
+
+    private Task<GamingPC> CreatePCAsync(Hoster hoster, string name, string? note = null)
+    {
+        var create = new CreateGamingPCCommand { InternalName = name, InternalNote = note };
+        create.SetHosterId(hoster.Id);
+        return program.SendAsync(create, name: Manager);
+    }
+
+    private Task<GamingRig> AddRigAsync(string pcId, GamingRigState state) => InScopeAsync(async db =>
+    {
+        var rig = new GamingRig { GamingPCId = pcId, InternalName = "rig", State = state, Created = DateTime.UtcNow, LastUpdate = DateTime.UtcNow };
+        db.GamingRigs.Add(rig);
+        await db.SaveChangesAsync();
+        return rig;
+    });
+
+    private Task<int> SetRigStateAsync(string rigId, GamingRigState state) =>
+        InScopeAsync(db => db.GamingRigs.Where(r => r.Id == rigId).ExecuteUpdateAsync(s => s.SetProperty(r => r.State, state)));
+
+    private Task<Game> AddGameAsync(bool available) => InScopeAsync(async db =>
+    {
+        var game = new Game { Name = "game", Available = available, FetchedAt = DateTime.UtcNow };
+        db.Games.Add(game);
+        await db.SaveChangesAsync();
+        return game;
+    });
+
+    private Task<List<EventLog>> LogsAsync(string pcId) =>
+        ReadAsync(db => db.EventLogs.AsNoTracking().Where(l => l.GamingPCId == pcId).ToListAsync());
+
+    private Task<T> ReadAsync<T>(Func<TorrariaWebDbContext, Task<T>> read) => InScopeAsync(read);
+
+    private Task<T> InScopeAsync<T>(Func<TorrariaWebDbContext, Task<T>> work) =>
+        program.InScopeAsync(services => work(services.GetRequiredService<TorrariaWebDbContext>()));
+}
