@@ -55,7 +55,7 @@ public class GetGamingPCReadinessCommandHandler : IRequestHandler<GetGamingPCRea
     public async Task<GamingPCReadinessResult> Handle(GetGamingPCReadinessCommand request,
         CancellationToken cancellationToken)
     {
-        var gamingPc = await gamingPcRepository.FindAsync(request.GamingPCId, includeSubEntities: true, cancellationToken);
+        var gamingPc = await gamingPcRepository.FindAsync(request.GamingPCId, cancellationToken: cancellationToken);
 
         if (gamingPc == null)
         {
@@ -72,7 +72,7 @@ public class GetGamingPCReadinessCommandHandler : IRequestHandler<GetGamingPCRea
         {
             AgentOnline = gamingPc.Agent.Online,
             OnVpn = !string.IsNullOrWhiteSpace(gamingRig?.NetBirdIp),
-            SetUp = gamingRig != null && gamingRig.State != GamingRigState.SetUpProblem,
+            SetUp = gamingRig != null && gamingRig.State != GamingRigState.ERROR,
             Platform = JalnoNia.Web.Service.Services.BareMetalReports.RigPlatform.From(
                 gamingRig?.HardwareReport == null
                     ? null
@@ -80,7 +80,7 @@ public class GetGamingPCReadinessCommandHandler : IRequestHandler<GetGamingPCRea
                         gamingRig.HardwareReport.RootElement)),
             // With enforcement off the plug check never blocks.
             SmartPlugConnected = !_smartPlugOptions.Value.RequireSmartPlug ||
-                                 plug is { State: SmartPlugState.UNKNOWN or SmartPlugState.CONNECTED } &&
+                                 plug is { State: SmartPlugState.INITIALIZING or SmartPlugState.READY } &&
                                  plug.ConfigCheckedAt.HasValue &&
                                  !SmartPlugConfigIssues.AnyBlocking(plug.ConfigIssues)
         };
