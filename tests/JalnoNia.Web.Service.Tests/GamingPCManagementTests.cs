@@ -6,6 +6,8 @@ using JalnoNia.Web.Infrastructure.Repositories;
 using JalnoNia.Web.Service.Commands;
 using JalnoNia.Web.Service.Commands.Public;
 using Microsoft.EntityFrameworkCore;
+using RabbitMQ.Client;
+using RabbitMQ.Client.Exceptions;
 
 namespace JalnoNia.Web.Service.Tests;
 
@@ -165,7 +167,7 @@ public class GamingPCManagementTests(ProgramFixture program)
     }
 
     [Fact]
-    public async Task DeleteGamingPCRefusedWhileARigIsActive()
+    public async Task DeleteGamingPCRefusedWhileARigIsActiveThenRestored()
     {
         var pc = await CreatePCAsync(await AddHosterAsync(), "to-delete");
         var rig = await AddRigAsync(pc.Id, GamingRigState.AVAILABLE);
@@ -180,6 +182,15 @@ public class GamingPCManagementTests(ProgramFixture program)
         Assert.NotNull(stored.DeletedAt);
         Assert.Equal(GamingPCState.DELETED, stored.State);
         Assert.Contains(await LogsAsync(pc.Id), l => l.Description == "The gaming PC was deleted.");
+        Assert.False(QueueExists(pc.Id));
+
+        var restored = await program.SendAsync(new RestoreGamingPCCommand(pc.Id), name: Manager);
+
+        // Back, but paused by a manager until someone looks at it; its agent queue is declared again.
+        Assert.Equal((false, null, true), (restored.IsDeleted, restored.DeletedAt, restored.PausedByManager));
+        Assert.True(QueueExists(pc.Id));
+        Assert.Contains(await LogsAsync(pc.Id), l => l.Description == "The deleted gaming PC was restored." && l.ManagerFullName == Manager);
+        await Assert.ThrowsAsync<GamingPCNotFoundException>(() => program.SendAsync(new RestoreGamingPCCommand("no-such-pc")));
     }
 
     [Fact]
@@ -215,6 +226,21 @@ public class GamingPCManagementTests(ProgramFixture program)
         var byHoster = stats.ForHoster(hoster.Id);
         Assert.Equal(new PlayStats(3, 110, 80, 4200), byHoster);
         Assert.Equal(52.5m, byHoster.RecentAveragePricePerHour);
+    }
+
+    private static bool QueueExists(string queue)
+    {
+        using var connection = new ConnectionFactory { Uri = new Uri(ProgramFixture.RabbitMq) }.CreateConnection();
+        using var channel = connection.CreateModel();
+        try
+        {
+            channel.QueueDeclarePassive(queue);
+            return true;
+        }
+        catch (OperationInterruptedException)
+        {
+            return false;
+        }
     }
 
     private static GamingSession Session(string pcId, DateTime? started, int paid, int free, int price) => new()
