@@ -215,7 +215,9 @@ public class GamingPCManagementTests(ProgramFixture program)
                 Session(pc1.Id, now.AddHours(-2), paid: 50, free: 10, price: 60),
                 Session(pc1.Id, now.AddDays(-40), paid: 30, free: 0, price: 120),
                 Session(pc2.Id, now.AddHours(-1), paid: 20, free: 0, price: 30),
-                Session(pc2.Id, null, paid: 0, free: 0, price: 30));
+                Session(pc2.Id, null, paid: 0, free: 0, price: 30),
+                // A session of a rig without a gaming PC counts for nobody.
+                Session(null, now.AddHours(-3), paid: 10, free: 0, price: 30));
             return await db.SaveChangesAsync();
         });
 
@@ -243,7 +245,7 @@ public class GamingPCManagementTests(ProgramFixture program)
         }
     }
 
-    private static GamingSession Session(string pcId, DateTime? started, int paid, int free, int price) => new()
+    private static GamingSession Session(string? pcId, DateTime? started, int paid, int free, int price) => new()
     {
         GamingPCId = pcId, State = GamingSessionState.TERMINATED, Started = started, PaidMinutes = paid, FreeMinutes = free,
         CreditPricePerHour = price, Created = DateTime.UtcNow, LastUpdate = DateTime.UtcNow

@@ -135,7 +135,7 @@ public class GamingSessionRepository(TorrariaWebDbContext context) : BaseReposit
     /// </summary>
     public Task<Dictionary<string, PlayStats>> GetPlayStatsByGamingPCAsync(DateTime recentSince,
         CancellationToken token = default) =>
-        AggregatePlayStatsAsync(PlayedSessions().GroupBy(s => s.GamingPCId), recentSince, token);
+        AggregatePlayStatsAsync(PlayedSessions().Where(s => s.GamingPCId != null).GroupBy(s => s.GamingPCId), recentSince, token);
 
     /// <summary>
     /// Per-Hoster play statistics (sessions that ran on ANY of the Hoster's GamingPCs), keyed by HosterId. Sessions whose
