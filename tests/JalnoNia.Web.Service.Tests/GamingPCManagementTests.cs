@@ -129,7 +129,12 @@ public class GamingPCManagementTests(ProgramFixture program)
         delete.SetGamingRigId(rig.Id);
         await Assert.ThrowsAsync<DeactivateGamingRigFirstException>(() => program.SendAsync(delete));
 
-        await SetRigStateAsync(rig.Id, GamingRigState.INACTIVE);
+        // Disabling the rig ends the session open on it.
+        var session = await AddSessionAsync(Session(pc.Id, null, 0, 0, 80, rig.Id));
+        var disabled = await program.SendAsync(new DisableGamingRigCommand(rig.Id), name: Manager);
+        Assert.Equal(GamingRigState.INACTIVE, disabled.State);
+        Assert.Equal(GamingSessionState.TERMINATED, (await ReadAsync(db => db.GamingSessions.AsNoTracking().SingleAsync(x => x.Id == session.Id))).State);
+
         await program.SendAsync(delete, name: Manager);
         await Assert.ThrowsAsync<GamingRigIsDeletedException>(() => program.SendAsync(delete));
 
@@ -164,6 +169,11 @@ public class GamingPCManagementTests(ProgramFixture program)
         Assert.Equal(("renamed", 100), (stored.InternalName, stored.CreditPricePerHour));
         Assert.Equal(game.Id, stored.GamingPCGames.Single().GameId);
         Assert.Contains(await LogsAsync(pc.Id), l => l.Description == "The manager updated the gaming PC parameters.");
+
+        var session = await AddSessionAsync(Session(pc.Id, null, 0, 0, 100));
+        await program.SendAsync(new DisableRigCommand(pc.Id), name: Manager);
+        Assert.Equal(GamingSessionState.TERMINATED, (await ReadAsync(db => db.GamingSessions.AsNoTracking().SingleAsync(x => x.Id == session.Id))).State);
+        Assert.Contains(await LogsAsync(pc.Id), l => l.Description == "The gaming session was terminated because the gaming PC was disabled.");
     }
 
     [Fact]
@@ -245,11 +255,19 @@ public class GamingPCManagementTests(ProgramFixture program)
         }
     }
 
-    private static GamingSession Session(string? pcId, DateTime? started, int paid, int free, int price) => new()
+    private static GamingSession Session(string? pcId, DateTime? started, int paid, int free, int price, string? rigId = null) => new()
     {
-        GamingPCId = pcId, State = GamingSessionState.TERMINATED, Started = started, PaidMinutes = paid, FreeMinutes = free,
+        GamingPCId = pcId, GamingRigId = rigId, Started = started, PaidMinutes = paid, FreeMinutes = free,
+        State = started == null ? GamingSessionState.PARSEC_LOGIN_PENDING : GamingSessionState.TERMINATED,
         CreditPricePerHour = price, Created = DateTime.UtcNow, LastUpdate = DateTime.UtcNow
     };
+
+    private Task<GamingSession> AddSessionAsync(GamingSession session) => InScopeAsync(async db =>
+    {
+        db.GamingSessions.Add(session);
+        await db.SaveChangesAsync();
+        return session;
+    });
 
     private Task<Hoster> AddHosterAsync(int maxRigs = 5) => InScopeAsync(async db =>
     {
