@@ -11,6 +11,8 @@ using JalnoNia.Web.Service.SmartPlugs;
 using JalnoNia.Web.Service.Clients.NetBird;
 using System.Security.Cryptography;
 using Microsoft.Extensions.Options;
+using JalnoNia.Web.Service.PhysicalDisplays;
+using JalnoNia.Web.Service.Services.Extensions;
 
 namespace JalnoNia.Web.Service;
 
@@ -74,6 +76,8 @@ public static class Program
         services.AddScoped<AgentQueueService>();
         services.AddSingleton<BusSigningKeyProvider>();
         services.AddSingleton<RSA>(provider => provider.GetRequiredService<BusSigningKeyProvider>().GetRsa());
+        services.Configure<PhysicalDisplayOptions>(configuration.GetSection("PhysicalDisplay"));
+        services.AddBareMetalReports();
         SecretProtector.Key = Convert.FromBase64String(configuration["Bus:SecretKey"]!);
         foreach (var consumer in typeof(Program).Assembly.GetTypes()
                      .Where(t => t is { IsClass: true, IsAbstract: false, Namespace: "JalnoNia.Web.Service.Subscribers" }
