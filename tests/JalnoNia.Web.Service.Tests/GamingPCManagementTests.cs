@@ -240,6 +240,158 @@ public class GamingPCManagementTests(ProgramFixture program)
         Assert.Equal(52.5m, byHoster.RecentAveragePricePerHour);
     }
 
+    [Fact]
+    public async Task ReadinessDecidesTheSubmissionForReview()
+    {
+        var pc = await CreatePCAsync(await AddHosterAsync(), "review");
+
+        var readiness = await program.SendAsync(new GetGamingPCReadinessCommand(pc.Id));
+        Assert.False(readiness.CanSubmit);
+        await Assert.ThrowsAsync<GamingPCNotReadyForReviewException>(() => program.SendAsync(new SubmitGamingPCForReviewCommand(pc.Id)));
+
+        await ChangePCAsync(pc.Id, p => p.Agent.Online = true);
+        var rig = await AddRigAsync(pc.Id, GamingRigState.INITIALIZING, r => (r.NetBirdIp, r.HardwareReport) = ("100.64.0.5", Hardware("ASUSTeK", "RTX 4070")));
+        readiness = await program.SendAsync(new GetGamingPCReadinessCommand(pc.Id));
+        Assert.True(readiness is { AgentOnline: true, OnVpn: true, SetUp: true, SmartPlugConnected: true, CanSubmit: true });
+
+        // A virtual machine is no gaming PC.
+        await InScopeAsync(db => db.GamingRigs.Where(r => r.Id == rig.Id)
+            .ExecuteUpdateAsync(u => u.SetProperty(r => r.HardwareReport, Hardware("QEMU", "RTX 4070"))));
+        Assert.False((await program.SendAsync(new GetGamingPCReadinessCommand(pc.Id))).CanSubmit);
+        await InScopeAsync(db => db.GamingRigs.Where(r => r.Id == rig.Id)
+            .ExecuteUpdateAsync(u => u.SetProperty(r => r.HardwareReport, Hardware("ASUSTeK", "RTX 4070"))));
+
+        var submitted = await program.SendAsync(new SubmitGamingPCForReviewCommand(pc.Id) { KnownProblems = ["fan noise"] });
+        Assert.Equal(GamingPCListingState.PENDING, submitted.ListingState);
+        Assert.Contains(await LogsAsync(pc.Id), l => l.Description!.Contains("acknowledged these problems: fan noise"));
+        await Assert.ThrowsAsync<InvalidListingStateTransitionException>(() => program.SendAsync(new SubmitGamingPCForReviewCommand(pc.Id)));
+    }
+
+    [Fact]
+    public async Task ListingStateApprovesWithTheGoLiveResetAndDisablesForGood()
+    {
+        var pc = await CreatePCAsync(await AddHosterAsync(), "listing");
+        var rig = await AddRigAsync(pc.Id, GamingRigState.INITIALIZING);
+
+        var approved = await program.SendAsync(ListingState(pc.Id, GamingPCListingState.APPROVED), name: Manager);
+
+        Assert.Equal(GamingPCListingState.APPROVED, approved.ListingState);
+        Assert.Equal(GamingRigState.RESETTING, (await ReadAsync(db => db.GamingRigs.AsNoTracking().SingleAsync(r => r.Id == rig.Id))).State);
+        Assert.True(await ResetSentAsync(pc.Id));
+        Assert.Contains(await LogsAsync(pc.Id), l => l.Description!.StartsWith("Machine approved") && l.ManagerFullName == Manager);
+
+        // Only APPROVED and DISABLED can be set; DISABLED (like PENDING) is not left through this command.
+        await Assert.ThrowsAsync<InvalidListingStateTransitionException>(() => program.SendAsync(ListingState(pc.Id, GamingPCListingState.REJECTED)));
+        await program.SendAsync(ListingState(pc.Id, GamingPCListingState.DISABLED, "decommissioned"), name: Manager);
+        await Assert.ThrowsAsync<InvalidListingStateTransitionException>(() => program.SendAsync(ListingState(pc.Id, GamingPCListingState.APPROVED)));
+
+        await ChangePCAsync(pc.Id, p => p.ListingState = GamingPCListingState.PENDING);
+        await Assert.ThrowsAsync<InvalidListingStateTransitionException>(() => program.SendAsync(ListingState(pc.Id, GamingPCListingState.APPROVED)));
+    }
+
+    [Fact]
+    public async Task PauseByManagerAndHosterAndBackToOfferThroughTheResetChain()
+    {
+        var pc = await CreatePCAsync(await AddHosterAsync(), "pause");
+        await ChangePCAsync(pc.Id, p => (p.ListingState, p.State, p.CreditPricePerHour) = (GamingPCListingState.APPROVED, GamingPCState.AVAILABLE, 60));
+
+        var paused = await program.SendAsync(new SetGamingPCPauseCommand(pc.Id, GamingPCPauseReason.MANAGER, true), name: Manager);
+        Assert.True(paused.PausedByManager);
+        // The hoster may pause only a machine waiting for approval.
+        await Assert.ThrowsAsync<GamingPCNotPausableException>(() => program.SendAsync(new SetGamingPCPauseCommand(pc.Id, GamingPCPauseReason.HOSTER, true)));
+        Assert.False(await ResetSentAsync(pc.Id));
+
+        var back = await program.SendAsync(new SetGamingPCPauseCommand(pc.Id, GamingPCPauseReason.MANAGER, false), name: Manager);
+        Assert.Equal((false, GamingPCState.RESETTING), (back.PausedByManager, back.State));
+        Assert.True(await ResetSentAsync(pc.Id));
+        Assert.Contains(await LogsAsync(pc.Id), l => l.Description!.Contains("starting the reset chain") && l.ManagerFullName == Manager);
+
+        // Waiting for approval: the hoster pauses, a manager enables only once a price is set.
+        var pending = await CreatePCAsync(await AddHosterAsync(), "pending");
+        await ChangePCAsync(pending.Id, p => (p.ListingState, p.PausedByManager) = (GamingPCListingState.PENDING, true));
+        Assert.True((await program.SendAsync(new SetGamingPCPauseCommand(pending.Id, GamingPCPauseReason.HOSTER, true))).PausedByHoster);
+        await Assert.ThrowsAsync<SetCreditPriceFirstException>(() => program.SendAsync(new SetGamingPCPauseCommand(pending.Id, GamingPCPauseReason.MANAGER, false)));
+        var stillPaused = await program.SendAsync(new SetGamingPCPauseCommand(pending.Id, GamingPCPauseReason.HOSTER, false));
+        Assert.Contains(await LogsAsync(pending.Id), l => l.Description!.EndsWith("still paused by a manager."));
+        Assert.True(stillPaused.IsPaused);
+
+        await program.SendAsync(new DeleteGamingPCCommand(pending.Id));
+        await Assert.ThrowsAsync<RigIsDeletedException>(() => program.SendAsync(new SetGamingPCPauseCommand(pending.Id, GamingPCPauseReason.MANAGER, false)));
+    }
+
+    [Fact]
+    public async Task HosterPausesAnApprovedPCAndItsRigRestartsWhenThePauseEnds()
+    {
+        var pc = await CreatePCAsync(await AddHosterAsync(), "hoster-pause");
+        await Assert.ThrowsAsync<GamingPCNotPausableException>(() => program.SendAsync(new SetGamingPCPausedByHosterCommand(pc.Id, true)));
+
+        await ChangePCAsync(pc.Id, p => p.ListingState = GamingPCListingState.APPROVED);
+        var rig = await AddRigAsync(pc.Id, GamingRigState.AVAILABLE);
+        Assert.True((await program.SendAsync(new SetGamingPCPausedByHosterCommand(pc.Id, true))).PausedByHoster);
+        Assert.False(await ResetSentAsync(pc.Id));
+
+        Assert.False((await program.SendAsync(new SetGamingPCPausedByHosterCommand(pc.Id, false))).PausedByHoster);
+        Assert.Equal(GamingRigState.RESETTING, (await ReadAsync(db => db.GamingRigs.AsNoTracking().SingleAsync(r => r.Id == rig.Id))).State);
+        Assert.True(await ResetSentAsync(pc.Id));
+    }
+
+    [Fact]
+    public async Task MaintenanceHoldOnAnIdleMachineRestartsItAndIsRefusedDuringASession()
+    {
+        var pc = await CreatePCAsync(await AddHosterAsync(), "hold");
+        await ChangePCAsync(pc.Id, p => p.State = GamingPCState.AVAILABLE);
+
+        var held = await program.SendAsync(new SetGamingPCPauseCommand(pc.Id, GamingPCPauseReason.MAINTENANCE, true), name: Manager);
+        Assert.True(held.MaintenanceHold);
+        Assert.Equal(GamingPCState.RESETTING, (await ReadAsync(db => db.GamingPCs.AsNoTracking().SingleAsync(p => p.Id == pc.Id))).State);
+        Assert.True(await ResetSentAsync(pc.Id));
+
+        var busy = await CreatePCAsync(await AddHosterAsync(), "busy");
+        await ChangePCAsync(busy.Id, p => p.State = GamingPCState.GAMING_SESSION);
+        await Assert.ThrowsAsync<MaintenanceHoldNotApplicableException>(() => program.SendAsync(new SetGamingPCPauseCommand(busy.Id, GamingPCPauseReason.MAINTENANCE, true)));
+    }
+
+    [Fact]
+    public async Task MaintenanceHoldOfTheRigStartsTheResetChainWhenAppliedNow()
+    {
+        var pc = await CreatePCAsync(await AddHosterAsync(), "rig-hold");
+        var hold = new SetGamingPCMaintenanceHoldCommand { Enabled = true, ApplyNow = true };
+        hold.SetGamingPCId(pc.Id);
+        await Assert.ThrowsAsync<GamingRigNotFoundException>(() => program.SendAsync(hold));
+
+        var rig = await AddRigAsync(pc.Id, GamingRigState.GAMING_SESSION);
+        await Assert.ThrowsAsync<MaintenanceHoldNotApplicableException>(() => program.SendAsync(hold));
+
+        await SetRigStateAsync(rig.Id, GamingRigState.AVAILABLE);
+        Assert.True((await program.SendAsync(hold, name: Manager)).MaintenanceHold);
+        Assert.Equal(GamingRigState.RESETTING, (await ReadAsync(db => db.GamingRigs.AsNoTracking().SingleAsync(r => r.Id == rig.Id))).State);
+        Assert.True(await ResetSentAsync(pc.Id));
+        Assert.Contains(await LogsAsync(pc.Id), l => l.Description!.StartsWith("Maintenance hold on") && l.GamingRigId == rig.Id);
+    }
+
+    private static SetGamingPCListingStateCommand ListingState(string pcId, GamingPCListingState state, string? note = null)
+    {
+        var command = new SetGamingPCListingStateCommand { ListingState = state, ListingNote = note };
+        command.SetGamingPCId(pcId);
+        return command;
+    }
+
+    private static System.Text.Json.JsonDocument Hardware(string manufacturer, string gpu) =>
+        System.Text.Json.JsonSerializer.SerializeToDocument(new JalnoNia._Bus.Model.RigHardware
+        {
+            Gpus = [new JalnoNia._Bus.Model.RigGpu { Name = gpu }], Computer = new JalnoNia._Bus.Model.RigComputer { Manufacturer = manufacturer }
+        });
+
+    /// <summary>True when the reset chain's first command (DisableUWF) was sent to the PC's agent.</summary>
+    private Task<bool> ResetSentAsync(string pcId) =>
+        ReadAsync(db => db.Requests.AnyAsync(r => r.AgentId == pcId && r.Type == "DisableUWF"));
+
+    private Task<int> ChangePCAsync(string pcId, Action<GamingPC> change) => InScopeAsync(async db =>
+    {
+        change(await db.GamingPCs.SingleAsync(p => p.Id == pcId));
+        return await db.SaveChangesAsync();
+    });
+
     private static bool QueueExists(string queue)
     {
         using var connection = new ConnectionFactory { Uri = new Uri(ProgramFixture.RabbitMq) }.CreateConnection();
@@ -285,9 +437,10 @@ public class GamingPCManagementTests(ProgramFixture program)
         return program.SendAsync(create, name: Manager);
     }
 
-    private Task<GamingRig> AddRigAsync(string pcId, GamingRigState state) => InScopeAsync(async db =>
+    private Task<GamingRig> AddRigAsync(string pcId, GamingRigState state, Action<GamingRig>? configure = null) => InScopeAsync(async db =>
     {
         var rig = new GamingRig { GamingPCId = pcId, InternalName = "rig", State = state, Created = DateTime.UtcNow, LastUpdate = DateTime.UtcNow };
+        configure?.Invoke(rig);
         db.GamingRigs.Add(rig);
         await db.SaveChangesAsync();
         return rig;
