@@ -47,7 +47,7 @@ public class EnableRigCommandHandler(CurrentUser user, IUnitOfWork unitOfWork) :
         {
             var eventLog = new EventLog()
             {
-                Severity = EventLogSeverity.Information,
+                Severity = EventLogSeverity.INFO,
                 Created = DateTime.UtcNow,
                 Description = "The gaming PC was activated.",
                 GamingPCId = gamingPC.Id,
@@ -56,7 +56,14 @@ public class EnableRigCommandHandler(CurrentUser user, IUnitOfWork unitOfWork) :
             
             await gamingPCRepository.AddEventLogAsync(eventLog, cancellationToken);
 
-            gamingPC.State = GamingPCState.Active;
+            gamingPC.State = GamingPCState.AVAILABLE;
+            gamingPC.InternalName = request.InternalName;
+            gamingPC.CreditPricePerHour = request.CreditPricePerHour;
+            gamingPC.GpuType = request.GpuType;
+            gamingPC.CpuType = request.CpuType;
+            gamingPC.MemoryGB = request.MemoryGB;
+            gamingPC.CpuCores = request.CpuCores;
+            gamingPC.LastUpdate = DateTime.UtcNow;
             
             await uw.SaveChangesAsync(cancellationToken);
 
