@@ -154,7 +154,7 @@ public class BareMetalReportTests(ProgramFixture program)
         await WaitForAsync(async () => (await ReadAsync(c => c.Games.SingleAsync(g => g.Id == game.Id))).SizeBytes == 1234);
     }
 
-    [Fact(Skip = "WindowsLicenseReportHandler waits for StartWindowsRearmMaintenanceCommand (issue 9)")]
+    [Fact]
     public async Task WindowsLicenseReportStoresTheLicenceAndLogsIt()
     {
         var (pc, _) = await SeedAsync();

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using JalnoNia._Common.BusinessRequests;
 using JalnoNia._Common.CommandResults;
 using JalnoNia.Stubs;
@@ -7,6 +8,7 @@ using JalnoNia.Web.Infrastructure;
 using JalnoNia.Web.Service.Commands;
 using JalnoNia.Web.Service.Commands.Maintenance;
 using JalnoNia.Web.Service.Services;
+using JalnoNia.Web.Service.WindowsLicenses;
 using Microsoft.EntityFrameworkCore;
 
 namespace JalnoNia.Web.Service.Tests;
@@ -165,6 +167,39 @@ public class MaintenanceTests(ProgramFixture program)
         }
     }
 
+    [Fact]
+    public async Task TheWindowsRearmStartsWhenDueAndNotBefore()
+    {
+        var (due, _) = await AddPCAsync(GamingRigState.AVAILABLE);
+        var (early, _) = await AddPCAsync(GamingRigState.AVAILABLE);
+        var (failedBefore, _) = await AddPCAsync(GamingRigState.AVAILABLE);
+        await UpdatePCAsync(due, pc => Evaluation(TimeSpan.FromDays(1)).WriteTo(pc.Agent));
+        await UpdatePCAsync(early, pc => Evaluation(TimeSpan.FromDays(30)).WriteTo(pc.Agent));
+        await UpdatePCAsync(failedBefore, pc =>
+        {
+            Evaluation(TimeSpan.FromDays(1)).WriteTo(pc.Agent);
+            pc.Agent.Status = JsonDocument.Parse("""{"WindowsLicenseRearmed": false}""");
+        });
+        using var agent = new AgentStandIn(ProgramFixture.RabbitMq, due).Start();
+        agent.Unanswered["DisableUWF"] = true;
+
+        foreach (var pc in new[] { due, early, failedBefore })
+        {
+            await program.SendAsync(new StartWindowsRearmMaintenanceCommand(pc));
+        }
+
+        Assert.Equal(GamingPCState.RESETTING, (await FindPCAsync(due)).State);
+        await WaitUntilAsync(() => Task.FromResult(agent.Received.Any(m => m.Type == "DisableUWF")));
+        Assert.Equal(GamingPCState.AVAILABLE, (await FindPCAsync(early)).State);
+        Assert.Equal(GamingPCState.AVAILABLE, (await FindPCAsync(failedBefore)).State);
+    }
+
+    /// <summary>A Windows evaluation reported now that ends after the given time, with rearms left.</summary>
+    private static WindowsLicenseRecord Evaluation(TimeSpan endsIn) => new()
+    {
+        ReportedAt = DateTime.UtcNow, Evaluation = true, ExpiresAt = DateTime.UtcNow + endsIn, RearmsLeft = 2
+    };
+
     private Task SendBusinessRequestAsync(MaintenanceRequest request) =>
         program.InScopeAsync(services => services.GetRequiredService<BusinessRequestDispatchService>().SendRequestAsync(request));
 
@@ -198,6 +233,12 @@ public class MaintenanceTests(ProgramFixture program)
 
     private async Task<(GamingPCState, GamingRigState)> StatesAsync(string pcId, string rigId) =>
         ((await FindPCAsync(pcId)).State, (await FindRigAsync(rigId)).State);
+
+    private Task UpdatePCAsync(string id, Action<GamingPC> update) => InDbAsync(async db =>
+    {
+        update(await db.GamingPCs.SingleAsync(pc => pc.Id == id));
+        return await db.SaveChangesAsync();
+    });
 
     private Task UpdateRigAsync(string id, Action<GamingRig> update) => InDbAsync(async db =>
     {

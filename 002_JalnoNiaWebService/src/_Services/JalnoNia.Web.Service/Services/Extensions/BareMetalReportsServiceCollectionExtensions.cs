@@ -28,6 +28,7 @@ public static class BareMetalReportsServiceCollectionExtensions
         services.AddScoped<IBareMetalReportHandler, HardwareReportHandler>();
         services.AddScoped<IBareMetalReportHandler, DisplayReportHandler>();
         services.AddScoped<IBareMetalReportHandler, SteamLibraryReportHandler>();
+        services.AddScoped<IBareMetalReportHandler, WindowsLicenseReportHandler>();
 
         return services;
     }
