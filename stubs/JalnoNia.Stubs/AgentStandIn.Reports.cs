@@ -1,7 +1,7 @@
 // The report part of the rig-agent stand-in (see AgentStandIn.cs): the agent reports its machine on the agent-report
 // queue as StatusMessage JSON. A test has it publish a report of any type; and, as the real agent does after a
 // command that restarts the machine, it reports its write filter (UWF) when it comes back: off after DisableUWF, and
-// after a maintenance (SteamAutomation, MaintenanceAndRestartSession) as the maintenance's FinishAction leaves it.
+// after a maintenance (MaintenanceAndRestartSession) as the maintenance's FinishAction leaves it.
 using JalnoNia._Bus.Model;
 using JalnoNia._Common.CommandResults;
 using JalnoNia._Common.Dto;
@@ -34,7 +34,7 @@ public partial class AgentStandIn
         bool? uwfEnabled = message.Type switch
         {
             nameof(AgentCommandType.DisableUWF) => false,
-            nameof(AgentCommandType.SteamAutomation) or nameof(AgentCommandType.MaintenanceAndRestartSession)
+            nameof(AgentCommandType.MaintenanceAndRestartSession)
                 when finish.Restart => finish.EnableUwf,
             _ => null
         };

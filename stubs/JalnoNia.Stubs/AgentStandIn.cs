@@ -277,7 +277,7 @@ public partial class AgentStandIn : IDisposable
                     result = new AgentCommandResult { MessageId = id, HostId = AgentId };
                     break;
                 default:
-                    // Test, the bare-metal commands (DisableUWF, EnableWdac, SetupPassword, SteamAutomation...) and the
+                    // Test, the bare-metal commands (DisableUWF, EnableWdac, SetupPassword, MaintenanceAndRestartSession...) and the
                     // rest are carried out without a payload to report.
                     result = new AgentCommandResult { MessageId = id, HostId = AgentId };
                     break;

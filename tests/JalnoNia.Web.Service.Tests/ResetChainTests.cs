@@ -45,7 +45,7 @@ public class ResetChainTests(ProgramFixture program)
         // The agent restarts with UWF off (maintenance follows), then with UWF on (WDAC follows); WDAC active ends it.
         await reports.WaitForPcAsync(pc.Id, p => p.State == GamingPCState.AVAILABLE);
         Assert.Equal(GamingRigState.AVAILABLE, (await reports.RigAsync(rig.Id)).State);
-        Assert.Equal(["DisableUWF", "SteamAutomation", "EnableWdac", "SetupPassword"], await reports.RequestTypesAsync(pc.Id));
+        Assert.Equal(["DisableUWF", "MaintenanceAndRestartSession", "EnableWdac", "SetupPassword"], await reports.RequestTypesAsync(pc.Id));
         Assert.True(agent.UwfEnabled);
     }
 

@@ -89,7 +89,7 @@ public class MaintenanceAndRestartSessionCommandHandler : IRequestHandler<Mainte
             request.AgentId,
             new AgentMessage
             {
-                Type = AgentCommandType.SteamAutomation.ToString(),
+                Type = AgentCommandType.MaintenanceAndRestartSession.ToString(),
                 Params = parameters
             },
             cancellationToken);

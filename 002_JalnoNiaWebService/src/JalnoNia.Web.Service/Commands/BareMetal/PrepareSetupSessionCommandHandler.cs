@@ -51,7 +51,7 @@ public class PrepareSetupSessionCommandHandler : IRequestHandler<PrepareSetupSes
             request.AgentId,
             new AgentMessage
             {
-                Type = AgentCommandType.SteamAutomation.ToString(),
+                Type = AgentCommandType.MaintenanceAndRestartSession.ToString(),
                 Params = parameters
             },
             cancellationToken);

@@ -81,7 +81,7 @@ public class GenerateRigLinkCommandHandler
             Expires = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 60000,
             Connections = new Dictionary<string, GuacamoleConnection>
             {
-                { $"DO NOT PLAY HERE - Management Session - ${gamingRig.Id}", new GuacamoleConnection
+                { $"DO NOT PLAY HERE - Management Session - {gamingRig.Id}", new GuacamoleConnection
                     {
                         Protocol = "vnc",
                         Parameters = new Dictionary<string, string>

@@ -42,7 +42,6 @@ public enum AgentCommandType
     DELETE_VM,
     ResetVM,
     ExecuteMaintenance,
-    SteamAutomation,
     CheckGamerLaunchedApplication
 }
 public enum AgentMessageVersion
