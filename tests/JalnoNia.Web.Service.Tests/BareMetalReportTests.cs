@@ -4,6 +4,7 @@ using JalnoNia._Bus.Model;
 using JalnoNia.Web.Domain;
 using JalnoNia.Web.Domain.Enums;
 using JalnoNia.Web.Infrastructure;
+using JalnoNia.Web.Service.Commands.BareMetal;
 using JalnoNia.Web.Service.Health;
 using JalnoNia.Web.Service.Services.BareMetalReports;
 using JalnoNia.Web.Service.Subscribers;
@@ -132,6 +133,23 @@ public class BareMetalReportTests(ProgramFixture program)
         await PublishAsync(Display(pc.Id, [], seenSinceBoot: true));
         await WaitForRigAsync(rig.Id, r => r.State == GamingRigState.RESETTING);
         Assert.Equal(["DisableUWF"], await RequestTypesAsync(pc.Id));
+    }
+
+    [Fact]
+    public async Task HeldRigIsNotRestartedWhileItsMaintenanceIsInFlight()
+    {
+        var (pc, rig) = await SeedAsync();
+        var monitor = new RigDisplay { InstanceId = @"DISPLAY\PHL0963\1", AdapterInstanceId = @"PCI\VEN_10DE", Physical = true };
+        await PublishAsync(Display(pc.Id, [monitor], seenSinceBoot: true));
+        await WaitForRigAsync(rig.Id, r => r.State == GamingRigState.INACTIVE);
+
+        await program.SendAsync(new MaintenanceAndRestartSessionCommand(pc.Id));
+        await PublishAsync(Display(pc.Id, [], seenSinceBoot: true));
+        // Reports are handled one after the other: once the heartbeat is in, the display report is done.
+        await PublishAsync(new AgentHeartbeatMessage { AgentId = pc.Id, WazuhRunning = true });
+        await WaitForPcAsync(pc.Id, p => p.Agent.WazuhRunning);
+
+        Assert.Equal(["MaintenanceAndRestartSession"], await RequestTypesAsync(pc.Id));
     }
 
     [Fact]
