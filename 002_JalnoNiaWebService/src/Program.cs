@@ -65,7 +65,6 @@ public static class Program
         // NetBird's management API and the IP-geolocation API.
         services.Configure<NetBirdOptions>(configuration.GetSection("NetBird"));
         services.Configure<IpGeoLocationOptions>(configuration.GetSection("IpGeoLocation"));
-        services.AddMemoryCache();
         services.AddHttpClient();
         services.AddNetBirdClient();
 
