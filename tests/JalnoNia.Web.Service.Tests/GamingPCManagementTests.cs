@@ -1,4 +1,5 @@
 using JalnoNia._Common.Exceptions;
+using JalnoNia.Stubs;
 using JalnoNia.Web.Domain;
 using JalnoNia.Web.Domain.Enums;
 using JalnoNia.Web.Infrastructure;
@@ -155,10 +156,12 @@ public class GamingPCManagementTests(ProgramFixture program)
         update.SetGamingPCId(pc.Id);
         await Assert.ThrowsAsync<ActivateRigFirstException>(() => program.SendAsync(update));
 
+        await ChangePCAsync(pc.Id, p => p.ListingState = GamingPCListingState.APPROVED);
         var enable = new EnableRigCommand { InternalName = "pc-rig", CreditPricePerHour = 50, GpuType = "RTX", CpuType = "i7", MemoryGB = 16, CpuCores = 8 };
         enable.SetGamingPCId(pc.Id);
         var enabled = await program.SendAsync(enable, name: Manager);
         Assert.Equal((GamingPCState.AVAILABLE, 50), (enabled.State, enabled.CreditPricePerHour));
+        Assert.Contains(await OfferedAsync(), p => p.Id == pc.Id);
 
         update.CreditPricePerHour = 401;
         await Assert.ThrowsAsync<InvalidCreditPriceException>(() => program.SendAsync(update));
@@ -174,6 +177,9 @@ public class GamingPCManagementTests(ProgramFixture program)
         await program.SendAsync(new DisableRigCommand(pc.Id), name: Manager);
         Assert.Equal(GamingSessionState.TERMINATED, (await ReadAsync(db => db.GamingSessions.AsNoTracking().SingleAsync(x => x.Id == session.Id))).State);
         Assert.Contains(await LogsAsync(pc.Id), l => l.Description == "The gaming session was terminated because the gaming PC was disabled.");
+        // A disabled PC is back to ACTIVE, the state of a PC that is not offered.
+        Assert.Equal(GamingPCState.ACTIVE, (await ReadAsync(db => db.GamingPCs.AsNoTracking().SingleAsync(p => p.Id == pc.Id))).State);
+        Assert.DoesNotContain(await OfferedAsync(), p => p.Id == pc.Id);
     }
 
     [Fact]
@@ -196,9 +202,14 @@ public class GamingPCManagementTests(ProgramFixture program)
 
         var restored = await program.SendAsync(new RestoreGamingPCCommand(pc.Id), name: Manager);
 
-        // Back, but paused by a manager until someone looks at it; its agent queue is declared again.
-        Assert.Equal((false, null, true), (restored.IsDeleted, restored.DeletedAt, restored.PausedByManager));
+        // Back ACTIVE, but paused by a manager until someone looks at it; its agent queue is declared again.
+        Assert.Equal((false, null, true, GamingPCState.ACTIVE), (restored.IsDeleted, restored.DeletedAt, restored.PausedByManager, restored.State));
         Assert.True(QueueExists(pc.Id));
+        // It comes online with its agent and gets its rig.
+        using var agent = new AgentStandIn(ProgramFixture.RabbitMq, pc.Id).Start();
+        await program.SendAsync(new GamingPCOnlineCheckCommand());
+        Assert.True((await ReadAsync(db => db.GamingPCs.AsNoTracking().SingleAsync(p => p.Id == pc.Id))).Agent.Online);
+        Assert.Equal(agent.Gpus[0].InstanceId, Assert.Single(await program.SendAsync(new UpdateGamingRigsGamingPCCommand(pc.Id), name: Manager)).GpuInstanceId);
         Assert.Contains(await LogsAsync(pc.Id), l => l.Description == "The deleted gaming PC was restored." && l.ManagerFullName == Manager);
         await Assert.ThrowsAsync<GamingPCNotFoundException>(() => program.SendAsync(new RestoreGamingPCCommand("no-such-pc")));
     }
@@ -254,6 +265,20 @@ public class GamingPCManagementTests(ProgramFixture program)
         readiness = await program.SendAsync(new GetGamingPCReadinessCommand(pc.Id));
         Assert.True(readiness is { AgentOnline: true, OnVpn: true, SetUp: true, SmartPlugConnected: true, CanSubmit: true });
 
+        // With the plug required, a checked plug counts as connected once ONLINE or READY, not while INITIALIZING.
+        await InScopeAsync(db =>
+        {
+            db.SmartPlugs.Add(new SmartPlug { GamingPCId = pc.Id, MqttPassword = "pw", ConfigCheckedAt = DateTime.UtcNow, Created = DateTime.UtcNow });
+            return db.SaveChangesAsync();
+        });
+        foreach (var (state, connected) in new[] { (SmartPlugState.INITIALIZING, false), (SmartPlugState.ONLINE, true), (SmartPlugState.READY, true) })
+        {
+            await InScopeAsync(db => db.SmartPlugs.Where(p => p.GamingPCId == pc.Id).ExecuteUpdateAsync(u => u.SetProperty(p => p.State, state)));
+            var required = await program.InScopeAsync(services => ActivatorUtilities.CreateInstance<GetGamingPCReadinessCommandHandler>(services,
+                Microsoft.Extensions.Options.Options.Create(new SmartPlugs.SmartPlugBrokerOptions { RequireSmartPlug = true })).Handle(new GetGamingPCReadinessCommand(pc.Id), default));
+            Assert.Equal(connected, required.SmartPlugConnected);
+        }
+
         // A virtual machine is no gaming PC.
         await InScopeAsync(db => db.GamingRigs.Where(r => r.Id == rig.Id)
             .ExecuteUpdateAsync(u => u.SetProperty(r => r.HardwareReport, Hardware("QEMU", "RTX 4070"))));
@@ -268,10 +293,14 @@ public class GamingPCManagementTests(ProgramFixture program)
     }
 
     [Fact]
-    public async Task ListingStateApprovesWithTheGoLiveResetAndDisablesForGood()
+    public async Task ListingGoesThroughReviewToApprovedWithTheGoLiveResetAndBetweenApprovedAndDisabled()
     {
         var pc = await CreatePCAsync(await AddHosterAsync(), "listing");
-        var rig = await AddRigAsync(pc.Id, GamingRigState.INITIALIZING);
+        // A machine whose image is not ready is not approved; it reaches review through its readiness.
+        await Assert.ThrowsAsync<InvalidListingStateTransitionException>(() => program.SendAsync(ListingState(pc.Id, GamingPCListingState.APPROVED)));
+        await ChangePCAsync(pc.Id, p => p.Agent.Online = true);
+        var rig = await AddRigAsync(pc.Id, GamingRigState.INITIALIZING, r => (r.NetBirdIp, r.HardwareReport) = ("100.64.0.6", Hardware("ASUSTeK", "RTX 4070")));
+        Assert.Equal(GamingPCListingState.PENDING, (await program.SendAsync(new SubmitGamingPCForReviewCommand(pc.Id))).ListingState);
 
         var approved = await program.SendAsync(ListingState(pc.Id, GamingPCListingState.APPROVED), name: Manager);
 
@@ -280,12 +309,12 @@ public class GamingPCManagementTests(ProgramFixture program)
         Assert.True(await ResetSentAsync(pc.Id));
         Assert.Contains(await LogsAsync(pc.Id), l => l.Description!.StartsWith("Machine approved") && l.ManagerFullName == Manager);
 
-        // Only APPROVED and DISABLED can be set; DISABLED (like PENDING) is not left through this command.
+        // Only APPROVED and DISABLED can be set; a DISABLED PC comes back, a BANNED one is left to the ban handlers.
         await Assert.ThrowsAsync<InvalidListingStateTransitionException>(() => program.SendAsync(ListingState(pc.Id, GamingPCListingState.REJECTED)));
-        await program.SendAsync(ListingState(pc.Id, GamingPCListingState.DISABLED, "decommissioned"), name: Manager);
-        await Assert.ThrowsAsync<InvalidListingStateTransitionException>(() => program.SendAsync(ListingState(pc.Id, GamingPCListingState.APPROVED)));
+        await program.SendAsync(ListingState(pc.Id, GamingPCListingState.DISABLED, "hoster opted out"), name: Manager);
+        Assert.Equal(GamingPCListingState.APPROVED, (await program.SendAsync(ListingState(pc.Id, GamingPCListingState.APPROVED), name: Manager)).ListingState);
 
-        await ChangePCAsync(pc.Id, p => p.ListingState = GamingPCListingState.PENDING);
+        await ChangePCAsync(pc.Id, p => p.ListingState = GamingPCListingState.BANNED);
         await Assert.ThrowsAsync<InvalidListingStateTransitionException>(() => program.SendAsync(ListingState(pc.Id, GamingPCListingState.APPROVED)));
     }
 
@@ -381,6 +410,9 @@ public class GamingPCManagementTests(ProgramFixture program)
         {
             Gpus = [new JalnoNia._Bus.Model.RigGpu { Name = gpu }], Computer = new JalnoNia._Bus.Model.RigComputer { Manufacturer = manufacturer }
         });
+
+    private Task<List<GamingPC>> OfferedAsync() => program.InScopeAsync(services =>
+        services.GetRequiredService<IUnitOfWork>().GetRepository<GamingPCRepository>().GetOfferedListAsync(JalnoNia._Common.Enums.RigOfferSort.price, 0, 1000, null));
 
     /// <summary>True when the reset chain's first command (DisableUWF) was sent to the PC's agent.</summary>
     private Task<bool> ResetSentAsync(string pcId) =>

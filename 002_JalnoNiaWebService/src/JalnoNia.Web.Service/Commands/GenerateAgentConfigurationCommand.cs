@@ -80,7 +80,7 @@ public class GetGamingPCReadinessCommandHandler : IRequestHandler<GetGamingPCRea
                         gamingRig.HardwareReport.RootElement)),
             // With enforcement off the plug check never blocks.
             SmartPlugConnected = !_smartPlugOptions.Value.RequireSmartPlug ||
-                                 plug is { State: SmartPlugState.INITIALIZING or SmartPlugState.READY } &&
+                                 plug is { State: SmartPlugState.ONLINE or SmartPlugState.READY } &&
                                  plug.ConfigCheckedAt.HasValue &&
                                  !SmartPlugConfigIssues.AnyBlocking(plug.ConfigIssues)
         };

@@ -30,7 +30,7 @@ public class DisableRigCommandHandler(IUnitOfWork unitOfWork, CurrentUser user, 
 
         return await uw.ExecuteInTransactionAsync(async () =>
         {
-            gamingPC.State = GamingPCState.AVAILABLE;
+            gamingPC.State = GamingPCState.ACTIVE;
             
             var eventLog = new EventLog()
             {

@@ -56,6 +56,7 @@ public class RestoreGamingPCCommandHandler : IRequestHandler<RestoreGamingPCComm
              */
             gamingPC.IsDeleted = false;
             gamingPC.DeletedAt = null;
+            gamingPC.State = GamingPCState.ACTIVE;
             gamingPC.PausedByManager = true;
             gamingPC.LastUpdate = DateTime.UtcNow;
 

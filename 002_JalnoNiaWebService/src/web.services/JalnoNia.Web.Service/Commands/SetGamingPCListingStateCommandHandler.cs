@@ -44,8 +44,8 @@ public class SetGamingPCListingStateCommandHandler : IRequestHandler<SetGamingPC
 
     private static readonly GamingPCListingState[] Locked =
     [
-        GamingPCListingState.PENDING,
-        GamingPCListingState.DISABLED,
+        GamingPCListingState.PREPARING,
+        GamingPCListingState.BANNED,
     ];
 
     #endregion properties
