@@ -4,6 +4,7 @@ using JalnoNia._Bus.Model;
 using JalnoNia.Web.Domain;
 using JalnoNia.Web.Domain.Enums;
 using JalnoNia.Web.Infrastructure;
+using JalnoNia.Web.Infrastructure.Repositories;
 using JalnoNia.Web.Service.Commands.BareMetal;
 using JalnoNia.Web.Service.Health;
 using JalnoNia.Web.Service.Services.BareMetalReports;
@@ -198,8 +199,16 @@ public class BareMetalReportTests(ProgramFixture program)
     {
         var (pc, rig) = await SeedAsync(rigState: GamingRigState.RESETTING);
 
-        // UWF on after the maintenance of a reset: WDAC is deployed, the rig stays RESETTING.
-        await PublishAsync(new UwfStatusMessage { AgentId = pc.Id, UWFEnabled = true });
+        // UWF on after the maintenance of a reset: WDAC is deployed, the rig stays RESETTING. The report that meets the
+        // PC's row locked by another transaction is handled once the lock is free.
+        await program.InScopeAsync(s => s.GetRequiredService<IUnitOfWork>().ExecuteInTransactionAsync(async () =>
+        {
+            await s.GetRequiredService<IUnitOfWork>().GetRepository<GamingPCRepository>().GetForUpdateAsync(pc.Id);
+            await PublishAsync(new UwfStatusMessage { AgentId = pc.Id, UWFEnabled = true });
+            await Task.Delay(1000);
+            Assert.Empty(await RequestTypesAsync(pc.Id));
+            return true;
+        }));
         await WaitForAsync(async () => (await RequestTypesAsync(pc.Id)).Contains("EnableWdac"));
         Assert.Equal(GamingRigState.RESETTING, (await RigAsync(rig.Id)).State);
         Assert.True(RigCheckResults.ReadResult(await PcAsync(pc.Id), "UwfEnabled.ps1"));

@@ -125,7 +125,14 @@ public class BusTests(ProgramFixture program)
         using var agent = new AgentStandIn(ProgramFixture.RabbitMq, agentId).Start();
         var rigId = await AddRigAsync(agentId);
 
-        var commandId = await program.SendAsync(new CreateVMAgentCommand(agentId, new CreateVMInputDto { VMName = agentId, NewPassword = "pw" }));
+        // Sent inside a transaction that commits only after the agent has answered: the result waits for its Request.
+        var commandId = await program.InScopeAsync(s => s.GetRequiredService<IUnitOfWork>().ExecuteInTransactionAsync(async () =>
+        {
+            var id = await s.GetRequiredService<IMediator>().Send(new CreateVMAgentCommand(agentId, new CreateVMInputDto { VMName = agentId, NewPassword = "pw" }));
+            await WaitUntilAsync(() => Task.FromResult(agent.Received.Any(m => m.MessageId == id)));
+            await Task.Delay(1000);
+            return id;
+        }));
 
         var request = await WaitForRequestAsync(commandId, RequestStatus.Completed);
         Assert.Equal(("CREATE_VM", agentId), (request.Type, request.AgentId));
@@ -151,6 +158,23 @@ public class BusTests(ProgramFixture program)
         Assert.Empty(agent.Vms);
         Assert.Contains(agent.Received, m => m.MessageId == pendingId);
         Assert.Equal(RequestStatus.Pending, (await FindRequestAsync(pendingId))!.State);
+    }
+
+    [Fact]
+    public async Task MaintenanceAndSetupPasswordSentByThemselvesKeepTheirChangesOfTheRig()
+    {
+        var (agentId, _) = await program.SendAsync(new RegisterAgentCommand("rig"));
+        using var agent = new AgentStandIn(ProgramFixture.RabbitMq, agentId).Start();
+        agent.Unanswered["MaintenanceAndRestartSession"] = true;
+        var rigId = await AddRigAsync(agentId);
+
+        await program.SendAsync(new MaintenanceAndRestartSessionCommand(agentId));
+        await program.SendAsync(new SetupPasswordCommand(agentId));
+
+        await WaitUntilAsync(() => Task.FromResult(agent.Received.Any(m => m.Type == "SetupPassword")));
+        var rig = await FindRigAsync(rigId);
+        Assert.Equal(GamingRigState.RESETTING, rig.State);
+        Assert.Equal(Decrypt(JsonSerializer.SerializeToElement(agent.Received.Single(m => m.Type == "SetupPassword").Params["NewPassword"])), rig.VncPassword);
     }
 
     [Fact]

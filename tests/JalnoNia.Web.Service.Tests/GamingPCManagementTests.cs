@@ -5,6 +5,7 @@ using JalnoNia.Web.Domain.Enums;
 using JalnoNia.Web.Infrastructure;
 using JalnoNia.Web.Infrastructure.Repositories;
 using JalnoNia.Web.Service.Commands;
+using JalnoNia.Web.Service.Commands.BareMetal;
 using JalnoNia.Web.Service.Commands.Public;
 using Microsoft.EntityFrameworkCore;
 using RabbitMQ.Client;
@@ -28,6 +29,11 @@ public class GamingPCManagementTests(ProgramFixture program)
         Assert.Equal((hoster.Id, "Tower", "desk", GamingPCListingState.PREPARING), (stored.HosterId, stored.InternalName, stored.InternalNote, stored.ListingState));
         Assert.NotEqual(default, stored.Agent.CreatedAt);
         Assert.Contains(await LogsAsync(pc.Id), l => l.Description == "A new gaming PC was created." && l.ManagerFullName == Manager);
+
+        // Its queue is there from the start: a command sent before the agent first connects is delivered once it does.
+        var commandId = await program.SendAsync(new DisableUWFCommand(pc.Id));
+        using var agent = new AgentStandIn(ProgramFixture.RabbitMq, pc.Id).Start();
+        await BareMetalReportTests.WaitForAsync(() => ReadAsync(db => db.Requests.AnyAsync(r => r.MessageId == commandId && r.State == RequestStatus.Completed)));
     }
 
     [Fact]
@@ -356,12 +362,19 @@ public class GamingPCManagementTests(ProgramFixture program)
 
         await ChangePCAsync(pc.Id, p => p.ListingState = GamingPCListingState.APPROVED);
         var rig = await AddRigAsync(pc.Id, GamingRigState.AVAILABLE);
+        using var agent = new AgentStandIn(ProgramFixture.RabbitMq, pc.Id).Start();
         Assert.True((await program.SendAsync(new SetGamingPCPausedByHosterCommand(pc.Id, true))).PausedByHoster);
         Assert.False(await ResetSentAsync(pc.Id));
 
-        Assert.False((await program.SendAsync(new SetGamingPCPausedByHosterCommand(pc.Id, false))).PausedByHoster);
-        Assert.Equal(GamingRigState.RESETTING, (await ReadAsync(db => db.GamingRigs.AsNoTracking().SingleAsync(r => r.Id == rig.Id))).State);
-        Assert.True(await ResetSentAsync(pc.Id));
+        // Each pause end takes the rig through the reset chain with the agent, back to AVAILABLE.
+        for (var round = 1; round <= 3; round++)
+        {
+            Assert.False((await program.SendAsync(new SetGamingPCPausedByHosterCommand(pc.Id, false))).PausedByHoster);
+            await BareMetalReportTests.WaitForAsync(async () =>
+                (await ReadAsync(db => db.GamingRigs.AsNoTracking().SingleAsync(r => r.Id == rig.Id))).State == GamingRigState.AVAILABLE);
+            Assert.Equal(round, await ReadAsync(db => db.Requests.CountAsync(r => r.AgentId == pc.Id && r.Type == "EnableWdac")));
+            await program.SendAsync(new SetGamingPCPausedByHosterCommand(pc.Id, true));
+        }
     }
 
     [Fact]

@@ -170,7 +170,7 @@ public class MaintenanceTests(ProgramFixture program)
     [Fact]
     public async Task TheWindowsRearmStartsWhenDueAndNotBefore()
     {
-        var (due, _) = await AddPCAsync(GamingRigState.AVAILABLE);
+        var (due, dueRig) = await AddPCAsync(GamingRigState.AVAILABLE);
         var (early, _) = await AddPCAsync(GamingRigState.AVAILABLE);
         var (failedBefore, _) = await AddPCAsync(GamingRigState.AVAILABLE);
         await UpdatePCAsync(due, pc => Evaluation(TimeSpan.FromDays(1)).WriteTo(pc.Agent));
@@ -181,15 +181,15 @@ public class MaintenanceTests(ProgramFixture program)
             pc.Agent.Status = JsonDocument.Parse("""{"WindowsLicenseRearmed": false}""");
         });
         using var agent = new AgentStandIn(ProgramFixture.RabbitMq, due).Start();
-        agent.Unanswered["DisableUWF"] = true;
 
         foreach (var pc in new[] { due, early, failedBefore })
         {
             await program.SendAsync(new StartWindowsRearmMaintenanceCommand(pc));
         }
 
-        Assert.Equal(GamingPCState.RESETTING, (await FindPCAsync(due)).State);
-        await WaitUntilAsync(() => Task.FromResult(agent.Received.Any(m => m.Type == "DisableUWF")));
+        // The due PC goes through the reset chain with the agent and comes back AVAILABLE.
+        await WaitUntilAsync(() => Task.FromResult(agent.Received.Any(m => m.Type == "EnableWdac")));
+        await WaitUntilAsync(async () => await StatesAsync(due, dueRig) == (GamingPCState.AVAILABLE, GamingRigState.AVAILABLE));
         Assert.Equal(GamingPCState.AVAILABLE, (await FindPCAsync(early)).State);
         Assert.Equal(GamingPCState.AVAILABLE, (await FindPCAsync(failedBefore)).State);
     }

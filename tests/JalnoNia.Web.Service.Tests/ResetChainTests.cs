@@ -4,6 +4,7 @@ using JalnoNia._Common.Exceptions;
 using JalnoNia.Web.Domain;
 using JalnoNia.Web.Domain.Enums;
 using JalnoNia.Web.Service.Commands;
+using JalnoNia.Web.Service.Health;
 using JalnoNia.Stubs;
 
 namespace JalnoNia.Web.Service.Tests;
@@ -144,7 +145,8 @@ public class ResetChainTests(ProgramFixture program)
     [Fact]
     public async Task RetryInitialSetupRestartsTheMachineAndTheCount()
     {
-        var (pc, _) = await reports.SeedAsync(GamingPCState.SETUP_SESSION, GamingRigState.INITIALIZING, setupRestarts: 5);
+        var (pc, rig) = await reports.SeedAsync(GamingPCState.SETUP_SESSION, GamingRigState.INITIALIZING, setupRestarts: 5);
+        using var agent = new AgentStandIn(ProgramFixture.RabbitMq, pc.Id).Start();
 
         var retried = await program.SendAsync(new RetryInitialSetupCommand(pc.Id, byHoster: true));
 
@@ -152,6 +154,13 @@ public class ResetChainTests(ProgramFixture program)
         Assert.Equal(["DisableUWF"], await reports.RequestTypesAsync(pc.Id));
         Assert.Contains(await reports.EventLogsAsync(pc.Id),
             l => l.Description!.StartsWith("Initial setup started again by the hoster after 5 restarts"));
+
+        // The restarted machine passes its setup checks: its rig goes through the reset chain to AVAILABLE.
+        await BareMetalReportTests.PublishAsync(new CheckReportStatusMessage
+        {
+            AgentId = pc.Id, PerformedChecks = HosterCheckCatalog.Checks.Where(c => !c.HosterFixable).ToDictionary(c => c.Key, _ => true)
+        });
+        await reports.WaitForRigAsync(rig.Id, r => r.State == GamingRigState.AVAILABLE);
     }
 
     [Fact]

@@ -85,6 +85,8 @@ public class MaintenanceAndRestartSessionCommandHandler : IRequestHandler<Mainte
             parameters[key] = value;
         }
 
+        gamingRig.State = GamingRigState.RESETTING;
+
         var commandId = await _dispatchService.SendCommandAsync(
             request.AgentId,
             new AgentMessage
@@ -93,8 +95,6 @@ public class MaintenanceAndRestartSessionCommandHandler : IRequestHandler<Mainte
                 Params = parameters
             },
             cancellationToken);
-
-        gamingRig.State = GamingRigState.RESETTING;
 
         return commandId;
     }

@@ -36,9 +36,9 @@ public class SetupPasswordCommandHandler : IRequestHandler<SetupPasswordCommand,
             }
         };
 
-        var commandId = await _dispatchService.SendCommandAsync(request.AgentId, agentMessage, cancellationToken);
-
         gamingRig.VncPassword = newPassword;
+
+        var commandId = await _dispatchService.SendCommandAsync(request.AgentId, agentMessage, cancellationToken);
 
         return commandId;
     }

@@ -234,7 +234,7 @@ public class PhysicalDisplayGate
     /// <summary>
     /// Whether the exception, or the one inside it, is PostgreSQL's lock_not_available.
     /// </summary>
-    private static bool IsLockNotAvailable(Exception ex) =>
+    internal static bool IsLockNotAvailable(Exception ex) =>
         (ex as PostgresException)?.SqlState == PostgresErrorCodes.LockNotAvailable ||
         (ex.InnerException as PostgresException)?.SqlState == PostgresErrorCodes.LockNotAvailable;
 

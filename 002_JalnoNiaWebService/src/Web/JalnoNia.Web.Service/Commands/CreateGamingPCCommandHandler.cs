@@ -4,6 +4,7 @@ using JalnoNia.Web.Domain.Enums;
 using JalnoNia.Web.Infrastructure;
 using JalnoNia.Web.Infrastructure.Repositories;
 using JalnoNia.Web.Service.Events;
+using JalnoNia.Web.Service.Services;
 using MediatR;
 
 namespace JalnoNia.Web.Service.Commands;
@@ -11,7 +12,7 @@ namespace JalnoNia.Web.Service.Commands;
 /// <summary>
 /// Creates a gaming PC for a hoster, with its agent (same id), in preparation until it is submitted for review.
 /// </summary>
-public class CreateGamingPCCommandHandler(IUnitOfWork unitOfWork, IMediator mediator)
+public class CreateGamingPCCommandHandler(IUnitOfWork unitOfWork, IMediator mediator, AgentQueueService agentQueues)
     : IRequestHandler<CreateGamingPCCommand, GamingPC>
 {
     private HosterRepository hosterRepository => unitOfWork.GetRepository<HosterRepository>();
@@ -48,6 +49,7 @@ public class CreateGamingPCCommandHandler(IUnitOfWork unitOfWork, IMediator medi
         {
             await gamingPcRepository.AddAsync(gamingPC, cancellationToken);
             await unitOfWork.SaveChangesAsync(cancellationToken);
+            await agentQueues.DeclareAsync(gamingPC.Id, cancellationToken);
 
             await mediator.Publish(new CreateGamingPCEvent(gamingPC.Id), cancellationToken);
 

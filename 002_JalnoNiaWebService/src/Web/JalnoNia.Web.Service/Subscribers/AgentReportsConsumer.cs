@@ -11,7 +11,8 @@ namespace JalnoNia.Web.Service.Subscribers;
 /// <summary>
 /// Consumes the agents' reports on the report queue: each StatusMessage (its <c>$type</c> first) is handed to the
 /// BareMetalReportDispatcher in a scope of its own, one at a time, and acknowledged once handled. A report that
-/// can't be read or whose handling fails is logged and dropped.
+/// can't be read or whose handling fails is logged and dropped; one that meets a row locked by another transaction
+/// is handled again once the lock is free.
 /// </summary>
 public class AgentReportsConsumer : BackgroundService
 {
@@ -76,9 +77,12 @@ public class AgentReportsConsumer : BackgroundService
             var statusMessage = JsonSerializer.Deserialize<StatusMessage>(body.Span)
                                 ?? throw new JsonException("Empty report");
 
-            using var scope = scopeFactory.CreateScope();
-            await scope.ServiceProvider.GetRequiredService<BareMetalReportDispatcher>()
-                .DispatchAsync(statusMessage, cancellationToken);
+            await QueueConsumer.RetryWhileLockedAsync(async () =>
+            {
+                using var scope = scopeFactory.CreateScope();
+                await scope.ServiceProvider.GetRequiredService<BareMetalReportDispatcher>()
+                    .DispatchAsync(statusMessage, cancellationToken);
+            }, cancellationToken);
         }
         catch (Exception exception) when (exception is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {

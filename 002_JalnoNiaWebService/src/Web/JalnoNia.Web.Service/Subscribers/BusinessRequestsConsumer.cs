@@ -19,7 +19,7 @@ public class BusinessRequestsConsumer(
 {
     protected override string Queue => options.Value.BusinessQueue;
 
-    protected override async Task HandleAsync(byte[] body)
+    protected override async Task HandleAsync(byte[] body, CancellationToken cancellationToken)
     {
         var request = JsonSerializer.Deserialize<ABusinessRequest>(body)
                       ?? throw new JsonException("An empty business request.");

@@ -1,3 +1,4 @@
+using JalnoNia.Web.Service.PhysicalDisplays;
 using JalnoNia.Web.Service.Services;
 using Microsoft.Extensions.Hosting;
 using RabbitMQ.Client;
@@ -7,16 +8,37 @@ namespace JalnoNia.Web.Service.Subscribers;
 
 /// <summary>
 /// Consumes one durable queue with the program: one message at a time, each acknowledged once handled; a message
-/// whose handling fails is logged and dropped.
+/// whose handling fails is logged and dropped. A message that meets a row locked by another transaction is handled
+/// again once the lock is free; one still in hand when the program stops is left on the queue.
 /// </summary>
 public abstract class QueueConsumer(IConnectionFactoryWrapper factoryWrapper, ILogger logger) : IHostedService
 {
+    public static readonly TimeSpan RetryDelay = TimeSpan.FromMilliseconds(300);
+
+    private readonly CancellationTokenSource stopping = new();
     private IConnection? connection;
     private IModel? channel;
 
     protected abstract string Queue { get; }
 
-    protected abstract Task HandleAsync(byte[] body);
+    protected abstract Task HandleAsync(byte[] body, CancellationToken cancellationToken);
+
+    /// <summary>Runs the handling of a message again while it meets a row that another transaction holds.</summary>
+    public static async Task RetryWhileLockedAsync(Func<Task> handle, CancellationToken cancellationToken)
+    {
+        while (true)
+        {
+            try
+            {
+                await handle();
+                return;
+            }
+            catch (Exception e) when (PhysicalDisplayGate.IsLockNotAvailable(e))
+            {
+                await Task.Delay(RetryDelay, cancellationToken);
+            }
+        }
+    }
 
     public Task StartAsync(CancellationToken cancellationToken)
     {
@@ -30,7 +52,12 @@ public abstract class QueueConsumer(IConnectionFactoryWrapper factoryWrapper, IL
         {
             try
             {
-                HandleAsync(delivery.Body.ToArray()).GetAwaiter().GetResult();
+                RetryWhileLockedAsync(() => HandleAsync(delivery.Body.ToArray(), stopping.Token), stopping.Token)
+                    .GetAwaiter().GetResult();
+            }
+            catch (OperationCanceledException) when (stopping.IsCancellationRequested)
+            {
+                return;
             }
             catch (Exception e)
             {
@@ -46,6 +73,7 @@ public abstract class QueueConsumer(IConnectionFactoryWrapper factoryWrapper, IL
 
     public Task StopAsync(CancellationToken cancellationToken)
     {
+        stopping.Cancel();
         channel?.Close();
         connection?.Close();
         return Task.CompletedTask;
