@@ -5,6 +5,7 @@ using JalnoNia.Web.Domain;
 using JalnoNia.Web.Domain.Enums;
 using JalnoNia.Web.Infrastructure;
 using JalnoNia.Web.Infrastructure.Repositories;
+using JalnoNia.Web.Service.Commands;
 using JalnoNia.Web.Service.Commands.BareMetal;
 using JalnoNia.Web.Service.Health;
 using JalnoNia.Web.Service.Services.BareMetalReports;
@@ -38,20 +39,24 @@ public class BareMetalReportTests(ProgramFixture program)
     }
 
     [Fact]
-    public async Task NetBirdConnectedStoresTheIpOnPcAndRig()
+    public async Task NetBirdConnectedStoresTheIpOnThePcAndRefreshesTheRigsIpAndLocation()
     {
         var (pc, rig) = await SeedAsync();
+        var peer = program.NetBird.EnrollPeer((await program.SendAsync(new RegisterNetBirdRigCommand(rig.Id))).SetupKey!, "203.0.113.9");
 
-        await PublishAsync(new AgentNetBirdConnectedMessage { AgentId = pc.Id, NetBirdIp = "100.64.0.8" });
+        await PublishAsync(new AgentNetBirdConnectedMessage { AgentId = pc.Id, NetBirdIp = peer.Ip });
 
-        await WaitForPcAsync(pc.Id, p => p.NetBirdIp == "100.64.0.8");
-        Assert.Equal("100.64.0.8", (await RigAsync(rig.Id)).NetBirdIp);
+        await WaitForPcAsync(pc.Id, p => p.NetBirdIp == peer.Ip);
+        var stored = await WaitForRigAsync(rig.Id, r => r.NetBirdIp == peer.Ip);
+        Assert.Equal((52.52, 13.405), (stored.Latitude, stored.Longitude));
     }
 
     [Fact]
     public async Task CheckReportMergesChecksAndAdvancesInitialSetup()
     {
-        var (pc, rig) = await SeedAsync(GamingPCState.SETUP_SESSION, GamingRigState.INITIALIZING);
+        var (pc, rig) = await SeedAsync(GamingPCState.ACTIVE, GamingRigState.INITIALIZING);
+        await program.SendAsync(new PrepareSetupSessionCommand(pc.Id));
+        Assert.Equal(GamingPCState.SETUP_SESSION, (await PcAsync(pc.Id)).State);
         var setupChecks = HosterCheckCatalog.Checks.Where(c => !c.HosterFixable).Select(c => c.Key).ToList();
 
         // One of the setup's own checks failing restarts the machine.
@@ -63,7 +68,7 @@ public class BareMetalReportTests(ProgramFixture program)
         var restarted = await WaitForPcAsync(pc.Id, p => p.Agent.SetupRestarts == 1);
         Assert.Equal(GamingPCState.SETUP_SESSION, restarted.State);
         Assert.False(RigCheckResults.ReadResult(restarted, "SteamInstalled.ps1"));
-        Assert.Equal(["DisableUWF"], await RequestTypesAsync(pc.Id));
+        Assert.Equal(["MaintenanceAndRestartSession", "DisableUWF"], await RequestTypesAsync(pc.Id));
 
         // Checks are merged: the one that failed now passes, the others stay as reported; the setup ends.
         await PublishAsync(new CheckReportStatusMessage
@@ -76,7 +81,7 @@ public class BareMetalReportTests(ProgramFixture program)
         Assert.True(RigCheckResults.ReadResult(done, "UwfConfigured.ps1"));
         Assert.False(RigCheckResults.ReadResult(done, "MousePluggedIn.ps1"));
         Assert.Equal(GamingRigState.RESETTING, (await RigAsync(rig.Id)).State);
-        Assert.Equal(["DisableUWF", "DisableUWF"], await RequestTypesAsync(pc.Id));
+        Assert.Equal(["MaintenanceAndRestartSession", "DisableUWF", "DisableUWF"], await RequestTypesAsync(pc.Id));
     }
 
     [Fact]

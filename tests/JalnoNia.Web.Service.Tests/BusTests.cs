@@ -58,15 +58,31 @@ public class BusTests(ProgramFixture program)
     }
 
     [Fact]
-    public async Task AgentConfigurationAndInstallScriptOfAPC()
+    public async Task AgentConfigurationInstallScriptAndPlugScriptOfAPCAndRigThatTheProgramNamed()
     {
-        var (agentId, _) = await program.SendAsync(new RegisterAgentCommand("rig"));
+        var hoster = await program.InScopeAsync(async s =>
+        {
+            var gamer = new Gamer { Email = $"{Guid.NewGuid()}@hoster.test", Created = DateTime.UtcNow, LastUpdate = DateTime.UtcNow };
+            var hoster = new Hoster { GamerId = gamer.Id, MaxRigs = 1, Created = DateTime.UtcNow, LastUpdate = DateTime.UtcNow };
+            s.GetRequiredService<TorrariaWebDbContext>().AddRange(gamer, hoster);
+            await s.GetRequiredService<TorrariaWebDbContext>().SaveChangesAsync();
+            return hoster;
+        });
+        var create = new CreateGamingPCCommand();
+        create.SetHosterId(hoster.Id);
+        var agentId = (await program.SendAsync(create)).Id;
         await Assert.ThrowsAsync<SingleGamingRigRequiredException>(() => program.SendAsync(new GenerateAgentConfigurationCommand(agentId)));
-        var rigId = await AddRigAsync(agentId, "PC-7");
+        using (var agent = new AgentStandIn(ProgramFixture.RabbitMq, agentId).Start())
+        {
+            await program.SendAsync(new UpdateGamingRigsGamingPCCommand(agentId), name: "Manager");
+        }
+
+        var rigId = (await program.InScopeAsync(s => s.GetRequiredService<GamingRigRepository>().FindByGamingPcIdAsync(agentId)))!.Id;
+        var nr = (await FindRigAsync(rigId)).InternalName!["PC-".Length..];
 
         var configuration = await program.SendAsync(new GenerateAgentConfigurationCommand(agentId), name: "Manager");
 
-        Assert.Equal(("QuabeTec-Gaming-7LOCAL.conf", "QuabeTec-Gaming-7"), (configuration.FileName, configuration.RigName));
+        Assert.Equal(($"QuabeTec-Gaming-{nr}LOCAL.conf", $"QuabeTec-Gaming-{nr}"), (configuration.FileName, configuration.RigName));
         var conf = JsonDocument.Parse(configuration.Content).RootElement;
         Assert.Equal(agentId, Decrypt(conf.GetProperty("Bus").GetProperty("GamingPcId")));
         Assert.Equal($"amqp://agent:{(await FindPCAsync(agentId)).EnrollmentToken}@localhost", Decrypt(conf.GetProperty("Bus").GetProperty("Uri")));
@@ -74,11 +90,15 @@ public class BusTests(ProgramFixture program)
 
         var script = await program.SendAsync(new GenerateAgentInstallScriptCommand(agentId), name: "Manager");
 
-        Assert.Equal("Install-QuabeTec-Gaming-7LOCAL.ps1", script.FileName);
+        Assert.Equal($"Install-QuabeTec-Gaming-{nr}LOCAL.ps1", script.FileName);
         var base64 = script.Content.Split("@\"\r\n")[1].Split("\r\n\"@")[0].Replace("\r\n", "");
         var inlined = JsonDocument.Parse(Convert.FromBase64String(base64)).RootElement;
-        Assert.Equal("QuabeTec-Gaming-7", inlined.GetProperty("Identity").GetProperty("RigName").GetString());
+        Assert.Equal($"QuabeTec-Gaming-{nr}", inlined.GetProperty("Identity").GetProperty("RigName").GetString());
         Assert.DoesNotContain("{{", script.Content);
+
+        var plugScript = await program.SendAsync(new ConnectGamingPCSmartPlugCommand(agentId), name: "Operator");
+        Assert.Equal($"Connect-SmartPlug-{(await FindPCAsync(agentId)).InternalName}.ps1", plugScript.FileName);
+        Assert.StartsWith("Connect-SmartPlug-PC-", plugScript.FileName);
     }
 
     [Fact]

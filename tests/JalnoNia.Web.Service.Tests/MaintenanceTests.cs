@@ -22,11 +22,16 @@ public class MaintenanceTests(ProgramFixture program)
     {
         var (idle, idleRig) = await AddPCAsync(GamingRigState.AVAILABLE);
         var (busy, busyRig) = await AddPCAsync(GamingRigState.GAMING_SESSION);
+        using var agent = new AgentStandIn(ProgramFixture.RabbitMq, idle).Start();
+        agent.Delays["ExecuteMaintenance"] = TimeSpan.FromSeconds(2);
 
         await program.SendAsync(new ExecuteMaintenanceOnAllGamingPCsBusinessCommand(false));
 
         Assert.Equal((GamingPCState.IN_MAINTENANCE, GamingRigState.RESETTING_VM), await StatesAsync(idle, idleRig));
         Assert.Equal((GamingPCState.WAITING_FOR_MAINTENANCE_START, GamingRigState.GAMING_SESSION), await StatesAsync(busy, busyRig));
+        // The idle PC's agent carries out the maintenance, and the PC comes back to the offer.
+        await WaitUntilAsync(async () => await StatesAsync(idle, idleRig) == (GamingPCState.AVAILABLE, GamingRigState.AVAILABLE));
+        Assert.Equal("ExecuteMaintenance", Assert.Single(agent.Received).Type);
         Assert.NotEqual(Guid.Empty, await program.SendAsync(new MaintenanceRequestCommand(idle, false)));
     }
 

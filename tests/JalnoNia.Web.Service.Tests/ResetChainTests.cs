@@ -124,9 +124,16 @@ public class ResetChainTests(ProgramFixture program)
             r.VmName = "vm-" + r.Id;
             r.LastUpdate = DateTime.UtcNow.AddMinutes(-5);
         });
+        var (priced, pricedRig) = await reports.SeedAsync(rigState: GamingRigState.ERROR, rigSetup: r =>
+        {
+            (r.VmName, r.CreditPricePerHour) = ("vm-" + r.Id, 60);
+            r.LastUpdate = DateTime.UtcNow.AddMinutes(-5);
+        });
         var (recent, recentRig) = await reports.SeedAsync(rigState: GamingRigState.ERROR);
         using var agent = new AgentStandIn(ProgramFixture.RabbitMq, pc.Id).Start();
         agent.Vms[rig.VmName!] = new StandInVm(rig.VmName!, "password", null);
+        using var pricedAgent = new AgentStandIn(ProgramFixture.RabbitMq, priced.Id).Start();
+        pricedAgent.Vms[pricedRig.VmName!] = new StandInVm(pricedRig.VmName!, "password", null);
 
         await program.SendAsync(new RepairFailedResetGamingRigCommand());
 
@@ -136,6 +143,12 @@ public class ResetChainTests(ProgramFixture program)
         var repaired = await reports.WaitForRigAsync(rig.Id, r => r.VmName == null);
         Assert.Equal(GamingRigState.AVAILABLE, repaired.State);
         Assert.Empty(agent.Vms);
+
+        // A priced rig gets a new VM with a new password.
+        var recreated = await reports.WaitForRigAsync(pricedRig.Id, r => r.State == GamingRigState.AVAILABLE);
+        Assert.Equal(["DELETE_VM", "CREATE_VM"], await reports.RequestTypesAsync(priced.Id));
+        Assert.Equal(pricedAgent.Vms[pricedRig.VmName!].Password, recreated.VmPassword);
+        Assert.NotEqual("password", recreated.VmPassword);
 
         // A rig that failed less than a minute ago is left for now.
         Assert.Equal(GamingRigState.ERROR, (await reports.RigAsync(recentRig.Id)).State);

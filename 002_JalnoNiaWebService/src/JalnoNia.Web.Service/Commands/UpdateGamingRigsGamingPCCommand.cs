@@ -115,6 +115,7 @@ namespace JalnoNia.Web.Service.Commands
 
                 var existingMax = gamingRigs.OrderByDescending(e => e.Seq).FirstOrDefault();
                 int seq = existingMax is null ? 1 : existingMax.Seq + 1;
+                int rigNumber = await gamingRigRepository.GetNextRigNumberAsync(cancellationToken);
 
                 foreach (var gpu in result.Data)
                 {
@@ -163,7 +164,7 @@ namespace JalnoNia.Web.Service.Commands
                         var gamingRig = new GamingRig()
                         {
                             Seq = seq,
-                            InternalName = $"Rig{seq}",
+                            InternalName = $"PC-{rigNumber++}",
                             GamingPCId = gamingPc.Id,
                             State = GamingRigState.INITIALIZING,
                             GpuInstanceId = gpu.InstanceId,

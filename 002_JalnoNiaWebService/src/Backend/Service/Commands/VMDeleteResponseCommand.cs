@@ -4,6 +4,7 @@ using JalnoNia.Web.Infrastructure;
 using JalnoNia.Web.Infrastructure.Repositories;
 using JalnoNia.Web.Service.Generators;
 using JalnoNia._Common.CommandResults;
+using JalnoNia._Common.Dto;
 using JalnoNia._Common.Options;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -24,15 +25,18 @@ namespace JalnoNia.Web.Service.Commands
     public class VMDeleteResponseCommandHandler : IRequestHandler<VMDeleteResponseCommand>
     {
         private IUnitOfWork unitOfWork;
+        private IMediator mediator;
         private ILogger<VMDeleteResponseCommandHandler> logger;
         private TemplateOptions templateOptions;
 
         public VMDeleteResponseCommandHandler(
             IUnitOfWork unitOfWork,
+            IMediator mediator,
             IOptions<TemplateOptions> options,
             ILogger<VMDeleteResponseCommandHandler> logger)
         {
             this.unitOfWork = unitOfWork;
+            this.mediator = mediator;
             this.logger = logger;
             this.templateOptions = options.Value;
         }
@@ -109,6 +113,17 @@ namespace JalnoNia.Web.Service.Commands
                             gamingRig.LastUpdate = DateTime.UtcNow;
 
                             await eventLogRepository.AddAsync(eventLog, cancellationToken);
+
+                            await mediator.Send(new CreateVMAgentCommand(gamingPc.Id, new CreateVMInputDto
+                            {
+                                VMName = gamingRig.VmName!,
+                                TemplatePassword = templateOptions.TemplatePassword,
+                                NewPassword = newPassword,
+                                RamSizeGB = gamingRig.MemoryGB,
+                                CPUCores = gamingRig.CpuCores,
+                                GPUInstanceId = gamingRig.GpuInstanceId,
+                                GPULocationPath = gamingRig.GpuLocationPath
+                            }), cancellationToken);
                         },
                         cancellationToken);
                 }

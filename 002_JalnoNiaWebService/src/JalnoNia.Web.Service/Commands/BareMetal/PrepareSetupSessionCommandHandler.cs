@@ -47,6 +47,8 @@ public class PrepareSetupSessionCommandHandler : IRequestHandler<PrepareSetupSes
             parameters["PageFileSizeMb"] = PageFileSize.ToParam(pageFileMb);
         }
 
+        gamingPC.State = GamingPCState.SETUP_SESSION;
+
         return await _dispatchService.SendCommandAsync(
             request.AgentId,
             new AgentMessage

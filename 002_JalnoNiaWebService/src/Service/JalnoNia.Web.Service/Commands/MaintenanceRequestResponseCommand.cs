@@ -149,6 +149,11 @@ namespace JalnoNia.Web.Service.Commands
                         GamingPCId = gamingPc.Id
                     }, cancellationToken);
                 }
+
+                if (startMaintenance)
+                {
+                    await mediator.Send(new InitialMaintenanceGamingPCCommand(gamingPc, gamingRigs), cancellationToken);
+                }
             }, cancellationToken);
         }
     }

@@ -36,7 +36,7 @@ public class CreateGamingPCCommandHandler(IUnitOfWork unitOfWork, IMediator medi
         var now = DateTime.UtcNow;
         var gamingPC = new GamingPC
         {
-            InternalName = request.InternalName,
+            InternalName = request.InternalName ?? $"PC-{await gamingPcRepository.GetNextRigNumberAsync(cancellationToken)}",
             InternalNote = request.InternalNote,
             HosterId = hoster.Id,
             ListingState = GamingPCListingState.PREPARING,
