@@ -114,8 +114,13 @@ public class AccountTests(ProgramFixture program)
         await Assert.ThrowsAsync<HosterNotFoundException>(() => program.SendAsync(new DeleteHosterCommand(hoster.Id)));
 
         var owner = await EnsureHosterAsync();
-        await AddGamingPCAsync(owner.Id, GamingPCListingState.APPROVED);
+        var pc = await AddGamingPCAsync(owner.Id, GamingPCListingState.APPROVED);
         await Assert.ThrowsAsync<HosterHasGamingPCsException>(() => program.SendAsync(new DeleteHosterCommand(owner.Id)));
+
+        // Its deleted PCs no longer hold it.
+        await program.SendAsync(new DeleteGamingPCCommand(pc.Id));
+        await program.SendAsync(new DeleteHosterCommand(owner.Id));
+        Assert.Null((await InDbAsync(db => db.GamingPCs.AsNoTracking().SingleAsync(p => p.Id == pc.Id))).HosterId);
     }
 
     [Fact]

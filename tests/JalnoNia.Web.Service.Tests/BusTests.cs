@@ -14,6 +14,7 @@ using JalnoNia.Web.Infrastructure.Repositories;
 using JalnoNia.Web.Service.Commands;
 using JalnoNia.Web.Service.Commands.BareMetal;
 using MediatR;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.IdentityModel.JsonWebTokens;
 using Microsoft.IdentityModel.Tokens;
 using RabbitMQ.Client;
@@ -133,6 +134,12 @@ public class BusTests(ProgramFixture program)
         var rig = Assert.Single(await program.SendAsync(new UpdateGamingRigsGamingPCCommand(agentId), name: "Manager"));
         Assert.Equal((agent.Gpus[0].InstanceId, GamingRigState.INITIALIZING), (rig.GpuInstanceId, rig.State));
         Assert.Equal(rig.Id, Assert.Single(await program.SendAsync(new UpdateGamingRigsGamingPCCommand(agentId), name: "Manager")).Id);
+
+        // A deleted rig whose GPU the agent reports again is restored, not made again.
+        await program.InScopeAsync(s => s.GetRequiredService<TorrariaWebDbContext>().GamingRigs.Where(r => r.Id == rig.Id)
+            .ExecuteUpdateAsync(u => u.SetProperty(r => r.State, GamingRigState.DELETED)));
+        var restored = Assert.Single(await program.SendAsync(new UpdateGamingRigsGamingPCCommand(agentId), name: "Manager"));
+        Assert.Equal((rig.Id, GamingRigState.INITIALIZING), (restored.Id, restored.State));
 
         await UpdatePCAsync(agentId, pc => pc.State = GamingPCState.AVAILABLE);
         await Assert.ThrowsAsync<ActiveGamingPCRequiredException>(() => program.SendAsync(new UpdateGamingRigsGamingPCCommand(agentId)));

@@ -23,12 +23,13 @@ public class SessionTests(ProgramFixture program)
     [Fact]
     public async Task GamerWithCreditStartsASessionOnAnAvailableRig()
     {
-        var (gamer, rig) = await SeedRigAsync(credit: 100m, price: 60);
+        var (gamer, rig) = await SeedRigAsync(credit: 30m, price: 45);
 
         var session = await program.SendAsync(StartOn(rig, gamer), gamer.FirebaseId);
 
         Assert.Equal(GamingSessionState.PARSEC_LOGIN_PENDING, session.State);
-        Assert.Equal(100, session.MaximumLengthPaidMinutes);
+        // 30 credits at 45 an hour pay exactly 40 minutes.
+        Assert.Equal(40, session.MaximumLengthPaidMinutes);
         Assert.Equal(TerminationReason.NOT_ENOUGH_CREDIT, session.TerminationReason);
         Assert.Equal(rig.GamingPCId, session.GamingPCId);
         Assert.Equal(GamingRigState.GAMING_SESSION, (await RigAsync(rig.Id)).State);
@@ -63,15 +64,21 @@ public class SessionTests(ProgramFixture program)
     public async Task SmartPlugResetOfAStuckRigEndsItsSessionAndQueuesThePowerCycle()
     {
         var (gamer, rig) = await SeedRigAsync(state: GamingRigState.GAMING_SESSION);
+        var (_, idleRig) = await SeedRigAsync();
         var session = await SeedSessionAsync(gamer, rig, GamingSessionState.ACTIVE, DateTime.UtcNow.AddMinutes(-30));
         await program.InScopeAsync(services =>
         {
             var db = services.GetRequiredService<TorrariaWebDbContext>();
             db.Add(new SmartPlug { GamingPCId = rig.GamingPCId!, MqttPassword = "plug", Created = DateTime.UtcNow });
+            db.Add(new SmartPlug { GamingPCId = idleRig.GamingPCId!, MqttPassword = "plug", Created = DateTime.UtcNow });
             return db.SaveChangesAsync();
         });
 
         await program.SendAsync(new ResetSmartPlugCommand(rig.Id, ResetSmartPlugType.Stuck));
+        // Without a session (and so without a penalty) the scheduled restart is logged all the same.
+        await program.SendAsync(new ResetSmartPlugCommand(idleRig.Id, ResetSmartPlugType.Stuck));
+        Assert.True(await program.InScopeAsync(services => services.GetRequiredService<TorrariaWebDbContext>().EventLogs.AnyAsync(l =>
+            l.GamingRigId == idleRig.Id && l.Description == "Smart plug scheduled to restart, the rig was stuck in gaming session (Attempt 1/3).")));
 
         var (ended, reset) = await program.InScopeAsync(async services =>
         {
@@ -340,22 +347,22 @@ public class SessionTests(ProgramFixture program)
     [Fact]
     public async Task PlannedLengthWithinCreditIsSetAndOutOfRangeRefused()
     {
-        var (gamer, rig) = await SeedRigAsync(credit: 100m, price: 60);
+        var (gamer, rig) = await SeedRigAsync(credit: 10m, price: 30);
         var started = DateTime.UtcNow.AddMinutes(-3);
         var session = await SeedSessionAsync(gamer, rig, GamingSessionState.ACTIVE, started);
 
-        var updated = await program.SendAsync(new OpenPlannedTerminationGamingSessionCommand { LengthMinutes = 30 }, gamer.FirebaseId);
+        var updated = await program.SendAsync(new OpenPlannedTerminationGamingSessionCommand { LengthMinutes = 10 }, gamer.FirebaseId);
 
-        // 30 requested + 5 free minutes paid, the free minutes on top of the planned end.
+        // 10 requested + 5 free minutes paid, the free minutes on top of the planned end.
         Assert.Equal(TerminationReason.LIMIT_SET_BY_GAMER, updated.TerminationReason);
-        Assert.Equal(35, updated.MaximumLengthPaidMinutes);
-        Assert.True(Math.Abs((updated.PlannedTermination!.Value - started.AddMinutes(40)).TotalSeconds) <= 30);
+        Assert.Equal(15, updated.MaximumLengthPaidMinutes);
+        Assert.True(Math.Abs((updated.PlannedTermination!.Value - started.AddMinutes(20)).TotalSeconds) <= 30);
         Assert.Contains(await EventLogsAsync(session.Id), l => l.Description == "The gamer updated the gaming session length.");
 
-        // More than the credit pays for: the credit limits the session.
+        // More than the credit pays for: the credit limits the session, 10 credits at 30 an hour to 20 minutes.
         updated = await program.SendAsync(new OpenPlannedTerminationGamingSessionCommand { LengthMinutes = 500 }, gamer.FirebaseId);
         Assert.Equal(TerminationReason.NOT_ENOUGH_CREDIT, updated.TerminationReason);
-        Assert.Equal(100, updated.MaximumLengthPaidMinutes);
+        Assert.Equal(20, updated.MaximumLengthPaidMinutes);
 
         await Assert.ThrowsAsync<MaximumGamingSessionLengthExceededException>(() =>
             program.SendAsync(new OpenPlannedTerminationGamingSessionCommand { LengthMinutes = 1441 }, gamer.FirebaseId));

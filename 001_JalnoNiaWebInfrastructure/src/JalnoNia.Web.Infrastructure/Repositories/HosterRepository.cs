@@ -149,6 +149,11 @@ public class HosterRepository : BaseRepository<Hoster>
     public Task<int> CountGamingPCsAsync(string hosterId, CancellationToken token = default)
         => Context.GamingPCs.CountAsync(x => x.HosterId == hosterId && !x.IsDeleted, token);
 
+    /// <summary>The hoster's deleted gaming PCs stop holding it: their HosterId is cleared.</summary>
+    public Task<int> ReleaseDeletedGamingPCsAsync(string hosterId, CancellationToken token = default)
+        => Context.GamingPCs.Where(x => x.HosterId == hosterId && x.IsDeleted)
+            .ExecuteUpdateAsync(s => s.SetProperty(x => x.HosterId, (string?)null), token);
+
     /// <summary>
     /// Подсчет количества игровых ПК по состоянию публикации для набора хостов одним запросом GROUP BY
     /// </summary>

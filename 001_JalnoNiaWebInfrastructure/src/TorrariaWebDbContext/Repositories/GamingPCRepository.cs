@@ -528,9 +528,9 @@ public class GamingPCRepository : BaseRepository<GamingPC>
             .Where(r => r.GamingPCId == gamingPCId && r.State != GamingRigState.DELETED && r.State != GamingRigState.INACTIVE)
             .ToListAsync(token);
 
-    public Task<List<GamingRig>> GetGamingRigsAsync(string gamingPCId, CancellationToken token = default)
+    public Task<List<GamingRig>> GetGamingRigsAsync(string gamingPCId, CancellationToken token = default, bool includeDeleted = false)
         => Context.GamingRigs
-            .Where(r => r.GamingPCId == gamingPCId && r.State != GamingRigState.DELETED)
+            .Where(r => r.GamingPCId == gamingPCId && (includeDeleted || r.State != GamingRigState.DELETED))
             .OrderBy(r => r.Seq)
             .ToListAsync(token);
 

@@ -39,6 +39,7 @@ public class DeleteHosterCommandHandler : IRequestHandler<DeleteHosterCommand, H
 
         return await this.unitOfWork.ExecuteInTransactionAsync(async () =>
         {
+            await this.hosterRepository.ReleaseDeletedGamingPCsAsync(dbHoster.Id, cancellationToken);
             await this.hosterRepository.RemoveAsync(dbHoster.Id, cancellationToken);
 
             await this.unitOfWork.SaveChangesAsync(cancellationToken);

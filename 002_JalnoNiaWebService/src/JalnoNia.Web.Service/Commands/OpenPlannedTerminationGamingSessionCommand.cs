@@ -63,7 +63,7 @@ namespace JalnoNia.Web.Service.Commands
                                 ?? throw new NoOpenedGamingSessionException();
 
             var terminationReason = TerminationReason.NOT_ENOUGH_CREDIT;
-            var maximumLengthPaidMinutes = (int)(gamer.Credit / gamingSession.CreditPricePerHour * 60);
+            var maximumLengthPaidMinutes = (int)(gamer.Credit * 60 / gamingSession.CreditPricePerHour);
             DateTime? plannetTermination = null;
 
             if (request.LengthMinutes != null && request.LengthMinutes <= maximumLengthPaidMinutes + freeMinutes)

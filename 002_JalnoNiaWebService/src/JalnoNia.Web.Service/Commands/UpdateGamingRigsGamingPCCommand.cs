@@ -93,7 +93,7 @@ namespace JalnoNia.Web.Service.Commands
 
              return await _unitOfWork.ExecuteInTransactionAsync(async () =>
              {
-                var gamingRigs = await gamingPcRepository.GetGamingRigsAsync(gamingPc.Id, cancellationToken);
+                var gamingRigs = await gamingPcRepository.GetGamingRigsAsync(gamingPc.Id, cancellationToken, includeDeleted: true);
 
                 foreach (var gamingRig in gamingRigs.Where(w => w.State != GamingRigState.DELETED))
                 {

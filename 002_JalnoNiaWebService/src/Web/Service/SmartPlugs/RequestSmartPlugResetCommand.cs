@@ -39,6 +39,7 @@ public class RequestSmartPlugResetCommandHandler(IUnitOfWork unitOfWork, ILogger
 
         var reset = await repository.RequestResetAsync(request.GamingPCId, request.Reason, request.RequestedBy,
             request.GamingSessionId, cancellationToken);
+        await unitOfWork.SaveChangesAsync(cancellationToken);
         logger.LogInformation("Smart plug reset {ResetId} of GamingPC {GamingPCId} waits for delivery ({Reason}, by {RequestedBy})",
             reset.Id, request.GamingPCId, request.Reason, request.RequestedBy);
         return reset;
