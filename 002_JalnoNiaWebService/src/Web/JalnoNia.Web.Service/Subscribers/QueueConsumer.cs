@@ -13,7 +13,7 @@ namespace JalnoNia.Web.Service.Subscribers;
 /// </summary>
 public abstract class QueueConsumer(IConnectionFactoryWrapper factoryWrapper, ILogger logger) : IHostedService
 {
-    public static readonly TimeSpan RetryDelay = TimeSpan.FromMilliseconds(300);
+    protected static readonly TimeSpan RetryDelay = TimeSpan.FromMilliseconds(300);
 
     private readonly CancellationTokenSource stopping = new();
     private IConnection? connection;
