@@ -61,14 +61,7 @@ public class BusTests(ProgramFixture program)
     [Fact]
     public async Task AgentConfigurationInstallScriptAndPlugScriptOfAPCAndRigThatTheProgramNamed()
     {
-        var hoster = await program.InScopeAsync(async s =>
-        {
-            var gamer = new Gamer { Email = $"{Guid.NewGuid()}@hoster.test", Created = DateTime.UtcNow, LastUpdate = DateTime.UtcNow };
-            var hoster = new Hoster { GamerId = gamer.Id, MaxRigs = 1, Created = DateTime.UtcNow, LastUpdate = DateTime.UtcNow };
-            s.GetRequiredService<TorrariaWebDbContext>().AddRange(gamer, hoster);
-            await s.GetRequiredService<TorrariaWebDbContext>().SaveChangesAsync();
-            return hoster;
-        });
+        var hoster = await new GamingPCManagementTests(program).AddHosterAsync();
         var create = new CreateGamingPCCommand();
         create.SetHosterId(hoster.Id);
         var agentId = (await program.SendAsync(create)).Id;
@@ -238,7 +231,7 @@ public class BusTests(ProgramFixture program)
         Assert.InRange(pc.Agent.OnlineChangedAt, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow);
     }
 
-    private static bool QueueExists(string queue)
+    internal static bool QueueExists(string queue)
     {
         using var connection = new ConnectionFactory { Uri = new Uri(ProgramFixture.RabbitMq) }.CreateConnection();
         using var channel = connection.CreateModel();

@@ -8,8 +8,6 @@ using JalnoNia.Web.Service.Commands;
 using JalnoNia.Web.Service.Commands.BareMetal;
 using JalnoNia.Web.Service.Commands.Public;
 using Microsoft.EntityFrameworkCore;
-using RabbitMQ.Client;
-using RabbitMQ.Client.Exceptions;
 
 namespace JalnoNia.Web.Service.Tests;
 
@@ -204,13 +202,13 @@ public class GamingPCManagementTests(ProgramFixture program)
         Assert.NotNull(stored.DeletedAt);
         Assert.Equal(GamingPCState.DELETED, stored.State);
         Assert.Contains(await LogsAsync(pc.Id), l => l.Description == "The gaming PC was deleted.");
-        Assert.False(QueueExists(pc.Id));
+        Assert.False(BusTests.QueueExists(pc.Id));
 
         var restored = await program.SendAsync(new RestoreGamingPCCommand(pc.Id), name: Manager);
 
         // Back ACTIVE, but paused by a manager until someone looks at it; its agent queue is declared again.
         Assert.Equal((false, null, true, GamingPCState.ACTIVE), (restored.IsDeleted, restored.DeletedAt, restored.PausedByManager, restored.State));
-        Assert.True(QueueExists(pc.Id));
+        Assert.True(BusTests.QueueExists(pc.Id));
         // It comes online with its agent and gets its rig.
         using var agent = new AgentStandIn(ProgramFixture.RabbitMq, pc.Id).Start();
         await program.SendAsync(new GamingPCOnlineCheckCommand());
@@ -437,21 +435,6 @@ public class GamingPCManagementTests(ProgramFixture program)
         return await db.SaveChangesAsync();
     });
 
-    private static bool QueueExists(string queue)
-    {
-        using var connection = new ConnectionFactory { Uri = new Uri(ProgramFixture.RabbitMq) }.CreateConnection();
-        using var channel = connection.CreateModel();
-        try
-        {
-            channel.QueueDeclarePassive(queue);
-            return true;
-        }
-        catch (OperationInterruptedException)
-        {
-            return false;
-        }
-    }
-
     private static GamingSession Session(string? pcId, DateTime? started, int paid, int free, int price, string? rigId = null) => new()
     {
         GamingPCId = pcId, GamingRigId = rigId, Started = started, PaidMinutes = paid, FreeMinutes = free,
@@ -466,7 +449,7 @@ public class GamingPCManagementTests(ProgramFixture program)
         return session;
     });
 
-    private Task<Hoster> AddHosterAsync(int maxRigs = 5) => InScopeAsync(async db =>
+    internal Task<Hoster> AddHosterAsync(int maxRigs = 5) => InScopeAsync(async db =>
     {
         var gamer = new Gamer { Email = $"{Guid.NewGuid()}@hoster.test", Created = DateTime.UtcNow, LastUpdate = DateTime.UtcNow };
         var hoster = new Hoster { GamerId = gamer.Id, MaxRigs = maxRigs, Created = DateTime.UtcNow, LastUpdate = DateTime.UtcNow };
