@@ -390,7 +390,7 @@ public class GamingRigRepository : BaseRepository<GamingRig>
             .Where(w => w.GamingPC.ListingState == GamingPCListingState.APPROVED && !w.GamingPC.PausedByHoster);
 
         // Tiebreak on Id mirrors GetListAsync. The next-neighbour query encodes
-        // the same sort plus `id > curr.Id` to walk forward.
+        // the same sort plus `id > curr.Id` among equal sort values to walk forward.
         query = sort switch
         {
             GamingRigSort1.price => query.OrderBy(x => x.CreditPricePerHour).ThenBy(a => a.Id),
@@ -402,12 +402,12 @@ public class GamingRigRepository : BaseRepository<GamingRig>
         return sort switch
         {
             GamingRigSort1.price => await query.FirstOrDefaultAsync(
-                x => x.CreditPricePerHour >= curr.CreditPricePerHour &&
-                     x.Id.CompareTo(curr.Id) > 0,
+                x => x.CreditPricePerHour > curr.CreditPricePerHour ||
+                     (x.CreditPricePerHour == curr.CreditPricePerHour && x.Id.CompareTo(curr.Id) > 0),
                 token),
             GamingRigSort1.performence => await query.FirstOrDefaultAsync(
-                x => x.ALLAVIABenchmarkScore <= curr.ALLAVIABenchmarkScore &&
-                     x.Id.CompareTo(curr.Id) > 0, token),
+                x => x.ALLAVIABenchmarkScore < curr.ALLAVIABenchmarkScore ||
+                     (x.ALLAVIABenchmarkScore == curr.ALLAVIABenchmarkScore && x.Id.CompareTo(curr.Id) > 0), token),
             _ => null
         };
     }
