@@ -64,7 +64,7 @@ public class GamingSessionRepository(TorrariaWebDbContext context) : BaseReposit
             var recentSince = DateTime.UtcNow.AddDays(-30);
             query = query.Where(w =>
                 !(w.Started == null && w.State != GamingSessionState.TERMINATED && w.Created < recentSince) &&
-                (w.State == GamingSessionState.TERMINATED ||
+                (w.State != GamingSessionState.TERMINATED ||
                  (w.Terminated != null &&
                   (IncidentTerminationReasons.Contains(w.TerminationReason) ||
                    (w.PaidMinutes > 0 && w.Started != null && w.StartupPenalty == null &&
