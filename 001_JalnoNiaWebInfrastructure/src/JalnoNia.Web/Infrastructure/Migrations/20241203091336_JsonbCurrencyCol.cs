@@ -32,7 +32,8 @@ namespace JalnoNia.Web.Infrastructure.Migrations
                 name: "currency_price_per_hour_from",
                 table: "gaming_rigs",
                 type: "text",
-                nullable: false);
+                nullable: false,
+                defaultValue: "");
         }
     }
 }
