@@ -278,7 +278,7 @@ public class GamingPCRepository : BaseRepository<GamingPC>
 
         return sort switch
         {
-            RigOfferSort.price => await query.FirstOrDefaultAsync(x => x.CreditPricePerHour >= curr.CreditPricePerHour && x.Id.CompareTo(curr.Id) > 0, token),
+            RigOfferSort.price => await query.FirstOrDefaultAsync(x => x.CreditPricePerHour > curr.CreditPricePerHour || (x.CreditPricePerHour == curr.CreditPricePerHour && x.Id.CompareTo(curr.Id) > 0), token),
             RigOfferSort.stableCreationOrder => await query.FirstOrDefaultAsync(x => x.Id.CompareTo(curr.Id) > 0, token),
             _ => null
         };
