@@ -36,7 +36,7 @@ namespace JalnoNia.Web.Infrastructure.Migrations
                 """ );
 
             migrationBuilder.Sql(
-                "ALTER TABLE gaming_rigs ALTER COLUMN state TYPE gaming_rig_state USING state::text::gaming_rig_state;"
+                "ALTER TABLE gaming_rigs ALTER COLUMN state TYPE gaming_rig_state USING (CASE WHEN state::text = 'RESETING_VM' THEN 'RESETTING_VM' ELSE state::text END)::gaming_rig_state;"
             );
 
             migrationBuilder.Sql( "DROP TYPE gaming_rig_state_old;" );
