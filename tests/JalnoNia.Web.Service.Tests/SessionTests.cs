@@ -353,10 +353,10 @@ public class SessionTests(ProgramFixture program)
 
         var updated = await program.SendAsync(new OpenPlannedTerminationGamingSessionCommand { LengthMinutes = 10 }, gamer.FirebaseId);
 
-        // 10 requested + 5 free minutes paid, the free minutes on top of the planned end.
+        // 10 requested: 5 free and 5 paid minutes, and the session ends after 10.
         Assert.Equal(TerminationReason.LIMIT_SET_BY_GAMER, updated.TerminationReason);
-        Assert.Equal(15, updated.MaximumLengthPaidMinutes);
-        Assert.True(Math.Abs((updated.PlannedTermination!.Value - started.AddMinutes(20)).TotalSeconds) <= 30);
+        Assert.Equal(5, updated.MaximumLengthPaidMinutes);
+        Assert.True(Math.Abs((updated.PlannedTermination!.Value - started.AddMinutes(10)).TotalSeconds) <= 30);
         Assert.Contains(await EventLogsAsync(session.Id), l => l.Description == "The gamer updated the gaming session length.");
 
         // More than the credit pays for: the credit limits the session, 10 credits at 30 an hour to 20 minutes.

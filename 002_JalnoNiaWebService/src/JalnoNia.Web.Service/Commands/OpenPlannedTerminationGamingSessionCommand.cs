@@ -69,7 +69,7 @@ namespace JalnoNia.Web.Service.Commands
             if (request.LengthMinutes != null && request.LengthMinutes <= maximumLengthPaidMinutes + freeMinutes)
             {
                 terminationReason = TerminationReason.LIMIT_SET_BY_GAMER;
-                maximumLengthPaidMinutes = request.LengthMinutes.Value + freeMinutes;
+                maximumLengthPaidMinutes = request.LengthMinutes.Value - freeMinutes;
             }
 
             if (gamingSession.State == Domain.Enums.GamingSessionState.ACTIVE)
