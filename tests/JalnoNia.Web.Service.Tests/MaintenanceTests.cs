@@ -39,13 +39,14 @@ public class MaintenanceTests(ProgramFixture program)
     public async Task UrgentMaintenanceStartsDespiteASessionButNotWhileAVmIsMade()
     {
         var (busy, busyRig) = await AddPCAsync(GamingRigState.GAMING_SESSION);
-        var (creating, _) = await AddPCAsync(GamingRigState.CREATING_VM);
+        var (creating, creatingRig) = await AddPCAsync(GamingRigState.CREATING_VM);
 
         await program.SendAsync(new MaintenanceRequestCommand(busy, true));
         await program.SendAsync(new MaintenanceRequestCommand(creating, true));
 
         Assert.Equal((GamingPCState.IN_MAINTENANCE, GamingRigState.RESETTING_VM), await StatesAsync(busy, busyRig));
-        Assert.Equal(GamingPCState.WAITING_FOR_MAINTENANCE_START, (await FindPCAsync(creating)).State);
+        // The rig making its VM keeps its state, so the waiting PC starts maintenance once the VM is made.
+        Assert.Equal((GamingPCState.WAITING_FOR_MAINTENANCE_START, GamingRigState.CREATING_VM), await StatesAsync(creating, creatingRig));
     }
 
     [Fact]

@@ -112,11 +112,11 @@ namespace JalnoNia.Web.Service.Commands
 
                     if (newGamingPCState == GamingPCState.WAITING_FOR_MAINTENANCE_START)
                     {
-                        if (gamingRig.State == GamingRigState.GAMING_SESSION)
+                        if (gamingRig.State == GamingRigState.GAMING_SESSION || gamingRig.IsInProcess())
                         {
                             continue; // Don't change the state.
                         }
-                        // We know that the gaming rig is not in process, otherwise the gaming PC would not receive the permission for maintaining.
+                        // The gaming rig is not in process here; rigs in process keep their state.
                         newGamingRigState = GamingRigState.WAITING_FOR_MAINTENANCE_START;
                     }
                     else
