@@ -4,7 +4,7 @@ namespace JalnoNia.Web.Service.Generators;
 
 internal class AgentQueueIdGenerator
 {
-    private static Random random = new Random(Guid.NewGuid().GetHashCode());
+    private static Random random = Random.Shared;
 
     public static string GenerateRandomQueueId()
     {
