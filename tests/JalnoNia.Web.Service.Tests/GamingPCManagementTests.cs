@@ -330,8 +330,11 @@ public class GamingPCManagementTests(ProgramFixture program)
 
         var paused = await program.SendAsync(new SetGamingPCPauseCommand(pc.Id, GamingPCPauseReason.MANAGER, true), name: Manager);
         Assert.True(paused.PausedByManager);
-        // The hoster may pause only a machine waiting for approval.
-        await Assert.ThrowsAsync<GamingPCNotPausableException>(() => program.SendAsync(new SetGamingPCPauseCommand(pc.Id, GamingPCPauseReason.HOSTER, true)));
+        // The hoster pauses an offered machine too; ending his pause leaves the manager's.
+        Assert.True((await program.SendAsync(new SetGamingPCPauseCommand(pc.Id, GamingPCPauseReason.HOSTER, true))).PausedByHoster);
+        var stillPaused = await program.SendAsync(new SetGamingPCPauseCommand(pc.Id, GamingPCPauseReason.HOSTER, false));
+        Assert.Contains(await LogsAsync(pc.Id), l => l.Description!.EndsWith("still paused by a manager."));
+        Assert.True(stillPaused.IsPaused);
         Assert.False(await ResetSentAsync(pc.Id));
 
         var back = await program.SendAsync(new SetGamingPCPauseCommand(pc.Id, GamingPCPauseReason.MANAGER, false), name: Manager);
@@ -339,14 +342,11 @@ public class GamingPCManagementTests(ProgramFixture program)
         Assert.True(await ResetSentAsync(pc.Id));
         Assert.Contains(await LogsAsync(pc.Id), l => l.Description!.Contains("starting the reset chain") && l.ManagerFullName == Manager);
 
-        // Waiting for approval: the hoster pauses, a manager enables only once a price is set.
+        // Waiting for approval: not offered, so the hoster can't pause it; a manager enables it only once a price is set.
         var pending = await CreatePCAsync(await AddHosterAsync(), "pending");
         await ChangePCAsync(pending.Id, p => (p.ListingState, p.PausedByManager) = (GamingPCListingState.PENDING, true));
-        Assert.True((await program.SendAsync(new SetGamingPCPauseCommand(pending.Id, GamingPCPauseReason.HOSTER, true))).PausedByHoster);
+        await Assert.ThrowsAsync<GamingPCNotPausableException>(() => program.SendAsync(new SetGamingPCPauseCommand(pending.Id, GamingPCPauseReason.HOSTER, true)));
         await Assert.ThrowsAsync<SetCreditPriceFirstException>(() => program.SendAsync(new SetGamingPCPauseCommand(pending.Id, GamingPCPauseReason.MANAGER, false)));
-        var stillPaused = await program.SendAsync(new SetGamingPCPauseCommand(pending.Id, GamingPCPauseReason.HOSTER, false));
-        Assert.Contains(await LogsAsync(pending.Id), l => l.Description!.EndsWith("still paused by a manager."));
-        Assert.True(stillPaused.IsPaused);
 
         await program.SendAsync(new DeleteGamingPCCommand(pending.Id));
         await Assert.ThrowsAsync<RigIsDeletedException>(() => program.SendAsync(new SetGamingPCPauseCommand(pending.Id, GamingPCPauseReason.MANAGER, false)));

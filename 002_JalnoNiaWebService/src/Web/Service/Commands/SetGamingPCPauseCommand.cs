@@ -71,7 +71,7 @@ public class SetGamingPCPauseCommandHandler : IRequestHandler<SetGamingPCPauseCo
             if (IsSet(gamingPC, request.By) == request.Paused)
                 return gamingPC;
 
-            if (request.Paused && request.By == GamingPCPauseReason.HOSTER && gamingPC.ListingState is not GamingPCListingState.PENDING)
+            if (request.Paused && request.By == GamingPCPauseReason.HOSTER && gamingPC.ListingState is not GamingPCListingState.APPROVED)
                 throw new GamingPCNotPausableException(gamingPC.ListingState.ToString());
 
             if (request.Paused && request.By == GamingPCPauseReason.MAINTENANCE && !Holdable.Contains(gamingPC.State))
