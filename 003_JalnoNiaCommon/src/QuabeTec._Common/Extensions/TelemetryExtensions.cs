@@ -79,6 +79,23 @@ public static class TelemetryExtensions
 			                    }
 
 			                    tracing.AddOtlpExporter(Configure("/v1/traces"));
+		                    })
+		       .WithMetrics(metrics =>
+		                    {
+			                    metrics
+				                    .AddAspNetCoreInstrumentation()
+				                    .AddHttpClientInstrumentation()
+				                    .AddView("http.server.request.duration", new ExplicitBucketHistogramConfiguration { Boundaries = ServerRequestDurationBoundaries });
+
+			                    if (meters != null)
+			                    {
+				                    foreach (var meter in meters.Where(m => !string.IsNullOrWhiteSpace(m)).Distinct())
+				                    {
+					                    metrics.AddMeter(meter);
+				                    }
+			                    }
+
+			                    metrics.AddOtlpExporter(Configure("/v1/metrics"));
 		                    });
 
 
