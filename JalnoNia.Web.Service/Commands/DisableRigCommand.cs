@@ -16,11 +16,8 @@ public class DisableRigCommand(string? id) : IRequest<GamingPC>
 public class DisableRigCommandHandler(IUnitOfWork unitOfWork, CurrentUser user, IMediator mediator) 
     : IRequestHandler<DisableRigCommand, GamingPC>
 {
-    IUnitOfWork uw = unitOfWork;
-    CurrentUser cu = user;
-    IMediator m = mediator;
-    private GamingPCRepository gamingPCRepository => uw.GetRepository<GamingPCRepository>();
-    private GamingSessionRepository gamingSessionRepository => uw.GetRepository<GamingSessionRepository>();
+    private GamingPCRepository gamingPCRepository => unitOfWork.GetRepository<GamingPCRepository>();
+    private GamingSessionRepository gamingSessionRepository => unitOfWork.GetRepository<GamingSessionRepository>();
     
     public async Task<GamingPC> Handle(DisableRigCommand request, CancellationToken cancellationToken)
     {
@@ -28,7 +25,7 @@ public class DisableRigCommandHandler(IUnitOfWork unitOfWork, CurrentUser user, 
 
         if (gamingPC.IsDeleted) throw new RigIsDeletedException();
 
-        return await uw.ExecuteInTransactionAsync(async () =>
+        return await unitOfWork.ExecuteInTransactionAsync(async () =>
         {
             gamingPC.State = GamingPCState.ACTIVE;
             
@@ -38,7 +35,7 @@ public class DisableRigCommandHandler(IUnitOfWork unitOfWork, CurrentUser user, 
                 Description = "The gaming PC was disabled.",
                 GamingPCId = gamingPC.Id,
                 Created = DateTime.UtcNow,
-                ManagerFullName = cu.Name!
+                ManagerFullName = user.Name!
             };
             await gamingPCRepository.AddEventLogAsync(eventLog, cancellationToken);
             
@@ -54,14 +51,14 @@ public class DisableRigCommandHandler(IUnitOfWork unitOfWork, CurrentUser user, 
                     Description = "The gaming session was terminated because the gaming PC was disabled.",
                     GamingPCId = gamingPC.Id,
                     GamingSessionId = gamingSession.Id,
-                    ManagerFullName = cu.Name!
+                    ManagerFullName = user.Name!
                 };
                 await gamingPCRepository.AddEventLogAsync(eventLog2, cancellationToken);
 
-                gamingSession = await m.Send(new TerminateGamingSessionCommand(gamingSession), cancellationToken);
+                gamingSession = await mediator.Send(new TerminateGamingSessionCommand(gamingSession), cancellationToken);
             }
             
-            await uw.SaveChangesAsync(cancellationToken);
+            await unitOfWork.SaveChangesAsync(cancellationToken);
 
             return gamingPC;
         }, cancellationToken);

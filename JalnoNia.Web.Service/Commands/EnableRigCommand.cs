@@ -33,9 +33,7 @@ public class EnableRigCommand : IRequest<GamingPC>
 
 public class EnableRigCommandHandler(CurrentUser user, IUnitOfWork unitOfWork) : IRequestHandler<EnableRigCommand, GamingPC>
 {
-    CurrentUser cu = user;
-    IUnitOfWork uw = unitOfWork;
-    private GamingPCRepository gamingPCRepository => uw.GetRepository<GamingPCRepository>();
+    private GamingPCRepository gamingPCRepository => unitOfWork.GetRepository<GamingPCRepository>();
     
     public async Task<GamingPC> Handle(EnableRigCommand request, CancellationToken cancellationToken)
     {
@@ -43,7 +41,7 @@ public class EnableRigCommandHandler(CurrentUser user, IUnitOfWork unitOfWork) :
 
         if (gamingPC.IsDeleted) throw new RigIsDeletedException();
         
-        return await uw.ExecuteInTransactionAsync(async () =>
+        return await unitOfWork.ExecuteInTransactionAsync(async () =>
         {
             var eventLog = new EventLog()
             {
@@ -51,7 +49,7 @@ public class EnableRigCommandHandler(CurrentUser user, IUnitOfWork unitOfWork) :
                 Created = DateTime.UtcNow,
                 Description = "The gaming PC was activated.",
                 GamingPCId = gamingPC.Id,
-                ManagerFullName = cu.Name!
+                ManagerFullName = user.Name!
             };
             
             await gamingPCRepository.AddEventLogAsync(eventLog, cancellationToken);
@@ -65,7 +63,7 @@ public class EnableRigCommandHandler(CurrentUser user, IUnitOfWork unitOfWork) :
             gamingPC.CpuCores = request.CpuCores;
             gamingPC.LastUpdate = DateTime.UtcNow;
             
-            await uw.SaveChangesAsync(cancellationToken);
+            await unitOfWork.SaveChangesAsync(cancellationToken);
 
             return gamingPC;
         }, cancellationToken);

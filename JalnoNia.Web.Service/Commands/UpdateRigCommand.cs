@@ -31,10 +31,8 @@ public class UpdateRigCommand : IRequest<GamingPC>
 public class UpdateRigCommandHandler(IUnitOfWork unitOfWork, IMediator mediator) 
     : IRequestHandler<UpdateRigCommand, GamingPC>
 {
-    IUnitOfWork uw = unitOfWork;
-    IMediator m = mediator;
     
-    private GamingPCRepository gamingPCRepository => uw.GetRepository<GamingPCRepository>();
+    private GamingPCRepository gamingPCRepository => unitOfWork.GetRepository<GamingPCRepository>();
     
     public async Task<GamingPC> Handle(UpdateRigCommand request, CancellationToken cancellationToken)
     {
@@ -46,7 +44,7 @@ public class UpdateRigCommandHandler(IUnitOfWork unitOfWork, IMediator mediator)
         
         if (request.CreditPricePerHour < 2 || request.CreditPricePerHour > 400) throw new InvalidCreditPriceException();
 
-        return await uw.ExecuteInTransactionAsync(async () =>
+        return await unitOfWork.ExecuteInTransactionAsync(async () =>
         {
             gamingPC.InternalName = request.InternalName;
             gamingPC.CreditPricePerHour = request.CreditPricePerHour;
@@ -54,9 +52,9 @@ public class UpdateRigCommandHandler(IUnitOfWork unitOfWork, IMediator mediator)
 
             if (request.InstalledGames != null) gamingPC.SetInstalledGames(request.InstalledGames);
 
-            await uw.SaveChangesAsync(cancellationToken);
+            await unitOfWork.SaveChangesAsync(cancellationToken);
 
-            await m.Publish(new UpdateRigEvent(gamingPC.Id), cancellationToken);
+            await mediator.Publish(new UpdateRigEvent(gamingPC.Id), cancellationToken);
             
             return gamingPC;
         }, cancellationToken);

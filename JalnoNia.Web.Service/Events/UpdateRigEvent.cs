@@ -14,8 +14,6 @@ public class UpdateRigEvent(string gamingPCId) : INotification
 
 public class UpdateRigEventHandler(CurrentUser user, IUnitOfWork unitOfWork) : INotificationHandler<UpdateRigEvent>
 {
-    CurrentUser cu = user;
-    IUnitOfWork uw = unitOfWork;
     
     public async Task Handle(UpdateRigEvent request, CancellationToken cancellationToken)
     {
@@ -25,10 +23,10 @@ public class UpdateRigEventHandler(CurrentUser user, IUnitOfWork unitOfWork) : I
             GamingPCId = request.GamingPCId,
             Description = $"The manager updated the gaming PC parameters.",
             Created = DateTime.UtcNow,
-            ManagerFullName = cu.Name!
+            ManagerFullName = user.Name!
         };
         
-        await uw.GetRepository<EventLogRepository>().AddAsync(eventLog, cancellationToken);
-        await uw.SaveChangesAsync(cancellationToken);
+        await unitOfWork.GetRepository<EventLogRepository>().AddAsync(eventLog, cancellationToken);
+        await unitOfWork.SaveChangesAsync(cancellationToken);
     }
 }
