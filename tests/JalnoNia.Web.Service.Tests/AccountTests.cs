@@ -9,7 +9,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace JalnoNia.Web.Service.Tests;
 
-/// <summary>Gamer and hoster accounts (issue 4): the jobs run through the program's MediatR in a scope of its host.</summary>
+/// <summary>Gamer and hoster accounts: the jobs run through the program's MediatR in a scope of its host.</summary>
 [Collection("Program")]
 public class AccountTests(ProgramFixture program)
 {

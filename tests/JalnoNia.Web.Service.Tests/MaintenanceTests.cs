@@ -13,7 +13,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace JalnoNia.Web.Service.Tests;
 
-/// <summary>Fleet maintenance (issue 9): the jobs run through the program's MediatR, the agent played by its stand-in.</summary>
+/// <summary>Fleet maintenance: the jobs run through the program's MediatR, the agent played by its stand-in.</summary>
 [Collection("Program")]
 public class MaintenanceTests(ProgramFixture program)
 {
