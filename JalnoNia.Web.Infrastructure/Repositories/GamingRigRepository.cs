@@ -46,7 +46,7 @@ public class GamingRigRepository : BaseRepository<GamingRig>
             .FirstOrDefaultAsync(token);
     }
 
-    public Task<List<GamingRig>> GetListAsync(GamingRigSort1 sort, int page, int pageSize, string gameId,
+    public Task<List<GamingRig>> GetListAsync(GamingRigOfferSort sort, int page, int pageSize, string gameId,
         bool requireAgentOnline = false, bool requireNetBirdIp = false,
         double? latitude = default, double? longitude = default, double? radiusKm = default,
         CancellationToken token = default)
@@ -107,8 +107,8 @@ public class GamingRigRepository : BaseRepository<GamingRig>
         // tiebreak stabilises the ordering for both primary sorts.
         query = sort switch
         {
-            GamingRigSort1.price => query.OrderBy(x => x.CreditPricePerHour).ThenBy(a => a.Id),
-            GamingRigSort1.performence => query.OrderByDescending(x => x.ALLAVIABenchmarkScore)
+            GamingRigOfferSort.price => query.OrderBy(x => x.CreditPricePerHour).ThenBy(a => a.Id),
+            GamingRigOfferSort.performence => query.OrderByDescending(x => x.ALLAVIABenchmarkScore)
                 .ThenBy(a => a.Id),
             _ => query
         };
@@ -117,7 +117,7 @@ public class GamingRigRepository : BaseRepository<GamingRig>
     }
 
 
-    public async Task<List<GamingRig>> GetListAsync(GamingRigSort2 sort, int page, int pageSize, string gamingPcId,
+    public async Task<List<GamingRig>> GetListAsync(GamingRigSort sort, int page, int pageSize, string gamingPcId,
         bool includeDeleted = false, CancellationToken token = default)
     {
         var query = Context.GamingRigs
@@ -129,8 +129,8 @@ public class GamingRigRepository : BaseRepository<GamingRig>
 
         query = sort switch
         {
-            GamingRigSort2.internalName => query.OrderBy(x => x.InternalName),
-            GamingRigSort2.lastUpdate => query.OrderByDescending(x => x.LastUpdate),
+            GamingRigSort.internalName => query.OrderBy(x => x.InternalName),
+            GamingRigSort.lastUpdate => query.OrderByDescending(x => x.LastUpdate),
             _ => query
         };
 
@@ -151,7 +151,7 @@ public class GamingRigRepository : BaseRepository<GamingRig>
             .ToListAsync(token);
     }
 
-    public async Task<(List<GamingRig> rigs, int total)> GetListForHosterAsync(string hosterId, GamingRigSort2 sort,
+    public async Task<(List<GamingRig> rigs, int total)> GetListForHosterAsync(string hosterId, GamingRigSort sort,
         int page, int pageSize, string gamingPcId, bool includeDeleted = false, CancellationToken token = default)
     {
         // Scoped to rigs whose parent GamingPC's HosterId matches the JWT
@@ -185,7 +185,7 @@ public class GamingRigRepository : BaseRepository<GamingRig>
 
         query = sort switch
         {
-            GamingRigSort2.internalName => query.OrderBy(x => x.InternalName),
+            GamingRigSort.internalName => query.OrderBy(x => x.InternalName),
             _ => query.OrderByDescending(x => x.LastUpdate)
         };
 
@@ -380,7 +380,7 @@ public class GamingRigRepository : BaseRepository<GamingRig>
         return await WhereSmartPlugResettable(query).ToListAsync(token);
     }
 
-    public async Task<GamingRig> GetNextAsync(string id, GamingRigSort1 sort, CancellationToken token = default)
+    public async Task<GamingRig> GetNextAsync(string id, GamingRigOfferSort sort, CancellationToken token = default)
     {
         var curr = await Context.GamingRigs.AsNoTracking().FirstAsync(x => x.Id == id, token);
 
@@ -393,19 +393,19 @@ public class GamingRigRepository : BaseRepository<GamingRig>
         // the same sort plus `id > curr.Id` among equal sort values to walk forward.
         query = sort switch
         {
-            GamingRigSort1.price => query.OrderBy(x => x.CreditPricePerHour).ThenBy(a => a.Id),
-            GamingRigSort1.performence => query.OrderByDescending(x => x.ALLAVIABenchmarkScore)
+            GamingRigOfferSort.price => query.OrderBy(x => x.CreditPricePerHour).ThenBy(a => a.Id),
+            GamingRigOfferSort.performence => query.OrderByDescending(x => x.ALLAVIABenchmarkScore)
                 .ThenBy(a => a.Id),
             _ => query
         };
 
         return sort switch
         {
-            GamingRigSort1.price => await query.FirstOrDefaultAsync(
+            GamingRigOfferSort.price => await query.FirstOrDefaultAsync(
                 x => x.CreditPricePerHour > curr.CreditPricePerHour ||
                      (x.CreditPricePerHour == curr.CreditPricePerHour && x.Id.CompareTo(curr.Id) > 0),
                 token),
-            GamingRigSort1.performence => await query.FirstOrDefaultAsync(
+            GamingRigOfferSort.performence => await query.FirstOrDefaultAsync(
                 x => x.ALLAVIABenchmarkScore < curr.ALLAVIABenchmarkScore ||
                      (x.ALLAVIABenchmarkScore == curr.ALLAVIABenchmarkScore && x.Id.CompareTo(curr.Id) > 0), token),
             _ => null

@@ -71,7 +71,7 @@ public partial class GenerateAgentConfigurationCommandHandler : IRequestHandler<
         var gamingPc = await gamingPcRepository.FindAsync(request.GamingPCId, cancellationToken: cancellationToken) 
                        ?? throw new _Common.Exceptions.GamingPCNotFoundException();
 
-        var gamingRigs = await gamingRigRepository.GetListAsync(JalnoNia._Common.Enums.GamingRigSort2.internalName, 0, 2, gamingPc.Id, includeDeleted: false, cancellationToken);
+        var gamingRigs = await gamingRigRepository.GetListAsync(JalnoNia._Common.Enums.GamingRigSort.internalName, 0, 2, gamingPc.Id, includeDeleted: false, cancellationToken);
 
         // A unit must resolve to exactly one rig to be told apart from the
         // others; a second rig would make the file name ambiguous.

@@ -10,12 +10,12 @@ namespace JalnoNia._Common.Enums
         lastUpdate,
         internalName
     }
-    public enum GamingRigSort1
+    public enum GamingRigOfferSort
     {
         price,
         performence
     }
-    public enum GamingRigSort2
+    public enum GamingRigSort
     {
         internalName,
         lastUpdate
