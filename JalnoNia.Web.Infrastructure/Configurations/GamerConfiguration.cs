@@ -1,6 +1,7 @@
 using JalnoNia.Web.Domain;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
+using JalnoNia._Common.Constants;
 
 namespace JalnoNia.Web.Infrastructure.Configurations;
 
@@ -14,6 +15,6 @@ class GamerConfiguration : IEntityTypeConfiguration<Gamer>
 		builder.HasMany(a => a.CreditTransactions)
 			.WithOne(a => a.Gamer)
 			.OnDelete(DeleteBehavior.Restrict);
-		builder.Property(x => x.BanReason).HasMaxLength(500);
+		builder.Property(x => x.BanReason).HasMaxLength(Constants.MaxFreeTextLength);
 	}
 }

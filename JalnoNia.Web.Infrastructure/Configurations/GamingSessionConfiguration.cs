@@ -1,6 +1,7 @@
 using JalnoNia.Web.Domain;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
+using JalnoNia._Common.Constants;
 
 namespace JalnoNia.Web.Infrastructure.Configurations;
 
@@ -10,7 +11,7 @@ public class GamingSessionConfiguration : IEntityTypeConfiguration<GamingSession
 	{
 		builder.ToTable(t => t.HasTrigger("on_sessions_data_change"));
 
-		builder.Property(s => s.RatingDescription).HasMaxLength(500);
+		builder.Property(s => s.RatingDescription).HasMaxLength(Constants.MaxFreeTextLength);
 
 		builder.Property<string>(s => s.GamingPCId)
 			.HasColumnName("gaming_pc_id");

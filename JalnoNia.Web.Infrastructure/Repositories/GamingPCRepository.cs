@@ -304,7 +304,7 @@ public class GamingPCRepository : BaseRepository<GamingPC>
             .Where(x => x.State != GamingPCState.RESETTING)
             .Where(x => x.SmartPlug != null)
             .Where(x => x.SmartPlug!.State == SmartPlugState.READY || x.SmartPlug!.State == SmartPlugState.ONLINE || x.SmartPlug!.LegacyCloudId != null)
-            .Where(x => x.SmartPlug!.ConsecutiveResets < 3)
+            .Where(x => x.SmartPlug!.ConsecutiveResets < Constants.SmartPlug.MaxConsecutiveResets)
             .Where(x => !Context.SmartPlugResets.Any(r => r.GamingPCId == x.Id
                 && (r.State == SmartPlugResetState.PENDING
                     || r.Created > startupCutoff

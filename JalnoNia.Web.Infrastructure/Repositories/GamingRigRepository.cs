@@ -269,7 +269,7 @@ public class GamingRigRepository : BaseRepository<GamingRig>
             .Where(x => x.GamingPC.SmartPlug!.State == SmartPlugState.READY ||
                         x.GamingPC.SmartPlug.State == SmartPlugState.ONLINE ||
                         x.GamingPC.SmartPlug.LegacyCloudId != null)
-            .Where(x => x.GamingPC.SmartPlug!.ConsecutiveResets < 3)
+            .Where(x => x.GamingPC.SmartPlug!.ConsecutiveResets < Constants.SmartPlug.MaxConsecutiveResets)
             // Skip rigs with a pending reset, or a reset created or completed
             // within the agent startup window.
             .Where(x => !Context.SmartPlugResets

@@ -11,6 +11,7 @@ using JalnoNia.Web.Infrastructure;
 using JalnoNia.Web.Infrastructure.Repositories;
 using JalnoNia.Web.Service.Events;
 using MediatR;
+using JalnoNia._Common.Constants;
 
 namespace JalnoNia.Web.Service.Commands;
 
@@ -80,7 +81,7 @@ public class OpenTerminateGamingSessionCommandHandler : IRequestHandler<OpenTerm
             if (request.Rating.HasValue)
             {
                 gamingSession.Rating = request.Rating.Value;
-                gamingSession.RatingDescription = request.RatingDescription.Truncate(500);
+                gamingSession.RatingDescription = request.RatingDescription.Truncate(Constants.MaxFreeTextLength);
 
                 await this.mediator.Publish(new GamerRatedGamingSessingEvent(gamer.Id,
                     gamingSession.Id, gamingRig.Id, gamingPC.Id, request.Rating.Value), cancellationToken);

@@ -10,6 +10,7 @@ using JalnoNia.Web.Domain.Enums;
 using JalnoNia.Web.Infrastructure;
 using JalnoNia.Web.Infrastructure.Repositories;
 using MediatR;
+using JalnoNia._Common.Constants;
 
 namespace JalnoNia.Web.Service.Commands;
 
@@ -67,7 +68,7 @@ public class RateGamingSessionCommandHandler : IRequestHandler<RateGamingSession
         return await this.unitOfWork.ExecuteInTransactionAsync(async () =>
         {
             gamingSession.Rating = request.Rating;
-            gamingSession.RatingDescription = request.RatingDescription.Truncate(500);
+            gamingSession.RatingDescription = request.RatingDescription.Truncate(Constants.MaxFreeTextLength);
             gamingSession.LastUpdate = DateTime.UtcNow;
 
             await this.eventLogRepository.AddEventLogAsync(new EventLog

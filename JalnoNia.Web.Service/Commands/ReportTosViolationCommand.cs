@@ -5,6 +5,7 @@ using JalnoNia.Web.Infrastructure;
 using JalnoNia.Web.Infrastructure.Repositories;
 using MediatR;
 using Microsoft.Extensions.Logging;
+using JalnoNia._Common.Constants;
 
 namespace JalnoNia.Web.Service.Commands;
 
@@ -125,7 +126,7 @@ public class ReportTosViolationCommandHandler : IRequestHandler<ReportTosViolati
 
         return gamingSessionRepository.AddEventLogAsync(new EventLog() {
             Severity        = logSeverity,
-            Description     = description.Truncate(500),
+            Description     = description.Truncate(Constants.MaxFreeTextLength),
 
             GamingSessionId = session?.Id,
             GamerId         = session?.GamerId,

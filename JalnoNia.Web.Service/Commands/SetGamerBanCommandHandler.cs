@@ -6,6 +6,7 @@ using JalnoNia.Web.Infrastructure;
 using JalnoNia.Web.Infrastructure.Repositories;
 using JalnoNia.Web.Service.Events;
 using MediatR;
+using JalnoNia._Common.Constants;
 
 namespace JalnoNia.Web.Service.Commands;
 
@@ -28,7 +29,7 @@ public class SetGamerBanCommandHandler(
         var managerFullName = request.BannedBy == null ? user.Name : null;
 
         gamer.IsBanned = request.IsBanned;
-        gamer.BanReason = request.IsBanned ? request.Reason.Truncate(500) : null;
+        gamer.BanReason = request.IsBanned ? request.Reason.Truncate(Constants.MaxFreeTextLength) : null;
         gamer.BannedBy = request.IsBanned ? request.BannedBy ?? user.Name ?? user.Email ?? user.Id : null;
         gamer.BannedAt = request.IsBanned ? DateTime.UtcNow : null;
         gamer.LastUpdate = DateTime.UtcNow;

@@ -7,6 +7,7 @@ using JalnoNia.Web.Service.PhysicalDisplays;
 using Microsoft.Extensions.Logging;
 
 using JalnoNia._Common.Extensions;
+using JalnoNia._Common.Constants;
 
 namespace JalnoNia.Web.Service.Services.BareMetalReports;
 
@@ -113,7 +114,7 @@ public class DisplayReportHandler : BareMetalReportHandler<DisplayReportMessage>
                 {
                     Severity = severity,
                     Created = DateTime.UtcNow,
-                    Description = reason.Truncate(500),
+                    Description = reason.Truncate(Constants.MaxFreeTextLength),
                     GamingRigId = gamingRig.Id,
                     GamingPCId = gamingRig.GamingPCId,
                     GamingSessionId = session?.Id,
