@@ -64,7 +64,7 @@ public class CreateGamingSessionCommandHandler(CurrentUser user, IUnitOfWork uni
 
             TerminationReason terminationReason = TerminationReason.NOT_ENOUGH_CREDIT;
 
-            var minutes = Math.Ceiling((decimal)gamer.Credit * 60m / (gamingRig.CreditPricePerHour ?? 1));
+            var minutes = Math.Ceiling(gamer.Credit * 60m / (gamingRig.CreditPricePerHour ?? 1));
             if (minutes < 1) throw new NotEnoughCreditException();
 
             minutes = Math.Ceiling(minutes);
