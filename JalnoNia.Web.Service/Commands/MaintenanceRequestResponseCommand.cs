@@ -112,7 +112,7 @@ namespace JalnoNia.Web.Service.Commands
 
                     if (newGamingPCState == GamingPCState.WAITING_FOR_MAINTENANCE_START)
                     {
-                        if (gamingRig.State == GamingRigState.GAMING_SESSION || gamingRig.IsInProcess())
+                        if (gamingRig.IsInProcess())
                         {
                             continue; // Don't change the state.
                         }
