@@ -20,6 +20,9 @@ namespace JalnoNia.Web.Infrastructure.Migrations
                 nullable: false,
                 defaultValue: "");
 
+            migrationBuilder.Sql("INSERT INTO users (id, email, status) SELECT id, email, status FROM gamers WHERE email NOT IN (SELECT email FROM users);");
+            migrationBuilder.Sql("UPDATE gamers SET user_id = users.id FROM users WHERE users.email = gamers.email;");
+
             migrationBuilder.CreateIndex(
                 name: "ix_gamers_user_id",
                 table: "gamers",

@@ -1,7 +1,11 @@
 using JalnoNia.Web.Domain;
 using JalnoNia.Web.Domain.Enums;
 using JalnoNia.Web.Infrastructure;
+using JalnoNia.Web.Infrastructure.Migrations;
 using JalnoNia.Web.Infrastructure.Repositories;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace JalnoNia.Web.Service.Tests;
 
@@ -59,5 +63,25 @@ public class InfrastructureTests(ProgramFixture program)
 
         Assert.Null(await program.InScopeAsync(services =>
             services.GetRequiredService<GamerRepository>().FindAsync(gamer.Id, true)));
+    }
+
+    [Fact]
+    public async Task AddUserGamerRelationLinksExistingGamersToTheirUsers()
+    {
+        var linked = await program.InScopeAsync(async services =>
+        {
+            // The migration runs on temporary tables of its time, in a transaction that is rolled back.
+            var database = services.GetRequiredService<TorrariaWebDbContext>().Database;
+            await using var transaction = await database.BeginTransactionAsync();
+            await database.ExecuteSqlRawAsync(
+                "CREATE TEMP TABLE users (id text PRIMARY KEY, email text NOT NULL, status text);" +
+                "CREATE TEMP TABLE gamers (id text PRIMARY KEY, email text NOT NULL UNIQUE, status text);" +
+                "INSERT INTO users VALUES ('u1', 'a@test', 'ACTIVE');" +
+                "INSERT INTO gamers VALUES ('g1', 'a@test', 'ACTIVE'), ('g2', 'b@test', 'ACTIVE');");
+            foreach (var command in database.GetService<IMigrationsSqlGenerator>().Generate(new AddUserGamerRelation().UpOperations))
+                await database.ExecuteSqlRawAsync(command.CommandText);
+            return await database.SqlQueryRaw<string>("SELECT user_id AS \"Value\" FROM gamers ORDER BY id").ToListAsync();
+        });
+        Assert.Equal(["u1", "g2"], linked);
     }
 }
